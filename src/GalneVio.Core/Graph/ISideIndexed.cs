@@ -1,0 +1,6 @@
+namespace GalneVio.Core.Graph {
+    
+    public interface ISideIndexed {
+        int SideIndex { get; }
+    }
+}

@@ -1,0 +1,73 @@
+using Grasshopper;
+using Grasshopper.Kernel;
+using Grasshopper.Kernel.Types;
+using Grasshopper.Kernel.Types.Transforms;
+using Rhino.Geometry;
+using GalneVio.Plugin_Grasshopper.Components.Params;
+using System;
+
+namespace GalneVio.Plugin_Grasshopper.Components.Utilities
+{
+    public class SheepTollerance : GH_Component
+    {
+        public SheepTollerance()
+          : base("SheepTollerance", "Nickname",
+              "This component is intended for use in Rhino headless environments where special tolerances are required. If no special tolerances are provided, it defaults to the base settings used for millimeter-based calculations.",
+              "GalneVio", "Utilities")
+        {
+        }
+
+        public override Guid ComponentGuid => new Guid("D00FC8DA-3B05-40FD-AADC-4DCC0B57FC6D");
+        public override GH_Exposure Exposure => GH_Exposure.tertiary;
+        protected override System.Drawing.Bitmap Icon => GalneVio.Properties.Resources.Tollerance;
+
+        protected override void RegisterInputParams(GH_InputParamManager pManager)
+        {
+            pManager.AddNumberParameter("Angle Tolerance Radians", "ATR", "Angle tolerance in radians for geometric calculations. Default is Rhino's model angle tolerance.", GH_ParamAccess.item, 0.017453);
+            pManager.AddNumberParameter("Angle Tolerance Degrees", "ATD", "Angle tolerance in degrees for geometric calculations. Default is Rhino's model angle tolerance.", GH_ParamAccess.item, 1.0);
+            pManager.AddNumberParameter("Absolute Tolerance", "AT", "Absolute tolerance for geometric calculations. Default is Rhino's model absolute tolerance.", GH_ParamAccess.item, 0.001);
+        }
+
+        protected override void RegisterOutputParams(GH_OutputParamManager pManager)
+        {
+            pManager.AddTextParameter("Status", "S", "Status message indicating the result of the tolerance update operation.", GH_ParamAccess.item);
+        }
+
+        protected override void SolveInstance(IGH_DataAccess DA)
+        {
+            var doc = OnPingDocument();
+
+            if (doc != null)
+            {
+                int count = 0;
+
+                foreach (var obj in doc.Objects)
+                {
+                    if (obj is SheepTollerance)
+                    {
+                        count++;
+                        if (count > 1)
+                        {
+                            AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Only one instance of SheepTollerance is allowed in a Grasshopper document.");
+                            return;
+                        }
+                    }
+                }
+            }
+
+            double angleToleranceRadians = GalneVio.Core.Utils.Tolerances.AngleToleranceRadians;
+            double angleToleranceDegrees = GalneVio.Core.Utils.Tolerances.AngleToleranceDegrees;
+            double absoluteTolerance = GalneVio.Core.Utils.Tolerances.AbsoluteTolerance;
+
+            if (!DA.GetData(0, ref angleToleranceRadians)) return;
+            if (!DA.GetData(1, ref angleToleranceDegrees)) return;
+            if (!DA.GetData(2, ref absoluteTolerance)) return;
+
+            Core.Utils.Tolerances.UpdateAngleToleranceRadians(angleToleranceRadians);
+            Core.Utils.Tolerances.UpdateAngleToleranceDegrees(angleToleranceDegrees);
+            Core.Utils.Tolerances.UpdateAbsoluteTolerance(absoluteTolerance);
+
+            DA.SetData(0, "Tolerances updated successfully.");
+        }
+    }
+}

@@ -1,0 +1,35 @@
+namespace GalneVio.Core.Creation.NonManifoldConversion.Relief.Edge;
+
+/// <summary>
+/// Controls non-manifold edge effect
+/// </summary>
+public class EdgeReliefOptions
+{
+    /// <summary>
+    /// The shape of the relief geometry to be used at each non-manifold edge
+    /// </summary>
+    public EdgeReliefShape Shape { get; set; } = EdgeReliefShape.Basic;
+    /// <summary>
+    /// Length of the relief geometry from the edge
+    /// </summary>
+    public double? ReliefLength { get; set; }
+    /// <summary>
+    /// Angle of each fillet/bevel to each of the adjacent faces
+    /// </summary>
+    public double? ReliefAngle { get; set; }
+    /// <summary>
+    /// Radius of each fillet from tangent point to tangent point
+    /// </summary>
+    public double? FilletRadius { get; set; }
+    /// <summary>
+    /// The clear extension to be added at the edge of the relief geometry to the height of the gap.
+    /// <br/> E.g. If the gap is 0.1mm, the extension can be up to 0.1.
+    /// </summary>
+    public double? ClearExtension { get; set; }
+    /// <summary>
+    /// The seam extension to be added at the edge of the relief geometry to the height of the gap.
+    /// <br/> E.g. If the gap is 0.1mm, the extension can be up to 0.1.
+    /// </summary>
+    public double? SeamExtension { get; set; }
+    public bool DuplicateEdgePointToClear { get; set; } = false;
+}

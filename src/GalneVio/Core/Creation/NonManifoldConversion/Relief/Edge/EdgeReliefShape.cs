@@ -1,0 +1,12 @@
+namespace GalneVio.Core.Creation.NonManifoldConversion.Relief.Edge;
+
+/// <summary>
+/// Controls the generated geometry's shape.
+/// </summary>
+public enum EdgeReliefShape
+{
+    None,
+    Basic,
+    Filleted,
+    Circular
+}

@@ -1,0 +1,31 @@
+using System.Drawing;
+using Rhino.Geometry;
+using GalneVio.Core.Utils;
+
+namespace GalneVio.Plugin_Grasshopper.Display;
+
+public class DisplayNode
+{
+    private readonly Color _TextColor = Color.Black;
+
+    public DisplayNode(Brep displayFace, Color displayColor, string displayInfo, Point3d displayPoint, int faceIndex)
+    {
+        DisplayFace = displayFace;
+        DisplayColor = displayColor;
+        DisplayInfo = displayInfo;
+        DisplayPoint = displayPoint;
+        FaceIndex = faceIndex;
+    }
+
+    public Brep DisplayFace { get; }
+
+    public Color DisplayColor { get; }
+
+    public string DisplayInfo { get; }
+
+    public Point3d DisplayPoint { get; }
+
+    public int FaceIndex { get; }
+
+    public Color TextColor => DisplayColor.AdjustColorBrightness(0.2f, 1f);
+}

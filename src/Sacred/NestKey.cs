@@ -1,0 +1,93 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Nesting
+{
+    /// <summary>
+    /// Groups nesting items and filters stock by material and a matching value
+    /// </summary>
+    internal static class PartGrouping
+    {
+        private const double PositionTolerance = 0.0001; // tolerance for grouping
+
+        /// <summary>
+        /// Computes a key from a material and a value
+        /// Returns a simple string that's easy to compare
+        /// </summary>
+        public static string FormatLabel(string material, double area)
+        {
+            var mat = string.IsNullOrWhiteSpace(material) ? "MAT" : material.Trim().ToLowerInvariant();
+            return $"{mat}_{area:F6}";
+        }
+
+        /// <summary>
+        /// Groups parts by material and area
+        /// Returns: Dictionary where Key = material_area (e.g., "mat_0.250000")
+        ///          and Value = list of parts with that combination
+        /// </summary>
+        public static Dictionary<string, List<NestItem>> GroupByMaterial(IEnumerable<NestItem> parts, bool useSourceIndex = false)
+        {
+            var result = new Dictionary<string, List<NestItem>>();
+            var areaToKey = new Dictionary<string, List<double>>();
+            int sourceCounter = 0;
+
+            foreach (var part in parts)
+            {
+                var mat = string.IsNullOrWhiteSpace(part.Label) ? "MAT" : part.Label.Trim().ToLowerInvariant();
+                
+                // If areaToKey doesn't exist for this material, create it
+                if (!areaToKey.TryGetValue(mat, out var areaList))
+                {
+                    areaList = new List<double>();
+                    areaToKey[mat] = areaList;
+                }
+
+                // Find existing area value or add new one
+                var area = part.Area;
+                var existingArea = areaList.FindIndex(a => Math.Abs(a - area) <= PositionTolerance);
+                if (existingArea < 0)
+                {
+                    areaList.Add(area);
+                    existingArea = areaList.Count - 1;
+                }
+
+                var areaKey = areaList[existingArea];
+                var key = FormatLabel(mat, areaKey);
+
+                // Variant assignment: optionally split the same bucket by name
+                if (useSourceIndex)
+                {
+                    var src = string.IsNullOrWhiteSpace(part.Name) ? $"Source{sourceCounter}" : part.Name.Trim();
+                    key = $"{key}_{src}_{sourceCounter}";
+                    sourceCounter += 1;
+                }
+
+                if (!result.TryGetValue(key, out var list))
+                {
+                    list = new List<NestItem>();
+                    result[key] = list;
+                }
+
+                list.Add(part);
+            }
+
+            return result;
+        }
+
+        /// <summary>
+        /// Returns the stock whose material is unset or matches, and whose thickness is unset or matches
+        /// </summary>
+        public static List<NestPart> FilterByMaterialAndThickness(IEnumerable<NestPart> stocks, string material, double thickness)
+        {
+            var mat = string.IsNullOrWhiteSpace(material) ? "MAT" : material.Trim().ToLowerInvariant();
+            return stocks.Where(s =>
+            {
+                var stockMat = string.IsNullOrWhiteSpace(s.Label) ? null : s.Label.Trim().ToLowerInvariant();
+                bool materialMatches = stockMat == null || stockMat == mat;
+                bool thicknessMatches = s.Rotation == 0.0 || Math.Abs(s.Rotation - thickness) <= PositionTolerance;
+                return materialMatches & thicknessMatches;
+            }).ToList();
+        }
+    }
+}
