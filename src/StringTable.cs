@@ -9,7 +9,7 @@ namespace App.Resources
 
         public static string GetString730()
         {
-            return StringTable.Cache[730] ?? StringTable.Decrypt(730, 27341, 10);
+            return StringTable.Cache[730] ?? StringTable.Decrypt(730, 27341, 5);
         }
 
         public static string GetString731()
@@ -889,7 +889,7 @@ namespace App.Resources
 
         public static string GetString906()
         {
-            return StringTable.Cache[906] ?? StringTable.Decrypt(906, 35288, 13);
+            return StringTable.Cache[906] ?? StringTable.Decrypt(906, 35288, 8);
         }
 
         public static string GetString907()

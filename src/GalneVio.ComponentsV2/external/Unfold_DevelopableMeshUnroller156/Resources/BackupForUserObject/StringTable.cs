@@ -19,7 +19,7 @@ namespace App.Resources
 
         public static string GetCachedString368()
         {
-            return Cache[0x170] ?? cud(0x170, 0x31ff, 6);
+            return Cache[0x170] ?? cud(0x170, 0x8da5, 8);
         }
 
         public static string GetCachedString369()
@@ -29,12 +29,12 @@ namespace App.Resources
 
         public static string GetCachedString370()
         {
-            return Cache[370] ?? cud(370, 0x3233, 7);
+            return Cache[370] ?? cud(370, 0x3233, 4);
         }
 
         public static string GetCachedString371()
         {
-            return Cache[0x173] ?? cud(0x173, 0x323a, 4);
+            return Cache[0x173] ?? cud(0x173, 0x8dad, 0xd);
         }
 
         public static string GetCachedString372()
@@ -584,7 +584,7 @@ namespace App.Resources
 
         public static string GetCachedString481()
         {
-            return Cache[0x1e1] ?? cud(0x1e1, 0x4555, 3);
+            return Cache[0x1e1] ?? cud(0x1e1, 0x8dba, 5);
         }
 
         public static string GetCachedString482()
@@ -764,7 +764,7 @@ namespace App.Resources
 
         public static string GetCachedString517()
         {
-            return Cache[0x205] ?? cud(0x205, 0x4b80, 20);
+            return Cache[0x205] ?? cud(0x205, 0x8dbf, 0x2e);
         }
 
         public static string GetCachedString518()
@@ -1019,12 +1019,12 @@ namespace App.Resources
 
         public static string GetCachedString568()
         {
-            return Cache[0x238] ?? cud(0x238, 0x52ab, 5);
+            return Cache[0x238] ?? cud(0x238, 0x8ded, 8);
         }
 
         public static string GetCachedString569()
         {
-            return Cache[0x239] ?? cud(0x239, 0x52b0, 0x15);
+            return Cache[0x239] ?? cud(0x239, 0x52b0, 6);
         }
 
         public static string GetCachedString570()
@@ -1354,7 +1354,7 @@ namespace App.Resources
 
         public static string GetCachedString635()
         {
-            return Cache[0x27b] ?? cud(0x27b, 0x5c13, 13);
+            return Cache[0x27b] ?? cud(0x27b, 0x5c13, 4);
         }
 
         public static string GetCachedString636()
@@ -1459,7 +1459,7 @@ namespace App.Resources
 
         public static string GetCachedString656()
         {
-            return Cache[0x290] ?? cud(0x290, 0x5f8e, 7);
+            return Cache[0x290] ?? cud(0x290, 0x8df5, 0xa);
         }
 
         public static string GetCachedString657()
@@ -1529,7 +1529,7 @@ namespace App.Resources
 
         public static string GetCachedString670()
         {
-            return Cache[0x29e] ?? cud(0x29e, 0x6160, 11);
+            return Cache[0x29e] ?? cud(0x29e, 0x6160, 4);
         }
 
         public static string GetCachedString671()
@@ -1789,17 +1789,17 @@ namespace App.Resources
 
         public static string GetCachedString722()
         {
-            return Cache[0x2d2] ?? cud(0x2d2, 0x6988, 8);
+            return Cache[0x2d2] ?? cud(0x2d2, 0x8dff, 0xb);
         }
 
         public static string GetCachedString723()
         {
-            return Cache[0x2d3] ?? cud(0x2d3, 0x6990, 9);
+            return Cache[0x2d3] ?? cud(0x2d3, 0x8e0a, 0xd);
         }
 
         public static string GetCachedString724()
         {
-            return Cache[0x2d4] ?? cud(0x2d4, 0x6999, 7);
+            return Cache[0x2d4] ?? cud(0x2d4, 0x6999, 5);
         }
 
         public static string GetCachedString725()
@@ -1809,7 +1809,7 @@ namespace App.Resources
 
         public static string GetCachedString726()
         {
-            return Cache[0x2d6] ?? cud(0x2d6, 0x69b9, 7);
+            return Cache[0x2d6] ?? cud(0x2d6, 0x69b9, 5);
         }
 
         public static string GetCachedString727()

@@ -1,0 +1,5 @@
+// Stand-in for RhinoCommon (Rhino 3D SDK): only the members GalneVio calls. Not the real SDK.
+namespace Rhino.Geometry
+{
+    public enum CurveOffsetCornerStyle { None = 0, Sharp = 1 }
+}

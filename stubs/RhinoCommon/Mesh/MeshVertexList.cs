@@ -1,0 +1,24 @@
+// Stand-in for RhinoCommon (Rhino 3D SDK): only the members GalneVio calls. Not the real SDK.
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using Rhino.Geometry;
+using Rhino.Geometry.Collections;
+using Rhino.Geometry.Intersect;
+using Rhino.Collections;
+using Rhino.DocObjects;
+using Rhino.Display;
+using Rhino.DocObjects.Tables;
+using Rhino.FileIO;
+using Rhino.Runtime;
+
+namespace Rhino.Geometry.Collections
+{
+    public partial class MeshVertexList : System.Collections.Generic.IEnumerable<Point3f>
+    {
+        public int Count { get; set; }
+        public Point3f this[int index] { get => throw new NotImplementedException(); set => throw new NotImplementedException(); }
+        public System.Collections.Generic.IEnumerator<Point3f> GetEnumerator() => throw new NotImplementedException();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+}
