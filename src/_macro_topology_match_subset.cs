@@ -4,7 +4,7 @@ using System.Linq;
 using Model;
 using Rhino;
 using Rhino.Geometry;
-using GalneVio.Contracts.Exceptions;
+using GalneVio.Core.Exceptions;
 using GalneVio.Core.FaceNodes;
 using GalneVio.Core.FaceNodes.Enums;
 

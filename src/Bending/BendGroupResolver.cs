@@ -37,7 +37,7 @@ namespace Bending
             SplitGroupsByRadius();
         }
 
-        public IReadOnlyList<Type> Dependencies
+        public IReadOnlyList<Type> DependencyTypes
         {
             get { return new[] { typeof(SolidThicknessClassifier), typeof(FaceIndexingStep), typeof(HoleGroupingStep), typeof(BendHemValidator) }; }
         }

@@ -1,4 +1,4 @@
-using GalneVio.Contracts.Exceptions;
+using GalneVio.Core.Exceptions;
 
 namespace Common
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using GalneVio.Contracts.Exceptions;
+using GalneVio.Core.Exceptions;
 
 namespace Common
 {

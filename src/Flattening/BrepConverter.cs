@@ -4,7 +4,7 @@ using System.Linq;
 using Rhino.Geometry;
 using Rhino.Geometry.Intersect;
 using Relief;
-using GalneVio.Contracts.Exceptions;
+using GalneVio.Core.Exceptions;
 using Common;
 using App.Resources;
 using GalneVio.Core.Creation.NonManifoldConversion.Relief.Corner;

@@ -4,7 +4,7 @@ using App.Resources;
 using Bending;
 using Model;
 using Nesting;
-using GalneVio.Contracts.Exceptions;
+using GalneVio.Core.Exceptions;
 
 namespace Flattening
 {

@@ -41,11 +41,12 @@ namespace GalneVio.Tests
             }
         }
 
-        /// <summary>A new object of the plug-in (by ComponentGuid), placed in doc (a new document when null).</summary>
+        /// <summary>A new object of the plug-in (by ComponentGuid), placed in doc (a new document, then on the canvas, when null).</summary>
         public static T Emit<T>(Guid id, GH_Document doc = null) where T : class, IGH_DocumentObject
         {
             var obj = Server.EmitObject(id) ?? throw new InvalidOperationException($"No object {id} is loaded");
-            (doc ?? new GH_Document()).AddObject(obj, false);
+            if (doc == null) Instances.ActiveCanvas.Document = doc = new GH_Document();
+            doc.AddObject(obj, false);
             return (T)obj;
         }
         public static IGH_Component Emit(Guid id, GH_Document doc = null) => Emit<IGH_Component>(id, doc);

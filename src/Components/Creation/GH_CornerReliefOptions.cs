@@ -21,7 +21,7 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
 
         public override Guid ComponentGuid => new Guid("57219D0A-1F15-4C65-95EB-C91A537893FD");
 
-        protected override System.Drawing.Bitmap Icon => Common.Icons.Icon03();
+        protected override System.Drawing.Bitmap Icon => global::Common.Icons.Icon03();
 
         public override GH_Exposure Exposure => GH_Exposure.hidden;
 
@@ -65,7 +65,7 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
 
         public override Guid ComponentGuid => new Guid("3C4E2B7A-9D51-4F0E-8B6C-2A7D1E5F9C31");
 
-        protected override System.Drawing.Bitmap Icon => Common.Icons.Icon03();
+        protected override System.Drawing.Bitmap Icon => global::Common.Icons.Icon03();
 
         public override GH_Exposure Exposure => GH_Exposure.hidden;
 

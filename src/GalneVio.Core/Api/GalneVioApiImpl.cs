@@ -7,7 +7,7 @@ using Rhino.Geometry;
 using GalneVio.Contracts;
 using GalneVio.Contracts.Creation;
 using GalneVio.Contracts.Domain;
-using GalneVio.Contracts.Exceptions;
+using GalneVio.Core.Exceptions;
 using GalneVio.Contracts.Unrolling;
 using GalneVio.Core.Unroller.CompensationStrategies;
 

@@ -1,7 +1,7 @@
 using Common;
 using Nesting;
 using Rhino.Geometry;
-using GalneVio.Contracts.Exceptions;
+using GalneVio.Core.Exceptions;
 using GalneVio.Core;
 using GalneVio.Core.FaceNodes;
 using GalneVio.Core.Unroller;

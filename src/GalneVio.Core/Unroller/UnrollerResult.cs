@@ -5,7 +5,7 @@ using Common;
 using FaceTraversal;
 using Nesting;
 using Rhino.Geometry;
-using GalneVio.Contracts.Exceptions;
+using GalneVio.Core.Exceptions;
 using GalneVio.Core;
 using GalneVio.Core.FaceNodes;
 
@@ -218,7 +218,7 @@ namespace GalneVio.Core.Unroller
                     }
                     else
                     {
-                        throw new GalneVio.Contracts.Exceptions.UnrollException(
+                        throw new GalneVio.Core.Exceptions.UnrollException(
                             GalneVio.Core.Diagnostics.ErrorCollector.CommonIssue.FLATTENING_FAILURE,
                             $"Failed to join flat faces into single flat sheet: got {finalJoined.Length} disjoint Brep(s) " +
                             $"after trying tolerances up to {baseTolerance * System.Math.Pow(10, maxToleranceLevels - 1):E0}.");
@@ -235,7 +235,7 @@ namespace GalneVio.Core.Unroller
                     }
                     else
                     {
-                        throw new GalneVio.Contracts.Exceptions.UnrollException(
+                        throw new GalneVio.Core.Exceptions.UnrollException(
                             GalneVio.Core.Diagnostics.ErrorCollector.CommonIssue.FLATTENING_FAILURE,
                             $"JoinBreps returned null even with full tolerance sweep. " +
                             $"Input had {flatFaces.Count} flat face(s) " +
@@ -245,7 +245,7 @@ namespace GalneVio.Core.Unroller
 
                 return new FlatBrep(allFlatBrep);
             }
-            catch (GalneVio.Contracts.Exceptions.UnrollException)
+            catch (GalneVio.Core.Exceptions.UnrollException)
             {
                 throw; // Preserve the diagnostic message
             }

@@ -35,7 +35,7 @@ namespace Bending
             ApplyBendGroups();
         }
 
-        public IReadOnlyList<Type> InputTypes
+        public IReadOnlyList<Type> DependencyTypes
         {
             get
             {

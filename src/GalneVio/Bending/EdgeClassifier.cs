@@ -36,7 +36,7 @@ namespace Bending
             }
         }
 
-        public IReadOnlyList<Type> InputTypes
+        public IReadOnlyList<Type> DependencyTypes
         {
             get
             {

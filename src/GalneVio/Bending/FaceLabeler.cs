@@ -46,7 +46,7 @@ namespace Bending
             AssignLabels();
         }
 
-        public IReadOnlyList<Type> InputTypes
+        public IReadOnlyList<Type> DependencyTypes
         {
             get
             {

@@ -4,7 +4,7 @@ using System.Diagnostics;
 using System.Linq;
 using Rhino.Geometry;
 using GalneVio.Contracts.Creation;
-using GalneVio.Contracts.Exceptions;
+using GalneVio.Core.Exceptions;
 using GalneVio.Core.FaceNodes;
 using Common;
 using Nesting;

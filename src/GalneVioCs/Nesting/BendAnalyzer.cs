@@ -5,7 +5,7 @@ using System.Linq;
 using App.Resources;
 using Common;
 using Model;
-using GalneVio.Contracts.Exceptions;
+using GalneVio.Core.Exceptions;
 using GalneVio.Core.FaceNodes;
 using GalneVio.Core.FaceNodes.Enums;
 

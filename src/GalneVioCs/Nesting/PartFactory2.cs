@@ -7,7 +7,7 @@ using Common;
 using Flattening;
 using Model;
 using Rhino.Geometry;
-using GalneVio.Contracts.Exceptions;
+using GalneVio.Core.Exceptions;
 
 namespace Nesting;
 

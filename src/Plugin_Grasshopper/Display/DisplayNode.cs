@@ -2,7 +2,7 @@ using System.Drawing;
 using Rhino.Geometry;
 using GalneVio.Core.Utils;
 
-namespace GalneVio.Plugin_Grasshopper.Display;
+namespace GalneVio.PluginGrasshopper.Display;
 
 public class DisplayNode
 {

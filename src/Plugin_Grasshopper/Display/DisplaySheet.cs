@@ -3,7 +3,7 @@ using Rhino.Geometry;
 using GalneVio.Core.FaceNodes;
 using GalneVio.Core.Utils;
 
-namespace GalneVio.Plugin_Grasshopper.Display;
+namespace GalneVio.PluginGrasshopper.Display;
 
 public class DisplaySheet
 {

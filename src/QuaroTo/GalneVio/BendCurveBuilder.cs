@@ -55,7 +55,7 @@ namespace Flattening
             if (failedCurves.Count > 0)
             {
                 string text = string.Join(string.Empty, failedCurves.Select(f => $"{f.Item1}, 错误: {f.Item2}"));
-                throw new GalneVio.Contracts.Exceptions.ConversionException("曲线创建失败", $"共有 {failedCurves.Count} 条曲线创建失败：{text}");
+                throw new GalneVio.Core.Exceptions.ConversionException("曲线创建失败", $"共有 {failedCurves.Count} 条曲线创建失败：{text}");
             }
 
             return (dictionary, dictionary2);

@@ -154,7 +154,7 @@ namespace Grasshopper.Kernel
         }
 
         /// <summary>Adds parameters to a component (input or output side).</summary>
-        public abstract class GH_ParamManager
+        public abstract partial class GH_ParamManager
         {
             private readonly GH_Component m_owner;
             private readonly bool m_input;
@@ -208,7 +208,7 @@ namespace Grasshopper.Kernel
         }
 
         /// <summary>Inputs, with optional default values kept as persistent data.</summary>
-        public class GH_InputParamManager : GH_ParamManager
+        public partial class GH_InputParamManager : GH_ParamManager
         {
             internal GH_InputParamManager(GH_Component owner) : base(owner, true) { }
             public int AddNumberParameter(string name, string nickname, string description, GH_ParamAccess access, double @default) => Add(With<Param_Number, GH_Number>(new Param_Number(), @default), name, nickname, description, access);
@@ -221,7 +221,7 @@ namespace Grasshopper.Kernel
             public int AddAngleParameter(string name, string nickname, string description, GH_ParamAccess access, double @default) => Add(With<Param_Number, GH_Number>(new Param_Number { AngleParameter = true }, @default), name, nickname, description, access);
         }
 
-        public class GH_OutputParamManager : GH_ParamManager
+        public partial class GH_OutputParamManager : GH_ParamManager
         {
             internal GH_OutputParamManager(GH_Component owner) : base(owner, false) { }
         }

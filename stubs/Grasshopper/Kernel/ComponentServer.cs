@@ -43,7 +43,7 @@ namespace Grasshopper.Kernel
         IGH_DocumentObject CreateInstance();
     }
 
-    internal sealed class GH_ObjectProxy : IGH_ObjectProxy
+    internal sealed partial class GH_ObjectProxy : IGH_ObjectProxy
     {
         internal GH_ObjectProxy(IGH_DocumentObject sample, GH_AssemblyInfo library)
         {
@@ -198,7 +198,7 @@ namespace Grasshopper
     public static partial class Instances
     {
         public static GH_ComponentServer ComponentServer { get; } = new GH_ComponentServer();
-        /// <summary>The canvas; the host (or a test) sets its Document.</summary>
-        public static GH_Canvas ActiveCanvas { get; set; } = new GH_Canvas();
+        /// <summary>The canvas, with an empty document until the host (or a test) sets another.</summary>
+        public static GH_Canvas ActiveCanvas { get; set; } = new GH_Canvas(new GH_Document());
     }
 }

@@ -117,20 +117,20 @@ namespace Grasshopper.Kernel
             return false;
         }
 
-        /// <summary>The goo as a T: the goo itself, its own CastTo, a new T goo cast from it, or its plain value.</summary>
+        /// <summary>The goo as a T: the goo itself, a new T goo cast from it (a wrapper keeps the goo), its own CastTo, or its plain value.</summary>
         internal static bool TryCast<T>(IGH_Goo goo, out T value)
         {
             value = default(T);
             if (goo == null) return false;
             if (goo is T t) { value = t; return true; }
-            if (goo.CastTo(out T c)) { value = c; return true; }
             if (typeof(IGH_Goo).IsAssignableFrom(typeof(T)) && !typeof(T).IsAbstract && typeof(T).GetConstructor(Type.EmptyTypes) != null)
             {
                 var inst = (IGH_Goo)Activator.CreateInstance(typeof(T));
                 if (inst.CastFrom(goo)) { value = (T)inst; return true; }
                 inst = (IGH_Goo)Activator.CreateInstance(typeof(T));
-                if (inst.CastFrom(goo.ScriptVariable())) { value = (T)inst; return true; }
+                if (goo.ScriptVariable() != null && inst.CastFrom(goo.ScriptVariable())) { value = (T)inst; return true; }
             }
+            if (goo.CastTo(out T c)) { value = c; return true; }
             if (goo.ScriptVariable() is T s) { value = s; return true; }
             if (TryConvert(goo, typeof(T), out var r)) { value = (T)r; return true; }
             return false;

@@ -26,7 +26,7 @@ namespace Grasshopper.Kernel
     }
 
     /// <summary>One iteration's view of a component's data (see GH_Component.Iterations).</summary>
-    internal sealed class GH_DataAccess : IGH_DataAccess
+    internal sealed partial class GH_DataAccess : IGH_DataAccess
     {
         private readonly GH_Component m_owner;
         internal readonly IList[] m_branch;

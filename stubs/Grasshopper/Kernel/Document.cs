@@ -81,8 +81,22 @@ namespace Grasshopper.Kernel
             if (obj.Phase == GH_SolutionPhase.Computed || obj.Phase == GH_SolutionPhase.Failed || !visiting.Add(obj)) return;
             foreach (var up in Upstream(obj)) Solve(up, visiting);
             if (obj.Locked) { obj.ClearData(); obj.Phase = GH_SolutionPhase.Computed; return; }
-            obj.CollectData();
-            obj.ComputeData();
+            try
+            {
+                obj.CollectData();
+                obj.ComputeData();
+            }
+            catch (Exception e)
+            {
+                obj.AddRuntimeMessage(GH_RuntimeMessageLevel.Error, $"{e.GetType().Name}: {e.Message}");
+                obj.Phase = GH_SolutionPhase.Failed;
+            }
+        }
+
+        /// <summary>Stand-in only: tells every object the document was loaded, unloaded, closed ... (Grasshopper's document server does this).</summary>
+        public void ChangeContext(GH_DocumentContext context)
+        {
+            foreach (var o in m_objects.ToList()) o.DocumentContextChanged(this, context);
         }
 
         /// <summary>The top-level object that owns a parameter (the parameter itself when it floats).</summary>

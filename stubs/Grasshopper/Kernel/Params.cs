@@ -189,10 +189,17 @@ namespace Grasshopper.Kernel
         }
     }
 
-    public abstract partial class GH_PersistentGeometryParam<T> : GH_PersistentParam<T> where T : class, IGH_GeometricGoo
+    /// <summary>A persistent parameter of geometry; it previews its data unless hidden.</summary>
+    public abstract partial class GH_PersistentGeometryParam<T> : GH_PersistentParam<T>, IGH_PreviewObject where T : class, IGH_GeometricGoo
     {
         protected GH_PersistentGeometryParam(GH_InstanceDescription tag) : base(tag) { }
         protected GH_PersistentGeometryParam(GH_InstanceDescription tag, bool allowTreeAccess) : base(tag, allowTreeAccess) { }
+
+        public bool Hidden { get; set; }
+        public bool IsPreviewCapable => true;
+        public BoundingBox ClippingBox => Preview_ComputeClippingBox();
+        public void DrawViewportWires(IGH_PreviewArgs args) => Preview_DrawWires(args);
+        public void DrawViewportMeshes(IGH_PreviewArgs args) => Preview_DrawMeshes(args);
     }
 
     /// <summary>A component's inputs and outputs.</summary>

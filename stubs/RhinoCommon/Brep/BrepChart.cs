@@ -153,6 +153,75 @@ namespace Rhino.Geometry
             return Reg.Classify(x, y, tolerance);
         }
 
+        /// <summary>A curve on the face's surface in the chart (on a cylinder: moved into the face's angle window).</summary>
+        internal List<Seg2> MapCurve(Curve c)
+        {
+            if (Kind == 2) throw new NotSupportedException("Curves on a Brep face that is neither planar nor cylindrical (" + Face.S.GetType().Name + ")");
+            var segs = new List<Seg2>();
+            double last = double.NaN;
+            foreach (var x in c.P) Add(segs, x.G, ref last);
+            if (Kind == 1 && segs.Count > 0)
+            {
+                double d = Math.Floor((segs[0].X0 / R - Th0) / (2 * Math.PI)) * 2 * Math.PI * R;
+                for (int k = 0; k < segs.Count; k++) { var s = segs[k]; s.X0 -= d; s.X1 -= d; segs[k] = s; }
+            }
+            return segs;
+        }
+
+        /// <summary>A chart piece back in 3D: a line or an arc (on a cylinder: lines along the axis and arcs around it).</summary>
+        internal Curve To3d(Seg2 s)
+        {
+            if (Kind == 0 && s.IsArc)
+                return new NurbsCurve(new[] { new Piece(new ArcSeg(At(s.Cx, s.Cy), s.R * Fr.XAxis, s.R * Fr.YAxis, s.A0, s.A1), 0, Math.Abs(s.A1 - s.A0), false) });
+            if (Kind == 1 && Math.Abs(s.Y1 - s.Y0) <= 1e-12 * (1 + Math.Abs(s.Y0)) && s.X1 != s.X0)
+                return new NurbsCurve(new[] { new Piece(new ArcSeg(Fr.Origin + s.Y0 * Fr.ZAxis, R * Fr.XAxis, R * Fr.YAxis, s.X0 / R, s.X1 / R), 0, Math.Abs(s.X1 - s.X0) / R, false) });
+            if (Kind == 1 && Math.Abs(s.X1 - s.X0) > 1e-12 * (1 + Math.Abs(s.X0)))
+                throw new NotSupportedException("A helix on a cylindrical Brep face");
+            if (Kind == 2) throw new NotSupportedException("Curves on a Brep face that is neither planar nor cylindrical");
+            return new LineCurve(At(s.X0, s.Y0), At(s.X1, s.Y1));
+        }
+
+        /// <summary>Where the plane cuts the face, in the chart (nothing for a parallel plane).</summary>
+        internal List<Seg2> PlaneCut(Plane plane, double tol)
+        {
+            var result = new List<Seg2>();
+            if (Kind == 2) throw new NotSupportedException("Intersecting a plane with a Brep face that is neither planar nor cylindrical (" + Face.S.GetType().Name + ")");
+            var box = Reg.Polygons(Math.PI / 2).SelectMany(p => p).ToList();
+            double x0 = box.Min(p => p[0]) - 1, x1 = box.Max(p => p[0]) + 1, y0 = box.Min(p => p[1]) - 1, y1 = box.Max(p => p[1]) + 1;
+            double big = 2 * (x1 - x0 + y1 - y0);
+            Vector3d n = plane.ZAxis;
+            if (Kind == 0)
+            {
+                Vector3d d = Vector3d.CrossProduct(Fr.ZAxis, n);
+                if (d.Length < 1e-9) return result;
+                d.Unitize();
+                // the point of the line nearest the chart's origin: in the face plane, along the face direction that climbs n
+                Vector3d up = Vector3d.CrossProduct(d, Fr.ZAxis);
+                double t = plane.DistanceTo(Fr.Origin) / -(up * n);
+                ToChart(Fr.Origin + t * up, out double px, out double py);
+                double dx = d * Fr.XAxis, dy = d * Fr.YAxis;
+                result.AddRange(Reg.Clip(Seg2.Line(px - big * dx, py - big * dy, px + big * dx, py + big * dy), tol));
+                return result;
+            }
+            double along = n * Fr.ZAxis;
+            if (Math.Abs(along) > 1 - 1e-9)
+            {
+                double h = (plane.Origin - Fr.Origin) * Fr.ZAxis;
+                result.AddRange(Reg.Clip(Seg2.Line(R * Th0, h, R * (Th0 + 2 * Math.PI), h), tol));
+                return result;
+            }
+            if (Math.Abs(along) > 1e-9) throw new NotSupportedException("A plane cutting a cylindrical Brep face obliquely (an ellipse)");
+            double dist = plane.DistanceTo(Fr.Origin), a = n * Fr.XAxis, b = n * Fr.YAxis;
+            if (Math.Abs(dist) > R + tol) return result;
+            double phi = Math.Atan2(b, a), w = Math.Acos(Math.Max(-1, Math.Min(1, -dist / R)));
+            foreach (double th in w < 1e-12 ? new[] { phi } : new[] { phi - w, phi + w })
+            {
+                double x = th - Math.Floor((th - Th0) / (2 * Math.PI)) * 2 * Math.PI;
+                result.AddRange(Reg.Clip(Seg2.Line(R * x, y0, R * x, y1), tol));
+            }
+            return result;
+        }
+
         void Exact()
         {
             if (Kind == 2) throw new NotSupportedException("Area and volume of a Brep face that is neither planar nor cylindrical (" + Face.S.GetType().Name + ")");

@@ -144,20 +144,36 @@ namespace Rhino.Geometry
         }
 
         /// <summary>Builds the faces, merging naked edges that coincide, and orients the faces alike across their joins.</summary>
-        static Brep JoinDefs(List<FaceDef> defs, double tolerance)
+        internal static Brep JoinDefs(List<FaceDef> defs, double tolerance)
         {
             double tol = Math.Max(tolerance, Tol);
-            var naked = new List<(int face, int loop, int trim)>();
-            var uses = new Dictionary<object, int>();
-            foreach (var td in defs.SelectMany(d => d.Loops.SelectMany(l => l)))
-                if (td.Key != null) uses[td.Key] = uses.TryGetValue(td.Key, out int k) ? k + 1 : 1;
-            for (int f = 0; f < defs.Count; f++)
-                for (int l = 0; l < defs[f].Loops.Count; l++)
-                    for (int t = 0; t < defs[f].Loops[l].Count; t++)
+            var naked = Naked(defs);
+            // a naked edge along which shorter naked edges run is cut where they end
+            for (int pass = 0, cuts = 1; cuts > 0 && pass < 64; pass++, naked = Naked(defs))
+            {
+                cuts = 0;
+                foreach (var i in naked)
+                {
+                    Curve c = Td(defs, i).C;
+                    var ts = new List<double>();
+                    foreach (var j in naked)
                     {
-                        var td = defs[f].Loops[l][t];
-                        if (td.Key == null || uses[td.Key] == 1) naked.Add((f, l, t));
+                        if (j.face == i.face) continue;
+                        Curve o = Td(defs, j).C;
+                        foreach (var (end, inner) in new[] { (o.PointAtStart, o.PointAtNormalizedLength(0.25)), (o.PointAtEnd, o.PointAtNormalizedLength(0.75)) })
+                            if (c.ClosestPoint(end, out double t) && c.PointAt(t).DistanceTo(end) <= tol && end.DistanceTo(c.PointAtStart) > tol && end.DistanceTo(c.PointAtEnd) > tol && OnCurve(c, inner, tol))
+                                ts.Add(t);
                     }
+                    if (ts.Count == 0) continue;
+                    var parts = c.Split(ts.Distinct());
+                    if (parts.Length < 2) continue;
+                    var loop = defs[i.face].Loops[i.loop];
+                    loop.RemoveAt(i.trim);
+                    loop.InsertRange(i.trim, parts.Select(x => new TrimDef(x, null)));
+                    cuts++;
+                    break; // indices moved: look again
+                }
+            }
             // the naked trims that coincide share one edge
             var group = Enumerable.Range(0, naked.Count).ToArray();
             int Find(int i) => group[i] == i ? i : group[i] = Find(group[i]);
@@ -178,6 +194,23 @@ namespace Rhino.Geometry
         }
 
         static TrimDef Td(List<FaceDef> defs, (int face, int loop, int trim) i) => defs[i.face].Loops[i.loop][i.trim];
+
+        /// <summary>Trims whose edge no other trim shares (cut edges that must stay apart left out).</summary>
+        static List<(int face, int loop, int trim)> Naked(List<FaceDef> defs)
+        {
+            var naked = new List<(int face, int loop, int trim)>();
+            var uses = new Dictionary<object, int>();
+            foreach (var td in defs.SelectMany(d => d.Loops.SelectMany(l => l)))
+                if (td.Key != null) uses[td.Key] = uses.TryGetValue(td.Key, out int k) ? k + 1 : 1;
+            for (int f = 0; f < defs.Count; f++)
+                for (int l = 0; l < defs[f].Loops.Count; l++)
+                    for (int t = 0; t < defs[f].Loops[l].Count; t++)
+                    {
+                        var td = defs[f].Loops[l][t];
+                        if (td.Key == null || (uses[td.Key] == 1 && !(td.Key is CutKey))) naked.Add((f, l, t));
+                    }
+            return naked;
+        }
 
         /// <summary>Same ends (either way round) and each curve's middle on the other, within tol.</summary>
         internal static bool SameCurve(Curve a, Curve b, double tol)

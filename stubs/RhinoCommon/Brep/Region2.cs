@@ -186,3 +186,202 @@ namespace Rhino.Geometry
         }
     }
 }
+
+namespace Rhino.Geometry
+{
+    internal partial struct Seg2
+    {
+        public Seg2 Sub(double t0, double t1)
+        {
+            if (IsArc) return Arc(Cx, Cy, R, A0 + (A1 - A0) * t0, A0 + (A1 - A0) * t1);
+            At(t0, out double x0, out double y0); At(t1, out double x1, out double y1);
+            return Line(x0, y0, x1, y1);
+        }
+
+        /// <summary>Unit direction of travel at t.</summary>
+        public void Dir(double t, out double dx, out double dy)
+        {
+            Der(t, out dx, out dy);
+            double l = Math.Sqrt(dx * dx + dy * dy);
+            if (l > 0) { dx /= l; dy /= l; }
+        }
+
+        /// <summary>Parameters on this piece where it meets b within tol (both ends of an overlap), sorted.</summary>
+        public List<double> Meets(Seg2 b, double tol)
+        {
+            var pts = new List<double[]>();
+            Seg2 a = this;
+            void Ends(Seg2 s) { s.At(0, out double x, out double y); pts.Add(new[] { x, y }); s.At(1, out x, out y); pts.Add(new[] { x, y }); }
+            Ends(a); Ends(b);
+            if (!a.IsArc && !b.IsArc)
+            {
+                double dx = a.X1 - a.X0, dy = a.Y1 - a.Y0, ex = b.X1 - b.X0, ey = b.Y1 - b.Y0, den = dx * ey - dy * ex;
+                if (Math.Abs(den) > 1e-14 * (dx * dx + dy * dy + ex * ex + ey * ey))
+                {
+                    double s = ((b.X0 - a.X0) * ey - (b.Y0 - a.Y0) * ex) / den;
+                    pts.Add(new[] { a.X0 + s * dx, a.Y0 + s * dy });
+                }
+            }
+            else if (a.IsArc && b.IsArc) pts.AddRange(Circles(a, b));
+            else { Seg2 l = a.IsArc ? b : a, c = a.IsArc ? a : b; pts.AddRange(LineCircle(l, c)); }
+            var ts = new List<double>();
+            foreach (var p in pts)
+            {
+                if (b.Closest(p[0], p[1], out _) > tol || a.Closest(p[0], p[1], out double t) > tol) continue;
+                if (ts.All(u => Math.Abs(u - t) * a.Length > tol)) ts.Add(t);
+            }
+            ts.Sort();
+            return ts;
+        }
+
+        static IEnumerable<double[]> LineCircle(Seg2 l, Seg2 c)
+        {
+            double dx = l.X1 - l.X0, dy = l.Y1 - l.Y0, len = Math.Sqrt(dx * dx + dy * dy);
+            if (len == 0) yield break;
+            dx /= len; dy /= len;
+            double fx = l.X0 - c.Cx, fy = l.Y0 - c.Cy, b = fx * dx + fy * dy, q = fx * fx + fy * fy - c.R * c.R, disc = b * b - q;
+            double h = disc > 0 ? Math.Sqrt(disc) : 0;
+            yield return new[] { l.X0 + (-b - h) * dx, l.Y0 + (-b - h) * dy };
+            if (h > 0) yield return new[] { l.X0 + (-b + h) * dx, l.Y0 + (-b + h) * dy };
+        }
+
+        static IEnumerable<double[]> Circles(Seg2 a, Seg2 b)
+        {
+            double dx = b.Cx - a.Cx, dy = b.Cy - a.Cy, d = Math.Sqrt(dx * dx + dy * dy);
+            if (d == 0) yield break;
+            double x = (d * d + a.R * a.R - b.R * b.R) / (2 * d), h2 = a.R * a.R - x * x, h = h2 > 0 ? Math.Sqrt(h2) : 0;
+            double mx = a.Cx + x * dx / d, my = a.Cy + x * dy / d;
+            yield return new[] { mx - h * dy / d, my + h * dx / d };
+            if (h > 0) yield return new[] { mx + h * dy / d, my - h * dx / d };
+        }
+    }
+
+    internal partial class Region2
+    {
+        /// <summary>The parts of s inside the region or on its boundary.</summary>
+        public List<Seg2> Clip(Seg2 s, double tol)
+        {
+            var ts = new List<double> { 0, 1 };
+            foreach (var loop in Loops) foreach (var b in loop) ts.AddRange(s.Meets(b, tol));
+            ts = ts.Where(t => t >= 0 && t <= 1).Distinct().OrderBy(t => t).ToList();
+            var result = new List<Seg2>();
+            for (int i = 0; i + 1 < ts.Count; i++)
+            {
+                if ((ts[i + 1] - ts[i]) * s.Length <= tol) continue;
+                s.At((ts[i] + ts[i + 1]) / 2, out double x, out double y);
+                if (Classify(x, y, tol) == PointFaceRelation.Exterior) continue;
+                var piece = s.Sub(ts[i], ts[i + 1]);
+                if (result.Count > 0 && !s.IsArc && Math.Abs(result[result.Count - 1].X1 - piece.X0) + Math.Abs(result[result.Count - 1].Y1 - piece.Y0) == 0)
+                {
+                    var last = result[result.Count - 1];
+                    result[result.Count - 1] = Line(last.X0, last.Y0, piece.X1, piece.Y1);
+                }
+                else result.Add(piece);
+            }
+            return result;
+        }
+
+        static Seg2 Line(double x0, double y0, double x1, double y1) => Seg2.Line(x0, y0, x1, y1);
+
+        /// <summary>A piece of a split region: its boundary cycles (outer first) of parts: tag -1 the old boundary, else the cutter's index; part numbers the graph's edges (both sides of a cut share it).</summary>
+        public sealed class Piece { public List<List<(Seg2 s, int tag, int part)>> Cycles = new List<List<(Seg2, int, int)>>(); }
+
+        /// <summary>
+        /// Splits the region along the cutters (already clipped to it): the boundary and the cutters are cut where
+        /// they meet, cutter ends left dangling are dropped, and the faces of the resulting planar graph that lie
+        /// in the region are traced (holes go to the piece around them).
+        /// </summary>
+        public List<Piece> Split(List<Seg2> cutters, double tol)
+        {
+            var segs = Loops.SelectMany(l => l.Select(s => (s, tag: -1))).Concat(cutters.Select((s, i) => (s, tag: i))).ToList();
+            // cut every piece where it meets the others
+            var parts = new List<(Seg2 s, int tag)>();
+            for (int i = 0; i < segs.Count; i++)
+            {
+                var ts = new List<double> { 0, 1 };
+                for (int j = 0; j < segs.Count; j++) if (j != i) ts.AddRange(segs[i].s.Meets(segs[j].s, tol));
+                ts = ts.Distinct().OrderBy(t => t).ToList();
+                for (int k = 0; k + 1 < ts.Count; k++)
+                    if ((ts[k + 1] - ts[k]) * segs[i].s.Length > tol) parts.Add((segs[i].s.Sub(ts[k], ts[k + 1]), segs[i].tag));
+            }
+            // vertices (ends snapped within tol) and half-edges
+            var vx = new List<double[]>();
+            int Vert(Seg2 s, double t)
+            {
+                s.At(t, out double x, out double y);
+                for (int i = 0; i < vx.Count; i++) if (Math.Abs(vx[i][0] - x) <= tol && Math.Abs(vx[i][1] - y) <= tol) return i;
+                vx.Add(new[] { x, y });
+                return vx.Count - 1;
+            }
+            var from = new List<int>(); var to = new List<int>(); var geo = new List<(Seg2 s, int tag)>();
+            foreach (var p in parts)
+            {
+                int a = Vert(p.s, 0), b = Vert(p.s, 1);
+                if (a == b) continue;
+                from.Add(a); to.Add(b); geo.Add(p);               // half-edge 2k: forward
+                from.Add(b); to.Add(a); geo.Add((p.s.Reversed(), p.tag)); // 2k+1: backward
+            }
+            var alive = Enumerable.Repeat(true, from.Count).ToArray();
+            for (bool pruned = true; pruned;)
+            {
+                pruned = false;
+                var degree = new int[vx.Count];
+                for (int h = 0; h < from.Count; h += 2) if (alive[h]) { degree[from[h]]++; degree[to[h]]++; }
+                for (int h = 0; h < from.Count; h += 2)
+                    if (alive[h] && (degree[from[h]] < 2 || degree[to[h]] < 2) && geo[h].tag >= 0) { alive[h] = alive[h + 1] = false; pruned = true; }
+            }
+            double Angle(int h) { geo[h].s.Dir(0, out double dx, out double dy); return Math.Atan2(dy, dx); }
+            var outgoing = Enumerable.Range(0, vx.Count).Select(v => Enumerable.Range(0, from.Count).Where(h => alive[h] && from[h] == v).OrderBy(Angle).ToList()).ToList();
+            // trace with the face on the left: after arriving along h, leave by the edge just clockwise of h's twin
+            var used = new bool[from.Count];
+            var cycles = new List<List<int>>();
+            for (int h0 = 0; h0 < from.Count; h0++)
+            {
+                if (!alive[h0] || used[h0]) continue;
+                var cyc = new List<int>();
+                int h = h0;
+                while (!used[h])
+                {
+                    used[h] = true; cyc.Add(h);
+                    var outs = outgoing[to[h]];
+                    int k = outs.IndexOf(h ^ 1);
+                    h = outs[(k - 1 + outs.Count) % outs.Count];
+                }
+                if (h == h0) cycles.Add(cyc);
+            }
+            var region = new Region2();
+            var outer = new List<(List<int> c, Region2 r)>();
+            var holes = new List<(List<int> c, Region2 r)>();
+            foreach (var c in cycles)
+            {
+                var r = new Region2();
+                r.Loops.Add(c.Select(h => geo[h].s).ToList());
+                double area = LoopIntegral(r.Loops[0], (x, y) => x);
+                if (area > 0)
+                {
+                    // a point just left of the middle of the cycle's longest edge
+                    var s = c.Select(h => geo[h].s).OrderByDescending(q => q.Length).First();
+                    s.At(0.5, out double x, out double y); s.Dir(0.5, out double dx, out double dy);
+                    double eps = Math.Min(s.Length * 1e-3, Math.Max(10 * tol, 1e-7));
+                    if (Classify(x - dy * eps, y + dx * eps, 0) == PointFaceRelation.Interior) outer.Add((c, r));
+                }
+                else holes.Add((c, r));
+            }
+            var pieces = outer.Select(o => { var p = new Piece(); p.Cycles.Add(o.c.Select(h => (geo[h].s, geo[h].tag, h >> 1)).ToList()); return p; }).ToList();
+            foreach (var hole in holes)
+            {
+                var hs = geo[hole.c[0]].s;
+                hs.At(0.5, out double x, out double y);
+                int best = -1; double bestArea = double.MaxValue;
+                for (int i = 0; i < outer.Count; i++)
+                {
+                    if (outer[i].r.Classify(x, y, tol) != PointFaceRelation.Interior) continue;
+                    double a = outer[i].r.Area;
+                    if (a < bestArea) { bestArea = a; best = i; }
+                }
+                if (best >= 0) pieces[best].Cycles.Add(hole.c.Select(h => (geo[h].s, geo[h].tag, h >> 1)).ToList());
+            }
+            return pieces;
+        }
+    }
+}

@@ -21,7 +21,8 @@ namespace Rhino.Runtime
 
         // ToJSON/FromJSON use the stand-in's own plain text format, not Rhino's:
         //   {"type":"<class name in Rhino.Geometry>","data":"<text>"}
-        // where <text> is what the class writes in ToText() and reads back in its static FromText(string).
+        // where <text> is what the class writes in ToText() and reads back in its static FromText(string)
+        // (the nearest one up its base classes: Curve and Surface read all their kinds).
         public string ToJSON(SerializationOptions options) =>
             "{\"type\":\"" + GetType().Name + "\",\"data\":\"" + Escape(ToText()) + "\"}";
 
@@ -29,7 +30,9 @@ namespace Rhino.Runtime
         {
             string type = Field(json, "type"), data = Field(json, "data");
             Type t = type == null ? null : typeof(CommonObject).Assembly.GetType("Rhino.Geometry." + type);
-            MethodInfo read = t?.GetMethod("FromText", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic, null, new[] { typeof(string) }, null);
+            MethodInfo read = null;
+            for (; t != null && read == null; t = t.BaseType)
+                read = t.GetMethod("FromText", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, new[] { typeof(string) }, null);
             if (read == null || data == null) return null;
             return read.Invoke(null, new object[] { data }) as CommonObject;
         }

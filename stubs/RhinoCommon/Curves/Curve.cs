@@ -247,7 +247,7 @@ namespace Rhino.Geometry
             {
                 if (!IsClosed) return null;
                 Piece[] a = Cut(t0, d.Max), b = Cut(d.Min, t1);
-                if (a == null || b == null) return a == null ? Make(b) : b == null ? Make(a) : null;
+                if (a == null || b == null) return a != null ? Make(a) : b != null ? Make(b) : null;
                 double shift = d.Max - d.Min;
                 return Make(a.Concat(b.Select((x, k) => new Piece(x.G, x.T0 + shift, x.T1 + shift, k == 0 || x.Joint))).ToArray());
             }

@@ -37,7 +37,7 @@ namespace Rhino.Display
     /// <summary>A recording pipeline: each draw call is kept in Calls (kind, geometry, colour, material, text).</summary>
     public partial class DisplayPipeline
     {
-        public sealed class DrawCall
+        public sealed partial class DrawCall
         {
             public string Kind;       // the method: "Curve", "BrepShaded", "MeshShaded", "Point", "Dot", "Lines", "2dText", "3dText"
             public object Geometry;   // Curve, Brep, Mesh, Point3d, Line[], Text3d ...

@@ -50,6 +50,8 @@ namespace Rhino.Geometry.Intersect
         public static CurveIntersections CurveCurve(Curve curveA, Curve curveB, double tolerance, double overlapTolerance)
         {
             double tol = tolerance > 0 ? tolerance : 1e-9;
+            if (curveA == null || curveB == null) throw new ArgumentNullException(curveA == null ? nameof(curveA) : nameof(curveB));
+            if (curveA.P.Length == 0 || curveB.P.Length == 0) return new CurveIntersections();
             var found = new List<IntersectionEvent>();
             var overlaps = new List<Interval>();
             foreach (var pa in curveA.P)

@@ -1,22 +1,13 @@
 // Stand-in for RhinoCommon (Rhino 3D SDK): only the members GalneVio calls. Not the real SDK.
-using System;
-using System.Collections.Generic;
-using System.Drawing;
-using Rhino.Geometry;
-using Rhino.Geometry.Collections;
-using Rhino.Geometry.Intersect;
-using Rhino.Collections;
-using Rhino.DocObjects;
-using Rhino.Display;
-using Rhino.DocObjects.Tables;
-using Rhino.FileIO;
-using Rhino.Runtime;
-
 namespace Rhino.Geometry
 {
+    /// <summary>A point on a mesh face: the face and the weights of its four corners.</summary>
     public partial class MeshPoint
     {
+        internal MeshPoint(int face, double[] t, Point3d point, double distance) { FaceIndex = face; T = t; Point = point; Distance = distance; }
         public double[] T { get; }
         public int FaceIndex { get; }
+        public Point3d Point { get; }
+        internal double Distance;
     }
 }

@@ -1,22 +1,12 @@
 // Stand-in for RhinoCommon (Rhino 3D SDK): only the members GalneVio calls. Not the real SDK.
-using System;
-using System.Collections.Generic;
-using System.Drawing;
-using Rhino.Geometry;
-using Rhino.Geometry.Collections;
-using Rhino.Geometry.Intersect;
-using Rhino.Collections;
-using Rhino.DocObjects;
-using Rhino.Display;
-using Rhino.DocObjects.Tables;
-using Rhino.FileIO;
-using Rhino.Runtime;
-
 namespace Rhino.Geometry
 {
+    /// <summary>How finely Mesh.CreateFromBrep divides arcs and bends: the largest angle a mesh edge may turn through.</summary>
     public partial class MeshingParameters
     {
-        public static MeshingParameters Default { get; }
-        public static MeshingParameters QualityRenderMesh { get; }
+        internal double MaxAngle;
+        MeshingParameters(double maxAngle) { MaxAngle = maxAngle; }
+        public static MeshingParameters Default => new MeshingParameters(System.Math.PI / 12);
+        public static MeshingParameters QualityRenderMesh => new MeshingParameters(System.Math.PI / 36);
     }
 }

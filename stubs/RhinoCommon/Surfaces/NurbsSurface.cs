@@ -62,14 +62,26 @@ namespace Rhino.Geometry
             }
             double v = constantParameter;
             if (v == 0) return A.DuplicateCurve();
-            Curve c;
-            if (Translation(out Vector3d d)) { c = A.DuplicateCurve(); c.Translate(v * d); }
-            else if (A.P.Length == 1 && B.P.Length == 1 && A.P[0].G is LineSeg && B.P[0].G is LineSeg) c = new LineCurve(PointAt(A.Domain.Min, v), PointAt(A.Domain.Max, v));
-            else if (v == 1) c = B.DuplicateCurve();
-            else throw new NotSupportedException("IsoCurve across a ruled surface between curves that are not lines or moved copies");
-            c.Domain = A.Domain;
-            return c;
+            // Pieces of one kind over the same share of the domain (arcs over the same angles) blend exactly.
+            Interval da = A.Domain, db = B.Domain;
+            var p = new Piece[A.P.Length];
+            for (int i = 0; i < p.Length && A.P.Length == B.P.Length; i++)
+            {
+                Piece a = A.P[i], b = B.P[i];
+                if (Math.Abs(da.NormalizedParameterAt(a.T1) - db.NormalizedParameterAt(b.T1)) > 1e-9) break;
+                Seg g = a.G is LineSeg la && b.G is LineSeg lb ? new LineSeg(Blend(la.A, lb.A, v), Blend(la.B, lb.B, v))
+                    : a.G is ArcSeg aa && b.G is ArcSeg ab && Math.Abs(aa.A0 - ab.A0) <= 1e-12 && Math.Abs(aa.A1 - ab.A1) <= 1e-12
+                        ? new ArcSeg(Blend(aa.C, ab.C, v), (1 - v) * aa.X + v * ab.X, (1 - v) * aa.Y + v * ab.Y, aa.A0, aa.A1)
+                    : a.G is BezSeg za && b.G is BezSeg zb ? new BezSeg(Blend(za.P0, zb.P0, v), Blend(za.P1, zb.P1, v), Blend(za.P2, zb.P2, v), Blend(za.P3, zb.P3, v))
+                    : null;
+                if (g == null) break;
+                p[i] = new Piece(g, a.T0, a.T1, a.Joint);
+                if (i == p.Length - 1) return new NurbsCurve(p);
+            }
+            throw new NotSupportedException("IsoCurve across a ruled surface between curves of different shapes");
         }
+
+        static Point3d Blend(Point3d a, Point3d b, double v) => a + v * (b - a);
 
         public override bool Transform(Transform xform) => A.Transform(xform) && B.Transform(xform);
 

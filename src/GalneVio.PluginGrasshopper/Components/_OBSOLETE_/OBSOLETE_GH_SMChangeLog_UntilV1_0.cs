@@ -22,7 +22,7 @@ public class OBSOLETE_GH_SMChangeLog_UntilV1_0 : GH_Component
 
     public override GH_Exposure Exposure => GH_Exposure.hidden;
 
-    protected override Bitmap Icon => Common.Icons.Icon02Alt();
+    protected override Bitmap Icon => global::Common.Icons.Icon02Alt();
 
     public override Guid ComponentGuid => new Guid("C537F75D-E744-44C7-B25C-7CF09678ABF5");
 

@@ -19,7 +19,7 @@ public class OBSOLETE_GhUnroller_UntilV0_7 : GH_TaskCapableComponent<OBSOLETE_Gh
 
     public override Guid ComponentGuid => new Guid("dbe01e61-39db-4e45-8340-a81629e4a432");
 
-    protected override System.Drawing.Bitmap Icon => Common.Icons.Icon11Alt();
+    protected override System.Drawing.Bitmap Icon => global::Common.Icons.Icon11Alt();
 
     protected override void RegisterInputParams(GH_Component.GH_InputParamManager pManager)
     {

@@ -25,7 +25,7 @@ public class OBSOLETE_GhUnroller_UntilAnalytic : GH_TaskCapableComponent<OBSOLET
 
     public override Guid ComponentGuid => new Guid("0119E026-2E8A-49B2-9899-F5486A3ADCBE");
 
-    protected override System.Drawing.Bitmap Icon => Common.Icons.Icon11Alt();
+    protected override System.Drawing.Bitmap Icon => global::Common.Icons.Icon11Alt();
 
     protected override void RegisterInputParams(GH_Component.GH_InputParamManager pManager)
     {

@@ -4,7 +4,7 @@ using System.Diagnostics;
 using Common;
 using FaceTraversal;
 using Rhino.Geometry;
-using GalneVio.Contracts.Exceptions;
+using GalneVio.Core.Exceptions;
 using GalneVio.Core.FaceNodes;
 
 namespace Nesting

@@ -4,7 +4,7 @@ using System.Linq;
 using App.Resources;
 using Common;
 using GalneVio.Contracts.Domain;
-using GalneVio.Contracts.Exceptions;
+using GalneVio.Core.Exceptions;
 using GalneVio.Core.FaceNodes;
 using GalneVio.Core.Unroller;
 using Rhino.Geometry;

@@ -4,7 +4,7 @@ using System.Linq;
 using App.Resources;
 using Common;
 using Rhino.Geometry;
-using GalneVio.Contracts.Exceptions;
+using GalneVio.Core.Exceptions;
 using GalneVio.Core.Building.Results;
 using GalneVio.Core.Building.State;
 

@@ -28,6 +28,12 @@ namespace GalneVio.Core.Domain
         /// <summary>Surface finish applied to shell side 1, empty when unspecified.</summary>
         public string FinishSide1 { get; private set; } = string.Empty;
 
+        /// <summary>Gap to other parts when nesting, null when the nester's default applies.</summary>
+        public double? SpacingOverride { get; private set; }
+
+        /// <summary>Grain direction of the material, null when unspecified.</summary>
+        public Rhino.Geometry.Vector3d? GrainDirection { get; private set; }
+
         /// <summary>True when material, quantity, name, part number and both side finishes are all unspecified.</summary>
         public bool IsEmpty =>
             string.IsNullOrWhiteSpace(Material) &&
@@ -70,6 +76,8 @@ namespace GalneVio.Core.Domain
             PartNumber = source.PartNumber;
             FinishSide0 = source.FinishSide0;
             FinishSide1 = source.FinishSide1;
+            SpacingOverride = source.SpacingOverride;
+            GrainDirection = source.GrainDirection;
         }
 
         /// <summary>Returns a copy with the material assigned.</summary>
@@ -89,6 +97,12 @@ namespace GalneVio.Core.Domain
 
         /// <summary>Returns a copy with the shell side 1 finish assigned.</summary>
         public SheetMetadata WithFinishSide1(string finish) => new(this) { FinishSide1 = Clean(finish) };
+
+        /// <summary>Returns a copy with the nesting spacing assigned.</summary>
+        public SheetMetadata WithSpacingOverride(double spacing) => new(this) { SpacingOverride = spacing };
+
+        /// <summary>Returns a copy with the grain direction assigned.</summary>
+        public SheetMetadata WithGrainDirection(Rhino.Geometry.Vector3d grain) => new(this) { GrainDirection = grain };
 
         private static string Clean(string value) => string.IsNullOrWhiteSpace(value) ? string.Empty : value.Trim();
 

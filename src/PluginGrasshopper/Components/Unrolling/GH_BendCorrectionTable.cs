@@ -32,7 +32,7 @@ namespace GalneVio.PluginGrasshopper.Components.Unrolling
 
         public override Guid ComponentGuid => new Guid("707AB3C3-792A-407C-8A88-5826C14FAC86");
 
-        protected override System.Drawing.Bitmap Icon => Common.Icons.Icon01();
+        protected override System.Drawing.Bitmap Icon => global::Common.Icons.Icon01();
 
         public override GH_Exposure Exposure => GH_Exposure.secondary;
 

@@ -24,7 +24,7 @@ namespace GalneVio.PluginGrasshopper.Components.Unrolling
 
         public override Guid ComponentGuid => new Guid("0C85E837-6B67-4DB5-948D-5B9E493867A0");
 
-        protected override System.Drawing.Bitmap Icon => Common.Icons.Icon01();
+        protected override System.Drawing.Bitmap Icon => global::Common.Icons.Icon01();
 
         // A lookup table has no view to preview.
         public override bool IsPreviewCapable { get; } = false;

@@ -27,7 +27,7 @@ namespace GalneVio.PluginGrasshopper.Components.Unrolling
 
         public override Guid ComponentGuid => new Guid("5C0A9E4B-3D7F-4A16-9E28-1B6F4D2C8A73");
 
-        protected override System.Drawing.Bitmap Icon => Common.Icons.Icon14Alt();
+        protected override System.Drawing.Bitmap Icon => global::Common.Icons.Icon14Alt();
 
         public override GH_Exposure Exposure => GH_Exposure.secondary;
 

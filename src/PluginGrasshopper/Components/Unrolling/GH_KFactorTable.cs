@@ -25,7 +25,7 @@ namespace GalneVio.PluginGrasshopper.Components.Unrolling
 
         public override Guid ComponentGuid => new Guid("92AAE2BD-32D3-449C-80A2-33E95AF42B24");
 
-        protected override System.Drawing.Bitmap Icon => Common.Icons.Icon05Alt();
+        protected override System.Drawing.Bitmap Icon => global::Common.Icons.Icon05Alt();
 
         // A lookup table has no view to preview.
         public override bool IsPreviewCapable { get; } = false;

@@ -26,7 +26,7 @@ namespace GalneVio.PluginGrasshopper.Components.Unrolling
 
         public override Guid ComponentGuid => new Guid("e0a84ae9-f706-4a2d-9105-4bfa0ab049e0");
 
-        protected override System.Drawing.Bitmap Icon => Common.Icons.Icon05();
+        protected override System.Drawing.Bitmap Icon => global::Common.Icons.Icon05();
 
         // A lookup table has no view to preview.
         public override bool IsPreviewCapable => false;

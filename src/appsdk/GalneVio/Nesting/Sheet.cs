@@ -1,6 +1,7 @@
 using GalneVio.Core.FaceNodes;
 using GalneVio.Core.Unroller;
 using GalneVio.Contracts.Domain;
+using GalneVio.Core.Domain;
 using App.Resources;
 using Common;
 using Model;

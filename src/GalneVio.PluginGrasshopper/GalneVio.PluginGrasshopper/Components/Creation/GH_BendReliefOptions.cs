@@ -18,7 +18,7 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
 
         public override Guid ComponentGuid => new Guid("094E4C68-1FA2-48D1-9536-66DBC57CA51F");
 
-        protected override System.Drawing.Bitmap Icon => Common.Icons.Icon08Alt();
+        protected override System.Drawing.Bitmap Icon => global::Common.Icons.Icon08Alt();
 
         public override GH_Exposure Exposure => GH_Exposure.hidden;
 

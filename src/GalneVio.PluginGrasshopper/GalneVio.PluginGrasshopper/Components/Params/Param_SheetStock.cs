@@ -18,7 +18,7 @@ namespace GalneVio.PluginGrasshopper.Components.Params
 
         public override GH_Exposure Exposure => GH_Exposure.hidden;
 
-        protected override Bitmap Icon => Common.Icons.Icon14();
+        protected override Bitmap Icon => global::Common.Icons.Icon14();
 
         public override Guid ComponentGuid => new Guid("B62E9D41-08F5-4A73-BC10-5D8E27A6F394");
 

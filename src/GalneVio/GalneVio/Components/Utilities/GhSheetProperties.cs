@@ -1,6 +1,7 @@
 using Grasshopper.Kernel;
 using Rhino.Geometry;
 using GalneVio.Contracts.Domain;
+using SheetMetadata = GalneVio.Core.Domain.SheetMetadata;
 using GalneVio.PluginGrasshopper.Components.Params;
 using Common;
 using Nesting;

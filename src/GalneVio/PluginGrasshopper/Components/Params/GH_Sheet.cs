@@ -17,6 +17,7 @@ using GH_IO.Serialization;
 using Grasshopper.Kernel;
 using Rhino.Runtime;
 using GalneVio.Contracts.Domain;
+using SheetMetadata = GalneVio.Core.Domain.SheetMetadata;
 using Nesting;
 
 namespace GalneVio.PluginGrasshopper.Components.Params

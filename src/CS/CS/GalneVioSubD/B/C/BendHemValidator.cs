@@ -20,12 +20,12 @@ namespace Bending
             _graph = g ?? throw new ArgumentNullException(StringTable.GetCachedString568());
         }
 
-        public string ValidationName => StringTable.GetCachedString613();
-        public void Apply(FaceTopology g, Sheet sheet)
+        public string Name => StringTable.GetCachedString613();
+        public void Execute(FaceTopology g, Sheet sheet)
         {
             HandleBendableFacesTypesByDirection();
         }
-        public IReadOnlyList<Type> DependentTypes => new[] { typeof(SolidThicknessClassifier), typeof(FaceIndexingStep) };
+        public IReadOnlyList<Type> DependencyTypes => new[] { typeof(SolidThicknessClassifier), typeof(FaceIndexingStep) };
 
         public IReadOnlyList<string> BendFeatureNames => new[] { StringTable.GetString876(), StringTable.GetString874(), StringTable.GetString877() };
 

@@ -22,13 +22,13 @@ namespace Bending
             _graph = g;
         }
 
-        public string Title => StringTable.GetCachedString608();
-        public void Apply(FaceTopology g, Sheet sheet)
+        public string Name => StringTable.GetCachedString608();
+        public void Execute(FaceTopology g, Sheet sheet)
         {
             AssignInitialFaceTypes();
             PropagateThicknessFaces();
         }
-        public IReadOnlyList<Type> RequiredTypes => Array.Empty<Type>();
+        public IReadOnlyList<Type> DependencyTypes => Array.Empty<Type>();
         public IReadOnlyList<string> FeatureNames => new[]
         {
             StringTable.GetString871(),

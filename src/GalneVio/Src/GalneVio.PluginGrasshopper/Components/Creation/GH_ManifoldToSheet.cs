@@ -3,7 +3,7 @@ using System.Drawing;
 using System.Threading.Tasks;
 using Grasshopper.Kernel;
 using Rhino.Geometry;
-using GalneVio.Contracts.Exceptions;
+using GalneVio.Core.Exceptions;
 using GalneVio.PluginGrasshopper.Components.Params;
 using Common;
 using Nesting;
@@ -48,7 +48,7 @@ namespace GalneVio.PluginGrasshopper.Components.Creation
         /// <summary>
         /// Gets the component icon displayed within Grasshopper.
         /// </summary>
-        protected override Bitmap Icon => Icons.Icon02;
+        protected override Bitmap Icon => Icons.Icon02();
 
         /// <summary>
         /// Determines whether baking is supported.
@@ -223,8 +223,8 @@ namespace GalneVio.PluginGrasshopper.Components.Creation
                 {
                     Sheet = null,
                     ErrorMessage = ex.Message,
-                    ErrorCode = ex.Code,
-                    ErrorCategory = ex.Category,
+                    ErrorCode = ex.Phase,
+                    ErrorCategory = ex.Stage,
                     Exception = ex
                 };
             }

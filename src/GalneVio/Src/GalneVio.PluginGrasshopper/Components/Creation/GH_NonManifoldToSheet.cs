@@ -43,7 +43,7 @@ namespace GalneVio.PluginGrasshopper.Components.Creation
         /// <summary>
         /// The Icon.
         /// </summary>
-        protected override Bitmap Icon => Icons.Icon07Alt;
+        protected override Bitmap Icon => Icons.Icon07Alt();
 
         protected virtual int RootFaceInput => 8;
 

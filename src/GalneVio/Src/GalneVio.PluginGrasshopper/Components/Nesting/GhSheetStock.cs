@@ -33,7 +33,7 @@ public class GhSheetStock : GH_Component
     /// <summary>Changing this GUID would orphan instances already placed on a canvas.</summary>
     public override Guid ComponentGuid => new("4D07B93C-15EA-4826-9F51-8C63A0E74B2D");
 
-    protected override Bitmap Icon => Icons.Icon14;
+    protected override Bitmap Icon => Icons.Icon14();
 
     public override GH_Exposure Exposure => GH_Exposure.secondary;
 

@@ -5,7 +5,7 @@ using System.Linq;
 using FaceTraversal;
 using Nesting;
 using Rhino.Geometry;
-using GalneVio.Contracts.Exceptions;
+using GalneVio.Core.Exceptions;
 using GalneVio.Core.FaceNodes;
 using GalneVio.Core.FaceNodes.Enums;
 using GalneVio.Core.Unroller;

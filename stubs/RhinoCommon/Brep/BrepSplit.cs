@@ -1,0 +1,264 @@
+// Stand-in for RhinoCommon (Rhino 3D SDK): not the real SDK. Splitting Breps and faces along curves and along
+// other Breps, and the Brep intersections (plane, Brep, curve) they rest on. Works in each face's chart: planes
+// and cylinders cut by planes (axis-parallel or perpendicular on a cylinder), lines and arcs.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Rhino.Geometry.Intersect;
+
+namespace Rhino.Geometry
+{
+    public partial class Brep
+    {
+        /// <summary>Key of a cut edge that must stay apart (not joined again by geometry).</summary>
+        internal sealed class CutKey { }
+
+        /// <summary>The pieces of face f cut along the chart pieces; null when they do not divide it.</summary>
+        internal static List<FaceDef> SplitFace(BrepFace f, IEnumerable<Seg2> cutters, bool joinCuts, double tol)
+        {
+            Chart ch = f.Chart;
+            var clipped = cutters.SelectMany(c => ch.Reg.Clip(c, tol)).ToList();
+            if (clipped.Count == 0) return null;
+            var pieces = ch.Reg.Split(clipped, tol);
+            if (pieces.Count < 2) return null;
+            var shared = new Dictionary<int, object>();
+            return pieces.Select(p => new FaceDef
+            {
+                S = f.S,
+                Rev = f.Rev,
+                Loops = p.Cycles.Select(cyc => cyc.Select(e => new TrimDef(ch.To3d(e.s),
+                    e.tag < 0 ? null : !joinCuts ? new CutKey() : shared.TryGetValue(e.part, out object k) ? k : shared[e.part] = new object())).ToList()).ToList()
+            }).ToList();
+        }
+
+        /// <summary>Every face split by its cutters (chart pieces per face); the rest joined again by geometry.</summary>
+        static Brep SplitFaces(Brep b, Func<BrepFace, IEnumerable<Seg2>> cutters, bool joinCuts, double tol, out bool split)
+        {
+            var defs = new List<FaceDef>();
+            split = false;
+            foreach (var f in b.F)
+            {
+                var pieces = SplitFace(f, cutters(f), joinCuts, tol);
+                if (pieces == null) defs.AddRange(b.Defs(new[] { f.Index }).Select(d => { d.Loops = d.Loops.Select(l => l.Select(t => new TrimDef(t.C, null)).ToList()).ToList(); return d; }));
+                else { defs.AddRange(pieces); split = true; }
+            }
+            return JoinDefs(defs, tol);
+        }
+
+        /// <summary>The pieces left after cutting along the curves (pulled onto the faces); empty when nothing is cut.</summary>
+        public Brep[] Split(IEnumerable<Curve> cutters, double intersectionTolerance)
+        {
+            double tol = Math.Max(intersectionTolerance, Tol);
+            var list = cutters.Where(c => c != null).ToList();
+            Brep b = SplitFaces(this, f => list.SelectMany(c => f.Chart.MapCurve(c)), false, tol, out bool split);
+            return split ? b.GetConnectedComponents() : new Brep[0];
+        }
+
+        /// <summary>The pieces left after cutting along the cutter's faces; empty when nothing is cut.</summary>
+        public Brep[] Split(Brep cutter, double intersectionTolerance)
+        {
+            double tol = Math.Max(intersectionTolerance, Tol);
+            Brep b = SplitFaces(this, f => cutter.F.SelectMany(g => FaceFace(f, g, tol)), false, tol, out bool split);
+            return split ? b.GetConnectedComponents() : new Brep[0];
+        }
+
+        /// <summary>
+        /// Boolean split of a closed Brep by a closed cutter: the parts inside and outside the cutter, each closed
+        /// by the matching part of the cutter's surface. Null when they do not cross.
+        /// </summary>
+        public static Brep[] CreateBooleanSplit(Brep brep, Brep cutter, double tolerance)
+        {
+            if (brep == null || cutter == null) return null;
+            double tol = Math.Max(tolerance, Tol);
+            Brep a = SplitFaces(brep, f => cutter.F.SelectMany(g => FaceFace(f, g, tol)), false, tol, out bool cutA);
+            Brep c = SplitFaces(cutter, f => brep.F.SelectMany(g => FaceFace(f, g, tol)), false, tol, out bool cutC);
+            if (!cutA) return null;
+            // each face of either side: inside or outside the other solid (tested just off its middle)
+            bool Inside(BrepFace f, Brep other)
+            {
+                Point3d p = Middle(f, out Vector3d n);
+                return other.IsPointInside(p, tol);
+            }
+            var aIn = a.F.Where(f => Inside(f, cutter)).ToList();
+            var aOut = a.F.Where(f => !Inside(f, cutter)).ToList();
+            var cIn = c.F.Where(f => Inside(f, brep)).ToList();
+            var defs = new List<List<FaceDef>>
+            {
+                a.Defs(aOut.Select(f => f.Index)).Concat(FlipDefs(c.Defs(cIn.Select(f => f.Index)))).ToList(),
+                a.Defs(aIn.Select(f => f.Index)).Concat(c.Defs(cIn.Select(f => f.Index))).ToList(),
+            };
+            var result = new List<Brep>();
+            foreach (var d in defs.Where(x => x.Count > 0))
+            {
+                foreach (var fd in d) fd.Loops = fd.Loops.Select(l => l.Select(t => new TrimDef(t.C, null)).ToList()).ToList();
+                result.AddRange(JoinBreps(new[] { JoinDefs(d, tol) }, tol));
+            }
+            return result.ToArray();
+        }
+
+        static IEnumerable<FaceDef> FlipDefs(IEnumerable<FaceDef> defs) => defs.Select(d => { d.Rev = !d.Rev; return d; });
+
+        /// <summary>A point inside the face (near its largest region's middle) and the face's normal there.</summary>
+        internal static Point3d Middle(BrepFace f, out Vector3d normal)
+        {
+            Chart ch = f.Chart;
+            var polys = ch.Reg.Polygons(Math.PI / 8);
+            double x0 = polys.SelectMany(p => p).Min(p => p[0]), x1 = polys.SelectMany(p => p).Max(p => p[0]);
+            double y0 = polys.SelectMany(p => p).Min(p => p[1]), y1 = polys.SelectMany(p => p).Max(p => p[1]);
+            double bx = (x0 + x1) / 2, by = (y0 + y1) / 2, best = -1;
+            for (int i = 1; i < 16; i++)
+                for (int j = 1; j < 16; j++)
+                {
+                    double x = x0 + (x1 - x0) * i / 16, y = y0 + (y1 - y0) * j / 16;
+                    if (ch.Reg.Classify(x, y, 0) != PointFaceRelation.Interior) continue;
+                    double d = ch.Reg.ClosestBoundary(x, y, out _, out _);
+                    if (d > best) { best = d; bx = x; by = y; }
+                }
+            Point3d p3 = ch.At(bx, by);
+            f.S.ClosestPoint(p3, out double u, out double v);
+            normal = f.S.NormalAt(u, v) * (f.Rev ? -1 : 1);
+            return p3;
+        }
+
+        /// <summary>Inside a closed Brep: a ray from the point crosses its faces an odd number of times.</summary>
+        internal bool IsPointInside(Point3d p, double tol)
+        {
+            if (ClosestPoint(p).DistanceTo(p) <= tol) return false;
+            var dir = new Vector3d(0.5773411, 0.5773703, 0.5773388);
+            int crossings = 0;
+            foreach (var f in F)
+                crossings += RayFace(f, p, dir).Count;
+            return crossings % 2 == 1;
+        }
+
+        /// <summary>Where the ray p + t dir (t > 0) meets the face.</summary>
+        static List<Point3d> RayFace(BrepFace f, Point3d p, Vector3d dir)
+        {
+            var hits = new List<Point3d>();
+            Chart ch = f.Chart;
+            var candidates = new List<double>();
+            if (ch.Kind == 0)
+            {
+                double den = dir * ch.Fr.ZAxis;
+                if (Math.Abs(den) > 1e-12) candidates.Add(-ch.Fr.DistanceTo(p) / den);
+            }
+            else if (ch.Kind == 1)
+            {
+                Vector3d w = p - ch.Fr.Origin, z = ch.Fr.ZAxis;
+                Vector3d wp = w - (w * z) * z, dp = dir - (dir * z) * z;
+                double a = dp * dp, b = wp * dp, c = wp * wp - ch.R * ch.R, disc = b * b - a * c;
+                if (a > 1e-12 && disc > 0) { candidates.Add((-b - Math.Sqrt(disc)) / a); candidates.Add((-b + Math.Sqrt(disc)) / a); }
+            }
+            else throw new NotSupportedException("Ray through a Brep face that is neither planar nor cylindrical");
+            foreach (double t in candidates.Where(t => t > 0))
+            {
+                Point3d q = p + t * dir;
+                ch.ToChart(q, out double x, out double y);
+                if (ch.Reg.Classify(x, y, 0) != PointFaceRelation.Exterior) hits.Add(q);
+            }
+            return hits;
+        }
+
+        /// <summary>Where two faces meet, as chart pieces of face a (a face and a plane, either way round).</summary>
+        internal static List<Seg2> FaceFace(BrepFace a, BrepFace b, double tol)
+        {
+            Chart cb = b.Chart;
+            if (cb.Kind == 0)
+                return a.Chart.PlaneCut(cb.Fr, tol)
+                    .SelectMany(s => cb.MapCurve(a.Chart.To3d(s)).SelectMany(q => cb.Reg.Clip(q, tol)))
+                    .SelectMany(q => a.Chart.MapCurve(cb.To3d(q))).ToList();
+            if (a.Chart.Kind == 0)
+                return FaceFace(b, a, tol).SelectMany(s => a.Chart.MapCurve(cb.To3d(s))).ToList();
+            throw new NotSupportedException("Intersection of two Brep faces that are not planar (" + a.S.GetType().Name + ", " + b.S.GetType().Name + ")");
+        }
+
+        /// <summary>3D curves from chart pieces, without repeats (an edge shared by two faces comes once), joined.</summary>
+        internal static Curve[] Curves3d(IEnumerable<Curve> curves, double tol)
+        {
+            var unique = new List<Curve>();
+            foreach (var c in curves)
+                if (c.GetLength() > tol && !unique.Any(u => SameCurve(u, c, tol))) unique.Add(c);
+            return Curve.JoinCurves(unique, tol);
+        }
+    }
+
+    public partial class BrepFace
+    {
+        /// <summary>This face's Brep with the face cut along the curves (pulled onto it) into faces joined along the cuts.</summary>
+        public Brep Split(IEnumerable<Curve> curves, double tolerance)
+        {
+            double tol = Math.Max(tolerance, Brep.Tol);
+            var list = curves.Where(c => c != null).ToList();
+            var pieces = Brep.SplitFace(this, list.SelectMany(c => Chart.MapCurve(c)), true, tol);
+            if (pieces == null) return B.DuplicateBrep();
+            var defs = B.Defs(Enumerable.Range(0, B.F.Count).Where(i => i != Index));
+            foreach (var d in defs) d.Loops = d.Loops.Select(l => l.Select(t => new Brep.TrimDef(t.C, null)).ToList()).ToList();
+            return Brep.JoinDefs(defs.Concat(pieces).ToList(), tol);
+        }
+    }
+}
+
+namespace Rhino.Geometry.Intersect
+{
+    public static partial class Intersection
+    {
+        public static bool BrepPlane(Brep brep, Plane plane, double tolerance, out Curve[] intersectionCurves, out Point3d[] intersectionPoints)
+        {
+            double tol = Math.Max(tolerance, Brep.Tol);
+            intersectionCurves = Brep.Curves3d(brep.F.SelectMany(f => f.Chart.PlaneCut(plane, tol).Select(s => f.Chart.To3d(s))), tol);
+            intersectionPoints = new Point3d[0];
+            return true;
+        }
+
+        public static bool BrepBrep(Brep brepA, Brep brepB, double tolerance, out Curve[] intersectionCurves, out Point3d[] intersectionPoints)
+        {
+            double tol = Math.Max(tolerance, Brep.Tol);
+            intersectionCurves = Brep.Curves3d(brepA.F.SelectMany(f => brepB.F.SelectMany(g => Brep.FaceFace(f, g, tol)).Select(s => f.Chart.To3d(s))), tol);
+            intersectionPoints = new Point3d[0];
+            return true;
+        }
+
+        /// <summary>Crossings of a line with a plane or a cylinder (the untrimmed surface, like RhinoCommon's).</summary>
+        public static CurveIntersections CurveSurface(Curve curve, Surface surface, double tolerance, double overlapTolerance)
+        {
+            var result = new CurveIntersections();
+            if (curve == null || surface == null) return result;
+            var face = Brep.CreateFromSurface(surface is BrepFace f ? f.S : surface).F[0];
+            face.S = surface is BrepFace g ? g.S : surface;
+            foreach (var x in curve.P)
+            {
+                if (!(x.G is LineSeg l)) throw new NotSupportedException("Intersection of a curve that is not a line with a surface");
+                Vector3d d = l.B - l.A;
+                double len = d.Length;
+                if (len == 0) continue;
+                foreach (var hit in RayAll(face, l.A, d / len))
+                {
+                    double t = (hit - l.A) * d / (len * len);
+                    if (t < -tolerance / len || t > 1 + tolerance / len) continue;
+                    surface.ClosestPoint(hit, out double u, out double v);
+                    if (surface.PointAt(u, v).DistanceTo(hit) > Math.Max(tolerance, 1e-9)) continue;
+                    result.Events.Add(new IntersectionEvent { IsPoint = true, ParameterA = x.Param(Math.Max(0, Math.Min(1, t))), PointA = hit, PointB = hit });
+                }
+            }
+            return result;
+        }
+
+        // Where the whole line through a along d meets the plane or cylinder of the face.
+        static IEnumerable<Point3d> RayAll(BrepFace f, Point3d a, Vector3d d)
+        {
+            Chart ch = f.Chart;
+            if (ch.Kind == 0)
+            {
+                double den = d * ch.Fr.ZAxis;
+                if (Math.Abs(den) > 1e-12) yield return a - (ch.Fr.DistanceTo(a) / den) * d;
+                yield break;
+            }
+            if (ch.Kind != 1) throw new NotSupportedException("Intersection of a line with a surface that is neither a plane nor a cylinder");
+            Vector3d w = a - ch.Fr.Origin, z = ch.Fr.ZAxis, wp = w - (w * z) * z, dp = d - (d * z) * z;
+            double qa = dp * dp, qb = wp * dp, qc = wp * wp - ch.R * ch.R, disc = qb * qb - qa * qc;
+            if (qa <= 1e-12 || disc < 0) yield break;
+            yield return a + ((-qb - Math.Sqrt(disc)) / qa) * d;
+            if (disc > 0) yield return a + ((-qb + Math.Sqrt(disc)) / qa) * d;
+        }
+    }
+}
