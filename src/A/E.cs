@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Common;
 using Rhino.Geometry;
-using GalneVio.Contracts.Creation;
+using GalneVio.Core.Creation.NonManifoldConversion.Relief.Edge;
 using Rhino;
 
 namespace Flattening

@@ -11,8 +11,8 @@ namespace Flattening
         private double _tolerance;
         private bool _allowOpenEdges;
         private bool _allowOpenCorners;
-        private GalneVio.Contracts.Creation.EdgeReliefOptions _edgeRelief;
-        private GalneVio.Contracts.Creation.CornerReliefOptions _cornerRelief;
+        private GalneVio.Core.Creation.NonManifoldConversion.Relief.Edge.EdgeReliefOptions _edgeRelief;
+        private GalneVio.Core.Creation.NonManifoldConversion.Relief.Corner.CornerReliefOptions _cornerRelief;
         private List<double> _hemWidths;
 
         public ReliefSettings(double clearance, double tolerance)
@@ -29,9 +29,9 @@ namespace Flattening
 
         public bool AllowOpenCorners { get => _allowOpenCorners; set => _allowOpenCorners = value; }
 
-        public GalneVio.Contracts.Creation.EdgeReliefOptions EdgeRelief { get => _edgeRelief; set => _edgeRelief = value; }
+        public GalneVio.Core.Creation.NonManifoldConversion.Relief.Edge.EdgeReliefOptions EdgeRelief { get => _edgeRelief; set => _edgeRelief = value; }
 
-        public GalneVio.Contracts.Creation.CornerReliefOptions CornerRelief { get => _cornerRelief; set => _cornerRelief = value; }
+        public GalneVio.Core.Creation.NonManifoldConversion.Relief.Corner.CornerReliefOptions CornerRelief { get => _cornerRelief; set => _cornerRelief = value; }
 
         public List<double> HemWidths { get => _hemWidths; set => _hemWidths = value; }
 

@@ -7,7 +7,7 @@ namespace Model
 {
     internal class CurveSegmentMatcher : BendMatcher {
 
-        public UnrollInput MatchSegments(Curve[] flattenedBoundaryCurves, IEnumerable<BendSegmentState> bendSegments, Dictionary<int, int> boundaryFaceIndexMap) {
+        public UnrollInput Classify(Curve[] flattenedBoundaryCurves, IEnumerable<BendSegmentState> bendSegments, Dictionary<int, int> boundaryFaceIndexMap) {
             UnrollInput input = new UnrollInput();
 
             if (flattenedBoundaryCurves == null || flattenedBoundaryCurves.Length == 0) {

@@ -29,7 +29,7 @@ namespace Nesting
         /// <summary>
         /// Total stock area
         /// </summary>
-        public double GetStockArea() => GetStock().Area;
+        public double GetStockArea() => GetStock().Area();
 
         /// <summary>
         /// Utilization as a fraction of the stock area
@@ -43,7 +43,7 @@ namespace Nesting
         {
             if (GetPlacements().Count > 0 && GetPlacements()[0].GetPart().Area > 0.0)
                 return GetPlacements()[0].GetPart().Area;
-            return GetStock().Rotation;
+            return GetStock().Rotation();
         }
 
         public double UsedArea => usedArea;
@@ -53,16 +53,16 @@ namespace Nesting
             usedArea = area;
         }
 
-        double INestSheet.StockWidth => GetStock().Width;
+        double INestSheet.StockWidth => GetStock().Width();
 
-        double INestSheet.StockHeight => GetStock().Height;
+        double INestSheet.StockHeight => GetStock().Height();
 
         double INestSheet.Thickness => GetThickness();
 
         /// <summary>
         /// Whether this stock is a remnant/scrap rather than new full-size stock
         /// </summary>
-        bool INestSheet.IsRemnant => GetStock().IsFlipped;
+        bool INestSheet.IsRemnant => GetStock().IsFlipped();
 
         IReadOnlyList<INestPlacement> INestSheet.Placements => GetPlacements();
 
@@ -72,8 +72,8 @@ namespace Nesting
             {
                 if (GetPlacements().Count > 0 && !string.IsNullOrWhiteSpace(GetPlacements()[0].GetPart().Label))
                     return GetPlacements()[0].GetPart().Label.Trim();
-                if (!string.IsNullOrWhiteSpace(GetStock().Label))
-                    return GetStock().Label.Trim();
+                if (!string.IsNullOrWhiteSpace(GetStock().Label()))
+                    return GetStock().Label().Trim();
                 return string.Empty;
             }
         }

@@ -32,12 +32,12 @@ namespace Nesting
             }
 
             var part = FromOuterCurves(joined, partName, tolerance, minHoleArea);
-            part.Area = unrollerResult.SheetThickness;
+            part.Area = unrollerResult.SheetThickness();
             part.ItemId = unrollerResult.Spec?.Id;
             var src = unrollerResult.Spec?.Metadata;
             if (src != null)
             {
-                part.Material = src.Material;
+                part.Label = src.Material;
                 if (src.Quantity > 0) part.Quantity = src.Quantity;
                 if (!string.IsNullOrWhiteSpace(src.Name)) part.Name = src.Name;
                 else if (!string.IsNullOrWhiteSpace(src.PartNumber)) part.Name = src.PartNumber;

@@ -1,6 +1,6 @@
 using Grasshopper.Kernel;
 using Rhino.Geometry;
-using GalneVio.Contracts.Creation;
+using GalneVio.Core.Creation.NonManifoldConversion.Relief.Corner;
 using System;
 using System.Collections.Generic;
 

@@ -26,7 +26,7 @@ namespace Model
         /// <exception cref="UnrollException">
         /// Thrown when the junction is not among the edges of either face, its curves are missing, or a curve is degenerate.
         /// </exception>
-        public Transform AlignEdges(UnrolledFace fixedNode, UnrolledFace transformedNode, EdgeLink intermediaryNode, SheetParameters parameters = null)
+        public Transform BrepTransform(UnrolledFace fixedNode, UnrolledFace transformedNode, EdgeLink intermediaryNode, SheetParameters parameters = null)
         {
             if (fixedNode == null)
             {

@@ -14,7 +14,7 @@ namespace GalneVio.Core.Unroller
         public IEdgeMatcher EdgeMatcher { get; set; }
         public INeighborAligner NeighborAligner { get; set; }
         public IGraphTraverser GraphTraverser { get; set; }
-        public FlatOrientation Orientation { get; set; } = FlatOrientation.NONE;
+        public FlatOrientation Orientation { get; set; } = FlatOrientation.None;
         
         // Global, immutable tolerance overrides that replace hardcoded statics
         public UnrollTolerances ToleranceOverrides { get; set; }

@@ -7,7 +7,6 @@ using Rhino.Geometry;
 using GalneVio.Core.Unroller;
 using GalneVio.Core.Unroller.CompensationStrategies;
 using GalneVio.PluginGrasshopper.Components.Params;
-using GalneVio.PluginGrasshopper.Util;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

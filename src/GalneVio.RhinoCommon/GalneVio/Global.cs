@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Rhino.Geometry;
 using GalneVio.Contracts.Creation;
+using GalneVio.Core.Creation.NonManifoldConversion.Relief.Edge;
 using GalneVio.Core.FaceNodes;
 using Common;
 using Nesting;

@@ -18,11 +18,11 @@ namespace Common
         /// <summary>
         /// Underlying unroller.
         /// </summary>
-        public FaceUnroller Engine => this.engine;
+        public FaceUnroller Engine() => this.engine;
 
         /// <summary>
         /// Compute an unroll without collecting timings.
         /// </summary>
-        public GalneVio.Core.Unroller.UnrollerResult Unroll() => this.Engine.Unroll(null);
+        public GalneVio.Core.Unroller.UnrollerResult Unroll() => this.Engine().Unroll(null);
     }
 }

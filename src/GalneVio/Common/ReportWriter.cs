@@ -39,7 +39,7 @@ namespace Common
                 builder.AppendLine();
             }
 
-            F.A(builder, timings);
+            TimingSection.Append(builder, timings);
             AppendErrors(builder, errors);
             AppendFaces(builder, unroller);
 

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Linq;
 using Rhino.Geometry;
 using GalneVio.Contracts.Creation;
+using GalneVio.Core.Creation.NonManifoldConversion.Relief.Edge;
 using GalneVio.Core.Exceptions;
 using GalneVio.Core.FaceNodes;
 using Common;

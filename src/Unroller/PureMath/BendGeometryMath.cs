@@ -14,7 +14,7 @@ namespace GalneVio.Core.Unroller.PureMath
     /// Pure computation: calculates bend axis geometry from bend region and edge data.
     /// No Grasshopper or state dependencies — only uses RhinoCommon Geometry types.
     /// </summary>
-    public static class BendGeometryMath
+    internal static class BendGeometryMath
     {
         /// <summary>
         /// Computes bend axis from unrolled face boundary data.

@@ -4,7 +4,7 @@ namespace Model {
     internal class AnalyticFaceUnroller : Nesting.IUnrollOption {
         public string DisplayName => App.Resources.StringTable.GetString736();
 
-        public Nesting.UnrollContext Analyze(GalneVio.Core.FaceNodes.FaceNode face, Nesting.BendParameters parameters) {
+        public Nesting.UnrollContext UnrollFace(GalneVio.Core.FaceNodes.FaceNode face, Nesting.BendParameters parameters) {
             if (face == null || face.GetBrepFace() == null) {
                 return new Nesting.UnrollContext {
                     HasHems = false,

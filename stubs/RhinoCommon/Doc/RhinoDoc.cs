@@ -28,7 +28,7 @@ namespace Rhino
         /// <summary>Rhino always has a document open: a new one is made on first use. Setting it raises ActiveDocumentChanged.</summary>
         public static RhinoDoc ActiveDoc
         {
-            get => s_active ?? (ActiveDoc = CreateHeadless(null));
+            get => s_active ?? (ActiveDoc = new RhinoDoc());
             set
             {
                 s_active = value;

@@ -5,7 +5,7 @@ using System.Threading;
 using App.Resources;
 using Rhino;
 using Rhino.Geometry;
-using GalneVio.Core.Nesting.Model;
+using NestMode = GalneVio.Core.Nesting.Model.NestMode;
 
 namespace Nesting;
 
@@ -44,12 +44,12 @@ internal sealed class NestingEngine
             keySelector: sheet => sheet,
             elementSelector: sheet => sheet.Quantity());
 
-        foreach (KeyValuePair<string, List<NestItem>> nestable in PartGrouping.GroupByMaterial(parts, options.AllowMirroring()))
+        foreach (KeyValuePair<string, List<NestItem>> nestable in PartGrouping.GroupByMaterial(parts, options.AllowRotation))
         {
             cancellationToken.ThrowIfCancellationRequested();
             List<NestItem> materialGroup = nestable.Value;
-            string material = materialGroup[0].Label();
-            double thickness = materialGroup[0].Area();
+            string material = materialGroup[0].Label;
+            double thickness = materialGroup[0].Area;
             List<NestPart> usableSheets = PartGrouping.FilterByMaterialAndThickness(sheets, material, thickness);
 
             if (usableSheets.Count == 0)
@@ -58,7 +58,7 @@ internal sealed class NestingEngine
                 {
                     result.UnplacedList().Add(new UnplacedPart(
                         skipped,
-                        skipped.Quantity(),
+                        skipped.Quantity,
                         StringTable.NestingPartNoMaterial() + FormatMaterialDescriptor(material, thickness) + "."));
                 }
 
@@ -92,8 +92,8 @@ internal sealed class NestingEngine
         CancellationToken cancellationToken)
     {
         List<(NestItem Part, int CopyIndex)> partCopies = materialParts
-            .SelectMany(selector: part => Enumerable.Range(0, Math.Max(1, part.Quantity())).Select(copyIndex => (part, copyIndex)))
-            .OrderByDescending(keySelector: queueItem => Math.Abs(GetNetArea(queueItem.Part, shapeBuilder)))
+            .SelectMany(selector: part => Enumerable.Range(0, Math.Max(1, part.Quantity)).Select(copyIndex => (part, copyIndex)))
+            .OrderByDescending(keySelector: queueItem => Math.Abs(GetNetArea(queueItem.part, shapeBuilder)))
             .ToList();
 
         List<NestPart> usableSheetsOrdered = usableSheets
@@ -113,7 +113,7 @@ internal sealed class NestingEngine
             .ToList();
 
         NestingEngine2.NestResult nestResult;
-        if (options.Mode() == NestMode.Deep)
+        if (options.Mode == NestMode.Deep)
         {
             NestingOptimizer deepAlgorithm = new NestingOptimizer();
             nestResult = deepAlgorithm.Optimize(
@@ -160,7 +160,7 @@ internal sealed class NestingEngine
         {
             IReadOnlyList<RotatedShape> partCandidates = candidatesByPart[unplaced.Key];
             string reason = usableSheets.Any(predicate: sheet => placementFinder.FindBestCandidate(
-                    new PlacementFinder.PlacementAttempt(sheet, groupKey, options.GetSheetSpacing(sheet, unplaced.Key.Area())),
+                    new PlacementFinder.PlacementAttempt(sheet, groupKey, options.GetSheetSpacing(sheet, unplaced.Key.Area)),
                     partCandidates).HasValue)
                 ? StringTable.NestingPartNoSheetFit()
                 : StringTable.NestingPartNoSheetFitNoFlip();
@@ -180,7 +180,7 @@ internal sealed class NestingEngine
         bool allowFlip = part.CanBeDenselyPacked(options);
         double orientationOffset;
 
-        if (options.AllowRotation() && TryGetLengthwiseOrientationOffset(part, shapeBuilder, out orientationOffset))
+        if (options.OptimizeDensity && TryGetLengthwiseOrientationOffset(part, shapeBuilder, out orientationOffset))
         {
             List<RotatedShape> orientationCandidates = new List<RotatedShape>();
             foreach (bool flipped in allowFlip
@@ -213,7 +213,7 @@ internal sealed class NestingEngine
     private static bool TryGetLengthwiseOrientationOffset(NestItem part, ShapeBuilder shapeBuilder, out double offsetDegrees)
     {
         offsetDegrees = 0;
-        Rhino.Geometry.Vector3d? direction = part.Translation();
+        Rhino.Geometry.Vector3d? direction = part.Grain;
         if (!direction.HasValue)
         {
             return false;

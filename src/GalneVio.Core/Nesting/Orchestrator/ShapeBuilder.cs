@@ -76,13 +76,13 @@ internal sealed class ShapeBuilder
             return cached;
         }
 
-        if (part.Outline() == null || part.Outline().Count < 3)
+        if (part.Outline == null || part.Outline.Count < 3)
         {
-            throw new ArgumentException(StringTable.NestingPartOutlineInvalid() + part.Name() + StringTable.NestingPartOutlineRequiresVertices());
+            throw new ArgumentException(StringTable.NestingPartOutlineInvalid() + part.Name + StringTable.NestingPartOutlineRequiresVertices());
         }
 
-        Path64 rawPath = PathConverter.EnsurePositiveOrientation(PathConverter.ToPath(part.Outline()));
-        long simplificationTolerance = PathConverter.ToScaledLong(_settings.Clearance());
+        Path64 rawPath = PathConverter.EnsurePositiveOrientation(PathConverter.ToPath(part.Outline));
+        long simplificationTolerance = PathConverter.ToScaledLong(_settings.Clearance);
         if (simplificationTolerance > 0)
         {
             Paths64 simplifiedPaths = Clipper.SimplifyPaths(new Paths64 { rawPath }, simplificationTolerance, true);
@@ -107,7 +107,7 @@ internal sealed class ShapeBuilder
         Paths64 offsetPart = _clipper.InflatePath(orientedOuter, PathConverter.ToScaledLong(spacing / 2.0));
         if (offsetPart.Count == 0)
         {
-            throw new InvalidOperationException(string.Format(StringTable.NestingClearanceOffsetFailure(), part.Name(), spacing));
+            throw new InvalidOperationException(string.Format(StringTable.NestingClearanceOffsetFailure(), part.Name, spacing));
         }
 
         var placementPath = offsetPart
@@ -115,7 +115,7 @@ internal sealed class ShapeBuilder
             .First();
 
         double netArea = Math.Abs(Clipper2Lib.Clipper.Area(orientedOuter));
-        foreach (Polyline hole in part.Holes())
+        foreach (Polyline hole in part.Holes)
         {
             if (hole != null && hole.Count >= 3)
             {

@@ -5,7 +5,7 @@ namespace GalneVio.Core.Unroller.CompensationStrategies
     /// <summary>
     /// Gives the K-factor that compensates one bend of the unrolled sheet.
     /// </summary>
-    internal interface IBendCompensationStrategy
+    public interface IBendCompensationStrategy
     {
         /// <summary>K-factor for a bend of the given angle (radians), thickness, inner radius and direction.</summary>
         double GetBendCompensation(double angleInRadians, double thickness, double radius, BendDirection bendDirection);

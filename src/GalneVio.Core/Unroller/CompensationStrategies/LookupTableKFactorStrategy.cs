@@ -157,7 +157,7 @@ namespace GalneVio.Core.Unroller.CompensationStrategies
 
             if (_useZeroFallback || !_retriveFallbackK.HasValue)
             {
-                throw new ArgumentException(string.Format(LocalizationHelper.Instance.kFactorAngleNotFoundInTable, angleDegrees, _minAngle) + string.Format(LocalizationHelper.Instance.availableRange, _maxAngle) + LocalizationHelper.Instance.strategiesUseConstantKFactorOrLookupTableInterpolate);
+                throw new ArgumentException(string.Format(LocalizationHelper.Instance.kFactorAngleNotFoundInTable, angleDegrees) + string.Format(LocalizationHelper.Instance.availableRange, _minAngle, _maxAngle) + LocalizationHelper.Instance.strategiesUseConstantKFactorOrLookupTableInterpolate);
             }
             return _retriveFallbackK.Value;
         }

@@ -10,6 +10,8 @@ using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Types;
 using Rhino.Geometry;
 using GalneVio.Contracts.Creation;
+using GalneVio.Core.Creation.NonManifoldConversion.Relief.Edge;
+using GalneVio.Core.Creation.NonManifoldConversion.Relief.Corner;
 
 namespace GalneVio.PluginGrasshopper.Components.Analysis
 {

@@ -311,8 +311,8 @@ public class Nesting : GH_Component
 
                 // Get all naked edges from the unrolled geometry
                 var edges = unrolledGeom.Geometry.DuplicateNakedEdgeCurves(
-                    outerPerimiter: true, 
-                    innerPerimiters: false);
+                    nakedOuter: true, 
+                    nakedInner: false);
 
                 if (edges == null || edges.Length == 0)
                 {
@@ -322,7 +322,7 @@ public class Nesting : GH_Component
                 }
 
                 // Join curves into perimeters
-                var joinedCurves = Curve.JoinCurves(edges, tolerance: 0.01);
+                var joinedCurves = Curve.JoinCurves(edges, joinTolerance: 0.01);
                 if (joinedCurves == null || joinedCurves.Length == 0)
                 {
                     AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, 

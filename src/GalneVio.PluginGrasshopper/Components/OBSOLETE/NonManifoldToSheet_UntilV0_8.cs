@@ -4,6 +4,8 @@ using Grasshopper.Kernel;
 using Grasshopper.Kernel.Types;
 using Rhino.Geometry;
 using GalneVio.Contracts.Creation;
+using GalneVio.Core.Creation.NonManifoldConversion.Relief.Edge;
+using GalneVio.Core.Creation.NonManifoldConversion.Relief.Corner;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

@@ -109,7 +109,7 @@ public class OBSOLETE_GhUnroller_UntilV0_7 : GH_TaskCapableComponent<OBSOLETE_Gh
         }
     }
 
-    private UnrollResults Compute(Nesting.Sheet sheet, Common.UnrollSettings settings, bool thicken)
+    private UnrollResults Compute(global::Nesting.Sheet sheet, global::Common.UnrollSettings settings, bool thicken)
     {
         var results = new UnrollResults();
 
@@ -144,7 +144,7 @@ public class OBSOLETE_GhUnroller_UntilV0_7 : GH_TaskCapableComponent<OBSOLETE_Gh
         return results;
     }
 
-    private void ConfigureKFactor(object? kFactorObject, Common.UnrollSettings settings)
+    private void ConfigureKFactor(object? kFactorObject, global::Common.UnrollSettings settings)
     {
         var strategy = kFactorObject as Core.Unroller.CompensationStrategies.IBendCompensationStrategy;
         if (strategy != null)

@@ -136,7 +136,7 @@ public class OBSOLETE_GhUnroller_UntilAnalytic : GH_TaskCapableComponent<OBSOLET
         }
     }
 
-    private UnrollResults Compute(Nesting.Sheet sheet, Common.UnrollSettings settings, bool thicken, bool useBackSide)
+    private UnrollResults Compute(global::Nesting.Sheet sheet, global::Common.UnrollSettings settings, bool thicken, bool useBackSide)
     {
         var results = new UnrollResults();
 
@@ -163,7 +163,7 @@ public class OBSOLETE_GhUnroller_UntilAnalytic : GH_TaskCapableComponent<OBSOLET
         return results;
     }
 
-    private void ConfigureKFactor(object? kFactorObject, Common.UnrollSettings settings)
+    private void ConfigureKFactor(object? kFactorObject, global::Common.UnrollSettings settings)
     {
         if (kFactorObject is IBendCompensationStrategy strategy)
         {

@@ -14,7 +14,7 @@ namespace Flattening
 
         // ── Edge Auswahl ──
 
-        public static BrepEdge GetEdgeAtIndex(Brep brep, int edgeIndex)
+        public static BrepEdge GetEdge(Brep brep, int edgeIndex)
         {
             if(edgeIndex < 0 || edgeIndex >= brep.Edges.Count)
                 throw new ArgumentOutOfRangeException(

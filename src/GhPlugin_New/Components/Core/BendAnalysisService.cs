@@ -2,7 +2,7 @@ namespace FaceTraversal
 {
     internal class FaceChainWalker : Nesting.AdjacencyFinder
     {
-        public System.Collections.Generic.IEnumerable<Nesting.FaceNodePair> Traverse(GalneVio.Core.FaceNodes.FaceNode start, System.Collections.Generic.IEnumerable<GalneVio.Core.FaceNodes.FaceNode> faces)
+        public System.Collections.Generic.IEnumerable<Nesting.FaceNodePair> GetLinks(GalneVio.Core.FaceNodes.FaceNode start, System.Collections.Generic.IEnumerable<GalneVio.Core.FaceNodes.FaceNode> faces)
         {
             var faceList = System.Linq.Enumerable.ToList(faces);
             var queue = new System.Collections.Generic.Queue<GalneVio.Core.FaceNodes.FaceNode>();

@@ -2,7 +2,7 @@ using Common;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Parameters;
 using Rhino.Geometry;
-using GalneVio.Contracts.Creation;
+using GalneVio.Core.Creation.NonManifoldConversion.Relief.Corner;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

@@ -1,7 +1,7 @@
 using Common;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Parameters;
-using GalneVio.Contracts.Creation;
+using GalneVio.Core.Creation.NonManifoldConversion.Relief.Edge;
 using System;
 using System.Drawing;
 

@@ -6,6 +6,8 @@ using Grasshopper.Kernel;
 using Grasshopper.Kernel.Types;
 using Rhino.Geometry;
 using GalneVio.Contracts.Creation;
+using GalneVio.Core.Creation.NonManifoldConversion.Relief.Edge;
+using GalneVio.Core.Creation.NonManifoldConversion.Relief.Corner;
 using Nesting;
 
 namespace GalneVio.PluginGrasshopper.Components.Analysis

@@ -1,3 +1,4 @@
+global using NmFeatureBuilder = GalneVio.Core.Creation.NonManifoldConversion.FeatureCreation.NonManifoldFeatureBuilder;
 using System;
 using System.Collections.Generic;
 using Rhino.Geometry;

@@ -1,5 +1,5 @@
 using Grasshopper.Kernel;
-using GalneVio.Contracts.Creation;
+using GalneVio.Core.Creation.NonManifoldConversion.Relief.Edge;
 using System;
 
 

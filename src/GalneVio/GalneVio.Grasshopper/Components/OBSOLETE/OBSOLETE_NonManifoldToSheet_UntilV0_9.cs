@@ -5,6 +5,8 @@ using Grasshopper.Kernel;
 using Grasshopper.Kernel.Parameters;
 using Grasshopper.Kernel.Types;
 using GalneVio.Contracts.Creation;
+using GalneVio.Core.Creation.NonManifoldConversion.Relief.Edge;
+using GalneVio.Core.Creation.NonManifoldConversion.Relief.Corner;
 using GalneVio.PluginGrasshopper.Components.Params;
 using System;
 using System.Collections.Generic;

@@ -16,6 +16,7 @@ using Rhino.Geometry;
 using GalneVio.Core.Nesting.Model;
 using GalneVio.Core.Unroller;
 using GalneVio.PluginGrasshopper.Components.Params;
+using NestPart = Nesting.NestPart;
 
 namespace GalneVio.PluginGrasshopper.Components.Nesting
 {
@@ -319,7 +320,7 @@ namespace GalneVio.PluginGrasshopper.Components.Nesting
                 return;
             }
 
-            if (stock.Count(s => s.Rotation <= 0.0 && s.Quantity.HasValue) == 0)
+            if (stock.Count(s => s.Rotation() <= 0.0 && s.Quantity().HasValue) == 0)
             {
                 // No limited sheet without a thickness; nothing is left to race over.
                 return;
@@ -480,7 +481,7 @@ namespace GalneVio.PluginGrasshopper.Components.Nesting
                 Margin = hasMargin && !double.IsNaN(marginValue) ? marginValue : (double?)null,
                 RotationSteps = Math.Max(1, stepsValue),
                 RotationOffsetDeg = double.IsNaN(angleValue) ? 0.0 : angleValue,
-                PolygonTolerance = NestSettings.DefaultClearance,
+                PolygonTolerance = NestSettings.DefaultClearance(),
                 MinHoleArea = Math.Max(0.0, holeAreaValue),
                 Optimize = optimize,
                 BudgetSeconds = Math.Max(0.5, budgetValue),
@@ -555,7 +556,7 @@ namespace GalneVio.PluginGrasshopper.Components.Nesting
                     "Wire Unroll Results to have their grain respected.");
             }
 
-            int twoSided = parts.Count(p => p.Fixed);
+            int twoSided = parts.Count(p => p.HasSideFinish);
             if (inputs.AllowFlip && twoSided > 0)
             {
                 solveResult.Remarks.Add(
@@ -576,7 +577,7 @@ namespace GalneVio.PluginGrasshopper.Components.Nesting
                 RotationAngles = angles,
                 Clearance = inputs.PolygonTolerance,
                 MaxArea = inputs.MinHoleArea,
-                Mode = inputs.Optimize ? NestMode.DuringTheBudget : NestMode.PressNow,
+                Mode = inputs.Optimize ? NestMode.Deep : NestMode.Quick,
                 MaxIterations = (int)(inputs.BudgetSeconds * 1000.0),
                 AllowRotation = inputs.SeparateParts,
                 OptimizeDensity = inputs.RespectGrain,
@@ -585,9 +586,9 @@ namespace GalneVio.PluginGrasshopper.Components.Nesting
 
             var result = new NestingEngine(null).Nest(parts, stock, options, cancellation);
 
-            if (result.UnplacedList.Count > 0)
+            if (result.UnplacedList().Count > 0)
             {
-                int unplacedCount = result.UnplacedList.Sum(u => u.Count);
+                int unplacedCount = result.UnplacedList().Sum(u => u.Count);
                 solveResult.Warnings.Add($"{unplacedCount} part(s) could not be placed. See the Unplaced output.");
             }
 
@@ -639,23 +640,23 @@ namespace GalneVio.PluginGrasshopper.Components.Nesting
 
             // Sheets are laid out side by side along X, each with a text label below it.
             var xOffsets = result.ComputeSheetOffsets();
-            for (int s = 0; s < result.SheetList.Count; s++)
+            for (int s = 0; s < result.SheetList().Count; s++)
             {
-                var sheet = result.SheetList[s];
+                var sheet = result.SheetList()[s];
                 double xOffset = xOffsets[s];
 
                 sheetFrames.Append(
                     new GH_Rectangle(new Rectangle3d(
                         new Plane(new Point3d(xOffset, 0.0, 0.0), Vector3d.ZAxis),
-                        sheet.GetStock().Width,
-                        sheet.GetStock().Height)),
+                        sheet.GetStock().Width(),
+                        sheet.GetStock().Height())),
                     new GH_Path(s));
 
                 string label = SheetLabel(sheet);
                 if (label != null)
                 {
                     // Text scales with the longer side of the stock.
-                    double textHeight = Math.Max(sheet.GetStock().Width, sheet.GetStock().Height) * 0.025;
+                    double textHeight = Math.Max(sheet.GetStock().Width(), sheet.GetStock().Height()) * 0.025;
 
                     // Just below the lower-left corner of the sheet.
                     var origin = new Point3d(xOffset, -textHeight * 0.6, 0.0);
@@ -695,7 +696,7 @@ namespace GalneVio.PluginGrasshopper.Components.Nesting
             DA.SetDataTree(2, partTransforms);
             DA.SetDataTree(3, partSheets);
             DA.SetData(4, result.BuildReport());
-            DA.SetDataList(5, result.UnplacedList.Select(u => u.ToString()));
+            DA.SetDataList(5, result.UnplacedList().Select(u => u.ToString()));
             DA.SetData(6, result);
         }
 

@@ -3,7 +3,7 @@ using Nesting;
 
 namespace Model
 {
-    internal class NfpCalculator : N
+    internal class NfpCalculator : IClipperOperations
     {
         public Paths64 ComputeNoFitPolygon(Path64 stationary, Path64 orbiting)
         {

@@ -87,11 +87,11 @@ namespace Nesting
             }
         }
 
-        private readonly N _nfpCalculator;
+        private readonly IClipperOperations _nfpCalculator;
 
         private readonly PathCache _pathCache;
 
-        public PlacementFinder(N minkowskiCalculator, PathCache nestingPathBuilder)
+        public PlacementFinder(IClipperOperations minkowskiCalculator, PathCache nestingPathBuilder)
         {
             _nfpCalculator = minkowskiCalculator;
             _pathCache = nestingPathBuilder;

@@ -60,7 +60,7 @@ namespace GalneVio.Core.Nesting
             NestPart part = FromClosedCurves(closed, id, polygonTolerance, minHoleArea);
             part.Gauge = result.GetThickness();
 
-            SheetMetadata metadata = result.Sheet?.Metadata;
+            SheetMetadata metadata = result.Spec?.Metadata;
             if (metadata != null)
             {
                 part.Material = metadata.Material;

@@ -14,6 +14,7 @@ using Rhino.Display;
 using Rhino.Geometry;
 using GalneVio.Core.Nesting.Model;
 using GalneVio.Core.Unroller;
+using NestPart = Nesting.NestPart;
 
 namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
 {
@@ -287,7 +288,7 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
                             (inputs.Parts[i]?.GetType().Name ?? "null") + ".");
                 }
 
-                part.WithQuantity(qty);
+                part.Quantity = qty;
                 parts.Add(part);
             }
 
@@ -307,14 +308,14 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
                 angles[i] = inputs.RotationOffsetDeg + 360.0 * i / inputs.RotationSteps;
 
             var options = new NestSettings();
-            options.WithSpacing(inputs.Spacing);
-            options.WithMargin(inputs.Margin);
-            options.WithRotationSteps(angles);
-            options.WithPolygonTolerance(inputs.PolygonTolerance);
-            options.WithMinHoleArea(inputs.MinHoleArea);
-            options.WithMode(inputs.Optimize ? NestMode.Deep : NestMode.Quick);
-            options.WithTimeBudget((int)(inputs.BudgetSeconds * 1000.0));
-            options.WithGroupBySheet(inputs.SeparateParts);
+            options.DefaultSpacing = inputs.Spacing;
+            options.SheetSpacing = inputs.Margin;
+            options.RotationAngles = angles;
+            options.Clearance = inputs.PolygonTolerance;
+            options.MaxArea = inputs.MinHoleArea;
+            options.Mode = inputs.Optimize ? NestMode.Deep : NestMode.Quick;
+            options.MaxIterations = (int)(inputs.BudgetSeconds * 1000.0);
+            options.AllowRotation = inputs.SeparateParts;
 
             solveResult.Result = new NestingEngine(null).Nest(parts, sheets, options, cancellation);
 
@@ -373,7 +374,7 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
                 {
                     var transform = offset * placement.GetSheetTransform();
 
-                    foreach (var curve in placement.GetPart().Curves())
+                    foreach (var curve in placement.GetPart().Curves)
                     {
                         var copy = curve.DuplicateCurve();
                         copy.Transform(transform);
@@ -402,8 +403,8 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
                 return null;
 
             var part = sheet.GetPlacements()[0].GetPart();
-            string name = string.IsNullOrWhiteSpace(part.Label()) ? null : part.Label().Trim();
-            string material = part.Area() > 0 ? string.Format("t = {0:0.##}", part.Area()) : null;
+            string name = string.IsNullOrWhiteSpace(part.Label) ? null : part.Label.Trim();
+            string material = part.Area > 0 ? string.Format("t = {0:0.##}", part.Area) : null;
 
             if (name != null && material != null)
                 return name + "  " + material;

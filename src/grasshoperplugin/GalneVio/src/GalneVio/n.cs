@@ -112,7 +112,7 @@ namespace Nesting
                     if (candidate.Fitness.CompareTo(best.Fitness) < 0)
                     {
                         best = candidate.Clone();
-                        dto.ProgressCallback?.Invoke(new ProgressInfo(generation + 1, best.Fitness.Parts, best.Fitness.Sheets, best.Fitness.Waste));
+                        dto.ProgressCallback?.Invoke(new GalneVio.Core.Nesting.Model.NestProgress(generation + 1, best.Fitness.Parts, best.Fitness.Sheets, best.Fitness.Waste));
                     }
                 }
             }
@@ -183,7 +183,7 @@ namespace Nesting
             {
                 var individual = pending[index];
                 var result = evaluate(individual, token);
-                individual.Fitness = new Fitness(result.TotalUnplacedCount, result.Placements.Count, result.Waste, LastSheetArea(result));
+                individual.Fitness = new Fitness(result.TotalUnplacedCount(), result.Placements().Count, result.Waste(), LastSheetArea(result));
                 individual.IsEvaluated = true;
             });
         }
@@ -193,17 +193,17 @@ namespace Nesting
         /// </summary>
         private static double LastSheetArea(NestingEngine2.NestResult result)
         {
-            if (result.Placements.Count == 0)
+            if (result.Placements().Count == 0)
                 return 0d;
 
-            var lastSheet = result.Placements[result.Placements.Count - 1];
+            var lastSheet = result.Placements()[result.Placements().Count - 1];
             long minX = long.MaxValue;
             long minY = long.MaxValue;
             long maxX = long.MinValue;
             long maxY = long.MinValue;
             foreach (var (shape, dx, dy) in lastSheet.PlacedShapes)
             {
-                Rect64 bounds = shape.Bounds;
+                Rect64 bounds = shape.Bounds();
                 long low = Math.Min(bounds.top, bounds.bottom) + dy;
                 long high = Math.Max(bounds.top, bounds.bottom) + dy;
                 minX = Math.Min(minX, bounds.left + dx);

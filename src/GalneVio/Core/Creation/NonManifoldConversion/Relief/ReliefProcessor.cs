@@ -1,3 +1,4 @@
+using Rhino.Geometry;
 using System.Diagnostics;
 using GalneVio.Core.Creation.NonManifoldConversion.Relief.Edge;
 using GalneVio.Core.Graph;

@@ -56,7 +56,7 @@ namespace GalneVio.Core.Unroller.CompensationStrategies
 
         public string Name => name;
 
-        public double Compensate(double angle, double radius, double thickness, BendDirection direction)
+        public double GetBendCompensation(double angle, double radius, double thickness, BendDirection direction)
         {
             double angleValue = Math.Abs(angle);
 

@@ -98,7 +98,7 @@ namespace GalneVio.Core.Unroller.CompensationStrategies
             _bucketKeys = _samplesByBucket.Keys.ToList();
         }
 
-        public double Compensate(double angle, double radius, double thickness, BendDirection direction)
+        public double GetBendCompensation(double angle, double radius, double thickness, BendDirection direction)
         {
             double angleValue = System.Math.Abs(angle);
 

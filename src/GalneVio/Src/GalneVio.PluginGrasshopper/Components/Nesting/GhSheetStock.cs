@@ -120,7 +120,7 @@ public class GhSheetStock : GH_Component
             );
             return;
         }
-        if (stock.Width <= 0 || stock.Height <= 0)
+        if (stock.Width() <= 0 || stock.Height() <= 0)
         {
             AddRuntimeMessage(
                 GH_RuntimeMessageLevel.Error,
@@ -146,13 +146,13 @@ public class GhSheetStock : GH_Component
         var margin = double.NaN;
         var hasMargin = DA.GetData(5, ref margin);
 
-        stock.Rotation = thickness;
-        stock.Label = normalised;
-        stock.Quantity = quantity > 0 ? quantity : (int?)null;
-        stock.IsFlipped = remnant;
-        stock.Margin = hasMargin && !double.IsNaN(margin) ? margin : (double?)null;
+        stock.Rotation(thickness);
+        stock.Label(normalised);
+        stock.Quantity(quantity > 0 ? quantity : (int?)null);
+        stock.IsFlipped(remnant);
+        stock.Tolerance(hasMargin && !double.IsNaN(margin) ? margin : (double?)null);
 
-        if (stock.HasDetailedOutline)
+        if (stock.HasDetailedOutline())
         {
             // Worth saying out loud: a concave offcut placed inside its bounding box can
             // be "filled" beyond its real edge, so the displayed layout may overlap.
@@ -209,7 +209,7 @@ public class GhSheetStock : GH_Component
 
         // A polyline outline is stored as-is.
         if (curve.TryGetPolyline(out var polyline))
-            stock.Outline = polyline;
+            stock.Outline(polyline);
 
         return stock;
     }

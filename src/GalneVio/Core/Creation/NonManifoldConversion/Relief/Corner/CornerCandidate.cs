@@ -1,3 +1,4 @@
+using Rhino.Geometry;
 using GalneVio.Core.FaceNodes;
 using GalneVio.Core.Graph;
 

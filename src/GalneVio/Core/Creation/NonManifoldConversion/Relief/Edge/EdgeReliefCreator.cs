@@ -1,3 +1,4 @@
+using Rhino.Geometry;
 using GalneVio.Core.Utils;
 
 namespace GalneVio.Core.Creation.NonManifoldConversion.Relief.Edge;

@@ -32,4 +32,16 @@ public class EdgeReliefOptions
     /// </summary>
     public double? SeamExtension { get; set; }
     public bool DuplicateEdgePointToClear { get; set; } = false;
+    /// <summary>Width of the relief slot; null for half the thickness.</summary>
+    public double? Width { get; set; }
+    /// <summary>How far the relief reaches past the bend zone; null for half the thickness.</summary>
+    public double? Setback { get; set; }
+    /// <summary>Extra length where the flange borders a hole; null for the thickness.</summary>
+    public double? InnerExtension { get; set; }
+    /// <summary>Radius of the relief circle; null for 1.2 times the slot width.</summary>
+    public double? CircleRadius { get; set; }
+    /// <summary>How far the slot cuts in; null to derive it.</summary>
+    public double? Depth { get; set; }
+    /// <summary>Centres the slot on the end of the bend line.</summary>
+    public bool CenterSlot { get; set; }
 }

@@ -8,5 +8,11 @@ public enum EdgeReliefShape
     None,
     Basic,
     Filleted,
-    Circular
+    Circular,
+    // Older names of the same shapes.
+    Rectangle = Basic,
+    Flat = Basic,
+    Obround = Filleted,
+    Circle = Circular,
+    Rounded = Circular
 }

@@ -17,6 +17,8 @@ using Rhino.DocObjects;
 using Rhino.Geometry;
 using GalneVio.Core.Nesting.Model;
 using GalneVio.Core.Unroller;
+using NestPart = Nesting.NestPart;
+using NestPlacement = Nesting.NestPlacement;
 
 namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
 {
@@ -296,7 +298,7 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
                             $"Part {i}: expected an Unroll Result or a closed curve, got " +
                             ( inputs.Parts[ i ]?.GetType().Name ?? "null" ) + "." );
                 }
-                part.SetQuantity( quantity );
+                part.Quantity = quantity;
                 parts.Add( part );
             }
 
@@ -317,14 +319,14 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
             }
 
             var nestingParameters = new NestSettings();
-            nestingParameters.SetSpacing( inputs.Spacing );
-            nestingParameters.SetMargin( inputs.Margin );
-            nestingParameters.SetRotationAngles( rotations );
-            nestingParameters.SetPolygonTolerance( inputs.PolygonTolerance );
-            nestingParameters.SetMinHoleArea( inputs.MinHoleArea );
-            nestingParameters.SetMode( inputs.Optimize ? NestMode.Deep : NestMode.Quick );
-            nestingParameters.SetTimeBudgetMs( (int)( inputs.BudgetSeconds * 1000.0 ) );
-            nestingParameters.SetSeparateParts( inputs.SeparateParts );
+            nestingParameters.DefaultSpacing = inputs.Spacing;
+            nestingParameters.SheetSpacing = inputs.Margin;
+            nestingParameters.RotationAngles = rotations;
+            nestingParameters.Clearance = inputs.PolygonTolerance;
+            nestingParameters.MaxArea = inputs.MinHoleArea;
+            nestingParameters.Mode = inputs.Optimize ? NestMode.Deep : NestMode.Quick;
+            nestingParameters.MaxIterations = (int)( inputs.BudgetSeconds * 1000.0 );
+            nestingParameters.AllowRotation = inputs.SeparateParts;
 
             var nester = new NestingEngine( null );
             result.Result = nester.Nest( parts, stockSheets, nestingParameters, cancellation );
@@ -391,7 +393,7 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
                 foreach ( NestPlacement placement in sheet.GetPlacements() )
                 {
                     Transform transform = sheetTransform * placement.GetSheetTransform();
-                    foreach ( Curve outline in placement.GetPart().Curves() )
+                    foreach ( Curve outline in placement.GetPart().Curves )
                     {
                         Curve output = outline.DuplicateCurve();
                         output.Transform( transform );
@@ -420,8 +422,8 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
                 return null;
             }
             NestItem source = sheet.GetPlacements()[ 0 ].GetPart();
-            string gauge = string.IsNullOrWhiteSpace( source.Label() ) ? null : source.Label().Trim();
-            string thickness = source.Area() > 0 ? $"t = {source.Area():0.##}" : null;
+            string gauge = string.IsNullOrWhiteSpace( source.Label ) ? null : source.Label.Trim();
+            string thickness = source.Area > 0 ? $"t = {source.Area:0.##}" : null;
             if ( gauge != null && thickness != null )
             {
                 return gauge + "  " + thickness;

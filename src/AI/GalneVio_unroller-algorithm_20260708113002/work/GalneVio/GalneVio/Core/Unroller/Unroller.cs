@@ -20,7 +20,7 @@ namespace Common
 		private readonly double                                 _bendRadius;
 		private readonly Dictionary<FaceNode, string>           _curveJoinIssue = new Dictionary<FaceNode, string>();
 		private readonly BendMatcher                            _curveClassifier;
-		private readonly Dictionary<FaceNode, IGeometryMapper>  _faceMappers    = new Dictionary<FaceNode, IGeometryMapper>();
+		private readonly Dictionary<FaceNode, FaceMap>          _faceMappers    = new Dictionary<FaceNode, FaceMap>();
 		private readonly Dictionary<FaceNode, UnrolledFace>     _unrolledFaces  = new Dictionary<FaceNode, UnrolledFace>();
 		private readonly List<ErrorRecord>                      _uvMissing      = new List<ErrorRecord>();
 		private readonly AdjacencyFinder                        _linkFinder;
@@ -57,10 +57,10 @@ namespace Common
 			_thickness	= nodes.Thickness;
 			_bendRadius	= nodes.BendRadius;
 			
-			_uvLayoutStrategy = _opts.GeometryOrDefault;
-			_curveClassifier = _opts.OutlineOrDefault;
-			_bendAxisTransformStrategy	= _opts.ProfileOrDefault;
-			_linkFinder = _opts.WalkerOrDefault;
+			_uvLayoutStrategy = _opts.GeometryOrDefault();
+			_curveClassifier = _opts.OutlineOrDefault();
+			_bendAxisTransformStrategy	= _opts.ProfileOrDefault();
+			_linkFinder = _opts.WalkerOrDefault();
 		}
 
 		public IReadOnlyDictionary<FaceNode, UnrolledFace> GetUnrolledFaces() => _unrolledFaces; 
@@ -137,7 +137,7 @@ namespace Common
 		}
 
 
-		public UnrollerResult Unroll( out List<(string Name, double Ms)> timings,
+		public UnrollerResult UnrollCollectingErrors( out List<(string Name, double Ms)> timings,
 									  out List<ErrorRecord>              errors,
 									  out Exception                      fatal )
 		{
@@ -258,7 +258,7 @@ namespace Common
 			foreach( var uw in _uvMissing )
 				result.Notes.Add( uw );
 
-			return UnrollGeometry.AlignToOrientation( result, _opts.Orientation );
+			return FlatOrienter.Orient( result, _opts.Orientation );
 		}
 		
 		FlatMap _BuildWarnings()

@@ -1,0 +1,30 @@
+using GalneVio.Core.Creation.NonManifoldConversion.Relief.Corner;
+using Rhino.Geometry;
+
+namespace Relief
+{
+    /// <summary>
+    /// One edge flanking a corner cut, as seen from one face.
+    /// </summary>
+    internal sealed class CornerVertex
+    {
+        public CornerEdgeKind Kind { get; set; }
+
+        /// <summary>Direction of the edge away from the corner.</summary>
+        public Vector3d Normal { get; set; }
+
+        /// <summary>Index of the Brep edge, or -1 for a seam through a face.</summary>
+        public int Group { get; set; }
+
+        /// <summary>Direction across the edge into the face.</summary>
+        public Vector3d Tangent { get; set; }
+
+        public double Weight { get; set; }
+
+        public double Curvature { get; set; }
+
+        public double Clearance { get; set; }
+
+        public Point3d Position { get; set; }
+    }
+}

@@ -1,0 +1,67 @@
+using System.Collections.Generic;
+using Rhino.Geometry;
+using GalneVio.Core.Nesting.Entities;
+
+namespace GalneVio.Core.Nesting.Algorithms.Cost
+{
+    /// <summary>
+    /// A weighted cost of the placed shapes. Its gradient is taken by central differences:
+    /// each shape in turn is moved a little along x, y and rotation.
+    /// </summary>
+    public abstract class ShapeCost : ICost
+    {
+        private readonly double _weight;
+
+        protected ShapeCost(double weight)
+        {
+            _weight = weight;
+        }
+
+        /// <summary>
+        /// The cost of the layout when <paramref name="moved"/> is negative; otherwise at least
+        /// every part of it that changes when shape <paramref name="moved"/> moves.
+        /// </summary>
+        protected abstract double Evaluate(List<PackingShape> shapes, int moved, PackingConfiguration config);
+
+        public CostResult ComputeCost(SolutionCollection solutions, PackingConfiguration config)
+        {
+            var result = new CostResult(solutions.NSolutions, solutions.NShapes, solutions.NBoundaryDOF);
+            for (int s = 0; s < solutions.NSolutions; s++)
+            {
+                List<PackingShape> shapes = solutions.GetTransformedShapes(s);
+                result.Cost[s] = _weight * Evaluate(shapes, -1, config);
+                for (int i = 0; i < shapes.Count; i++)
+                {
+                    PackingShape shape = shapes[i];
+                    for (int k = 0; k < 3; k++)
+                    {
+                        double step = k == 2 ? 1e-5 : 1e-3;
+                        shapes[i] = Moved(shape, k, step);
+                        double plus = Evaluate(shapes, i, config);
+                        shapes[i] = Moved(shape, k, -step);
+                        double minus = Evaluate(shapes, i, config);
+                        result.GradXyt[s, i, k] = _weight * (plus - minus) / (2.0 * step);
+                    }
+                    shapes[i] = shape;
+                }
+            }
+            return result;
+        }
+
+        private static PackingShape Moved(PackingShape shape, int variable, double step)
+        {
+            return new PackingShape
+            {
+                Id = shape.Id,
+                Boundary = shape.Boundary,
+                Holes = shape.Holes,
+                Spacing = shape.Spacing,
+                IsFlipped = shape.IsFlipped,
+                Position = new Point2d(
+                    shape.Position.X + (variable == 0 ? step : 0.0),
+                    shape.Position.Y + (variable == 1 ? step : 0.0)),
+                Rotation = shape.Rotation + (variable == 2 ? step : 0.0),
+            };
+        }
+    }
+}
