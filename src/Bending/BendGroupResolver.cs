@@ -21,7 +21,7 @@ namespace Bending
 
         public BendGroupResolver(FaceTopology solidGraph)
         {
-            faceTopology = solidGraph ?? throw new ArgumentNullException(StringTable.GetCachedString568());
+            faceTopology = solidGraph ?? throw new ArgumentNullException(nameof(solidGraph));
         }
 
         public string Name
@@ -54,7 +54,7 @@ namespace Bending
 
         private void ValidateBendRadii()
         {
-            var bendable = faceTopology.GetFaceNodes().Values.OfType<BendableFace>().ToList();
+            var bendable = ((FaceGraph)faceTopology).GetFaceNodes().Values.OfType<BendableFace>().ToList();
             var nonPositiveRadius = new List<int>();
             foreach (var bend in bendable)
             {
@@ -90,7 +90,7 @@ namespace Bending
 
         private List<(BendableFace bendFace, Cylinder cylinder, Line centerLine)> GetBendData()
         {
-            var bendFaces = faceTopology.GetFaceNodes().Values.ToList().OfType<BendableFace>().Where(x => x.GetGroupId() == 0).ToList();
+            var bendFaces = ((FaceGraph)faceTopology).GetFaceNodes().Values.ToList().OfType<BendableFace>().Where(x => x.GetGroupId() == 0).ToList();
             var bendData = new List<(BendableFace bendFace, Cylinder cylinder, Line centerLine)>();
             var invalidCylinderBends = new List<(int bendId, string reason)>();
 
@@ -146,7 +146,7 @@ namespace Bending
             if (inputFlange == null)
                 throw new InvalidOperationException(
                     string.Format(StringTable.GetString890(), sourceBend.bendFace.GetIndex())
-                    + string.Format(StringTable.GetString891(), RhinoMath.ToDegrees(sourceBend.bendFace.GetBrepFace()))
+                    + string.Format(StringTable.GetString891(), RhinoMath.ToDegrees(sourceBend.bendFace.GetBendAngle()))
                     + string.Format(StringTable.GetString892(), sourceBend.bendFace.GetBendRadius())
                     + StringTable.GetString893()
                     + string.Join(StringTable.GetListSeparator(), sourceBend.bendFace.GetAdjacentFaces().Select(nf => nf.GetIndex()))
@@ -210,22 +210,22 @@ namespace Bending
         private void MergeHemBendGroups()
         {
             var hemGroupIds = new Dictionary<Guid, Guid>();
-            var bendableFaces = faceTopology.GetFaceNodes().Values.OfType<BendableFace>().ToList();
+            var bendableFaces = ((FaceGraph)faceTopology).GetFaceNodes().Values.OfType<BendableFace>().ToList();
             foreach (var hem in bendableFaces.OfType<HemFace>())
             {
                 foreach (var neighbor in hem.GetAdjacentFaces())
                 {
                     var bend = neighbor as BendFace;
-                    if (bend == null || bend.GetMarked() == hem.GetMarked() || bend.GetMarked() == Guid.Empty) continue;
-                    var edge = faceTopology.FindEdgeBetween(hem.GetIndex(), bend.GetIndex());
+                    if (bend == null || bend.GetBendId() == hem.GetBendId() || bend.GetBendId() == Guid.Empty) continue;
+                    var edge = faceTopology.FindEdgeBetween(hem.GetIndex(), ((FaceNode)bend).GetIndex());
                     if (edge != null && edge.IsBelowLimit(UnitSettings.AngleStep()) && Math.Abs(bend.GetBendRadius() - hem.GetBendRadius()) <= faceTopology.GetMetric())
-                        hemGroupIds[bend.GetMarked()] = hem.GetMarked();
+                        hemGroupIds[bend.GetBendId()] = hem.GetBendId();
                 }
             }
             if (hemGroupIds.Count == 0) return;
             foreach (var face in bendableFaces)
             {
-                if (hemGroupIds.TryGetValue(face.GetMarked(), out var hemGroupId))
+                if (hemGroupIds.TryGetValue(face.GetBendId(), out var hemGroupId))
                 {
                     face.SetBendId(hemGroupId);
                     if (face is BendFace)
@@ -258,7 +258,7 @@ namespace Bending
         {
             var sharedNonIsolatedHoles = bendFace1.GetAdjacentFaces().OfType<NonIsolatedHoleFace>().ToList();
             var otherNonIsolatedHoles = bendFace2.GetAdjacentFaces().OfType<NonIsolatedHoleFace>().ToList();
-            return sharedNonIsolatedHoles.Any(hole => hole.GetMarked() != Guid.Empty && otherNonIsolatedHoles.Any(other => other.GetMarked() == hole.GetMarked()));
+            return sharedNonIsolatedHoles.Any(hole => hole.HoleGroupId != Guid.Empty && otherNonIsolatedHoles.Any(other => other.HoleGroupId == hole.HoleGroupId));
         }
 
         private void AssignBendGroupIds(List<List<(BendableFace bendFace, Cylinder cylinder, Line centerLine)>> bendGroups)
@@ -283,7 +283,7 @@ namespace Bending
 
         private void ValidateFlanges()
         {
-            var bendableFaces = faceTopology.GetFaceNodes().Values.OfType<BendableFace>().ToList();
+            var bendableFaces = ((FaceGraph)faceTopology).GetFaceNodes().Values.OfType<BendableFace>().ToList();
             var allBendFaces = bendableFaces.AsParallel().Where(bf => bf.GetMarked() == Guid.Empty).ToList();
             var allInputFlanges = bendableFaces.AsParallel().Where(IsProperFlange).ToList();
             var missingInput = allBendFaces.Except(allInputFlanges).ToList();
@@ -302,18 +302,18 @@ namespace Bending
 
         private void SplitGroupsByRadius()
         {
-            if (faceTopology.GetFaceNodes()?.Values == null) return;
+            if (((FaceGraph)faceTopology).GetFaceNodes()?.Values == null) return;
             var processedGroupIds = new HashSet<Guid>();
             var allBendFaces = new List<BendFace>();
-            foreach (var face in faceTopology.GetFaceNodes().Values)
+            foreach (var face in ((FaceGraph)faceTopology).GetFaceNodes().Values)
                 if (face is BendFace bf) allBendFaces.Add(bf);
             if (allBendFaces.Count == 0) return;
             var faceGroups = new Dictionary<Guid, List<BendFace>>();
             foreach (var bf in allBendFaces)
             {
-                if (bf.GetMarked() == Guid.Empty) continue;
-                if (!faceGroups.TryGetValue(bf.GetMarked(), out var list))
-                    faceGroups[bf.GetMarked()] = list = new List<BendFace>();
+                if (bf.GetBendId() == Guid.Empty) continue;
+                if (!faceGroups.TryGetValue(bf.GetBendId(), out var list))
+                    faceGroups[bf.GetBendId()] = list = new List<BendFace>();
                 list.Add(bf);
             }
             foreach (var kvp in faceGroups)
@@ -341,13 +341,13 @@ namespace Bending
 
         private static List<List<BendFace>> SplitBySeparateRadius(List<BendFace> faces)
         {
-            var ordered = faces.OrderBy(face => face.GetBrepFace()).ToList();
+            var ordered = faces.OrderBy(face => face.GetBendRadius()).ToList();
             var subgroups = new List<List<BendFace>>();
             var radiusTol = Math.Max(UnitSettings.AngleTolerance(), RadiusSplitToleranceMm);
             foreach (var bf in ordered)
             {
                 var current = subgroups.Count > 0 ? subgroups[subgroups.Count - 1] : null;
-                if (current != null && Math.Abs(bf.GetBrepFace() - current[current.Count - 1].GetBrepFace()) <= radiusTol)
+                if (current != null && Math.Abs(bf.GetBendRadius() - current[current.Count - 1].GetBendRadius()) <= radiusTol)
                     current.Add(bf);
                 else
                     subgroups.Add(new List<BendFace> { bf });
@@ -358,7 +358,7 @@ namespace Bending
         private bool IsProperFlange(BendableFace face)
         {
             return face.GetGroupId() != 0
-                && !faceTopology.GetFaceNodes().Values.OfType<BendableFace>().Any(other =>
+                && !((FaceGraph)faceTopology).GetFaceNodes().Values.OfType<BendableFace>().Any(other =>
                     other.GetGroupId() == 0
                     && faceTopology.FindBendPartner(other) is BendableFace partner
                     && partner.GetIndex() == face.GetIndex());

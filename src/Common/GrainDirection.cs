@@ -124,7 +124,7 @@ namespace Common
 				double bestWeight = double.MinValue;
 				double bestLength = 0.0;
 				double bestAngle = double.MaxValue;
-				IOrderedEnumerable<KeyValuePair<FaceNode, Transform>> faces = from f in flatMap.B()
+				IOrderedEnumerable<KeyValuePair<FaceNode, Transform>> faces = from f in flatMap.FaceTransforms
 				orderby f.Key.GetIndex()
 				select f;
 				using (IEnumerator<KeyValuePair<FaceNode, Transform>> enumerator = faces.GetEnumerator())
@@ -133,14 +133,14 @@ namespace Common
 					{
 						KeyValuePair<FaceNode, Transform> pair = enumerator.Current;
 						Plane plane;
-						bool isPlanar = pair.Key.GetBrepFace().TryGetPlane(out plane, UnitSettings.AbsoluteTolerance);
+						bool isPlanar = pair.Key.GetBrepFace().TryGetPlane(out plane, UnitSettings.AbsoluteTolerance());
 						if (isPlanar)
 						{
 							Vector3d inPlane = declared - declared * plane.Normal * plane.Normal;
 							double length = inPlane.Length;
 							double angle = Math.Acos(Math.Min(1.0, length));
 							double weight = GrainDirection.GetFaceWeight(pair.Key);
-							bool similarAngle = Math.Abs(angle - bestAngle) <= UnitSettings.AngleTolerance;
+							bool similarAngle = Math.Abs(angle - bestAngle) <= UnitSettings.AngleTolerance();
 							if (similarAngle)
 							{
 								bool heavier = weight > bestWeight;
@@ -221,7 +221,7 @@ namespace Common
 						Vector3d bendDirection = pair.Value.EdgeLine.Direction;
 						bendDirection.Z = 0.0;
 						double length = bendDirection.Length;
-						bool tooShort = length < UnitSettings.AbsoluteTolerance;
+						bool tooShort = length < UnitSettings.AbsoluteTolerance();
 						if (!tooShort)
 						{
 							bendDirection.Unitize();
@@ -244,7 +244,7 @@ namespace Common
 				{
 					Vector3d current = bendVectors[i].Item1;
 					double weight = bendVectors.Where((ValueTuple<Vector3d, double> q) => Math.Abs(q.Item1 * current) >= GrainDirection.ParallelCosine).Sum((ValueTuple<Vector3d, double> q) => q.Item2);
-					bool heavier = weight > bestWeight + UnitSettings.AbsoluteTolerance;
+					bool heavier = weight > bestWeight + UnitSettings.AbsoluteTolerance();
 					if (heavier)
 					{
 						bestWeight = weight;
@@ -273,7 +273,7 @@ namespace Common
 
 		private static Vector3d GetLongSideDirection(GalneVio.Core.Unroller.UnrollerResult result)
 		{
-			Brep brep = result.FlatResult?.A();
+			Brep brep = result.FlatResult?.Brep;
 			Curve[] nakedEdges = (brep != null) ? brep.DuplicateNakedEdgeCurves(true, false) : null;
 			Curve[] curves = nakedEdges;
 			bool noCurves = curves == null || curves.Length == 0;

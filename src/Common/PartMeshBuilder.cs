@@ -30,8 +30,8 @@ namespace Common
 			{
 				meshingParameters = MeshingParameters.QualityRenderMesh;
 			}
-			FaceTopology unfoldMapping = result.Spec.A();
-			HashSet<FaceNode> flatFaces = new HashSet<FaceNode>(flatMap.a());
+			FaceTopology unfoldMapping = result.Spec.FaceGraph;
+			HashSet<FaceNode> flatFaces = new HashSet<FaceNode>(flatMap.Faces);
 			PartMeshBuilder.FaceMatcher matcher = new PartMeshBuilder.FaceMatcher(flatFaces, result.Spec.Thickness);
 			List<MeshPart> parts = new List<MeshPart>();
 			IOrderedEnumerable<FaceNode> faces = from f in ((FaceGraph)unfoldMapping).GetFaceNodes().Values
@@ -59,7 +59,7 @@ namespace Common
 							Point2f[] textureCoordinates = new Point2f[mesh.Vertices.Count];
 							for (int i = 0; i < textureCoordinates.Length; i++)
 							{
-								Point3d flatPoint = flatMap.A(matched, (Point3d)mesh.Vertices[i]);
+								Point3d flatPoint = flatMap.MapPoint(matched, (Point3d)mesh.Vertices[i]);
 								flatPoint.Transform(transform);
 								Vector3d position = (Vector3d)flatPoint;
 								textureCoordinates[i] = new Point2f((float)(position * grainDirection), (float)(position * perpendicular));
@@ -180,7 +180,7 @@ namespace Common
 			public FaceMatcher(IEnumerable<FaceNode> faces, double thickness)
 			{
 				this.thickness = thickness;
-				this.strictTolerance = Math.Max(0.5 * thickness, 4.0 * UnitSettings.AbsoluteTolerance);
+				this.strictTolerance = Math.Max(0.5 * thickness, 4.0 * UnitSettings.AbsoluteTolerance());
 				this.candidates = (from f in faces
 				orderby f.GetIndex()
 				select new ValueTuple<FaceNode, Brep>(f, f.GetBrepFace().DuplicateFace(false)) into c

@@ -19,7 +19,7 @@ namespace Flattening
 
         public ClassifierPipeline(FaceTopology registry, Sheet feedbackSheet = null)
         {
-            _registry = registry ?? throw new ArgumentNullException(StringTable.GetCachedString568());
+            _registry = registry ?? throw new ArgumentNullException(nameof(registry));
             _feedbackSheet = feedbackSheet;
 
             _stages = new List<FeatureBase>
@@ -30,7 +30,7 @@ namespace Flattening
                 new BendHemValidator(registry),
                 new BendGroupResolver(registry),
                 new BendGroupAdjuster(registry),
-                new EdgeClassifier(registry),
+                new Bending.EdgeClassifier(registry),
                 new FaceLabeler(registry)
             };
 

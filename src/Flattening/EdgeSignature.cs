@@ -67,11 +67,11 @@ namespace Flattening
             }
 
             var mid = edge.PointAtNormalizedLength(0.5);
-            if (mid.DistanceTo(Midpoint) > UnitSettings.AbsoluteTolerance)
+            if (mid.DistanceTo(Midpoint) > UnitSettings.AbsoluteTolerance())
             {
                 return false;
             }
-            if (System.Math.Abs(edge.GetLength() - Length) > UnitSettings.AbsoluteTolerance)
+            if (System.Math.Abs(edge.GetLength() - Length) > UnitSettings.AbsoluteTolerance())
             {
                 return false;
             }
@@ -83,7 +83,7 @@ namespace Flattening
             }
 
             var dot = System.Math.Abs(direction * Direction);
-            var limit = System.Math.Cos(UnitSettings.AngleTolerance);
+            var limit = System.Math.Cos(UnitSettings.AngleTolerance());
             return dot >= limit;
         }
 

@@ -295,7 +295,7 @@ namespace FaceTraversal
         {
             FaceNode nearest = null;
             double nearestDistance = double.PositiveInfinity;
-            double tolerance = UnitSettings.AbsoluteTolerance;
+            double tolerance = UnitSettings.AbsoluteTolerance();
             foreach (FaceNode candidate in candidates)
             {
                 if (candidate?.GetBrepFace() != null)
@@ -313,7 +313,7 @@ namespace FaceTraversal
                     }
                 }
             }
-            double limit = 2.0 * UnitSettings.AbsoluteTolerance;
+            double limit = 2.0 * UnitSettings.AbsoluteTolerance();
             if (nearest == null || nearestDistance > limit)
             {
                 throw new ToleranceException(nearestDistance, limit);
@@ -369,7 +369,7 @@ namespace FaceTraversal
                 Curve segment = curve.Trim(valueTuple2.Item2, valueTuple2.Item3);
                 if (segment != null)
                 {
-                    if (!segment.IsShort(UnitSettings.AbsoluteTolerance))
+                    if (!segment.IsShort(UnitSettings.AbsoluteTolerance()))
                     {
                         FaceMap segmentMapper = this.GetMapper(valueTuple2.Item1);
                         list2.Add(segmentMapper.MapCurve(segment));
@@ -405,7 +405,7 @@ namespace FaceTraversal
             }
             FaceNode nearest = null;
             double nearestDistance = double.PositiveInfinity;
-            double tolerance = UnitSettings.AbsoluteTolerance;
+            double tolerance = UnitSettings.AbsoluteTolerance();
             foreach (FaceNode faceNode2 in list)
             {
                 if (faceNode2?.GetBrepFace() != null)
@@ -423,7 +423,7 @@ namespace FaceTraversal
                     }
                 }
             }
-            if (nearest != null && nearestDistance <= 2.0 * UnitSettings.AbsoluteTolerance)
+            if (nearest != null && nearestDistance <= 2.0 * UnitSettings.AbsoluteTolerance())
             {
                 return nearest;
             }
@@ -431,7 +431,7 @@ namespace FaceTraversal
         }
         private Curve JoinSegments(List<Curve> segments, List<ValueTuple<FaceNode, double, double>> runs)
         {
-            double tolerance = UnitSettings.AbsoluteTolerance;
+            double tolerance = UnitSettings.AbsoluteTolerance();
             double looseTolerance = tolerance * 10.0;
             Curve[] array = Curve.JoinCurves(segments, tolerance);
             if (array != null && array.Length == 1)
@@ -524,6 +524,9 @@ namespace Common
         public double Scale { get; set; } = 1.0;
         public double Radius { get; set; }
         public Transform Placement { get; set; }
+
+        /// <summary>Moves the developed bend by a placement of its flat face.</summary>
+        public void Transform(Transform xform) => Placement = xform * Placement;
     }
 }
 namespace FaceTraversal

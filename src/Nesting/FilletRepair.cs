@@ -446,7 +446,7 @@ namespace Nesting
             Brep[] results;
             try
             {
-                results = Brep.CreateFilletEdges(brep, (IEnumerable<int>)list1.ToArray(), (IEnumerable<double>)list2.ToArray(), (IEnumerable<double>)list2.ToArray(), BlendType.Chamfer, RailType.DistanceFromEdge, UnitSettings.AbsoluteTolerance());
+                results = Brep.CreateFilletEdges(brep, (IEnumerable<int>)list1.ToArray(), (IEnumerable<double>)list2.ToArray(), (IEnumerable<double>)list2.ToArray(), BlendType.Fillet, RailType.RollingBall, UnitSettings.AbsoluteTolerance());
             }
             catch (Exception ex)
             {

@@ -166,7 +166,7 @@ internal static class SnapshotComparer
             result.Differences.Add(new SnapshotDifference(
                 path,
                 $"Count mismatch: Reference={lhsItems.Count}, Comparison={rhsItems.Count}",
-                IsCritical: false));
+                isCritical: false));
             return;
         }
 

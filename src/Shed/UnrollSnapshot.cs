@@ -44,20 +44,20 @@ internal class UnrollSnapshot
 
         var geometry = result.GetOffsetOutcome(false);
         var thickened = result.GetOffsetOutcome(true);
-        var bendAxesList = result.EdgeLineCurves().GetCurves();
-        var bendRegionsList = result.OutlineCurves().GetCurves();
+        var bendAxesList = result.EdgeLineCurves().Curves;
+        var bendRegionsList = result.OutlineCurves().Curves;
 
         return new UnrollSnapshot
         {
             Thickness = Math.Round(result.SheetThickness(), 6),
             KFactor = Math.Round(kFactor, 6),
-            TotalFaces = result.Faces().Count,
+            TotalFaces = result.Faces.Count,
             BendAxesCount = bendAxesList.Count,
             BendRegionsCount = bendRegionsList.Count,
-            UnrolledGeometry = CaptureGeometryInfo(geometry.Brep(), "Flat"),
-            ThickenedGeometry = CaptureGeometryInfo(thickened.Brep(), "Thickened"),
-            IsSelfIntersecting = geometry.HasPoints(),
-            IsThickened = thickened.IsSolid(),
+            UnrolledGeometry = CaptureGeometryInfo(geometry.Brep, "Flat"),
+            ThickenedGeometry = CaptureGeometryInfo(thickened.Brep, "Thickened"),
+            IsSelfIntersecting = geometry.HasPoints,
+            IsThickened = thickened.IsSolid,
             FaceResults = CaptureFaceResults(result),
             BendAxes = CaptureBendAxes(bendAxesList),
             BendRegionsSummary = CaptureBendRegions(bendRegionsList),
@@ -113,7 +113,7 @@ internal class UnrollSnapshot
     private static List<UnrolledFaceInfo> CaptureFaceResults(UnrollerResult result)
     {
         var faceResults = new List<UnrolledFaceInfo>();
-        foreach (var kvp in result.Faces().OrderBy(f => f.Key.GetIndex()))
+        foreach (var kvp in result.Faces.OrderBy(f => f.Key.GetIndex()))
         {
             var node = kvp.Key;
             var frame = kvp.Value;
@@ -122,13 +122,13 @@ internal class UnrollSnapshot
                 FaceIndex = node.GetIndex(),
                 FaceType = node.GetType().Name,
                 DisplayId = node.GetLabel(),
-                HasValidGeometry = frame.Brep() is not null,
-                HasBendAxis = frame.EdgeLine().IsValid,
-                BendRegionCount = frame.Curves()?.Count ?? 0,
+                HasValidGeometry = frame.Brep is not null,
+                HasBendAxis = frame.EdgeLine.IsValid,
+                BendRegionCount = frame.Curves?.Count ?? 0,
             };
-            if (frame.Brep() is not null)
+            if (frame.Brep is not null)
             {
-                faceResult.Area = Math.Round(frame.Brep().GetArea(), 6);
+                faceResult.Area = Math.Round(frame.Brep.GetArea(), 6);
             }
             faceResults.Add(faceResult);
         }

@@ -121,7 +121,7 @@ namespace Nesting
                 Rhino.Geometry.Vector3d axis = cylinder.Axis;
                 axis.Unitize();
 
-                double angleDegrees  = bend.GetBrepFace() * 180.0 / System.Math.PI;
+                double angleDegrees  = bend.GetBendAngle() * 180.0 / System.Math.PI;
                 double radius  = cylinder.Radius;
 
                 string hemTag  = bend is GalneVio.Core.FaceNodes.HemFace ? StringTable.HemTag() : StringTable.EmptyText();

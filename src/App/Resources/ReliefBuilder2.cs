@@ -260,7 +260,7 @@ namespace Flattening
             CornerEdgeInfo e2 = edges[path.EndEdge];
             Vector3d vector3d = path.ComputeCrossDirection(path.StartEdge, e.Direction);
             Vector3d vector3d2 = path.ComputeCrossDirection(path.EndEdge, e2.Direction);
-            if (path.AngleSpan >= System.Math.PI - UnitSettings.AngleTolerance)
+            if (path.AngleSpan >= System.Math.PI - UnitSettings.AngleTolerance())
             {
                 if (e.Kind != CornerEdgeKind.Free)
                 {
@@ -304,7 +304,7 @@ namespace Flattening
 
         private static Polyline BuildOutline(List<Point3d> ptList)
         {
-            double relativeTolerance = UnitSettings.AbsoluteTolerance;
+            double relativeTolerance = UnitSettings.AbsoluteTolerance();
             Polyline polyline = new Polyline();
             foreach (Point3d item in ptList.Where(
                 (Func<Point3d, bool>)((Point3d point) => polyline.Count == 0 || polyline.Last.DistanceTo(point) > relativeTolerance)))
@@ -339,7 +339,7 @@ namespace Flattening
 
         private static void CheckSheetHeights(List<CornerRelief> corners, double targetSheetHeight)
         {
-            double absoluteTolerance = UnitSettings.AbsoluteTolerance;
+            double absoluteTolerance = UnitSettings.AbsoluteTolerance();
             foreach (var item in from edgeGroup in corners.SelectMany((Func<CornerRelief, IEnumerable<(CornerRelief, ReliefEdge)>>)((CornerRelief corner) => corner.Edges.Select((ReliefEdge surface) => (corner, surface)))).GroupBy((Func<(CornerRelief, ReliefEdge), int>)((x) => x.Item2.EdgeIndex))
                 let list = edgeGroup.ToList()
                 let actualHeight = list[0].Item2.Length

@@ -114,7 +114,7 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
             var lines = new List<Line>();
             foreach (var curve in seams)
             {
-                if (curve == null || !curve.IsLinear(Common.UnitSettings.AbsoluteTolerance()))
+                if (curve == null || !curve.IsLinear(global::Common.UnitSettings.AbsoluteTolerance()))
                 {
                     AddRuntimeMessage(GH_RuntimeMessageLevel.Error,
                         "Every seam must be a straight line. Explode polylines into their segments.");

@@ -57,35 +57,35 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
             List<Point3d> bendCenters = new List<Point3d>();
             List<string> bendLabels = new List<string>();
             List<string> bendDirections = new List<string>();
-            List<UnrolledFace> unrolledFaceInfos = unrollResult.Faces().Values.ToList();
-            List<Brep> breps = unrolledFaceInfos.Select((UnrolledFace f) => f.Brep()).ToList();
-            List<Transform> transforms = unrolledFaceInfos.Select((UnrolledFace f) => f.Transform()).ToList();
-            List<UnrolledFace> bendableFaces = unrolledFaceInfos.Where((UnrolledFace f) => f.Face() is BendableFace).ToList();
+            List<UnrolledFace> unrolledFaceInfos = unrollResult.Faces.Values.ToList();
+            List<Brep> breps = unrolledFaceInfos.Select((UnrolledFace f) => f.Brep).ToList();
+            List<Transform> transforms = unrolledFaceInfos.Select((UnrolledFace f) => f.Transform).ToList();
+            List<UnrolledFace> bendableFaces = unrolledFaceInfos.Where((UnrolledFace f) => f.Face is BendableFace).ToList();
             Dictionary<Guid, string> unrollableBendableFaceLetters = new Dictionary<Guid, string>();
             int faceLetterCounter = 0;
             for (int i = 0; i < bendableFaces.Count; i++)
             {
                 UnrolledFace face = bendableFaces[i];
-                if (face.Face() is BendableFace bendableFace)
+                if (face.Face is BendableFace bendableFace)
                 {
-                    double bendAngle = bendableFace.GetBrepFace();
-                    BendDirection bendDirection = bendableFace.GetIndex();
+                    double bendAngle = bendableFace.GetBendAngle();
+                    BendDirection bendDirection = bendableFace.GetBendDirection();
                     string letter;
-                    if (unrollableBendableFaceLetters.ContainsKey(bendableFace.GetMarked()))
+                    if (unrollableBendableFaceLetters.ContainsKey(bendableFace.GetBendId()))
                     {
-                        letter = unrollableBendableFaceLetters[bendableFace.GetMarked()];
+                        letter = unrollableBendableFaceLetters[bendableFace.GetBendId()];
                     }
                     else
                     {
                         letter = GetDisplayLetter(faceLetterCounter);
                         faceLetterCounter++;
-                        unrollableBendableFaceLetters.Add(bendableFace.GetMarked(), letter);
+                        unrollableBendableFaceLetters.Add(bendableFace.GetBendId(), letter);
                     }
                     string angleInDegrees = $"{letter}: {Math.Round(bendAngle * 180.0 / Math.PI, 3)}";
                     bendAngles.Add(angleInDegrees);
                     bendDirections.Add($"{letter}: {bendDirection}");
                     Point3d center = default(Point3d);
-                    center = (face.EdgeLine()).PointAtLength(face.EdgeLine().Length / 2.0);
+                    center = (face.EdgeLine).PointAtLength(face.EdgeLine.Length / 2.0);
                     bendCenters.Add(center);
                     bendLabels.Add(letter);
                 }

@@ -106,7 +106,7 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
                 var sheet = sheetParam?.ScriptVariable() as Sheet;
 
                 var settings = new UnrollSettings();
-                settings.Geometry(new AnalyticFaceUnroller());
+                settings.Geometry = new AnalyticFaceUnroller();
 
                 var spObj = kkFactorParam?.ScriptVariable();
                 if (spObj != null)
@@ -140,7 +140,7 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
                 var sheet = sheetParam?.ScriptVariable() as Sheet;
 
                 var settings = new UnrollSettings();
-                settings.Geometry(new AnalyticFaceUnroller());
+                settings.Geometry = new AnalyticFaceUnroller();
 
                 var spObj = kkFactorParam?.ScriptVariable();
                 if (spObj != null)
@@ -241,12 +241,12 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
 
                 totalSw.Stop();
 
-                result.IsSelfIntersecting = geomResult.HasPoints();
-                result.UnrolledBrep = geomResult.Brep();
-                result.BendAxes = unrollResult.EdgeLineCurves().GetAll().ToList();
-                result.BendRegions = unrollResult.OutlineCurves().GetAll().ToList();
+                result.IsSelfIntersecting = geomResult.HasPoints;
+                result.UnrolledBrep = geomResult.Brep;
+                result.BendAxes = unrollResult.EdgeLineCurves().Curves.ToList();
+                result.BendRegions = unrollResult.OutlineCurves().Curves.ToList();
                 result.UnrollResult = unrollResult;
-                result.IsBackSide = unrollResult.IsMirrored();
+                result.IsBackSide = unrollResult.IsMirrored;
 
                 // Per-face diagnostics, only when a debugger is attached
                 result.FaceDiagnostics = System.Diagnostics.Debugger.IsAttached
@@ -282,18 +282,18 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
         private static List<string> BuildFaceDiagnostics(UnrollerResult unrollResult)
         {
             var diagnostics = new List<string>();
-            if (unrollResult?.Faces() == null) return diagnostics;
+            if (unrollResult?.Faces == null) return diagnostics;
 
             // Build the fallback set once so each face row can mark whether it
             // produced its geometry via the analytic path or a fallback.
             var fallbackFaceIds = new HashSet<int>();
-            if (unrollResult.AnalyticFallbacks() != null)
-                foreach (var fc in unrollResult.AnalyticFallbacks())
-                    fallbackFaceIds.Add(fc.Index());
+            if (unrollResult.AnalyticFallbacks != null)
+                foreach (var fc in unrollResult.AnalyticFallbacks)
+                    fallbackFaceIds.Add(fc.Index);
 
             int totalFaces = 0, nullGeoFaces = 0, tinyAreaFaces = 0;
 
-            foreach (var kvp in unrollResult.Faces().OrderBy(k => k.Key.GetIndex()))
+            foreach (var kvp in unrollResult.Faces.OrderBy(k => k.Key.GetIndex()))
             {
                 var node = kvp.Key;
                 var info = kvp.Value;
@@ -303,14 +303,14 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
                 string extra = "";
                 if (node is BendableFace bf)
                 {
-                    double angleDeg = bf.GetBrepFace() * 180.0 / Math.PI;
+                    double angleDeg = bf.GetBendAngle() * 180.0 / Math.PI;
                     double cylR = bf.GetBendCylinder().IsValid ? bf.GetBendCylinder().Radius : double.NaN;
-                    extra = $" (angle={angleDeg:F1}° r_local={bf.GetLabel():F3} r_cyl={cylR:F3})";
+                    extra = $" (angle={angleDeg:F1}° r_local={bf.GetBendRadius():F3} r_cyl={cylR:F3})";
                 }
 
                 string source = fallbackFaceIds.Contains(node.GetIndex()) ? "[FALLBACK]" : "[analytic]";
 
-                if (info?.Brep() == null)
+                if (info?.Brep == null)
                 {
                     nullGeoFaces++;
                     diagnostics.Add($"Face {node.GetIndex()} {source} {faceType}{extra}: UnrolledFace=NULL");
@@ -318,12 +318,12 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
                 else
                 {
                     double actualArea;
-                    try { actualArea = Rhino.Geometry.AreaMassProperties.Compute(info.Brep())?.Area ?? -1.0; }
+                    try { actualArea = Rhino.Geometry.AreaMassProperties.Compute(info.Brep)?.Area ?? -1.0; }
                     catch { actualArea = -1.0; }
 
                     if (actualArea < 0)
                     {
-                        var brep = info.Brep();
+                        var brep = info.Brep;
                         var bbox = brep.GetBoundingBox(false);
                         double bboxDiag = bbox.Diagonal.Length;
                         double width = bbox.Max.X - bbox.Min.X;
@@ -374,13 +374,13 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
         {
             if (kFactorObject is IBendCompensationStrategy strategy)
             {
-                settings.BendCompensation(strategy);
+                settings.BendCompensation = strategy;
                 return;
             }
 
             if (kFactorObject is GH_Number ghNum)
             {
-                settings.BendCompensation(new ConstantKFactorStrategy(ghNum.Value));
+                settings.BendCompensation = new ConstantKFactorStrategy(ghNum.Value);
                 return;
             }
 
@@ -388,7 +388,7 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
                 double.TryParse(ghStr.Value, out double kVal) &&
                 kVal >= 0.0 && kVal <= 1.0)
             {
-                settings.BendCompensation(new ConstantKFactorStrategy(kVal));
+                settings.BendCompensation = new ConstantKFactorStrategy(kVal);
                 return;
             }
 

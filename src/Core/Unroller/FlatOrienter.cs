@@ -38,7 +38,7 @@ namespace GalneVio.Core.Unroller
             // Align the direction with the sheet +X axis.
             var align = Transform.Rotation(direction, Vector3d.XAxis, Point3d.Origin);
             Transform offset = OriginOffset(outline, align);
-            return result.TransformFlat(offset * align);
+            return result.ApplyTransform(offset * align);
         }
 
         /// <summary>
@@ -141,11 +141,11 @@ namespace GalneVio.Core.Unroller
         private static Vector3d DominantBendAxisDirection(UnrollerResult result)
         {
             var lines = new List<(double Angle, double Length)>();
-            foreach (UnrollFaceResult fr in result.FaceResults.Values)
+            foreach (Common.UnrolledFace fr in result.Faces.Values)
             {
-                if (fr == null || !fr.BendAxis.IsValid) continue;
+                if (fr == null || !fr.EdgeLine.IsValid) continue;
 
-                Line axis = fr.BendAxis;
+                Line axis = fr.EdgeLine;
                 var dir = axis.To - axis.From;
                 dir.Z = 0.0;
                 double axisLength = dir.Length;
@@ -353,7 +353,7 @@ namespace GalneVio.Core.Unroller
         /// </summary>
         private static Curve GetOuterOutline(UnrollerResult result)
         {
-            Brep brep = result.UnrolledBrep?.Brep;
+            Brep brep = result.FlatResult?.Brep;
             if (brep == null)
                 throw new InvalidOperationException(
                     "Automatic flat orientation needs the combined flat BREP, which is missing.");

@@ -80,17 +80,21 @@ namespace GalneVio.Contracts.Domain
     /// <summary>The grain meshes of a sheet: each side, and both with grain texture coordinates.</summary>
     public sealed class GrainMeshes
     {
-        public GrainMeshes(Mesh front, Mesh back, Mesh textured, IReadOnlyList<string> warnings)
+        private readonly Mesh _joined;
+
+        public GrainMeshes(Mesh front, Mesh back, Mesh joined, IReadOnlyList<string> warnings)
         {
             Front = front;
             Back = back;
-            Textured = textured;
+            _joined = joined;
             Warnings = warnings;
         }
 
         public Mesh Front { get; }
         public Mesh Back { get; }
-        public Mesh Textured { get; }
         public IReadOnlyList<string> Warnings { get; }
+
+        /// <summary>Both sides in one mesh, with grain texture coordinates.</summary>
+        public Mesh Joined() => _joined;
     }
 }

@@ -5,6 +5,7 @@ using GalneVio.Core.Exceptions;
 using GalneVio.Core;
 using GalneVio.Core.FaceNodes;
 using GalneVio.Core.Unroller;
+using GalneVio.Core.Unroller.CompensationStrategies;
 using System.Linq;
 using Transform = Rhino.Geometry.Transform;
 

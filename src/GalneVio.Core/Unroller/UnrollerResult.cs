@@ -177,7 +177,7 @@ namespace GalneVio.Core.Unroller
                 // Union all flat face Breps into one.
                 // Use PROGRESSIVE tolerance: start at the model tolerance, then
                 // 10x looser per level.
-                double baseTolerance = UnitSettings.AbsoluteTolerance;
+                double baseTolerance = UnitSettings.AbsoluteTolerance();
                 const int maxToleranceLevels = MaxJoinToleranceLevels;
 
                 Brep allFlatBrep = null;
@@ -275,7 +275,7 @@ namespace GalneVio.Core.Unroller
                     {
                         var offsetBreps = Brep.CreateOffsetBrep(
                             flatBrep, -thickness, true, true,
-                            UnitSettings.AbsoluteTolerance,
+                            UnitSettings.AbsoluteTolerance(),
                             out Brep[] _, out Brep[] _);
 
                         if (offsetBreps == null || offsetBreps.Length == 0)

@@ -39,7 +39,7 @@ namespace Common
 
         private IReadOnlyList<Point3d> CalculatePoints()
         {
-            return SelfIntersectionFinder.GetLoopIntersectionPoints(Brep, UnitSettings.AbsoluteTolerance);
+            return SelfIntersectionFinder.GetLoopIntersectionPoints(Brep, UnitSettings.AbsoluteTolerance());
         }
     }
 
@@ -117,6 +117,10 @@ namespace GalneVio.Core.Unroller
         NotPlanar,
         ParallelNormals,
         GeometryDoesNotMatchParent,
-        MixedArcLineRailPair
+        MixedArcLineRailPair,
+        AnalyticException,
+        CylinderDrift,
+        UnsupportedFaceType,
+        DegenerateFace
     }
 }

@@ -82,8 +82,8 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
 
                 var sheet = sheetGoo?.ScriptVariable() as Sheet;
                 var settings = new UnrollSettings();
-                settings.Geometry(new AnalyticFaceUnroller());
-                settings.Orientation(ResolveOrientation(orientRaw));
+                settings.Geometry = new AnalyticFaceUnroller();
+                settings.Orientation = ResolveOrientation(orientRaw);
 
                 var kFactorObject = kFactorGoo?.ScriptVariable();
                 if (kFactorObject != null)
@@ -115,8 +115,8 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
 
                 var sheet = sheetGoo?.ScriptVariable() as Sheet;
                 var settings = new UnrollSettings();
-                settings.Geometry(new AnalyticFaceUnroller());
-                settings.Orientation(ResolveOrientation(orientRaw));
+                settings.Geometry = new AnalyticFaceUnroller();
+                settings.Orientation = ResolveOrientation(orientRaw);
 
                 var kFactorObject = kFactorGoo?.ScriptVariable();
                 if (kFactorObject != null)
@@ -172,9 +172,9 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
             // would be ignored - say so rather than failing silently.
             var hasReference3D = reference3D.IsValid;
             var hasTargetFrame = targetFrame.IsValid;
-            if (settings.Orientation() != FlatOrientation.None && settings.Orientation() != FlatOrientation.Reference && (hasReference3D || hasTargetFrame))
+            if (settings.Orientation != FlatOrientation.None && settings.Orientation != FlatOrientation.Reference && (hasReference3D || hasTargetFrame))
             {
-                results.AlignmentWarning = $"Orient is set to {settings.Orientation()}, which places the flat on its own. " +
+                results.AlignmentWarning = $"Orient is set to {settings.Orientation}, which places the flat on its own. " +
                                    "Reference 3D and Target Frame were ignored. Set Orient to Reference to use them.";
                 hasReference3D = false;
                 hasTargetFrame = false;
@@ -201,7 +201,7 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
 
                 var stageTimings = new List<(string Name, double Ms)>();
                 var unrollSw = Stopwatch.StartNew();
-                var result = unroller.Engine().ComputeStageTimings(stageTimings);
+                var result = unroller.Engine().Unroll(stageTimings);
                 unrollSw.Stop();
                 if (hasReference3D && hasTargetFrame)
                 {
@@ -219,12 +219,12 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
                 var geom = result.GetOffsetOutcome(thicken);
                 geomSw.Stop();
                 totalSw.Stop();
-                results.IsSelfIntersecting = geom.HasPoints();
-                results.UnrolledBrep = geom.Brep();
-                results.BendAxes = [.. result.EdgeLineCurves().Curves()];
-                results.BendRegions = [.. result.OutlineCurves().Curves()];
+                results.IsSelfIntersecting = geom.HasPoints;
+                results.UnrolledBrep = geom.Brep;
+                results.BendAxes = [.. result.EdgeLineCurves().Curves];
+                results.BendRegions = [.. result.OutlineCurves().Curves];
                 results.UnrollResult = result;
-                results.IsBackSide = result.IsMirrored();
+                results.IsBackSide = result.IsMirrored;
                 // Diagnostics are guarded because iterating the unroll map runs area queries
                 // on every face, with Brep.IsValid, edge-length reads and string
                 // formatting on every tiny face. A debugger-only path has no business costing the
@@ -253,23 +253,23 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
         private static List<string> BuildFaceDiagnostics(UnrollerResult unrollResult)
         {
             var messages = new List<string>();
-            if (unrollResult?.Faces() == null)
+            if (unrollResult?.Faces == null)
             {
                 return messages;
             }
 
             var fallbackFaceIds = new HashSet<int>();
-            if (unrollResult.AnalyticFallbacks() != null)
+            if (unrollResult.AnalyticFallbacks != null)
             {
-                foreach (var ff in unrollResult.AnalyticFallbacks())
-                    fallbackFaceIds.Add(ff.Index());
+                foreach (var ff in unrollResult.AnalyticFallbacks)
+                    fallbackFaceIds.Add(ff.Index);
             }
 
             var totalFaces = 0;
             var nullFaces = 0;
             var tinyFaces = 0;
 
-            foreach (var kvp in unrollResult.Faces().OrderBy(k => k.Key.GetIndex()))
+            foreach (var kvp in unrollResult.Faces.OrderBy(k => k.Key.GetIndex()))
             {
                 var face = kvp.Key;
                 var uf = kvp.Value;
@@ -278,13 +278,13 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
                 var extra = "";
                 if (face is GalneVio.Core.FaceNodes.BendableFace bfDiag)
                 {
-                    var angleDeg = bfDiag.GetBrepFace() * 180.0 / Math.PI;
+                    var angleDeg = bfDiag.GetBendAngle() * 180.0 / Math.PI;
                     var rCyl = bfDiag.GetBendCylinder().IsValid ? bfDiag.GetBendCylinder().Radius : double.NaN;
-                    extra = $" (angle={angleDeg:F1}\u00b0 r_local={bfDiag.GetLabel():F3} r_cyl={rCyl:F3})";
+                    extra = $" (angle={angleDeg:F1}\u00b0 r_local={bfDiag.GetBendRadius():F3} r_cyl={rCyl:F3})";
                 }
                 var kind = fallbackFaceIds.Contains(face.GetIndex()) ? "[FALLBACK]" : "[analytic]";
 
-                if (uf?.Brep() == null)
+                if (uf?.Brep == null)
                 {
                     nullFaces++;
                     messages.Add($"Face {face.GetIndex()} {kind} {typeName}{extra}: UnrolledFace=NULL");
@@ -294,7 +294,7 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
                 double area;
                 try
                 {
-                    var mp = AreaMassProperties.Compute(uf.Brep());
+                    var mp = AreaMassProperties.Compute(uf.Brep);
                     area = mp?.Area ?? -1;
                 }
                 catch
@@ -304,7 +304,7 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
 
                 if (area < 0)
                 {
-                    var b = uf.Brep();
+                    var b = uf.Brep;
                     var bbox = b.GetBoundingBox(false);
                     var diag = bbox.Diagonal.Length;
                     var w = bbox.Max.X - bbox.Min.X;
@@ -361,15 +361,15 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
         {
             if (kFactorObject is IBendCompensationStrategy strategy)
             {
-                settings.BendCompensation(strategy);
+                settings.BendCompensation = strategy;
             }
             else if (kFactorObject is GH_Number gHNumber)
             {
-                settings.BendCompensation(new ConstantKFactorStrategy(gHNumber.Value));
+                settings.BendCompensation = new ConstantKFactorStrategy(gHNumber.Value);
             }
             else if (kFactorObject is GH_String gHString && double.TryParse(gHString.Value, out var dkFactor) && dkFactor is >= 0 and <= 1)
             {
-                settings.BendCompensation(new ConstantKFactorStrategy(dkFactor));
+                settings.BendCompensation = new ConstantKFactorStrategy(dkFactor);
             }
             else
             {

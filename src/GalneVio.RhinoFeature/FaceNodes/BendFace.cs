@@ -10,12 +10,12 @@ internal class BendFace(FaceNode i) : BendableFace(i)
     public List<global::Rhino.Geometry.Brep> GetMarked()
     {
         var list = new List<global::Rhino.Geometry.Brep>();
-        var num = GetBrepFace();
+        var num = GetBendAngle();
         var num2 = GetBendRadius();
         var num3 = num > 3.1415926535897931 ? num2 * Math.Tan((6.2831853071795862 - num) / 2.0) : num2 * Math.Tan(num / 2.0);
         var axis = GetBendCylinder().Axis;
         axis.Unitize();
-        var list2 = GetNormal();
+        var list2 = GetFaceBoundaryCurves();
         if (list2.Count < 2)
         {
             return list;
@@ -61,7 +61,7 @@ internal class BendFace(FaceNode i) : BendableFace(i)
             vector3d8 = -vector3d8;
         }
 
-        if (base.GetIndex() == global::GalneVio.Core.FaceNodes.Enums.BendDirection.Down)
+        if (GetBendDirection() == global::GalneVio.Core.FaceNodes.Enums.BendDirection.Down)
         {
             vector3d7.Reverse();
             vector3d8.Reverse();
@@ -164,7 +164,7 @@ internal class BendFace(FaceNode i) : BendableFace(i)
         global::Rhino.Geometry.Curve curve, global::Rhino.Geometry.Point3d pt)
     {
         var p = pt;
-        var flangeFace = GetAnchor().OrderBy(f => f.GetBrepFace().Brep.ClosestPoint(p).DistanceTo(p)).FirstOrDefault();
+        var flangeFace = AdjacentFlanges.OrderBy(f => f.GetBrepFace().Brep.ClosestPoint(p).DistanceTo(p)).FirstOrDefault();
         var faceEdge = this.GetEdge(flangeFace);
         var item = faceEdge!.GetCurve();
         var p2 = p;

@@ -5,7 +5,7 @@ using Rhino.Geometry.Intersect;
 
 namespace GalneVio.Core.FaceNodes;
 
-public abstract class FaceNode
+public abstract partial class FaceNode
 {
     private bool _hasAreaMassProperties;
 
@@ -82,6 +82,8 @@ public abstract class FaceNode
     {
         return _index;
     }
+
+    public int FaceIndex => GetIndex();
 
     public BrepFace GetBrepFace()
     {

@@ -3,9 +3,12 @@ namespace GalneVio.Core.FaceNodes;
 /// <summary>Inner wall of a hole; holes cut through the same flange share a HoleGroupId.</summary>
 internal abstract class HoleFace(FaceNode i) : FaceNode(i)
 {
-    public int HoleGroupId { get; set; } = (i as HoleFace)?.HoleGroupId ?? -1;
+    public Guid HoleGroupId { get; set; } = (i as HoleFace)?.HoleGroupId ?? Guid.Empty;
 
-    public void SetHoleId(int id)
+    /// <summary>The hole this face belongs to (shared by the faces of one hole).</summary>
+    public new Guid GetMarked() => HoleGroupId;
+
+    public void SetHoleId(Guid id)
     {
         HoleGroupId = id;
     }

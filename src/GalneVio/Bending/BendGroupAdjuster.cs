@@ -73,7 +73,7 @@ namespace Bending
         {
             adjustedFaces.Clear();
             EnsureRadiusPresent();
-            foreach (List<BendableFace> bendGroup in (from f in faceTopology.GetFaceNodes().Values.OfType<BendableFace>()
+            foreach (List<BendableFace> bendGroup in (from f in ((FaceGraph)faceTopology).GetFaceNodes().Values.OfType<BendableFace>()
                                                       where f.GetMarked() != Guid.Empty
                                                       group f by f.GetMarked()).ToDictionary((IGrouping<System.Guid, BendableFace> g) => g.Key, (IGrouping<System.Guid, BendableFace> g) => g.ToList()).Values)
             {
@@ -115,7 +115,7 @@ namespace Bending
 
         private void ApplyUngrouped()
         {
-            var list = (from f in faceTopology.GetFaceNodes().Values.OfType<BendableFace>()
+            var list = (from f in ((FaceGraph)faceTopology).GetFaceNodes().Values.OfType<BendableFace>()
                         where f.GetMarked() == Guid.Empty
                         select f).ToList();
             foreach (BendableFace item in list)
@@ -127,7 +127,7 @@ namespace Bending
 
         private void EnsureRadiusPresent()
         {
-            var list = (from f in faceTopology.GetFaceNodes().Values.OfType<BendableFace>()
+            var list = (from f in ((FaceGraph)faceTopology).GetFaceNodes().Values.OfType<BendableFace>()
                         where f.GetBendRadius() <= 0.0
                         select f).ToList();
             if (list.Any())
@@ -139,7 +139,7 @@ namespace Bending
 
         private void Validate()
         {
-            var list = faceTopology.GetFaceNodes().Values.OfType<BendableFace>().ToList();
+            var list = ((FaceGraph)faceTopology).GetFaceNodes().Values.OfType<BendableFace>().ToList();
             var unassigned = (from f in list
                               where !adjustedFaces.Contains(f.GetIndex())
                               select f).ToList();
@@ -149,7 +149,7 @@ namespace Bending
                 throw new InvalidOperationException(StringTable.GetString902() + message + StringTable.GetCachedString520());
             }
             var invalid = (from f in list
-                           where f.GetLabel() <= 0.0
+                           where f.GetBendRadius() <= 0.0
                            select f).ToList();
             if (!invalid.Any())
             {

@@ -22,7 +22,7 @@ namespace Common
         {
             this.result = result ?? throw new System.ArgumentNullException(App.Resources.StringTable.ae());
             this.flatMap = result.Source ?? throw new System.InvalidOperationException(App.Resources.StringTable.aH());
-            var mappedFaces = new System.Collections.Generic.HashSet<GalneVio.Core.FaceNodes.FaceNode>(this.flatMap.a());
+            var mappedFaces = new System.Collections.Generic.HashSet<GalneVio.Core.FaceNodes.FaceNode>(this.flatMap.Faces);
             this.faces = new System.Collections.Generic.List<FaceEntry>();
             foreach (var entry in result.Faces)
             {
@@ -45,7 +45,7 @@ namespace Common
 
         // Largest distance between a projected point and the face chosen for it, tied to the
         // document tolerance so that it adapts to the part's scale.
-        private static double MaxProjectionDistance => 2.0 * UnitSettings.AbsoluteTolerance;
+        private static double MaxProjectionDistance => 2.0 * UnitSettings.AbsoluteTolerance();
 
         /// <summary>
         /// Map a point located on a source face to its flat unroll.
@@ -55,7 +55,7 @@ namespace Common
         public Rhino.Geometry.Point3d MapPoint(Rhino.Geometry.Point3d sourcePoint)
         {
             FaceEntry entry = this.FindFace(sourcePoint);
-            var flat = this.flatMap.a(entry.Face, sourcePoint);
+            var flat = this.flatMap.UnmapPoint(entry.Face, sourcePoint);
             return FlatPatternBuilder.ProjectToFace(entry.Face, flat);
         }
 
@@ -99,7 +99,7 @@ namespace Common
                 }
             }
 
-            var tolerance = UnitSettings.AbsoluteTolerance;
+            var tolerance = UnitSettings.AbsoluteTolerance();
 
             var originalBrep = this.result.Spec.Brep.DuplicateBrep();
             var originalVolume = FlatPatternBuilder.GetVolume(originalBrep);
@@ -215,7 +215,7 @@ namespace Common
                 var source = curve.PointAt(domain.ParameterAt(fraction));
                 var containing = this.FindFace(source);
                 var outer = new Rhino.Geometry.Point3d(source.X, source.Y, source.Z + this.ClampOffset(containing.Face, source, offset));
-                var flat = this.flatMap.a(containing.Face, outer);
+                var flat = this.flatMap.UnmapPoint(containing.Face, outer);
                 mapped[index] = pullToSurface ? FlatPatternBuilder.ProjectToFace(containing.Face, flat) : flat;
             }
 
@@ -226,7 +226,7 @@ namespace Common
         /// Extra margin added to the sheet thickness for the cutter offset: at least a multiple of
         /// the document tolerance, or a tenth of the thickness when that is larger.
         /// </summary>
-        private static double GetCutterMargin(double thickness) => System.Math.Max(5.0 * UnitSettings.AbsoluteTolerance, 0.1 * thickness);
+        private static double GetCutterMargin(double thickness) => System.Math.Max(5.0 * UnitSettings.AbsoluteTolerance(), 0.1 * thickness);
 
         /// <summary>
         /// Conservative cutter-offset estimate: where the curve crosses a bend, the offset is reduced
@@ -254,16 +254,16 @@ namespace Common
 
         private double ClampOffset(GalneVio.Core.FaceNodes.FaceNode face, Rhino.Geometry.Point3d point, double offset)
         {
-            if (offset != 0.0 && face is GalneVio.Core.FaceNodes.BendableFace bend && !(bend.GetLabel() <= 0.0) && this.TryGetAxisDistance(face, point, 0.0, out var current))
+            if (offset != 0.0 && face is GalneVio.Core.FaceNodes.BendableFace bend && !(bend.GetBendRadius() <= 0.0) && this.TryGetAxisDistance(face, point, 0.0, out var current))
             {
-                var probeOffset = System.Math.Sign(offset) * 0.5 * bend.GetLabel();
+                var probeOffset = System.Math.Sign(offset) * 0.5 * bend.GetBendRadius();
                 if (!this.TryGetAxisDistance(face, point, probeOffset, out var probed))
                 {
                     return offset;
                 }
 
                 var radialRate = (probed - current) / probeOffset;
-                var halfOuterRadius = 0.5 * bend.GetLabel();
+                var halfOuterRadius = 0.5 * bend.GetBendRadius();
                 if (!(current + radialRate * offset > 0.0))
                 {
                     return (halfOuterRadius - current) / radialRate;
@@ -277,17 +277,17 @@ namespace Common
         {
             if (!this.axisCache.TryGetValue(face, out var axis))
             {
-                axis = Nesting.FaceShape.TryFitCylinder(face.GetBrepFace(), UnitSettings.AbsoluteTolerance, out var cylinder) ? new Rhino.Geometry.Line(cylinder.Center, cylinder.Center + cylinder.Axis) : Rhino.Geometry.Line.Unset;
+                axis = Nesting.FaceShape.TryFitCylinder(face.GetBrepFace(), UnitSettings.AbsoluteTolerance(), out var cylinder) ? new Rhino.Geometry.Line(cylinder.Center, cylinder.Center + cylinder.Axis) : Rhino.Geometry.Line.Unset;
                 this.axisCache[face] = axis;
             }
 
-            distance = axis.IsValid ? axis.DistanceTo(this.flatMap.a(face, new Rhino.Geometry.Point3d(point.X, point.Y, point.Z + offset)), limitToFiniteSegment: false) : double.NaN;
+            distance = axis.IsValid ? axis.DistanceTo(this.flatMap.UnmapPoint(face, new Rhino.Geometry.Point3d(point.X, point.Y, point.Z + offset)), limitToFiniteSegment: false) : double.NaN;
             return axis.IsValid;
         }
 
         private static int GetSampleCount(Rhino.Geometry.Curve curve)
         {
-            var tolerance = 5.0 * UnitSettings.AbsoluteTolerance;
+            var tolerance = 5.0 * UnitSettings.AbsoluteTolerance();
             var length = curve.GetLength();
             var sampleCount = (int)System.Math.Ceiling(length / tolerance);
             return System.Math.Max(32, System.Math.Min(256, sampleCount));
@@ -327,7 +327,7 @@ namespace Common
             var flat = new Rhino.Geometry.Point3d(point.X, point.Y, 0.0);
             FaceEntry containing = null;
             var distance = double.PositiveInfinity;
-            var tolerance = UnitSettings.AbsoluteTolerance;
+            var tolerance = UnitSettings.AbsoluteTolerance();
 
             foreach (var candidate in this.faces)
             {
@@ -445,7 +445,7 @@ namespace Common
                 }
             }
 
-            return this.flatMap.A(nearest.Face, point);
+            return this.flatMap.MapPoint(nearest.Face, point);
         }
 
         private static double GetVolume(Rhino.Geometry.Brep brep) => Rhino.Geometry.VolumeMassProperties.Compute(brep)?.Volume ?? 0.0;

@@ -24,7 +24,7 @@ namespace Common
         {
             var builder = new System.Text.StringBuilder();
             builder.AppendLine(App.Resources.StringTable.aM());
-            builder.AppendLine(string.Format(App.Resources.StringTable.am(), UnitSettings.AbsoluteTolerance, UnitSettings.AngleTolerance));
+            builder.AppendLine(string.Format(App.Resources.StringTable.am(), UnitSettings.AbsoluteTolerance(), UnitSettings.AngleTolerance()));
 
             var unrolled = unroller?.GetUnrolledFaces()?.Count ?? 0;
             var issues = errors?.Count ?? 0;

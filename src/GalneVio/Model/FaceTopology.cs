@@ -426,14 +426,14 @@ namespace Model
             int bestSameSplit = -1;
             int bestOppositeSplit = -1;
             double bestDiameterDiff = double.MaxValue;
-            double targetDiameter = Math.Abs(face.GetBrepFace());
+            double targetDiameter = Math.Abs(face.GetBendAngle());
 
             foreach (var score in scores.Values)
             {
                 var candidate = score.face;
                 int sameSplit = score.sameSplit;
                 int oppositeSplit = score.oppositeSplit;
-                double diameterDiff = Math.Abs(targetDiameter - Math.Abs(candidate.GetBrepFace()));
+                double diameterDiff = Math.Abs(targetDiameter - Math.Abs(candidate.GetBendAngle()));
                 if (sameSplit > bestSameSplit ||
                     (sameSplit == bestSameSplit && oppositeSplit > bestOppositeSplit) ||
                     (sameSplit == bestSameSplit && oppositeSplit == bestOppositeSplit && diameterDiff < bestDiameterDiff))

@@ -71,7 +71,7 @@ internal class BrepAssembler
             foreach (var fn in faceGroup)
             {
                 if (fn is BendFace bendFace) faces.AddRange(bendFace.GetIndex());
-                if (fn is HemFace hemFace) faces.AddRange(hemFace.GetMarked());
+                if (fn is HemFace hemFace) faces.Add(hemFace.GetBrepFace().Brep);
                 if (fn is FlangeFace flangeFace) faces.Add(flangeFace.GetBrepFace().Brep);
             }
 

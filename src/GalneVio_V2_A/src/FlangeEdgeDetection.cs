@@ -31,4 +31,14 @@ namespace Flattening
             return new FaceLookupResult(false, index, null, error);
         }
     }
+
+    /// <summary>
+    /// The accessor-method reads of <see cref="FaceLookupResult"/>.
+    /// </summary>
+    internal static class FaceLookupResultReads
+    {
+        public static bool IsFace(this FaceLookupResult result) => result.IsFace;
+        public static int Index(this FaceLookupResult result) => result.Index;
+        public static string Error(this FaceLookupResult result) => result.Error;
+    }
 }

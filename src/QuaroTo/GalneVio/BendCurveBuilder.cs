@@ -218,12 +218,12 @@ namespace Flattening
         private Curve CreateCurve(Plane curvePlane, bool isFlip, EdgeLink edgeNode)
         {
             double num = 0.0;
-            if (bendFaceCollector.TryGetFaceAngle(edgeNode.GetFirstFace().b(), out double result))
+            if (bendFaceCollector.TryGetFaceAngle(edgeNode.GetFirstFace().GetIndex(), out double result))
             {
                 num = result / 2.0;
             }
 
-            if (bendFaceCollector.TryGetFaceAngle(edgeNode.GetSecondFace().b(), out double result2) && result2 / 2.0 > num)
+            if (bendFaceCollector.TryGetFaceAngle(edgeNode.GetSecondFace().GetIndex(), out double result2) && result2 / 2.0 > num)
             {
                 num = result2 / 2.0;
             }

@@ -217,7 +217,7 @@ namespace Nesting
             if (profile == null || !profile.IsClosed)
                 throw new InvalidOperationException(StringTable.ProfileNotClosedMessage());
 
-            Extrusion extrusion = Extrusion.Create(profile, extrusionLength, capped: true);
+            Extrusion extrusion = Extrusion.Create(profile, extrusionLength, true);
             return extrusion.ToBrep() ?? throw new InvalidOperationException(StringTable.ExtrusionToBrepFailedMessage());
         }
 

@@ -52,7 +52,7 @@ namespace Model {
                 }
 
                 flat.Transform(toWorld);
-                bool isCurved = !brepFace.IsPlanar(Common.UnitSettings.AbsoluteTolerance);
+                bool isCurved = !brepFace.IsPlanar(Common.UnitSettings.AbsoluteTolerance());
                 if (isCurved) {
                     flat.Transform(Rhino.Geometry.Transform.PlanarProjection(Rhino.Geometry.Plane.WorldXY));
                 }
@@ -68,7 +68,7 @@ namespace Model {
                         curve.Transform(Rhino.Geometry.Transform.PlanarProjection(Rhino.Geometry.Plane.WorldXY));
                     }
 
-                    if (curve.IsShort(Common.UnitSettings.AbsoluteTolerance)) {
+                    if (curve.IsShort(Common.UnitSettings.AbsoluteTolerance())) {
                         continue;
                     }
 
@@ -149,7 +149,7 @@ namespace Model {
                     FlangeEdges = segments,
                     EdgeIndexMap = indexMap,
                     Thickness = (frame.Radius > 0d && parameters.Angle > 0d)
-                        ? (frame.Radius - bend.GetLabel()) / parameters.Angle
+                        ? (frame.Radius - bend.GetBendRadius()) / parameters.Angle
                         : 0d,
                     Metrics = new Common.BendContext {
                         Frame = frame
@@ -185,7 +185,7 @@ namespace Model {
             }
 
             double radius = ComputeRadius(bend, parameters);
-            double sign = (bend.GetGroupId() == 1 ? -bend.GetBrepFace() : bend.GetBrepFace()) < 0.0 ? -1.0 : 1.0;
+            double sign = (bend.GetGroupId() == 1 ? -bend.GetBendAngle() : bend.GetBendAngle()) < 0.0 ? -1.0 : 1.0;
             frame = new Common.BendFrame {
                 Origin = center,
                 Axis = axis,
@@ -199,16 +199,16 @@ namespace Model {
 
         private static double ComputeRadius(GalneVio.Core.FaceNodes.BendableFace bend, Nesting.BendParameters parameters) {
             if (bend is GalneVio.Core.FaceNodes.HemFace &&
-                GalneVio.Core.Unroller.CompensationStrategies.HemAllowance.IsWithinMaxGap(bend.GetLabel(), parameters.Angle) &&
+                GalneVio.Core.Unroller.CompensationStrategies.HemAllowance.IsWithinMaxGap(bend.GetBendRadius(), parameters.Angle) &&
                 parameters.Compensation is GalneVio.Core.Unroller.CompensationStrategies.HemCorrectionFunctionStrategy correction) {
                 return GalneVio.Core.Unroller.CompensationStrategies.HemAllowance.ToPiFraction(
-                    correction.ComputeCorrectedLength(parameters.Angle, bend.GetLabel()));
+                    correction.ComputeCorrectedLength(parameters.Angle, bend.GetBendRadius()));
             }
 
             if (bend is GalneVio.Core.FaceNodes.HemFace &&
-                GalneVio.Core.Unroller.CompensationStrategies.HemAllowance.IsWithinMaxGap(bend.GetLabel(), parameters.Angle) &&
+                GalneVio.Core.Unroller.CompensationStrategies.HemAllowance.IsWithinMaxGap(bend.GetBendRadius(), parameters.Angle) &&
                 parameters.Compensation is GalneVio.Core.Unroller.CompensationStrategies.IHemAllowanceStrategy hemStrategy) {
-                double? allowance = hemStrategy.A(parameters.Angle, bend.GetIndex());
+                double? allowance = hemStrategy.GetHemCompensation(parameters.Angle, bend.GetBendDirection());
                 if (allowance.HasValue) {
                     return GalneVio.Core.Unroller.CompensationStrategies.HemAllowance.ToPiFraction(allowance.Value);
                 }
@@ -216,11 +216,11 @@ namespace Model {
 
             double factor;
             try {
-                factor = parameters.Compensation?.A(
-                    bend.GetBrepFace(),
+                factor = parameters.Compensation?.GetBendCompensation(
+                    bend.GetBendAngle(),
                     parameters.Angle,
-                    bend.GetLabel(),
-                    bend.GetIndex()) ?? 0.0;
+                    bend.GetBendRadius(),
+                    bend.GetBendDirection()) ?? 0.0;
             } catch (System.ArgumentException ex) {
                 string prefix = (bend is GalneVio.Core.FaceNodes.HemFace)
                     ? App.Resources.StringTable.GetString747()
@@ -231,7 +231,7 @@ namespace Model {
                     ex);
             }
 
-            return bend.GetLabel() + factor * parameters.Angle;
+            return bend.GetBendRadius() + factor * parameters.Angle;
         }
 
         private static bool TryFindReferenceDirection(
@@ -247,7 +247,7 @@ namespace Model {
                 GalneVio.Core.FaceNodes.FlangeFace,
                 System.Collections.Generic.List<Nesting.EdgeLink>>();
 
-            double angleStep = Common.UnitSettings.AngleStep;
+            double angleStep = Common.UnitSettings.AngleStep();
             foreach (Nesting.EdgeLink edge in ((GalneVio.Core.FaceNodes.FaceNode)bend).GetEdges()) {
                 if (edge?.GetCurve() == null) {
                     continue;

@@ -20,6 +20,9 @@ namespace Rhino.Geometry
         /// <summary>Tolerance of the stand-in's own constructions (vertex merging, recognising planes and cylinders).</summary>
         internal const double Tol = 1e-6;
 
+        /// <summary>The tolerance this Brep was built (joined) with; copies keep it for merging vertices.</summary>
+        internal double BuildTol = Tol;
+
         public Brep() { }
 
         public BrepFaceList Faces => new BrepFaceList(this);
@@ -70,7 +73,7 @@ namespace Rhino.Geometry
         public void Flip()
         {
             foreach (var f in F) f.S = f.S.ReversedForBrep();
-            Finish(Tol);
+            Finish(BuildTol);
         }
 
         public void Append(Brep other)
@@ -93,7 +96,7 @@ namespace Rhino.Geometry
             foreach (var f in F) f.S.Transform(xform);
             foreach (var e in E) e.C.Transform(xform);
             foreach (var v in V) v.Location = xform * v.Location;
-            Finish(Tol);
+            Finish(BuildTol);
             return true;
         }
 
@@ -175,6 +178,7 @@ namespace Rhino.Geometry
             internal Surface S;
             internal bool Rev;
             internal List<List<TrimDef>> Loops = new List<List<TrimDef>>();
+            internal double Tol = Brep.Tol;
         }
 
         /// <summary>A trim's 3D curve (in loop direction) and the key of its edge: trims with the same key share one edge.</summary>
@@ -191,6 +195,7 @@ namespace Rhino.Geometry
             {
                 S = f.S,
                 Rev = f.Rev,
+                Tol = BuildTol,
                 Loops = f.Li.Select(li => L[li].Ti.Select(ti => new TrimDef(T[ti].Curve3d(), E[T[ti].Ei])).ToList()).ToList()
             }).ToList();
 
@@ -198,6 +203,15 @@ namespace Rhino.Geometry
         {
             var b = new Brep();
             var byKey = new Dictionary<object, BrepEdge>();
+            defs = defs.ToList();
+            tol = defs.Select(d => d.Tol).Concat(new[] { tol }).Max();
+            b.BuildTol = tol;
+            // edges of a source Brep keep their order (copies number them as the original does)
+            var sources = new List<Brep>();
+            foreach (var g in defs.SelectMany(d => d.Loops.SelectMany(l => l)).Where(td => td.Key is BrepEdge).GroupBy(td => td.Key)
+                         .OrderBy(g => { var s = ((BrepEdge)g.Key).B; if (!sources.Contains(s)) sources.Add(s); return sources.IndexOf(s); })
+                         .ThenBy(g => ((BrepEdge)g.Key).Index))
+                byKey[g.Key] = new BrepEdge(b, g.First().C.DuplicateCurve()) { Tolerance = ((BrepEdge)g.Key).Tolerance };
             foreach (var d in defs)
             {
                 var f = new BrepFace(b, d.Rev ? d.S.ReversedForBrep() : Dup(d.S), false);
@@ -213,7 +227,13 @@ namespace Rhino.Geometry
                             e = new BrepEdge(b, td.C.DuplicateCurve());
                             if (td.Key != null) byKey[td.Key] = e;
                         }
-                        else rev = Opposite(td.C, e.C);
+                        else
+                        {
+                            rev = Opposite(td.C, e.C);
+                            Point3d s0 = rev ? e.C.PointAtEnd : e.C.PointAtStart, s1 = rev ? e.C.PointAtStart : e.C.PointAtEnd;
+                            e.C.ClosestPoint(td.C.PointAt(td.C.Domain.Mid), out double tm);
+                            e.Tolerance = Math.Max(e.Tolerance, Math.Max(Math.Max(td.C.PointAtStart.DistanceTo(s0), td.C.PointAtEnd.DistanceTo(s1)), td.C.PointAt(td.C.Domain.Mid).DistanceTo(e.C.PointAt(tm))));
+                        }
                         new BrepTrim(loop, e, rev);
                     }
                 }

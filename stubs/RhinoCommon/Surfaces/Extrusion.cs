@@ -86,7 +86,7 @@ namespace Rhino.Geometry
             foreach (var x in Profile.P)
             {
                 Curve piece = x.G is LineSeg ? new LineCurve(new[] { new Piece(x.G, x.T0, x.T1, false) }) : (Curve)new NurbsCurve(new[] { new Piece(x.G, x.T0, x.T1, false) });
-                parts.Add(CreateExtrusion(piece, Height * Direction).ToBrep());
+                parts.Add(Brep.CreateFromSurface(CreateExtrusion(piece, Height * Direction)));
             }
             if (Capped)
             {

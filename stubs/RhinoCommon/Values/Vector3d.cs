@@ -36,6 +36,7 @@ namespace Rhino.Geometry
         public bool Reverse() { X = -X; Y = -Y; Z = -Z; return true; }
 
         public static double Multiply(Vector3d vector1, Vector3d vector2) => vector1 * vector2;
+        public static Vector3d Multiply(Vector3d vector, double t) => vector * t;
 
         public static Vector3d CrossProduct(Vector3d a, Vector3d b) =>
             new Vector3d(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X);

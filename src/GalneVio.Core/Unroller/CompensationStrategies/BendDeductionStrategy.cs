@@ -75,11 +75,11 @@ namespace GalneVio.Core.Unroller.CompensationStrategies
             double kFactor = ((2 * (radius + thickness) * Math.Tan(absAngle / 2)) - bendDeduction) / (absAngle * thickness) - radius / thickness;
             if (kFactor < 0)
             {
-                throw new ArgumentOutOfRangeException(null, string.Format(LocalizationHelper.Instance.bendDeductionComputedKFactorIsNegative, bendDeduction, absAngle * UnitSettings.DegreesPerRadian) + string.Format(LocalizationHelper.Instance.bendDeductionCalculatedKFactor, kFactor));
+                throw new ArgumentOutOfRangeException(null, string.Format(LocalizationHelper.Instance.bendDeductionComputedKFactorIsNegative, bendDeduction, absAngle * UnitSettings.DegreesPerRadian()) + string.Format(LocalizationHelper.Instance.bendDeductionCalculatedKFactor, kFactor));
             }
             if (kFactor > 1)
             {
-                throw new ArgumentOutOfRangeException(null, string.Format(LocalizationHelper.Instance.bendDeductionCalculatedKFactorExceedsLimit, bendDeduction, absAngle * UnitSettings.DegreesPerRadian) +
+                throw new ArgumentOutOfRangeException(null, string.Format(LocalizationHelper.Instance.bendDeductionCalculatedKFactorExceedsLimit, bendDeduction, absAngle * UnitSettings.DegreesPerRadian()) +
                                                             string.Format(LocalizationHelper.Instance.bendDeductionInvalidKFactor, kFactor) +
                                                             LocalizationHelper.Instance.bendDeductionCheckThicknessBendRadiusMaterialProperties);
             }
@@ -104,7 +104,7 @@ namespace GalneVio.Core.Unroller.CompensationStrategies
             }
 
             // Convert angle from radians to degrees for lookup in empirical table
-            double angleDegrees = absoluteAngle * UnitSettings.DegreesPerRadian;
+            double angleDegrees = absoluteAngle * UnitSettings.DegreesPerRadian();
 
             // First, check for exact match in the lookup table
             if (_bendDeductionTable.TryGetValue(angleDegrees, out double bendDeductionValue))
@@ -116,7 +116,7 @@ namespace GalneVio.Core.Unroller.CompensationStrategies
                 // If angle is outside table range, throw ArgumentOutOfRangeException
                 if (_interpolator != null)
                 {
-                    if (!_interpolator.IsWithinTolerance(angleDegrees, UnitSettings.AngleToleranceDegrees))
+                    if (!_interpolator.IsWithinTolerance(angleDegrees, UnitSettings.AngleToleranceDegrees()))
                     {
                         throw new ArgumentOutOfRangeException(null, string.Format(LocalizationHelper.Instance.bendDeductionAngleOutsideTableRange, angleDegrees) +
                                                                     string.Format(LocalizationHelper.Instance.bendDeductionAvailableRange, _interpolator.DomainStart, _interpolator.DomainEnd));

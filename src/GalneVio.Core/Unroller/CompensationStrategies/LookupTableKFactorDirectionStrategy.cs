@@ -84,11 +84,11 @@ internal class LookupTableKFactorDirectionStrategy : IBendCompensationStrategy
                 throw new ArgumentOutOfRangeException(LocalizationHelper.Instance.radius, LocalizationHelper.Instance.radiusMustBeGeaterOrEqual0);
 
             // Convert angle from radians to degrees for lookup in empirical table
-            double angleDegrees = absoluteAngle * UnitSettings.DegreesPerRadian;
+            double angleDegrees = absoluteAngle * UnitSettings.DegreesPerRadian();
             string dirString = direction == BendDirection.Up ? GalneVio.Contracts.Constants.BendDirections.Up : GalneVio.Contracts.Constants.BendDirections.Down;
 
             // Direct tuple lookup with tolerance
-            double angleTolerance = UnitSettings.AngleTolerance * UnitSettings.DegreesPerRadian; // Convert tolerance to degrees
+            double angleTolerance = UnitSettings.AngleTolerance() * UnitSettings.DegreesPerRadian(); // Convert tolerance to degrees
             
             foreach (var kvp in _kFactorTable)
             {

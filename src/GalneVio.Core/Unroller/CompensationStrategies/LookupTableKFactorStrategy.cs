@@ -115,7 +115,7 @@ namespace GalneVio.Core.Unroller.CompensationStrategies
         public double GetBendCompensation(double angleInRadians, double thickness, double radius, BendDirection bendDirection)
         {
             double absoluteAngle = Math.Abs(angleInRadians);
-            if (absoluteAngle > UnitSettings.FullAngle)
+            if (absoluteAngle > UnitSettings.FullAngle())
             {
                 throw new ArgumentOutOfRangeException(LocalizationHelper.Instance.angleInRadians, LocalizationHelper.Instance.angleMustBeBetweenZeroAndTwoPi);
             }
@@ -129,10 +129,10 @@ namespace GalneVio.Core.Unroller.CompensationStrategies
             }
 
             // Convert angle from radians to degrees for lookup in empirical table
-            double angleDegrees = absoluteAngle * UnitSettings.DegreesPerRadian;
+            double angleDegrees = absoluteAngle * UnitSettings.DegreesPerRadian();
 
             // Find exact match
-            double angleTolerance = UnitSettings.AngleTolerance * UnitSettings.DegreesPerRadian; // Convert tolerance to degrees
+            double angleTolerance = UnitSettings.AngleTolerance() * UnitSettings.DegreesPerRadian(); // Convert tolerance to degrees
             foreach (KeyValuePair<double, double> kvp in _kFactorTable)
             {
                 if (Math.Abs(kvp.Key - angleDegrees) < angleTolerance)

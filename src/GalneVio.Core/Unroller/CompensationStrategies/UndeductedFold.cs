@@ -19,10 +19,10 @@ namespace GalneVio.Core.Unroller.CompensationStrategies
         /// <returns>The K factor to divide bend allowance by.</returns>
         public static double ComputeFoldDeduction(double unfoldedAngle, double thickness, double radius, string constantMessage)
         {
-            if (unfoldedAngle > UnitSettings.MaximumAngle)
+            if (unfoldedAngle > UnitSettings.MaximumAngle())
             {
                 throw new ArgumentOutOfRangeException(null, 
-                    string.Format(LocalizationHelper.Instance.kFactorAngleExceedsMaxLimit, unfoldedAngle * UnitSettings.DegreesPerRadian, thickness) + 
+                    string.Format(LocalizationHelper.Instance.kFactorAngleExceedsMaxLimit, unfoldedAngle * UnitSettings.DegreesPerRadian(), thickness) + 
                     string.Format(LocalizationHelper.Instance.kFactorMayPointBeyondMaximumEffectiveValue, radius, constantMessage) +
                     LocalizationHelper.Instance.kFactorCheckTableValuesOrConsiderDifferentSetup);
             }

@@ -8,14 +8,14 @@ namespace Nesting
     internal class SheetParameters
     {
         /// <summary>
-        /// Sheet thickness, defaults to <see cref="UnitSettings.AngleTolerance"/>.
+        /// Sheet thickness, defaults to <see cref="UnitSettings.AngleTolerance()"/>.
         /// </summary>
-        public double Thickness { get; set; } = UnitSettings.AngleTolerance;
+        public double Thickness { get; set; } = UnitSettings.AngleTolerance();
 
         /// <summary>
-        /// Bend radius, defaults to <see cref="UnitSettings.AbsoluteTolerance"/>.
+        /// Bend radius, defaults to <see cref="UnitSettings.AbsoluteTolerance()"/>.
         /// </summary>
-        public double BendRadius { get; set; } = UnitSettings.AbsoluteTolerance;
+        public double BendRadius { get; set; } = UnitSettings.AbsoluteTolerance();
 
     }
 }

@@ -118,7 +118,7 @@ namespace GalneVio.Core.Unroller.Mapping
                 return mapped;
             }
             throw new InvalidOperationException(
-                $"Reference plane origin lies on a non-planar face (face {face.FaceIndex}, " +
+                $"Reference plane origin lies on a non-planar face (face {face.GetIndex()}, " +
                 $"{face.GetType().Name}). MapPlane only supports flange origins because bend " +
                 "faces have no single rigid frame. Move the reference plane's origin a few mm " +
                 "into an adjacent flange.");
@@ -139,7 +139,7 @@ namespace GalneVio.Core.Unroller.Mapping
         {
             if (face is null) throw new ArgumentNullException(nameof(face));
             if (!_faceMaps.TryGetValue(face, out var map))
-                throw new FaceNotMappedException(face.FaceIndex);
+                throw new FaceNotMappedException(face.GetIndex());
             return map;
         }
 
@@ -151,8 +151,8 @@ namespace GalneVio.Core.Unroller.Mapping
             double tieEps = Tolerances.AbsoluteTolerance;
             foreach (var c in candidates)
             {
-                if (c?.Face3D == null) continue;
-                var cp = c.Face3D.Brep.ClosestPoint(point);
+                if (c?.GetBrepFace() == null) continue;
+                var cp = c.GetBrepFace().Brep.ClosestPoint(point);
                 double d = cp.DistanceTo(point);
                 if (d + tieEps < bestDist)
                 {
@@ -307,8 +307,8 @@ namespace GalneVio.Core.Unroller.Mapping
             double tieEps = Tolerances.AbsoluteTolerance;
             foreach (var c in candidates)
             {
-                if (c?.Face3D == null) continue;
-                var cp = c.Face3D.Brep.ClosestPoint(point);
+                if (c?.GetBrepFace() == null) continue;
+                var cp = c.GetBrepFace().Brep.ClosestPoint(point);
                 double d = cp.DistanceTo(point);
                 if (d + tieEps < bestDist)
                 {

@@ -6,7 +6,6 @@ using Common;
 using Rhino.Geometry;
 using Rhino.Geometry.Intersect;
 using GalneVio.Contracts.Domain;
-using GalneVio.Contracts.Units;
 using GalneVio.Core.FaceNodes;
 
 namespace Nesting

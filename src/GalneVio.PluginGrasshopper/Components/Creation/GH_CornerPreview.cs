@@ -123,10 +123,10 @@ namespace GalneVio.PluginGrasshopper.Components.Analysis
 			var reliefPath = DA.ParameterTargetPath(3);
 			for (var i = 0; i < plans.Count; i++)
 			{
-				reliefTree.AddRange(plans[i].Curves(), reliefPath.AppendElement(i));
+				reliefTree.AddRange(plans[i].Curves, reliefPath.AppendElement(i));
 			}
 
-			var rows = plans.Select(c => c.Context()).ToList();
+			var rows = plans.Select(c => c.Context).ToList();
 			DA.SetDataList(0, rows.Select(c => c.Point()));
 			DA.SetDataList(1, rows.Select(c => c.Class().ToString()));
 			//Empty unless the corner cannot be cut, so the error is readable in place.

@@ -88,7 +88,7 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
                 return;
             }
 
-            FlatMap mapper = result.Source();
+            FlatMap mapper = result.Source;
             if (mapper == null)
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "This Unroller Result has no flat mapper. Wire from the Unroller component's UR output.");
@@ -98,7 +98,7 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
             var faceIndices = new List<int>();
             var transforms = new List<Transform>();
             var sourcePlanes = new List<Plane>();
-            foreach (var kvp in mapper.FaceTransforms())
+            foreach (var kvp in mapper.FaceTransforms)
             {
                 FaceNode face = kvp.Key;
                 faceIndices.Add(face.GetIndex());
@@ -110,7 +110,7 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
                 sourcePlanes.Add(pl);
             }
 
-            if (result.IsMirrored())
+            if (result.IsMirrored)
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "These transforms come from a back-side unroll — geometry is mirrored.");
 
             DA.SetDataList(0, faceIndices);

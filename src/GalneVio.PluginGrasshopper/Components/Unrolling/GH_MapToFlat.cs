@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
-using Common;
+using global::Common;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Types;
 using Rhino.Geometry;
@@ -110,7 +110,7 @@ public class GH_MapToFlat : GH_Component
             return;
         }
 
-        FlatMap? map = unrolled.Source();
+        FlatMap? map = unrolled.Source;
         if (map is null)
         {
             AddRuntimeMessage(
@@ -137,8 +137,8 @@ public class GH_MapToFlat : GH_Component
             {
                 AddRuntimeMessage(
                     GH_RuntimeMessageLevel.Error,
-                    $"A point is not on the sheet: it is {notOnSheet.Distance():F4} away, "
-                        + $"and at most {notOnSheet.Tolerance():F4} is allowed. Use points that lie on "
+                    $"A point is not on the sheet: it is {notOnSheet.Distance:F4} away, "
+                        + $"and at most {notOnSheet.Tolerance:F4} is allowed. Use points that lie on "
                         + "the side of the sheet that was unrolled."
                 );
                 return;
@@ -147,7 +147,7 @@ public class GH_MapToFlat : GH_Component
             {
                 AddRuntimeMessage(
                     GH_RuntimeMessageLevel.Error,
-                    $"A point lies on face {unmapped.FaceId()}, which is not part of "
+                    $"A point lies on face {unmapped.FaceId}, which is not part of "
                         + "the flat pattern."
                 );
                 return;
@@ -168,8 +168,8 @@ public class GH_MapToFlat : GH_Component
                 AddRuntimeMessage(
                     GH_RuntimeMessageLevel.Error,
                     $"A curve is not on the sheet: its farthest point is "
-                        + $"{notOnSheet.Distance():F4} away, and at most "
-                        + $"{notOnSheet.Tolerance():F4} is allowed. Use curves that lie on the "
+                        + $"{notOnSheet.Distance:F4} away, and at most "
+                        + $"{notOnSheet.Tolerance:F4} is allowed. Use curves that lie on the "
                         + "side of the sheet that was unrolled."
                 );
                 return;
@@ -178,7 +178,7 @@ public class GH_MapToFlat : GH_Component
             {
                 AddRuntimeMessage(
                     GH_RuntimeMessageLevel.Error,
-                    $"A curve crosses face {unmapped.FaceId()}, which is not part of "
+                    $"A curve crosses face {unmapped.FaceId}, which is not part of "
                         + "the flat pattern."
                 );
                 return;
@@ -187,17 +187,17 @@ public class GH_MapToFlat : GH_Component
 
         // Curve pieces that had to be snapped together at face boundaries are
         // reported as a remark when the largest gap exceeds the absolute tolerance.
-        double worstGap = map.SplitStatistics().MaxBoundaryGap();
+        double worstGap = map.Segments.MaxDistance;
         if (worstGap > UnitSettings.AbsoluteTolerance())
         {
             AddRuntimeMessage(
                 GH_RuntimeMessageLevel.Remark,
                 "Some mapped curve pieces did not meet exactly at face boundaries and were "
-                    + $"snapped together. Largest gap: {worstGap:F4} ({map.SplitStatistics().BoundaryGaps().Count} places)."
+                    + $"snapped together. Largest gap: {worstGap:F4} ({map.Segments.Runs.Count} places)."
             );
         }
 
-        if (unrolled.IsMirrored())
+        if (unrolled.IsMirrored)
         {
             AddRuntimeMessage(
                 GH_RuntimeMessageLevel.Remark,
@@ -208,7 +208,7 @@ public class GH_MapToFlat : GH_Component
         List<int> faceIndices = [];
         List<Transform> flangeTransforms = [];
         List<Plane> sourcePlanes = [];
-        foreach (var flange in map.FlangeTransforms())
+        foreach (var flange in map.FaceTransforms)
         {
             FaceNode face = flange.Key;
             faceIndices.Add(face.GetIndex());

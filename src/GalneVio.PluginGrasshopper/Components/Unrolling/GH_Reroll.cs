@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
-using Common;
+using global::Common;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Types;
 using Rhino.Geometry;
@@ -208,7 +208,7 @@ public class GH_Reroll : GH_Component
         {
             try
             {
-                resultSolids.AddRange(mapper.Flatten(closedCut).Solids());
+                resultSolids.AddRange(mapper.Flatten(closedCut).Valid);
             }
             catch (Exception ex)
                 when (ex is ArgumentException
@@ -223,7 +223,7 @@ public class GH_Reroll : GH_Component
         }
         else
         {
-            resultSolids.Add(unrolled.Spec().Brep);
+            resultSolids.Add(unrolled.Spec.Brep);
         }
 
         if (openCutCurves > 0)
@@ -235,7 +235,7 @@ public class GH_Reroll : GH_Component
             );
         }
 
-        if (unrolled.IsMirrored())
+        if (unrolled.IsMirrored)
         {
             AddRuntimeMessage(
                 GH_RuntimeMessageLevel.Remark,

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
-using Common;
+using global::Common;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Types;
 using Rhino.Geometry;
@@ -117,21 +117,21 @@ public class GH_UnrolledBendInfo : GH_Component
         List<string> allowanceList = [];
         List<string> radiusList = [];
         List<UnrolledFace> bends = unrolled
-            .Faces()
+            .Faces
             .Values.Select(x => x)
             .ToList()
-            .Where(x => x.Face() is BendableFace && x.EdgeLine().IsValid)
+            .Where(x => x.Face is BendableFace && x.EdgeLine.IsValid)
             .ToList();
         var sheetThickness = unrolled.SheetThickness();
         for (int i = 0; i < bends.Count; i++)
         {
             var bend = bends[i];
-            if (bend.Face() is BendableFace bendableFace)
+            if (bend.Face is BendableFace bendableFace)
             {
-                var angle = bendableFace.GetBrepFace();
-                var direction = bendableFace.GetIndex();
-                var thickness = bend.Thickness();
-                var bendAllowance = angle * (thickness * sheetThickness + bendableFace.GetLabel());
+                var angle = bendableFace.GetBendAngle();
+                var direction = bendableFace.GetBendDirection();
+                var thickness = bend.Thickness;
+                var bendAllowance = angle * (thickness * sheetThickness + bendableFace.GetBendRadius());
 
                 // Label prefix: "B-" plus the bend name for bends, "HB-" plus the
                 // bend name for hems.
@@ -146,7 +146,7 @@ public class GH_UnrolledBendInfo : GH_Component
 
                 string angleValue = $"{bendName}: {Math.Round(angle * 180 / Math.PI, 3)}";
                 string bendAllowanceValue = $"{bendName}: {Math.Round(bendAllowance, 3)}";
-                string bendRadiusValue = $"{bendName}: {Math.Round(bendableFace.GetLabel(), 3)}";
+                string bendRadiusValue = $"{bendName}: {Math.Round(bendableFace.GetBendRadius(), 3)}";
 
                 angleList.Add(angleValue);
                 allowanceList.Add(bendAllowanceValue);
@@ -154,8 +154,8 @@ public class GH_UnrolledBendInfo : GH_Component
                 directionList.Add($"{bendName}: {direction}");
 
                 Point3d flatMidpoint;
-                var curveLine = bend.EdgeLine();
-                flatMidpoint = curveLine.PointAtLength(bend.EdgeLine().Length / 2);
+                var curveLine = bend.EdgeLine;
+                flatMidpoint = curveLine.PointAtLength(bend.EdgeLine.Length / 2);
                 flatMidpointList.Add(flatMidpoint);
                 labels.Add(bendName);
             }

@@ -38,8 +38,8 @@ public class OBSOLETE_GhUnroller_UntilV0_7 : GH_TaskCapableComponent<OBSOLETE_Gh
 
     protected override void SolveInstance(IGH_DataAccess DA)
     {
-        Nesting.Sheet? sheet;
-        Common.UnrollSettings settings;
+        global::Nesting.Sheet? sheet;
+        global::Common.UnrollSettings settings;
         bool thicken;
 
         if (this.InPreSolve)
@@ -65,8 +65,8 @@ public class OBSOLETE_GhUnroller_UntilV0_7 : GH_TaskCapableComponent<OBSOLETE_Gh
                 return;
             }
 
-            sheet = sheetGoo?.ScriptVariable() as Nesting.Sheet;
-            settings = new Common.UnrollSettings();
+            sheet = sheetGoo?.ScriptVariable() as global::Nesting.Sheet;
+            settings = new global::Common.UnrollSettings();
             ConfigureKFactor(kFactorWrapper.ScriptVariable(), settings);
 
             // Berechnung in einen Hintergrund-Thread verschieben
@@ -87,8 +87,8 @@ public class OBSOLETE_GhUnroller_UntilV0_7 : GH_TaskCapableComponent<OBSOLETE_Gh
                 if (!DA.GetData(1, ref kFactorWrapper)) return;
                 if (!DA.GetData(2, ref thickenTmp)) return;
 
-                var s = sheetGoo?.ScriptVariable() as Nesting.Sheet;
-                var cfg = new Common.UnrollSettings();
+                var s = sheetGoo?.ScriptVariable() as global::Nesting.Sheet;
+                var cfg = new global::Common.UnrollSettings();
                 ConfigureKFactor(kFactorWrapper.ScriptVariable(), cfg);
 
                 result = Compute(s!, cfg, thickenTmp);
@@ -121,19 +121,19 @@ public class OBSOLETE_GhUnroller_UntilV0_7 : GH_TaskCapableComponent<OBSOLETE_Gh
 
         try
         {
-            var unroller = new Common.FlatteningService(sheet, settings, false);
+            var unroller = new global::Common.FlatteningService(sheet, settings, false);
             var unrollResult = unroller.Unroll();
 
             var output = unrollResult.GetOffsetOutcome(thicken);
 
-            if(output.HasPoints())
+            if(output.HasPoints)
             {
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "Unrolled geometry is self-intersecting. Please check the sheet model.");
             }
 
-            results.UnrolledBrep = output.Brep();
-            results.BendAxes = unrollResult.EdgeLineCurves().Lines().ToList();
-            results.BendRegions = unrollResult.OutlineCurves().Regions().ToList();
+            results.UnrolledBrep = output.Brep;
+            results.BendAxes = unrollResult.EdgeLineCurves().Curves.ToList();
+            results.BendRegions = unrollResult.OutlineCurves().Curves.ToList();
             results.UnrollResult = unrollResult;
         }
         catch (Exception ex)
@@ -149,13 +149,13 @@ public class OBSOLETE_GhUnroller_UntilV0_7 : GH_TaskCapableComponent<OBSOLETE_Gh
         var strategy = kFactorObject as Core.Unroller.CompensationStrategies.IBendCompensationStrategy;
         if (strategy != null)
         {
-            settings.BendCompensation(strategy);
+            settings.BendCompensation = strategy;
             return;
         }
 
         if (kFactorObject is Grasshopper.Kernel.Types.GH_Number ghNum)
         {
-            settings.BendCompensation(new Core.Unroller.CompensationStrategies.ConstantKFactorStrategy(ghNum.Value));
+            settings.BendCompensation = new Core.Unroller.CompensationStrategies.ConstantKFactorStrategy(ghNum.Value);
             return;
         }
         else if (kFactorObject is Grasshopper.Kernel.Types.GH_String ghStr)
@@ -163,7 +163,7 @@ public class OBSOLETE_GhUnroller_UntilV0_7 : GH_TaskCapableComponent<OBSOLETE_Gh
             double kf;
             if (double.TryParse(ghStr.Value, out kf) && kf is >= 0 and <= 1)
             {
-                settings.BendCompensation(new Core.Unroller.CompensationStrategies.ConstantKFactorStrategy(kf));
+                settings.BendCompensation = new Core.Unroller.CompensationStrategies.ConstantKFactorStrategy(kf);
             }
             else
             {

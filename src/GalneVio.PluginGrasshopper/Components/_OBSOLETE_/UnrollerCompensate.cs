@@ -63,8 +63,8 @@ public class OBSOLETE_GhUnroller_UntilAnalytic : GH_TaskCapableComponent<OBSOLET
 
     protected override void SolveInstance(IGH_DataAccess DA)
     {
-        Nesting.Sheet? sheet;
-        Common.UnrollSettings settings;
+        global::Nesting.Sheet? sheet;
+        global::Common.UnrollSettings settings;
         bool thicken, useBackSide;
 
         if (this.InPreSolve)
@@ -80,8 +80,8 @@ public class OBSOLETE_GhUnroller_UntilAnalytic : GH_TaskCapableComponent<OBSOLET
             DA.GetData(2, ref useBackSide);
             DA.GetData(3, ref thicken);
 
-            sheet = sheetGoo?.ScriptVariable() as Nesting.Sheet;
-            settings = new Common.UnrollSettings();
+            sheet = sheetGoo?.ScriptVariable() as global::Nesting.Sheet;
+            settings = new global::Common.UnrollSettings();
             var kFactorObj = kFactorWrapper?.ScriptVariable();
             if (kFactorObj != null)
             {
@@ -108,8 +108,8 @@ public class OBSOLETE_GhUnroller_UntilAnalytic : GH_TaskCapableComponent<OBSOLET
                 DA.GetData(2, ref useBackSideTmp);
                 DA.GetData(3, ref thickenTmp);
 
-                var s = sheetGoo?.ScriptVariable() as Nesting.Sheet;
-                var cfg = new Common.UnrollSettings();
+                var s = sheetGoo?.ScriptVariable() as global::Nesting.Sheet;
+                var cfg = new global::Common.UnrollSettings();
                 var kFactorObj = kFactorWrapper?.ScriptVariable();
                 if (kFactorObj != null)
                 {
@@ -144,15 +144,15 @@ public class OBSOLETE_GhUnroller_UntilAnalytic : GH_TaskCapableComponent<OBSOLET
 
         try
         {
-            var unroller = new Common.FlatteningService(sheet, settings, useBackSide);
+            var unroller = new global::Common.FlatteningService(sheet, settings, useBackSide);
             var unrollResult = unroller.Unroll();
 
             var output = unrollResult.GetOffsetOutcome(thicken);
 
-            results.IsSelfIntersecting = output.HasPoints();
-            results.UnrolledBrep = output.Brep();
-            results.BendAxes = unrollResult.EdgeLineCurves().Lines().ToList();
-            results.BendRegions = unrollResult.OutlineCurves().Regions().ToList();
+            results.IsSelfIntersecting = output.HasPoints;
+            results.UnrolledBrep = output.Brep;
+            results.BendAxes = unrollResult.EdgeLineCurves().Curves.ToList();
+            results.BendRegions = unrollResult.OutlineCurves().Curves.ToList();
             results.UnrollResult = unrollResult;
         }
         catch (Exception ex)
@@ -167,13 +167,13 @@ public class OBSOLETE_GhUnroller_UntilAnalytic : GH_TaskCapableComponent<OBSOLET
     {
         if (kFactorObject is IBendCompensationStrategy strategy)
         {
-            settings.BendCompensation(strategy);
+            settings.BendCompensation = strategy;
             return;
         }
 
         if (kFactorObject is Grasshopper.Kernel.Types.GH_Number ghNum)
         {
-            settings.BendCompensation(new ConstantKFactorStrategy(ghNum.Value));
+            settings.BendCompensation = new ConstantKFactorStrategy(ghNum.Value);
             return;
         }
         else if (kFactorObject is Grasshopper.Kernel.Types.GH_String ghStr)
@@ -181,7 +181,7 @@ public class OBSOLETE_GhUnroller_UntilAnalytic : GH_TaskCapableComponent<OBSOLET
             double kf;
             if (double.TryParse(ghStr.Value, out kf) && kf >= 0 && kf <= 1)
             {
-                settings.BendCompensation(new ConstantKFactorStrategy(kf));
+                settings.BendCompensation = new ConstantKFactorStrategy(kf);
             }
             else
             {

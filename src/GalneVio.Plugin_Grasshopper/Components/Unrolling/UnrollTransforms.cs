@@ -58,12 +58,12 @@ namespace GalneVio.Plugin_Grasshopper.Components.Unrolling
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Invalid Unroll Result");
                 return;
             }
-            List<Core.Unroller.UnrollFaceResult> faceResults = unrollData.FaceResults.Values.Select(f => f).ToList();
+            List<global::Common.UnrolledFace> faceResults = unrollData.Faces.Values.Select(f => f).ToList();
             List<Rhino.Geometry.Transform> transforms = faceResults.Select(f =>
             {
-                return f.PlacementTransform;
+                return f.Transform;
             }).ToList();
-            List<Rhino.Geometry.Brep> unrolledSurfaces = faceResults.Select(f => f.UnrolledFace).ToList();
+            List<Rhino.Geometry.Brep> unrolledSurfaces = faceResults.Select(f => f.Brep).ToList();
             DA.SetDataList(0, unrolledSurfaces);
             DA.SetDataList(1, transforms);
         }

@@ -43,7 +43,7 @@ namespace Nesting
             // Collect all edge curves from all loops at once
             var loopEdges = new List<List<(Curve crv, Point3d[] pts, bool rev)>>();
             List<EdgeLink> edgeLinks = face.GetEdges();
-            double matchTolerance = UnitSettings.AbsoluteTolerance * 100.0;
+            double matchTolerance = UnitSettings.AbsoluteTolerance() * 100.0;
             var loopStopwatch = Stopwatch.StartNew();
             foreach (BrepLoop loop in rf.Loops) {
                 if (loop.LoopType != BrepLoopType.Outer && loop.LoopType != BrepLoopType.Inner) continue;
@@ -111,7 +111,7 @@ namespace Nesting
             var unrolledLoops = new List<List<Curve>>(loopEdges.Count);
             var edges = new Dictionary<EdgeLink, Curve>();
             var seenEdges = new HashSet<EdgeLink>();
-            double weldEpsilon = UnitSettings.AbsoluteTolerance;
+            double weldEpsilon = UnitSettings.AbsoluteTolerance();
 
             foreach (var loopTrimList in loopEdges) {
                 var curves = new List<Curve>(loopTrimList.Count);
@@ -162,7 +162,7 @@ namespace Nesting
             if (trimmedBrep is null) {
                 // Fallback: try with the base tolerance, then with ten times that
                 UnrollTimings.CountPlanarFallbacks();
-                double coarseTol = UnitSettings.AbsoluteTolerance;
+                double coarseTol = UnitSettings.AbsoluteTolerance();
                 Brep[] planarBreps = Brep.CreatePlanarBreps(allLoopCurves, coarseTol)
                                   ?? Brep.CreatePlanarBreps(allLoopCurves, coarseTol * 10.0);
 

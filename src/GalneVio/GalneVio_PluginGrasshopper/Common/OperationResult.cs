@@ -39,12 +39,12 @@ public class OperationResult<T>
     /// <summary>
     /// Gets the error code from SheetMetalException or returns null.
     /// </summary>
-    public string ErrorCode => (Exception as SheetMetalException)?.Code;
+    public string ErrorCode => (Exception as SheetMetalException)?.Phase;
 
     /// <summary>
     /// Gets the error category from SheetMetalException or returns "Unknown".
     /// </summary>
-    public string ErrorCategory => (Exception as SheetMetalException)?.Category ?? "Unknown";
+    public string ErrorCategory => (Exception as SheetMetalException)?.Stage ?? "Unknown";
 
     /// <summary>
     /// Creates a successful result with the specified value.
@@ -105,7 +105,7 @@ public class OperationResult<T>
         // Add SheetMetalException details if available
         if (Exception is SheetMetalException smEx)
         {
-            message = $"[{smEx.Code}] {smEx.Category}: {smEx.Message}";
+            message = $"[{smEx.Phase}] {smEx.Stage}: {smEx.Message}";
         }
 
         // Include inner exception details if available

@@ -6,10 +6,13 @@ namespace GalneVio.Core.Nesting.Algorithms.Cost
 {
     /// <summary>
     /// A weighted cost of the placed shapes. Its gradient is taken by central differences:
-    /// each shape in turn is moved a little along x, y and rotation.
+    /// each shape in turn is moved a little along x and y. The rotation gradient is left at
+    /// zero, so the optimizer slides the shapes and keeps their turn.
     /// </summary>
     public abstract class ShapeCost : ICost
     {
+        private const double Step = 1e-3;
+
         private readonly double _weight;
 
         protected ShapeCost(double weight)
@@ -33,14 +36,13 @@ namespace GalneVio.Core.Nesting.Algorithms.Cost
                 for (int i = 0; i < shapes.Count; i++)
                 {
                     PackingShape shape = shapes[i];
-                    for (int k = 0; k < 3; k++)
+                    for (int k = 0; k < 2; k++)
                     {
-                        double step = k == 2 ? 1e-5 : 1e-3;
-                        shapes[i] = Moved(shape, k, step);
+                        shapes[i] = Moved(shape, k, Step);
                         double plus = Evaluate(shapes, i, config);
-                        shapes[i] = Moved(shape, k, -step);
+                        shapes[i] = Moved(shape, k, -Step);
                         double minus = Evaluate(shapes, i, config);
-                        result.GradXyt[s, i, k] = _weight * (plus - minus) / (2.0 * step);
+                        result.GradXyt[s, i, k] = _weight * (plus - minus) / (2.0 * Step);
                     }
                     shapes[i] = shape;
                 }
@@ -48,7 +50,7 @@ namespace GalneVio.Core.Nesting.Algorithms.Cost
             return result;
         }
 
-        private static PackingShape Moved(PackingShape shape, int variable, double step)
+        private static PackingShape Moved(PackingShape shape, int axis, double step)
         {
             return new PackingShape
             {
@@ -57,10 +59,8 @@ namespace GalneVio.Core.Nesting.Algorithms.Cost
                 Holes = shape.Holes,
                 Spacing = shape.Spacing,
                 IsFlipped = shape.IsFlipped,
-                Position = new Point2d(
-                    shape.Position.X + (variable == 0 ? step : 0.0),
-                    shape.Position.Y + (variable == 1 ? step : 0.0)),
-                Rotation = shape.Rotation + (variable == 2 ? step : 0.0),
+                Position = new Point2d(shape.Position.X + (axis == 0 ? step : 0.0), shape.Position.Y + (axis == 1 ? step : 0.0)),
+                Rotation = shape.Rotation,
             };
         }
     }

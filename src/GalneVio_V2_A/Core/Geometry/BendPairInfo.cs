@@ -25,4 +25,16 @@ namespace Flattening
             Angle = angle;
         }
     }
+
+    /// <summary>
+    /// The accessor-method reads of <see cref="BendPairInfo"/>.
+    /// </summary>
+    internal static class BendPairInfoReads
+    {
+        public static FaceNode FirstNode(this BendPairInfo pair) => pair.FirstNode;
+        public static FaceNode SecondNode(this BendPairInfo pair) => pair.SecondNode;
+        public static FaceNode ThirdNode(this BendPairInfo pair) => pair.ThirdNode;
+        public static EdgeLink FirstSurface(this BendPairInfo pair) => pair.FirstSurface;
+        public static EdgeLink SecondSurface(this BendPairInfo pair) => pair.SecondSurface;
+    }
 }

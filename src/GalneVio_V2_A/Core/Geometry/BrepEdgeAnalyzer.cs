@@ -5,6 +5,7 @@ using Rhino.Geometry;
 using Common;
 using App.Resources;
 using GalneVio.Core.FaceNodes.Enums;
+using GalneVio.Core.Creation.NonManifoldConversion.Relief.Corner;
 
 namespace Flattening
 {

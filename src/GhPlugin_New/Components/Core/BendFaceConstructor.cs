@@ -54,11 +54,11 @@ namespace Common
             error = null;
             line.Extend(extension * 2, extension * 2);
             var lineCurve = line.ToNurbsCurve();
-            if (lineCurve == null || !line.IsValid || line.Length <= UnitSettings.AbsoluteTolerance)
+            if (lineCurve == null || !line.IsValid || line.Length <= UnitSettings.AbsoluteTolerance())
             {
                 error = App.Resources.StringTable.InvalidBendLine(); return false;
             }
-            var projected = Rhino.Geometry.Curve.ProjectToBrep(lineCurve, brep, Rhino.Geometry.Vector3d.ZAxis, UnitSettings.AbsoluteTolerance);
+            var projected = Rhino.Geometry.Curve.ProjectToBrep(lineCurve, brep, Rhino.Geometry.Vector3d.ZAxis, UnitSettings.AbsoluteTolerance());
             if (projected == null || projected.Length == 0)
             {
                 error = App.Resources.StringTable.ProjectionFailed(); return false;
@@ -92,7 +92,7 @@ namespace Common
         {
             var direction = end - start;
             var otherDirection = otherEnd - otherStart;
-            if (direction.Length <= UnitSettings.AbsoluteTolerance || otherDirection.Length <= UnitSettings.AbsoluteTolerance)
+            if (direction.Length <= UnitSettings.AbsoluteTolerance() || otherDirection.Length <= UnitSettings.AbsoluteTolerance())
             {
                 if (start.DistanceTo(otherStart) > start.DistanceTo(otherEnd)) { var newStart = otherEnd; var newEnd = otherStart; otherStart = newStart; otherEnd = newEnd; }
                 return;
@@ -108,15 +108,15 @@ namespace Common
             midLine = Rhino.Geometry.Line.Unset;
             if (curves == null) return false;
             var valid = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(curves, curve => curve != null));
-            if (valid.Count == 1) { var single = new Rhino.Geometry.Line(valid[0].PointAtStart, valid[0].PointAtEnd); if (single.Length > UnitSettings.AbsoluteTolerance) { midLine = single; return true; } return false; }
+            if (valid.Count == 1) { var single = new Rhino.Geometry.Line(valid[0].PointAtStart, valid[0].PointAtEnd); if (single.Length > UnitSettings.AbsoluteTolerance()) { midLine = single; return true; } return false; }
             if (valid.Count == 2)
             {
                 var firstStart = valid[0].PointAtStart; var firstEnd = valid[0].PointAtEnd;
                 var secondStart = valid[1].PointAtStart; var secondEnd = valid[1].PointAtEnd;
                 AlignEndpoints(firstStart, firstEnd, ref secondStart, ref secondEnd); // align
-                if (0.5 * (firstStart.DistanceTo(secondStart) + firstEnd.DistanceTo(secondEnd)) <= UnitSettings.AbsoluteTolerance) return false;
+                if (0.5 * (firstStart.DistanceTo(secondStart) + firstEnd.DistanceTo(secondEnd)) <= UnitSettings.AbsoluteTolerance()) return false;
                 var middle = new Rhino.Geometry.Line((firstStart + secondStart) / 2.0, (firstEnd + secondEnd) / 2.0);
-                if (middle.Length > UnitSettings.AbsoluteTolerance) { midLine = middle; return true; }
+                if (middle.Length > UnitSettings.AbsoluteTolerance()) { midLine = middle; return true; }
             }
             return false;
         }

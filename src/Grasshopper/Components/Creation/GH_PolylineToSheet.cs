@@ -56,19 +56,19 @@ namespace GalneVio.PluginGrasshopper.Components.Creation
                 Curve curve = null;
                 if (!DA.GetData<Curve>(0, ref curve))
                 {
-                    _ = TaskList.Add(null);
+                    TaskList.Add(null);
                     return;
                 }
                 double thickness = 0;
                 if (!DA.GetData<double>(1, ref thickness))
                 {
-                    _ = TaskList.Add(null);
+                    TaskList.Add(null);
                     return;
                 }
                 double bendRadius = 0;
                 if (!DA.GetData<double>(2, ref bendRadius))
                 {
-                    _ = TaskList.Add(null);
+                    TaskList.Add(null);
                     return;
                 }
                 Plane referencePlane = Plane.WorldXY;
@@ -79,7 +79,7 @@ namespace GalneVio.PluginGrasshopper.Components.Creation
                 _ = DA.GetData<int>(5, ref type);
 
                 Task<SolveResults> task = Task.Run(() => Compute(curve, thickness, bendRadius, referencePlane, length, type), CancelToken);
-                _ = TaskList.Add(task);
+                TaskList.Add(task);
                 return;
             }
 

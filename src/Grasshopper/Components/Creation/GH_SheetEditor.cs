@@ -65,12 +65,12 @@ namespace GalneVio.PluginGrasshopper.Components.Creation
             try
             {
                 FlattenResult edited = FlatPatternFactory.Create(sheet, thickness, bendRadius);
-                foreach (string message in edited.Notes())
+                foreach (string message in edited.Notes)
                     AddRuntimeMessage(GH_RuntimeMessageLevel.Remark, message);
-                foreach (string message in edited.Warnings())
+                foreach (string message in edited.Warnings)
                     AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, message);
 
-                DA.SetData(0, new GH_Sheet(edited.Sheet()));
+                DA.SetData(0, new GH_Sheet(edited.Sheet));
             }
             catch (Exception ex)
             {

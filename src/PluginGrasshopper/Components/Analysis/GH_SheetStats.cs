@@ -132,8 +132,8 @@ namespace GalneVio.PluginGrasshopper.Components.Analysis
                 result.IsolatedHoles = sheet.NumberOfIsolatedHoles;
                 result.CountersinkHoles = sheet.NumberOfCounterSinkHoles;
                 result.Flanges = sheet.NumberOfFlanges;
-                result.Bends = sheet.FaceGraph.Item1;
-                result.Hems = sheet.FaceGraph.Item2;
+                result.Bends = sheet.Bounds.Item1;
+                result.Hems = sheet.Bounds.Item2;
                 result.NoneIsolatedHoles = sheet.NumberOfNonIsolatedHoles;
             }
             catch (Exception ex)
@@ -157,9 +157,9 @@ namespace GalneVio.PluginGrasshopper.Components.Analysis
                 results.Add(new BendFeature
                 {
                     ID = $"{prefix}-{((FaceNode)face).GetLabel()}",
-                    Angle = AnglesInRadians ? face.GetBrepFace() : face.GetBrepFace() * UnitSettings.DegreesPerRadian(),
-                    Direction = face.GetIndex().ToString(),
-                    Radius = face.GetLabel()
+                    Angle = AnglesInRadians ? face.GetBendAngle() : face.GetBendAngle() * UnitSettings.DegreesPerRadian(),
+                    Direction = face.GetBendDirection().ToString(),
+                    Radius = face.GetBendRadius()
                 });
             }
 

@@ -80,12 +80,12 @@ namespace GalneVio.PluginGrasshopper.Components.Analysis
             Brep unrolledBrep = null;
             try
             {
-                unrolledBrep = result?.FlatResult()?.GetBrep();
+                unrolledBrep = result?.FlatResult?.Brep;
             }
             catch { /* keep diagnostic intact even if serialisation fails */ }
 
             var failedFaceIds = new List<int>(failedFaces.Count);
-            foreach (var f in failedFaces) failedFaceIds.Add(f.ErrorCode());
+            foreach (var f in failedFaces) failedFaceIds.Add(f.ErrorCode);
 
             DA.SetData(0, unrolledBrep);
             DA.SetDataList(1, failedFaceIds);
@@ -103,15 +103,15 @@ namespace GalneVio.PluginGrasshopper.Components.Analysis
             switch (kFactorObject)
             {
                 case IBendCompensationStrategy strategy:
-                    options.BendCompensation(strategy);
+                    options.BendCompensation = strategy;
                     return strategy.GetType().Name;
 
                 case GH_Number number:
-                    options.BendCompensation(new ConstantKFactorStrategy(number.Value));
+                    options.BendCompensation = new ConstantKFactorStrategy(number.Value);
                     return $"constant K-factor {number.Value}";
 
                 case GH_String text when double.TryParse(text.Value, out var k) && k >= 0 && k <= 1:
-                    options.BendCompensation(new ConstantKFactorStrategy(k));
+                    options.BendCompensation = new ConstantKFactorStrategy(k);
                     return $"constant K-factor {k}";
 
                 case null:

@@ -187,8 +187,8 @@ namespace GalneVio.PluginGrasshopper.Components.Unrolling
 
                 Sheet sheet = ghSheet?.ScriptVariable() as Sheet;
                 UnrollSettings settings = new UnrollSettings();
-                settings.Geometry(new AnalyticFaceUnroller());
-                settings.Orientation(ResolveOrientation(orient));
+                settings.Geometry = new AnalyticFaceUnroller();
+                settings.Orientation = ResolveOrientation(orient);
                 string csError = ConfigureKFactor(
                     compensationInput?.ScriptVariable(),
                     settings);
@@ -225,8 +225,8 @@ namespace GalneVio.PluginGrasshopper.Components.Unrolling
 
                 Sheet sheet = ghSheet?.ScriptVariable() as Sheet;
                 UnrollSettings settings = new UnrollSettings();
-                settings.Geometry(new AnalyticFaceUnroller());
-                settings.Orientation(ResolveOrientation(orient));
+                settings.Geometry = new AnalyticFaceUnroller();
+                settings.Orientation = ResolveOrientation(orient);
                 string csError = ConfigureKFactor(
                     compensationInput?.ScriptVariable(),
                     settings);
@@ -269,8 +269,8 @@ namespace GalneVio.PluginGrasshopper.Components.Unrolling
             DA.SetData(0, res?.UnrolledBrep);
             DA.SetDataList(1, res?.BendAxes ?? new List<Curve>());
             DA.SetDataList(2, res?.BendRegions ?? new List<Curve>());
-            DA.SetData(3, res?.UnrollResult?.MirroredFinish() ?? string.Empty);
-            DA.SetData(4, res?.UnrollResult?.UnmirroredFinish() ?? string.Empty);
+            DA.SetData(3, res?.UnrollResult?.MirroredFinish ?? string.Empty);
+            DA.SetData(4, res?.UnrollResult?.UnmirroredFinish ?? string.Empty);
             DA.SetData(5, res?.UnrollResult);
             DA.SetDataList(6, res?.SelfIntersections ?? new List<Point3d>());
         }
@@ -294,12 +294,12 @@ namespace GalneVio.PluginGrasshopper.Components.Unrolling
             bool alignToRequested = reference3D.IsValid;
             bool targetFrameProvided = targetFrame.IsValid;
 
-            if (settings.Orientation() != FlatOrientation.None
-                && settings.Orientation() != FlatOrientation.Reference
+            if (settings.Orientation != FlatOrientation.None
+                && settings.Orientation != FlatOrientation.Reference
                 && (alignToRequested || targetFrameProvided))
             {
                 results.AlignmentWarning =
-                    $"Orient is set to {settings.Orientation()}, which places the flat on its own. " +
+                    $"Orient is set to {settings.Orientation}, which places the flat on its own. " +
                     $"Reference 3D and Target Frame were ignored. Set Orient to Reference to use them.";
                 alignToRequested = false;
                 targetFrameProvided = false;
@@ -348,13 +348,13 @@ namespace GalneVio.PluginGrasshopper.Components.Unrolling
 
                 totalSw.Stop();
 
-                results.SelfIntersections = geometry.Points().ToList();
-                results.ThickenWarning = geometry.ErrorMessage();
-                results.UnrolledBrep = geometry.Brep();
-                results.BendAxes = unrollResult.EdgeLineCurves().Curves().ToList();
-                results.BendRegions = unrollResult.OutlineCurves().Curves().ToList();
+                results.SelfIntersections = geometry.Points.ToList();
+                results.ThickenWarning = geometry.ErrorMessage;
+                results.UnrolledBrep = geometry.Brep;
+                results.BendAxes = unrollResult.EdgeLineCurves().Curves.ToList();
+                results.BendRegions = unrollResult.OutlineCurves().Curves.ToList();
                 results.UnrollResult = unrollResult;
-                results.IsBackSide = unrollResult.IsMirrored();
+                results.IsBackSide = unrollResult.IsMirrored;
 
                 results.FaceDiagnostics = Debugger.IsAttached ? BuildFaceDiagnostics(unrollResult) : new List<string>();
 
@@ -383,21 +383,21 @@ namespace GalneVio.PluginGrasshopper.Components.Unrolling
         private static List<string> BuildFaceDiagnostics(UnrollerResult unrollResult)
         {
             List<string> lines = new List<string>();
-            if (unrollResult?.Faces() == null)
+            if (unrollResult?.Faces == null)
                 return lines;
 
             HashSet<int> fallbackIds = new HashSet<int>();
-            if (unrollResult.AnalyticFallbacks() != null)
+            if (unrollResult.AnalyticFallbacks != null)
             {
-                foreach (AnalyticFallback fb in unrollResult.AnalyticFallbacks())
-                    fallbackIds.Add(fb.Index());
+                foreach (AnalyticFallback fb in unrollResult.AnalyticFallbacks)
+                    fallbackIds.Add(fb.Index);
             }
 
             int analyticCount = 0;
             int nullCount = 0;
             int tinyCount = 0;
 
-            foreach (var kv in unrollResult.Faces().OrderBy(k => k.Key.GetIndex()))
+            foreach (var kv in unrollResult.Faces.OrderBy(k => k.Key.GetIndex()))
             {
                 FaceNode face = kv.Key;
                 UnrolledFace unroll = kv.Value;
@@ -407,21 +407,21 @@ namespace GalneVio.PluginGrasshopper.Components.Unrolling
                 string extra = "";
                 if (face is BendableFace b)
                 {
-                    double angleDeg = b.GetBrepFace() * 180.0 / Math.PI;
+                    double angleDeg = b.GetBendAngle() * 180.0 / Math.PI;
                     double cylR = b.GetBendCylinder().IsValid ? b.GetBendCylinder().Radius : double.NaN;
-                    extra = $" (angle={angleDeg:F1}° r_local={b.GetLabel():F3} r_cyl={cylR:F3})";
+                    extra = $" (angle={angleDeg:F1}° r_local={b.GetBendRadius():F3} r_cyl={cylR:F3})";
                 }
 
                 string src = fallbackIds.Contains(face.GetIndex()) ? "[FALLBACK]" : "[analytic]";
 
-                if (unroll?.Brep() == null)
+                if (unroll?.Brep == null)
                 {
                     nullCount++;
                     lines.Add($"Face {face.GetIndex()} {src} {type}{extra}: UnrolledFace=NULL");
                     continue;
                 }
 
-                Brep brep = unroll.Brep();
+                Brep brep = unroll.Brep;
                 double area = -1;
                 try
                 {
@@ -495,11 +495,11 @@ namespace GalneVio.PluginGrasshopper.Components.Unrolling
                 return;
 
             Sheet sheet = ghSheet?.ScriptVariable() as Sheet;
-            if (sheet == null || sheet.FaceGraph.Item2 == 0)
+            if (sheet == null || sheet.Bounds.Item2 == 0)
                 return;
 
-            int hemCount = sheet.GetFaceGraph().GetFaceNodes().Values.OfType<HemFace>()
-                .Count(h => HemAllowance.IsWithinMaxGap(h.GetLabel(), sheet.Thickness));
+            int hemCount = sheet.GetFaceNodes().Values.OfType<HemFace>()
+                .Count(h => HemAllowance.IsWithinMaxGap(h.GetBendRadius(), sheet.Thickness));
             if (hemCount == 0)
                 return;
 
@@ -522,19 +522,19 @@ namespace GalneVio.PluginGrasshopper.Components.Unrolling
             {
                 if (kFactorObject is IBendCompensationStrategy strategy)
                 {
-                    settings.BendCompensation(strategy);
+                    settings.BendCompensation = strategy;
                 }
                 else if (kFactorObject is Grasshopper.Kernel.Types.GH_Number num
                     && IsKFactor(num.Value))
                 {
-                    settings.BendCompensation(
-                        new ConstantKFactorStrategy(num.Value));
+                    settings.BendCompensation =
+                        new ConstantKFactorStrategy(num.Value);
                 }
                 else if (kFactorObject is Grasshopper.Kernel.Types.GH_String str
                     && double.TryParse(str.Value, out double parsed)
                     && IsKFactor(parsed))
                 {
-                    settings.BendCompensation(new ConstantKFactorStrategy(parsed));
+                    settings.BendCompensation = new ConstantKFactorStrategy(parsed);
                 }
                 else
                 {
@@ -543,7 +543,7 @@ namespace GalneVio.PluginGrasshopper.Components.Unrolling
                 }
             }
 
-            settings.BendCompensation(HemAllowance.WrapWithHemAllowance(settings.BendCompensation()));
+            settings.BendCompensation = HemAllowance.WrapWithHemAllowance(settings.BendCompensation);
             return null;
         }
 

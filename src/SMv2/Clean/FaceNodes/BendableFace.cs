@@ -52,6 +52,9 @@ namespace GalneVio.Core.FaceNodes
             bendId = id;
         }
 
+        /// <summary>The bend this face belongs to (shared by the faces of one bend).</summary>
+        public new Guid GetMarked() => GetBendId();
+
         public BendDirection GetBendDirection()
         {
             return direction;

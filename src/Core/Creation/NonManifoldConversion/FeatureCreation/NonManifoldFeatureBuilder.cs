@@ -133,7 +133,7 @@ public static class NonManifoldFeatureBuilder
     /// <exception cref="InvalidOperationException">Thrown when curve trimming or extension fails.</exception>
     private static Curve ProcessEdgeCurve(Curve edgeCurve, double fromStart, double fromEnd)
     {
-        var processedCurve = edgeCurve.ToNurbsCurve();
+        Curve processedCurve = edgeCurve.ToNurbsCurve();
 
         // Apply offsets and validate curve operations
         if (fromStart != 0)

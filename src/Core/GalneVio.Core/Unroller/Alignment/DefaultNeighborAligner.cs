@@ -27,8 +27,8 @@ public class DefaultNeighborAligner : INeighborAligner
         if (sharedEdge == null)
             throw new ArgumentNullException(nameof(sharedEdge));
 
-        int parentFaceIdx = currentFace.SourceFace3D?.FaceIndex ?? -1;
-        int childFaceIdx = neighborFace.SourceFace3D?.FaceIndex ?? -1;
+        int parentFaceIdx = currentFace.SourceFace3D?.GetIndex() ?? -1;
+        int childFaceIdx = neighborFace.SourceFace3D?.GetIndex() ?? -1;
 
         // Get the matched edge data from the current (parent) face
         var currentEdgeKVP = currentFace.UnrolledEdges2D

@@ -24,6 +24,11 @@ namespace GalneVio.PluginGrasshopper.Components.Params
 {
     public partial class GH_Sheet : GH_GeometricGoo<Sheet>, IGH_PreviewData, IGH_BakeAwareData
     {
+        private Mesh m_mesh;
+        private Mesh m_grainMesh;
+        private Curve[] m_wires;
+        private BoundingBox m_clippingBox;
+
         #region IGH_BakeAwareData
         public bool BakeGeometry(RhinoDoc doc, ObjectAttributes att, out Guid obj_guid)
         {
@@ -132,7 +137,7 @@ namespace GalneVio.PluginGrasshopper.Components.Params
             if (Value.Thickness > 0)
                 parts.Add($"thickness {Value.Thickness:F2}");
 
-            int bends = Value.FaceGraph.Item1 + Value.FaceGraph.Item2;
+            int bends = Value.Bounds.Item1 + Value.Bounds.Item2;
             if (bends > 0)
                 parts.Add(bends == 1 ? "1 bend" : $"{bends} bends");
 
@@ -223,8 +228,8 @@ namespace GalneVio.PluginGrasshopper.Components.Params
             writer.SetDouble("Thickness", Value.Thickness);
             writer.SetDouble("BendRadius", Value.BendRadius);
             writer.SetInt32("NumberOfFlanges", Value.NumberOfFlanges);
-            writer.SetInt32("BendCount_Bends", Value.FaceGraph.Item1);
-            writer.SetInt32("BendCount_Hems", Value.FaceGraph.Item2);
+            writer.SetInt32("BendCount_Bends", Value.Bounds.Item1);
+            writer.SetInt32("BendCount_Hems", Value.Bounds.Item2);
             writer.SetInt32("NumberOfIsolatedHoles", Value.NumberOfIsolatedHoles);
             writer.SetInt32("NumberOfNonIsolatedHoles", Value.NumberOfNonIsolatedHoles);
             writer.SetInt32("NumberOfCounterSinkHoles", Value.NumberOfCounterSinkHoles);

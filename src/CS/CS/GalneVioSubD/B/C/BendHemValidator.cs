@@ -17,7 +17,7 @@ namespace Bending
 
         public BendHemValidator(FaceTopology g)
         {
-            _graph = g ?? throw new ArgumentNullException(StringTable.GetCachedString568());
+            _graph = g ?? throw new ArgumentNullException(nameof(g));
         }
 
         public string Name => StringTable.GetCachedString613();
@@ -43,7 +43,7 @@ namespace Bending
             foreach (var face in concaveBendableFaces)
             {
                 face.GetEdges();
-                if (IsHemmableBend(face.GetBrepFace()))
+                if (IsHemmableBend(face.GetBendAngle()))
                 {
                     EnsureHemExists(face);
                 }
@@ -51,7 +51,7 @@ namespace Bending
             foreach (var face in convexBendableFaces)
             {
                 face.GetEdges();
-                if (IsHemmableBend(face.GetBrepFace()))
+                if (IsHemmableBend(face.GetBendAngle()))
                 {
                     EnsureHemExists(face);
                 }

@@ -41,7 +41,7 @@ namespace Bending
 
         private void PropagateThicknessFaces()
         {
-            var faceTypes = result.Faces();
+            var faceTypes = result.Faces;
             _graph.ConvertFaces(faceTypes);
         }
 
@@ -74,9 +74,9 @@ namespace Bending
 
             foreach (var kvp in faces)
             {
-                if (!result.Faces().ContainsKey(kvp.Key))
+                if (!result.Faces.ContainsKey(kvp.Key))
                 {
-                    result.Faces()[kvp.Key] = FaceType.Thickness;
+                    result.Faces[kvp.Key] = FaceType.Thickness;
                 }
             }
         }
@@ -103,7 +103,7 @@ namespace Bending
         }
         private void AssignFaceType(FaceNode face, FaceRegistry results)
         {
-            if (results.Faces().ContainsKey(face.GetIndex()))
+            if (results.Faces.ContainsKey(face.GetIndex()))
             {
                 return;
             }
@@ -118,7 +118,7 @@ namespace Bending
                 AssignIsolatedHoles(face, outerLoopEdges, results);
             }
 
-            results.Faces()[face.GetIndex()] = isChamberedEdge ? FaceType.HoleEnd : FaceType.Hole;
+            results.Faces[face.GetIndex()] = isChamberedEdge ? FaceType.HoleEnd : FaceType.Hole;
         }
 
         private void AssignIsolatedHoles(FaceNode face, IEnumerable<BrepEdge> edges, FaceRegistry results)
@@ -140,7 +140,7 @@ namespace Bending
                     if (((FaceGraph)_graph).GetFaceNodes().TryGetValue(adj, out var adjFace) &&
                         !GetValence(face, adjFace).IsBelowLimit(UnitSettings.AngleStep()))
                     {
-                        results.Faces()[adjFace.GetIndex()] = FaceType.IsolatedHole;
+                        results.Faces[adjFace.GetIndex()] = FaceType.IsolatedHole;
                     }
                 }
             }

@@ -69,7 +69,7 @@ namespace GalneVio.Core.Unroller.CompensationStrategies
             if (-deduction > MinBendLeg * radius)
                 throw new ArgumentOutOfRangeException(null,
                     $"{Name}: computed deduction {-deduction} mm shortens the bend leg " +
-                    $"at angle = {angleValue * UnitSettings.DegreesPerRadian}, radius = {radius}" +
+                    $"at angle = {angleValue * UnitSettings.DegreesPerRadian()}, radius = {radius}" +
                     $", thickness = {thickness}" +
                     $"; the minimum recess is {MinBendLeg} × radius. " +
                     "Either the calculator's formula doesn't apply here, or the bend's CorrectionLength is mismatched.");
@@ -78,7 +78,7 @@ namespace GalneVio.Core.Unroller.CompensationStrategies
             if (correction < 0)
                 throw new ArgumentOutOfRangeException(null,
                     $"{Name}: computed deduction {-deduction} mm " +
-                    $"at angle = {angleValue * UnitSettings.DegreesPerRadian}, radius = {radius}" +
+                    $"at angle = {angleValue * UnitSettings.DegreesPerRadian()}, radius = {radius}" +
                     $", thickness = {thickness} " +
                     $"gives a negative correction length {correction} mm.");
 
@@ -92,7 +92,7 @@ namespace GalneVio.Core.Unroller.CompensationStrategies
             if (!UnitSettings.IsWithinAngleRange(angleValue))
                 throw new ArgumentOutOfRangeException(nameof(angle), "angle is outside the supported range");
 
-            double angleDegrees = angleValue * UnitSettings.DegreesPerRadian;
+            double angleDegrees = angleValue * UnitSettings.DegreesPerRadian();
             double raw = func(angleDegrees, radius, thickness);
 
             // A non-finite output means the caller's formula hit a domain it wasn't

@@ -113,7 +113,7 @@ namespace GalneVio.Core.Unroller.CompensationStrategies
             if (correctionLength < 0)
                 throw new ArgumentOutOfRangeException(null,
                     $"ConfigurableBendCorrection: bend table returned a negative correction " +
-                    $"for angle = {angleValue * UnitSettings.DegreesPerRadian} deg, radius = {radius}" +
+                    $"for angle = {angleValue * UnitSettings.DegreesPerRadian()} deg, radius = {radius}" +
                     $", thickness = {thickness}: correction length {correctionLength}. " +
                     "This means the calculator's bend tables contain a wrong-sign or wrong-magnitude correction at this bucket.");
 
@@ -149,7 +149,7 @@ namespace GalneVio.Core.Unroller.CompensationStrategies
 
             BucketKey bucketKey = FindFittingBucket(radius, thickness);
 
-            double angleDegrees = angleValue * UnitSettings.DegreesPerRadian;
+            double angleDegrees = angleValue * UnitSettings.DegreesPerRadian();
             if (_legAnchorAngleByBucket.TryGetValue(bucketKey, out double anchorAngle) && angleDegrees > anchorAngle + DedupTolerance)
                 throw new ArgumentOutOfRangeException(null,
                     $"ConfigurableBendCorrection: bend angle {angleDegrees:G} deg exceeds the table tail at {anchorAngle:G} deg " +
@@ -157,7 +157,7 @@ namespace GalneVio.Core.Unroller.CompensationStrategies
                     "Caller must extrapolate via 3D unrolling for angles outside the bend table range.");
 
             InterpolationTable table = _interpolatorMap[bucketKey];
-            if (!table.IsWithinTolerance(angleDegrees, UnitSettings.AngleToleranceDegrees))
+            if (!table.IsWithinTolerance(angleDegrees, UnitSettings.AngleToleranceDegrees()))
                 throw new ArgumentOutOfRangeException(null,
                     $"ConfigurableBendCorrection: bend angle {angleDegrees} outside supported range " +
                     $"[{table.DomainStart}, {table.DomainEnd}]" +
@@ -174,7 +174,7 @@ namespace GalneVio.Core.Unroller.CompensationStrategies
         /// </summary>
         private BucketKey FindFittingBucket(double radius, double thickness)
         {
-            double tolerance = UnitSettings.AbsoluteTolerance;
+            double tolerance = UnitSettings.AbsoluteTolerance();
 
             foreach (var key in _bucketKeys)
             {

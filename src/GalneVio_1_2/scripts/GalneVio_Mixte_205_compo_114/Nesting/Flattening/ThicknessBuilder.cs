@@ -6,7 +6,7 @@ namespace Flattening {
         private readonly System.Collections.Generic.List<FaceLookupResult> results = new System.Collections.Generic.List<FaceLookupResult>();
 
         public ThicknessBuilder(global::Nesting.FaceGraph graph, System.Collections.Generic.List<double> angles, double sheetThickness) {
-            faceGraph = graph ?? throw new System.ArgumentNullException(App.Resources.StringTable.GetCachedString568());
+            faceGraph = graph ?? throw new System.ArgumentNullException(App.Resources.StringTable.GetCachedString481());
             allowedAngles = angles ?? throw new System.ArgumentNullException(App.Resources.StringTable.GetCachedString569());
             thickness = sheetThickness;
             if (sheetThickness <= 0d) {

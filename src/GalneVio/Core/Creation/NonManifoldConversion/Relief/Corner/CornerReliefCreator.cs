@@ -64,7 +64,7 @@ namespace GalneVio.Core.Creation.NonManifoldConversion.Relief.Corner
             var involvedFaceIndices = edges
                 .SelectMany(e => new[] { e.FaceA, e.FaceB })
                 .Where(f => f != null)
-                .Select(f => f.FaceIndex)
+                .Select(f => f.GetIndex())
                 .Distinct()
                 .ToList();
 

@@ -23,4 +23,7 @@ public sealed class CornerReliefOptions
     public double? SeamGap { get; set; }
     /// <summary>Radius on the relief's inside corners; null for half the margin.</summary>
     public double? CornerRadius { get; set; }
+
+    // Older name of the same setting.
+    public CornerReliefShape CornerReliefShape { get => Shape; set => Shape = value; }
 }

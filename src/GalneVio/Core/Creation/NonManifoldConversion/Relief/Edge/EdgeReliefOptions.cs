@@ -44,4 +44,12 @@ public class EdgeReliefOptions
     public double? Depth { get; set; }
     /// <summary>Centres the slot on the end of the bend line.</summary>
     public bool CenterSlot { get; set; }
+
+    // Older names of the same settings.
+    public EdgeReliefShape EdgeReliefShape { get => Shape; set => Shape = value; }
+    public double? ReliefWidthOverride { get => Width; set => Width = value; }
+    public double? BendReliefSetback { get => Setback; set => Setback = value; }
+    public double? InnerReliefExtensionOverride { get => InnerExtension; set => InnerExtension = value; }
+    public double? CircleRadiusOverride { get => CircleRadius; set => CircleRadius = value; }
+    public double? ReliefDepthOverride { get => Depth; set => Depth = value; }
 }

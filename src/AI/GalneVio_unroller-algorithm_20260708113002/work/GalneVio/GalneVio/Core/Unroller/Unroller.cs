@@ -206,7 +206,7 @@ namespace Common
 			FaceNode root = _nodesGraph.GetRootFace();
 
 			if( _validateXform )
-				root = _nodesGraph.FaceGraph.ResolveRoot( root ) ?? throw new Exception( "No root face could be resolved." );
+				root = _nodesGraph.FaceGraph.FindOpposingFace( root ) ?? throw new Exception( "No root face could be resolved." );
 			
 			if( root.GetGroupId() == -1 || root.GetGroupId() >= 2 )
 				throw new Exception( $"Root face must be a fixed face with 0 or 1 attached bend..." );
@@ -436,9 +436,9 @@ namespace Common
 			
 			List<BendSegmentState> keys = res.FlangeEdges ?? new List<BendSegmentState>();
 
-			double? adjusted = _opts.Adjustments?.Tolerance;
+			double? adjusted = _opts.Adjustments?.ThirdOverride;
 
-			double tol2d = ( adjusted.HasValue ? adjusted.GetValueOrDefault() : UnitSettings.ScaledJoinTolerance );
+			double tol2d = ( adjusted.HasValue ? adjusted.GetValueOrDefault() : UnitSettings.ScaledJoinTolerance() );
 
 			UnrollInput sm = _curveClassifier.Classify(res.BoundaryCurves, keys, res.EdgeIndexMap); 
 
@@ -600,8 +600,8 @@ namespace Common
 		{
 			// Group the unrolled faces by GUID (ignoring 'Unset')
 			var byGuid = _unrolledFaces
-					 .Where( kv => kv.Key is HemFace hf && ( (BendableFace)hf ).GetMarked( ) != Guid.Empty && kv.Value?.Brep != null )
-					 .GroupBy( kv => ( (BendableFace)(HemFace)kv.Key ).GetMarked( ) ); // one group = 2-part cap  
+					 .Where( kv => kv.Key is HemFace hf && ( (BendableFace)hf ).GetBendId( ) != Guid.Empty && kv.Value?.Brep != null )
+					 .GroupBy( kv => ( (BendableFace)(HemFace)kv.Key ).GetBendId( ) ); // one group = 2-part cap  
 
 			foreach( var grp in byGuid.Where( g => g.Count( ) == 2 ) )
 			{
@@ -622,7 +622,7 @@ namespace Common
 					continue; // should be exactly 2 curves
 
 				Brep[] wholes = Brep.JoinBreps( new[] { a.Brep, b.Brep },
-												 UnitSettings.AbsoluteTolerance * 2 );
+												 UnitSettings.AbsoluteTolerance() * 2 );
 
 				if( wholes == null || wholes.Length != 1 )
 					continue;
