@@ -341,13 +341,13 @@ namespace Bending
 
         private static List<List<BendFace>> SplitBySeparateRadius(List<BendFace> faces)
         {
-            var ordered = faces.OrderBy(face => face.GetBendRadius()).ToList();
+            var ordered = faces.OrderBy(face => face.GetBendAngle()).ToList();
             var subgroups = new List<List<BendFace>>();
             var radiusTol = Math.Max(UnitSettings.AngleTolerance(), RadiusSplitToleranceMm);
             foreach (var bf in ordered)
             {
                 var current = subgroups.Count > 0 ? subgroups[subgroups.Count - 1] : null;
-                if (current != null && Math.Abs(bf.GetBendRadius() - current[current.Count - 1].GetBendRadius()) <= radiusTol)
+                if (current != null && Math.Abs(bf.GetBendAngle() - current[current.Count - 1].GetBendAngle()) <= radiusTol)
                     current.Add(bf);
                 else
                     subgroups.Add(new List<BendFace> { bf });

@@ -409,7 +409,7 @@ namespace GalneVio.PluginGrasshopper.Components.Unrolling
                 {
                     double angleDeg = b.GetBendAngle() * 180.0 / Math.PI;
                     double cylR = b.GetBendCylinder().IsValid ? b.GetBendCylinder().Radius : double.NaN;
-                    extra = $" (angle={angleDeg:F1}° r_local={b.GetBendRadius():F3} r_cyl={cylR:F3})";
+                    extra = $" (angle={angleDeg:F1}° r_local={b.GetBendSign():F3} r_cyl={cylR:F3})";
                 }
 
                 string src = fallbackIds.Contains(face.GetIndex()) ? "[FALLBACK]" : "[analytic]";
@@ -499,7 +499,7 @@ namespace GalneVio.PluginGrasshopper.Components.Unrolling
                 return;
 
             int hemCount = sheet.GetFaceNodes().Values.OfType<HemFace>()
-                .Count(h => HemAllowance.IsWithinMaxGap(h.GetBendRadius(), sheet.Thickness));
+                .Count(h => HemAllowance.IsWithinMaxGap(h.GetBendSign(), sheet.Thickness));
             if (hemCount == 0)
                 return;
 

@@ -42,7 +42,7 @@ namespace Bending
 
             foreach (var face in concaveBendableFaces)
             {
-                face.GetEdges();
+                face.DetermineDirection();
                 if (IsHemmableBend(face.GetBendAngle()))
                 {
                     EnsureHemExists(face);
@@ -50,7 +50,7 @@ namespace Bending
             }
             foreach (var face in convexBendableFaces)
             {
-                face.GetEdges();
+                face.DetermineDirection();
                 if (IsHemmableBend(face.GetBendAngle()))
                 {
                     EnsureHemExists(face);
