@@ -342,7 +342,7 @@ namespace Flattening
             double absoluteTolerance = UnitSettings.AbsoluteTolerance();
             foreach (var item in from edgeGroup in corners.SelectMany((Func<CornerRelief, IEnumerable<(CornerRelief, ReliefEdge)>>)((CornerRelief corner) => corner.Edges.Select((ReliefEdge surface) => (corner, surface)))).GroupBy((Func<(CornerRelief, ReliefEdge), int>)((x) => x.Item2.EdgeIndex))
                 let list = edgeGroup.ToList()
-                let actualHeight = list[0].Item2.Length
+                let actualHeight = list[0].Item2.StartOffset
                 let usedHeight = actualHeight - list.Sum((Func<(CornerRelief, ReliefEdge), double>)((x) => x.Item2.Depth))
                 where !(usedHeight >= targetSheetHeight - absoluteTolerance)
                 let text = string.Join(App.Resources.StringTable.GetCachedString543(), list.Select((Func<(CornerRelief, ReliefEdge), string>)((x) => FormatNumber(x.Item2.Depth))))

@@ -58,7 +58,7 @@ namespace GalneVio.Core.Api
             }
 
             var settings = new UnrollSettings();
-            settings.Orientation(MapOrientation(options?.Orientation ?? FlatOrientation.None));
+            settings.Orientation = MapOrientation(options?.Orientation ?? FlatOrientation.None);
 
             var bendCorrectionFunction = options?.BendCompensationFunction;
             var bendCorrectionTable = options?.BendCorrection;
@@ -99,15 +99,15 @@ namespace GalneVio.Core.Api
 
             if (bendCorrectionFunction is not null)
             {
-                settings.BendCompensation(new BendCorrectionFunctionStrategy(bendCorrectionFunction,
-                    options!.FlangeMeasure!.Value, resolvedFallbackKFactor, options.BendCompensationName));
+                settings.BendCompensation = new BendCorrectionFunctionStrategy(bendCorrectionFunction,
+                    options!.FlangeMeasure!.Value, resolvedFallbackKFactor, options.BendCompensationName);
             }
             else if (bendCorrectionTable is not null)
             {
-                settings.BendCompensation(new BendCorrectionTableStrategy(
+                settings.BendCompensation = new BendCorrectionTableStrategy(
                     bendCorrectionTable.Thicknesses, bendCorrectionTable.InnerRadii, bendCorrectionTable.AnglesDegrees,
                     bendCorrectionTable.Corrections, options!.FlangeMeasure!.Value,
-                    resolvedFallbackKFactor));
+                    resolvedFallbackKFactor);
             }
 
             static GalneVio.Contracts.Domain.SheetIssue? KFactorFallbackNotice(bool hasSpecificCompensation)
@@ -131,16 +131,16 @@ namespace GalneVio.Core.Api
             // A hem correction function wraps the current strategy.
             if (options?.HemCorrectionFunction is not null)
             {
-                settings.BendCompensation(new HemCorrectionFunctionStrategy(
-                    settings.BendCompensation(),
-                    options.HemCorrectionFunction));
+                settings.BendCompensation = new HemCorrectionFunctionStrategy(
+                    settings.BendCompensation,
+                    options.HemCorrectionFunction);
             }
 
             // The hem allowance wraps the chain last, using the caller's function when one is given.
-            settings.BendCompensation(
+            settings.BendCompensation = 
                 options?.HemAllowanceFunction is not null
-                    ? new HemAllowanceFunctionStrategy(settings.BendCompensation(), options.HemAllowanceFunction)
-                    : HemAllowance.WrapWithHemAllowance(settings.BendCompensation()));
+                    ? new HemAllowanceFunctionStrategy(settings.BendCompensation, options.HemAllowanceFunction)
+                    : HemAllowance.WrapWithHemAllowance(settings.BendCompensation);
 
             var unrolledSheet = new FlatteningService(coreSheet,
                     settings, options?.BackSide ?? false)

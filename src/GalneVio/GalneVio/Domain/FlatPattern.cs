@@ -60,7 +60,7 @@ internal sealed class FlatPattern : IFlatPattern
 
     public IReadOnlyList<SheetIssue> Issues { get; private set; }
 
-    public IReadOnlyList<Point3d> Overlaps => _res.FlatResult.FlipSide;
+    public IReadOnlyList<Point3d> Overlaps => _res.FlatResult.Points;
 
     public bool IsComplete { get; private set; }
 
@@ -75,7 +75,7 @@ internal sealed class FlatPattern : IFlatPattern
             throw new ArgumentNullException("result");
         }
 
-        Brep flat = res.FlatResult?.Sheet ?? throw new UnrollException(StringTable.GetCachedString699(), StringTable.GetCachedString700());
+        Brep flat = res.FlatResult?.Brep ?? throw new UnrollException(StringTable.GetCachedString699(), StringTable.GetCachedString700());
 
         (Curve? outerLoop, IReadOnlyList<Curve> innerLoops) loops = ExtractLoops(flat);
         Curve outline = loops.outerLoop ?? throw new UnrollException(StringTable.GetCachedString701(), StringTable.GetCachedString702());
@@ -171,7 +171,7 @@ internal sealed class FlatPattern : IFlatPattern
             return null;
         }
 
-        Brep[]? joined = ((breps.Count > 1) ? Brep.JoinBreps(breps, UnitSettings.AbsoluteTolerance * 2.0) : null);
+        Brep[]? joined = ((breps.Count > 1) ? Brep.JoinBreps(breps, UnitSettings.AbsoluteTolerance() * 2.0) : null);
         Curve[] edges = Curve.JoinCurves((joined != null && joined.Length == 1 ? joined[0] : breps[0]).DuplicateNakedEdgeCurves(nakedOuter: true, nakedInner: false));
         if (edges == null)
         {
@@ -198,7 +198,7 @@ internal sealed class FlatPattern : IFlatPattern
     private static IReadOnlyList<SheetIssue> CollectNotes(UnrollerResult res)
     {
         List<SheetIssue> issues = [];
-        if (res.FlatResult?.Notes ?? false)
+        if (res.FlatResult?.HasPoints ?? false)
         {
             issues.Add(new SheetIssue(StringTable.GetCachedString703(), StringTable.GetCachedString704(), null));
         }
@@ -218,7 +218,7 @@ internal sealed class FlatPattern : IFlatPattern
 
     private static bool CheckComplete(ISheet sheet, UnrollerResult res)
     {
-        if (!(sheet is Nesting.Sheet part) || res.FlatResult?.Sheet == null)
+        if (!(sheet is Nesting.Sheet part) || res.FlatResult?.Brep == null)
         {
             return false;
         }
@@ -249,7 +249,7 @@ internal sealed class FlatPattern : IFlatPattern
             .ToDictionary(g => g.Key, g => g.Sum(f =>
             {
                 BendableFace bend = (BendableFace)f.Face;
-                return Math.Abs(bend.GetBrepFace()) * (bend.GetLabel() + f.Thickness * thickness);
+                return Math.Abs(bend.GetBendAngle()) * (bend.GetBendRadius() + f.Thickness * thickness);
             }));
         return part.GetFaceNodes().Values.OfType<BendableFace>().OrderBy(b => ((FaceNode)b).GetIndex())
             .Select(b => b.GetMarked())
