@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using GalneVio.Contracts.Creation;
+using GalneVio.Core.Creation.NonManifoldConversion.Relief.Edge;
 
 namespace GalneVio.Core.Testing
 {

@@ -121,8 +121,8 @@ namespace GalneVio.Core.Testing
                 RootFaceIndex = sheet.RootFaceIndex,
                 IsFlatPart = sheet.IsFlatPart,
                 NumberOfFlanges = sheet.NumberOfFlanges,
-                NumberOfBends = sheet.NumberOfBends,
-                NumberOfHems = sheet.NumberOfHems,
+                NumberOfBends = sheet.Bounds.Item1,
+                NumberOfHems = sheet.Bounds.Item2,
                 NumberOfIsolatedHoles = sheet.NumberOfIsolatedHoles,
                 NumberOfNonIsolatedHoles = sheet.NumberOfNonIsolatedHoles,
                 NumberOfCounterSinkHoles = sheet.NumberOfCounterSinkHoles,
@@ -131,8 +131,8 @@ namespace GalneVio.Core.Testing
                 BrepEdgeCount = sheet.Brep.Edges.Count,
                 BrepVertexCount = sheet.Brep.Vertices.Count,
                 BoundingBox = CaptureBoundingBox(sheet.GetBoundingBox2()),
-                GraphFaceCount = sheet.FaceGraph.GetFaceNodes().Count,
-                GraphEdgeCount = sheet.FaceGraph.GetEdges().Count,
+                GraphFaceCount = ((FaceGraph)sheet.FaceGraph).GetFaceNodes().Count,
+                GraphEdgeCount = ((FaceGraph)sheet.FaceGraph).GetEdges().Count,
                 Faces = CaptureFaces(sheet, bendGroupIndices),
                 BendFeatures = CaptureBendFeatures(sheet, bendGroupIndices)
             };
@@ -201,10 +201,10 @@ namespace GalneVio.Core.Testing
                 {
                     faceSnapshot.BendableData = new BendableData
                     {
-                        BendDirection = bendable.GetIndex().ToString(),
-                        BendingAngleDegrees = Math.Round(bendable.GetBrepFace() * 180.0 / Math.PI, 2),
-                        BendingAngleRadians = Math.Round(bendable.GetBrepFace(), 6),
-                        LocalBendRadius = Math.Round(bendable.GetLabel(), 6),
+                        BendDirection = bendable.GetBendDirection().ToString(),
+                        BendingAngleDegrees = Math.Round(bendable.GetBendAngle() * 180.0 / Math.PI, 2),
+                        BendingAngleRadians = Math.Round(bendable.GetBendAngle(), 6),
+                        LocalBendRadius = Math.Round(bendable.GetBendRadius(), 6),
                         BendGroupIndex = bendGroupIndices[bendable.GetMarked()],
                         IsHem = bendable is HemFace
                     };
@@ -240,10 +240,10 @@ namespace GalneVio.Core.Testing
                 {
                     DisplayId = ((FaceNode)bend).GetLabel(),
                     Type = bend is HemFace ? "Hem" : "Bend",
-                    AngleDegrees = Math.Round(bend.GetBrepFace() * 180.0 / Math.PI, 2),
-                    AngleRadians = Math.Round(bend.GetBrepFace(), 6),
-                    Direction = bend.GetIndex().ToString(),
-                    Radius = Math.Round(bend.GetLabel(), 6),
+                    AngleDegrees = Math.Round(bend.GetBendAngle() * 180.0 / Math.PI, 2),
+                    AngleRadians = Math.Round(bend.GetBendAngle(), 6),
+                    Direction = bend.GetBendDirection().ToString(),
+                    Radius = Math.Round(bend.GetBendRadius(), 6),
                     BendGroupIndex = bendGroupIndices[bend.GetMarked()]
                 });
             }

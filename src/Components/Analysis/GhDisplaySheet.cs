@@ -237,17 +237,17 @@ namespace GalneVio.PluginGrasshopper.Components.Analysis
             {
                 var result = new FlatteningService(sheet, null, false).Unroll();
                 var grain = GrainDirection.FromResult(result);
-                if (grain.Warning() != null)
-                    AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, grain.Warning());
+                if (grain.Warning != null)
+                    AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, grain.Warning);
 
                 var parts = PartMeshBuilder.BuildPartMeshes(
                     result,
                     Transform.Identity,
-                    grain.Direction(),
+                    grain.Direction,
                     null);
 
                 var onSheet = new HashSet<int>(shown.DisplayNodes.Select(n => n.FaceIndex));
-                var span = result.FlatResult().Geometry().GetBoundingBox(true).Diagonal;
+                var span = result.FlatResult.Brep.GetBoundingBox(true).Diagonal;
                 var length = span.Length;
                 var spacing = Math.Max(_grainSpacing ?? length / StreaksPerDiagonal, length / 2000d);
 
@@ -255,11 +255,11 @@ namespace GalneVio.PluginGrasshopper.Components.Analysis
 
                 foreach (var composed in parts)
                 {
-                    if (!composed.IsTextured() || !onSheet.Contains(composed.Face().Index()))
+                    if (!composed.IsTextured || !onSheet.Contains(composed.Face.GetIndex()))
                         continue;
 
                     _grainStreaks.AddRange(MeshSectioner.SliceMesh(
-                        composed.Mesh(),
+                        composed.Mesh,
                         spacing,
                         thickness));
                 }

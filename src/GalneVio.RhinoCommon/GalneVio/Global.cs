@@ -119,11 +119,11 @@ namespace Flattening
                 notes.Add("using fallback edge relief solver");
             }
 
-            if (result.FaceGraph.Item1 != solid.FaceGraph.Item1 || result.FaceGraph.Item2 != solid.FaceGraph.Item2)
+            if (result.Bounds.Item1 != solid.Bounds.Item1 || result.Bounds.Item2 != solid.Bounds.Item2)
             {
                 warnings.Add(string.Concat(
-                    string.Format(StringTable.GetCachedString474(), result.FaceGraph.Item1, result.FaceGraph.Item2),
-                    string.Format(StringTable.GetCachedString475(), solid.FaceGraph.Item1, solid.FaceGraph.Item2),
+                    string.Format(StringTable.GetCachedString474(), result.Bounds.Item1, result.Bounds.Item2),
+                    string.Format(StringTable.GetCachedString475(), solid.Bounds.Item1, solid.Bounds.Item2),
                     StringTable.GetCachedString476()));
             }
 
@@ -132,7 +132,7 @@ namespace Flattening
 
         private static int? GetUniqueHemPreferredRootFace(Sheet solid)
         {
-            var root = solid.Clone().GetFaceGraph();
+            var root = solid.Clone().FaceGraph;
             var bendSides = new HashSet<int>();
 
             foreach (var hem in ((FaceGraph)root).GetFaceNodes().Values.OfType<HemFace>().Where(hem => hem.GetGroupId() is 0 or 1))
@@ -149,7 +149,7 @@ namespace Flattening
 
         private static Func<Curve, double?> GetHemAwareRadiusLookup(Sheet solid, int candidateRootFaceIndex)
         {
-            var root = solid.Clone().GetFaceGraph();
+            var root = solid.Clone().FaceGraph;
             var bends = new List<(Line Axis, double AxisOffset, double Width)>();
             foreach (var bend in ((FaceGraph)root).GetFaceNodes().Values.OfType<BendFace>().Where(farFace => farFace.GetGroupId() == candidateRootFaceIndex))
             {

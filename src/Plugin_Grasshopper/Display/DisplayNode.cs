@@ -27,5 +27,5 @@ public class DisplayNode
 
     public int FaceIndex { get; }
 
-    public Color TextColor => DisplayColor.AdjustColorBrightness(0.2f, 1f);
+    public Color TextColor => DisplayHelpers.AdjustColorBrightness(DisplayColor, 0.2f, 1f);
 }

@@ -1,6 +1,7 @@
 using System.Drawing;
 using Rhino.Geometry;
 using GalneVio.Core.FaceNodes;
+using GalneVio.Core.FaceNodes.Enums;
 using GalneVio.Core.Utils;
 
 namespace GalneVio.PluginGrasshopper.Display;
@@ -31,14 +32,15 @@ public class DisplaySheet
     {
         ByFaceType,
         ByBendGroup,
-        ByDirection
+        ByDirection,
+        ByGrain
     }
 
     public DisplaySheet(Dictionary<int, FaceNode> faceDict, int side,
         List<FaceType> faceTypesToReturn, SheetDisplayModes sheetDisplayMode = SheetDisplayModes.ByFaceType)
     {
         SheetDisplayMode = sheetDisplayMode;
-        var filteredFaceDict = faceDict.FilterByFaceTypes(faceTypesToReturn).GetFacesFromSide(side);
+        var filteredFaceDict = faceDict.FilterByFaceType(faceTypesToReturn).FilterByGroupId(side);
         CreateDisplayNodes(filteredFaceDict);
     }
 
@@ -51,9 +53,9 @@ public class DisplaySheet
         string faceDisplayInfo = face switch
         {
             FlangeFace flangeFace => $"F-{flangeFace.FaceIndex}",
-            HoleFace holeFace => $"H-{holeFace.DisplayId}",
-            BendFace bendFace => $"B-{bendFace.DisplayId}",
-            HemFace hemFace => $"HB-{hemFace.DisplayId}",
+            HoleFace holeFace => $"H-{holeFace.GetLabel()}",
+            BendFace bendFace => $"B-{bendFace.GetLabel()}",
+            HemFace hemFace => $"HB-{hemFace.GetLabel()}",
             _ => string.Empty
         };
 
@@ -67,12 +69,12 @@ public class DisplaySheet
         var directionColors = GetDirectionColors();
 
         // Process faces
-        foreach (var (faceIndex, face) in faceDict)
+        foreach (var (faceIndex, face) in faceDict.Select(p => (p.Key, p.Value)))
         {
             var faceColor = GetDisplayNodeColor(face, bendGroupColors, directionColors);
-            var pointOnFace = GetPointOnTrimmedFace(face.Face3D);
+            var pointOnFace = GetPointOnTrimmedFace(face.GetBrepFace());
             var displayInfo = FormatFaceInfo(face);
-            var displayNode = new DisplayNode(face.Face3D.Brep.DuplicateBrep(), faceColor, displayInfo, pointOnFace,
+            var displayNode = new DisplayNode(face.GetBrepFace().Brep.DuplicateBrep(), faceColor, displayInfo, pointOnFace,
                 faceIndex);
             DisplayNodes.Add(displayNode);
         }
@@ -88,8 +90,8 @@ public class DisplaySheet
         var random = new Random(42);
 
         foreach (var group in faceDict.Values.OfType<BendableFace>()
-                     .Where(b => b.BendGroupId != Guid.Empty)
-                     .Select(b => b.BendGroupId).Distinct().ToList())
+                     .Where(b => b.GetMarked() != Guid.Empty)
+                     .Select(b => b.GetMarked()).Distinct().ToList())
             colors[group] = Color.FromArgb(255, random.Next(50, 220), random.Next(50, 220), random.Next(50, 220));
 
         return colors;
@@ -110,28 +112,31 @@ public class DisplaySheet
         Dictionary<Guid, Color>? bendGroupColors,
         Dictionary<BendDirection, Color> directionColors)
     {
-        if (face.IsRootFace)
+        if (face.GetMarked())
             return Color.DarkSeaGreen;
 
         switch (SheetDisplayMode)
         {
             case SheetDisplayModes.ByFaceType:
-                return FaceTypeColors.TryGetValue(face.FaceType, out var colorBrush)
+                return FaceTypeColors.TryGetValue(face.GetFaceType(), out var colorBrush)
                     ? colorBrush
                     : Color.Red;
 
             case SheetDisplayModes.ByBendGroup:
                 if (face is not BendableFace bendFace ||
-                    bendFace.BendGroupId == Guid.Empty ||
+                    bendFace.GetMarked() == Guid.Empty ||
                     bendGroupColors is null ||
-                    !bendGroupColors.TryGetValue(bendFace.BendGroupId, out var color))
+                    !bendGroupColors.TryGetValue(bendFace.GetMarked(), out var color))
                     return Color.LightGray;
                 return color;
 
             case SheetDisplayModes.ByDirection:
-                return face is BendableFace dirBendFace && directionColors.TryGetValue(dirBendFace.BendDirection, out var direction)
+                return face is BendableFace dirBendFace && directionColors.TryGetValue(dirBendFace.GetBendDirection(), out var direction)
                     ? direction
                     : Color.LightGray;
+
+            case SheetDisplayModes.ByGrain:
+                return Color.LightGray;
 
             default:
                 return Color.Red;

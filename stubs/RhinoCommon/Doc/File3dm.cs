@@ -45,11 +45,12 @@ namespace Rhino.FileIO
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public partial class File3dm
+    public partial class File3dm : IDisposable
     {
         private const string Header = "GalneVio stand-in 3dm";
 
         public File3dm() { }
+        public void Dispose() { }
         public File3dmSettings Settings { get; } = new File3dmSettings();
         public File3dmObjectTable Objects { get; } = new File3dmObjectTable();
 

@@ -7,6 +7,7 @@ namespace Rhino.Geometry
     {
         public Line(Point3d from, Point3d to) { From = from; To = to; }
         public Line(double x0, double y0, double z0, double x1, double y1, double z1) : this(new Point3d(x0, y0, z0), new Point3d(x1, y1, z1)) { }
+        public Line(Point3d start, Vector3d span) : this(start, start + span) { }
         /// <summary>From start along the unitized direction for length (a zero direction falls back to +Z).</summary>
         public Line(Point3d start, Vector3d direction, double length)
         {

@@ -207,7 +207,7 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
 
             if (faceTypesToReturn.Contains((int)FaceType.IsolatedHole))
             {
-                faceTypesToReturn.Add((int)FaceType.OutsideFlange);
+                faceTypesToReturn.Add((int)FaceType.CounterSinkHole);
             }
 
             var ft = convertFaceList(faceTypesToReturn);

@@ -276,7 +276,7 @@ public class Nesting : GH_Component
 
         foreach (var result in results)
         {
-            var thickness = result.GetThickness();
+            var thickness = result.SheetThickness();
             // Round to 3 decimal places for grouping
             thickness = Math.Round(thickness, 3);
 
@@ -301,8 +301,8 @@ public class Nesting : GH_Component
             try
             {
                 // Get unrolled geometry
-                var unrolledGeom = result.GetUnrolledGeometry(false);
-                if (unrolledGeom?.Geometry == null)
+                var unrolledGeom = result.GetOffsetOutcome(false);
+                if (unrolledGeom?.Brep == null)
                 {
                     AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, 
                         $"Failed to get unrolled geometry");
@@ -310,7 +310,7 @@ public class Nesting : GH_Component
                 }
 
                 // Get all naked edges from the unrolled geometry
-                var edges = unrolledGeom.Geometry.DuplicateNakedEdgeCurves(
+                var edges = unrolledGeom.Brep.DuplicateNakedEdgeCurves(
                     nakedOuter: true, 
                     nakedInner: false);
 

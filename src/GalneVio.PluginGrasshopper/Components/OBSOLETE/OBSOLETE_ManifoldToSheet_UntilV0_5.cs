@@ -123,6 +123,7 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
         public class SolveResults
         {
             public string Warning { get; set; }
+            public Sheet Sheet { get; set; }
         }
     }
 

@@ -1,7 +1,7 @@
 using Grasshopper.Kernel;
 using Rhino.Geometry;
-using GalneVio.Core.Domain;
-using GalneVio.Plugin_Grasshopper.Components.Params;
+using Nesting;
+using GalneVio.PluginGrasshopper.Components.Params;
 using System;
 
 namespace GalneVio.Plugin_Grasshopper.Components.Utilities

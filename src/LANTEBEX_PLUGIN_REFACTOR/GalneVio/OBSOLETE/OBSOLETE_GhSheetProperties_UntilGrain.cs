@@ -5,7 +5,7 @@ using Common;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Types;
 using GalneVio.PluginGrasshopper.Components.Params;
-using GalneVio.Contracts.Domain;
+using GalneVio.Core.Domain;
 
 namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
 {

@@ -112,8 +112,8 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
                 stats.IsolatedHoles = sheet.NumberOfIsolatedHoles;
                 stats.CountersinkHoles = sheet.NumberOfCounterSinkHoles;
                 stats.Flanges = sheet.NumberOfFlanges;
-                stats.Bends = sheet.FaceGraph.Item1;
-                stats.Hems = sheet.FaceGraph.Item2;
+                stats.Bends = sheet.Bounds.Item1;
+                stats.Hems = sheet.Bounds.Item2;
                 stats.NoneIsolatedHoles = sheet.NumberOfNonIsolatedHoles;
             }
             catch (Exception ex)

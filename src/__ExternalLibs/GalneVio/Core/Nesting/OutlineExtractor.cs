@@ -34,7 +34,7 @@ namespace GalneVio.Core.Nesting
         {
             if (result == null) throw new ArgumentNullException("result");
 
-            Brep flat = result.GetUnrolledGeometry(false).Geometry;
+            Brep flat = result.GetOffsetOutcome(false).Brep;
             if (flat == null)
             {
                 throw new InvalidOperationException(
@@ -58,7 +58,7 @@ namespace GalneVio.Core.Nesting
             }
 
             NestPart part = FromClosedCurves(closed, id, polygonTolerance, minHoleArea);
-            part.Gauge = result.GetThickness();
+            part.Gauge = result.SheetThickness();
 
             SheetMetadata metadata = result.Spec?.Metadata;
             if (metadata != null)
