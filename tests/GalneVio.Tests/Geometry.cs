@@ -17,6 +17,18 @@ namespace GalneVio.Tests
         public static PolylineCurve UPolyline() =>
             new PolylineCurve(new[] { new Point3d(0, 60, 0), new Point3d(0, 0, 0), new Point3d(100, 0, 0), new Point3d(100, 60, 0) });
 
+        /// <summary>A plain plate, 100 x 50 and 2 thick, as a closed solid.</summary>
+        public static Brep Plate() => Extrusion.Create(new PolylineCurve(new[] {
+            new Point3d(0, 0, 0), new Point3d(100, 0, 0), new Point3d(100, 50, 0), new Point3d(0, 50, 0), new Point3d(0, 0, 0) }), 2, true).ToBrep();
+
+        /// <summary>The sheet that Polyline To Sheet makes from the profile (thickness 2, bend radius 2, depth 50).</summary>
+        public static Nesting.Sheet SheetOf(Curve profile)
+        {
+            var pts = SheetFrom(profile);
+            Host.Solve(pts);
+            return Host.Out1<Nesting.Sheet>(pts, 0);
+        }
+
         /// <summary>Polyline To Sheet on a profile (thickness 2, bend radius 2, depth 50), in a new document.</summary>
         public static IGH_Component SheetFrom(Curve profile, double thickness = 2, double radius = 2, double depth = 50)
         {

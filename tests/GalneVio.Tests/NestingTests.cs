@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using System.Threading;
 using Clipper2Lib;
-using GalneVio.Core.Nesting.Algorithms;
 using Grasshopper.Kernel;
 using Rhino.Geometry;
 using Xunit;
@@ -100,6 +98,68 @@ namespace GalneVio.Tests
             Assert.Single(unplaced);
             Assert.Contains("larger than any available sheet", unplaced[0]);
             Assert.Contains("Sheets used: 1", Host.Out1<string>(nest, 4));
+        }
+
+        private const string Unroller = "3F62D0A8-5B14-4C79-A6E3-90D2B7541CFA";
+
+        [Fact]
+        public void NestParts_NestsAnUnrolledFlatLikeItsOutline_AndRespectGrainKeepsItsGrainAlongX()
+        {
+            var unroller = Geometry.Downstream(Geometry.SheetFrom(Geometry.LPolyline()), Unroller);
+            Host.Set(unroller, 1, 0.45);
+            Host.Solve(unroller);
+            var outline = Curve.JoinCurves(Host.Out1<Brep>(unroller, 0).DuplicateNakedEdgeCurves(true, true), 0.01).Single();
+            var nests = new[] { Host.Emit(NestParts, unroller.OnPingDocument()), Host.Emit(NestParts, unroller.OnPingDocument()) };
+            Host.Wire(unroller, 5, nests[0], 0);
+            Host.Wire(nests[1], 0, new object[] { outline });
+            foreach (var n in nests)
+            {
+                Host.Set(n, 1, new Rectangle3d(Plane.WorldXY, 400, 300));
+                Host.Set(n, 3, 5.0);
+                Host.Set(n, 4, 10.0);
+            }
+            Host.Solve(unroller);
+
+            Assert.Empty(Host.Errors(nests[0]));
+            BoundingBox flat = Host.Out1<Brep>(unroller, 0).GetBoundingBox(true), placed = Host.Out1<Curve>(nests[0], 0).GetBoundingBox(true);
+            Assert.Equal(flat.Diagonal.Length, placed.Diagonal.Length, 6);
+            var x = Host.Out1<Transform>(nests[0], 2);
+            Assert.True(x.Equals(Host.Out1<Transform>(nests[1], 2)), $"{x} differs");
+
+            // The flat's grain runs across its bend, along its length: on stock too narrow for that
+            // length, the flat only fits turned, which Respect Grain forbids.
+            double width = Math.Min(flat.Max.X - flat.Min.X, flat.Max.Y - flat.Min.Y) + 30;
+            Host.Set(nests[0], 1, new Rectangle3d(Plane.WorldXY, width, 400));
+            Host.Solve(unroller);
+            Assert.Empty(Host.Out<string>(nests[0], 5));
+            Host.Set(nests[0], 11, true);
+            Host.Solve(unroller);
+            Assert.Contains("larger than any available sheet", Host.Out1<string>(nests[0], 5));
+        }
+
+        [Fact]
+        public void OlderNesting_PacksUnrolledFlatsInsideTheBoundsWithoutOverlaps()
+        {
+            var flats = new[] { Geometry.LPolyline(), Geometry.UPolyline() }.Select(p =>
+            {
+                var unroller = Geometry.Downstream(Geometry.SheetFrom(p), Unroller);
+                Host.Set(unroller, 1, 0.45);
+                Host.Solve(unroller);
+                return (object)Host.Out1<GalneVio.Core.Unroller.UnrollerResult>(unroller, 5);
+            }).ToArray();
+            var nesting = Host.Emit("3E3C2D87-2094-473F-9706-DB8D0052BC3E");
+            Host.Wire(nesting, 0, flats);
+            var bounds = new Rectangle3d(new Plane(new Point3d(500, 0, 0), Vector3d.ZAxis), 400, 400);
+            Host.Set(nesting, 1, bounds);
+            Host.Solve(nesting);
+
+            Assert.Empty(Host.Errors(nesting));
+            var placed = Host.Out<Curve>(nesting, 0).Select(c => (c, bounds, 0)).ToList();
+            Assert.Equal(2, placed.Count);
+            AssertLayout(placed, 0.02, 0.0);
+            Assert.Equal(new[] { 0, 0 }, Host.Out<int>(nesting, 3));
+            Assert.Equal(new[] { "t=2.00", "t=2.00" }, Host.Out<string>(nesting, 2));
+            Assert.StartsWith("Thickness 2.00 - Bound 0: 2 parts", Host.Out1<string>(nesting, 4));
         }
 
         [Theory]
@@ -217,6 +277,16 @@ namespace GalneVio.Tests
         }
 
         [Fact]
+        public void Engine_SeparatePartsGivesEachPartItsOwnSheets()
+        {
+            var parts = new[] { Item("", 0, 50, 50, 2), Item("", 0, 40, 40) };
+            var stock = new[] { Stock(300, 300, "", 0) };
+            Assert.Single(new Nesting.NestingEngine(null).Nest(parts, stock, new Nesting.NestSettings()).SheetList());
+            var separate = new Nesting.NestingEngine(null).Nest(parts, stock, new Nesting.NestSettings { AllowRotation = true }).SheetList();
+            Assert.Equal(new[] { 2, 1 }, separate.Select(s => s.GetPlacements().Count));
+        }
+
+        [Fact]
         public void Engine_DeepModeSearchesWithinItsBudget_AndPlacesEveryPart()
         {
             var parts = new[] { Item("", 0, 120, 40, 3), Item("", 0, 60, 60, 2), Item("", 0, 90, 30, 2) };
@@ -261,23 +331,6 @@ namespace GalneVio.Tests
             part.Grain = new Vector3d(1, 1, 0);
             steps.OptimizeDensity = true;
             Assert.Equal(new[] { (315.0, false), (135.0, false), (45.0, true), (225.0, true) }, Candidates(part, steps));
-        }
-
-        [Fact]
-        public void OlderPacker_PacksPolylinesInsideTheBoundsWithoutOverlaps()
-        {
-            var bounds = new Rectangle3d(new Plane(new Point3d(200, 100, 0), Vector3d.ZAxis), 200, 200);
-            var shapes = new[] { Rect(0, 0, 40, 30), Rect(0, 0, 30, 30), L(0, 0) }
-                .Select(c => { c.TryGetPolyline(out Polyline p); return p; }).ToList();
-            var packer = new PackingDynamics(new GalneVio.Core.Nesting.Entities.PackingConfiguration
-            {
-                MinimumSpacing = 2, MaxIterations = 100, ContainerMargin = 4, ContainerBounds = bounds,
-            });
-            var result = packer.OptimizePacking(shapes, bounds);
-
-            Assert.Equal(3, result.PackedShapes.Count);
-            var placed = result.PackedShapes.Select(s => ((Curve)new PolylineCurve(s.GetTransformedBoundary()), bounds, 0)).ToList();
-            AssertLayout(placed, 0.02, 0.0);
         }
     }
 }

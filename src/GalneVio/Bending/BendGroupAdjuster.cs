@@ -149,7 +149,7 @@ namespace Bending
                 throw new InvalidOperationException(StringTable.GetString902() + message + StringTable.GetCachedString520());
             }
             var invalid = (from f in list
-                           where f.GetBendRadius() <= 0.0
+                           where f.GetBendSign() <= 0.0
                            select f).ToList();
             if (!invalid.Any())
             {

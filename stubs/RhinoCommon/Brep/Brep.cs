@@ -211,7 +211,7 @@ namespace Rhino.Geometry
             foreach (var g in defs.SelectMany(d => d.Loops.SelectMany(l => l)).Where(td => td.Key is BrepEdge).GroupBy(td => td.Key)
                          .OrderBy(g => { var s = ((BrepEdge)g.Key).B; if (!sources.Contains(s)) sources.Add(s); return sources.IndexOf(s); })
                          .ThenBy(g => ((BrepEdge)g.Key).Index))
-                byKey[g.Key] = new BrepEdge(b, g.First().C.DuplicateCurve()) { Tolerance = ((BrepEdge)g.Key).Tolerance };
+                byKey[g.Key] = new BrepEdge(b, ((BrepEdge)g.Key).C.DuplicateCurve()) { Tolerance = ((BrepEdge)g.Key).Tolerance };
             foreach (var d in defs)
             {
                 var f = new BrepFace(b, d.Rev ? d.S.ReversedForBrep() : Dup(d.S), false);

@@ -210,7 +210,7 @@ namespace Rhino.Geometry
                 result.AddRange(Reg.Clip(Seg2.Line(R * Th0, h, R * (Th0 + 2 * Math.PI), h), tol));
                 return result;
             }
-            if (Math.Abs(along) > 1e-9) throw new NotSupportedException("A plane cutting a cylindrical Brep face obliquely (an ellipse)");
+            if (Math.Abs(along) > 1e-9) throw new NotSupportedException("A plane cutting a cylindrical Brep face obliquely (an ellipse) in a face split or a Brep intersection (Intersection.BrepPlane handles it)");
             double dist = plane.DistanceTo(Fr.Origin), a = n * Fr.XAxis, b = n * Fr.YAxis;
             if (Math.Abs(dist) > R + tol) return result;
             double phi = Math.Atan2(b, a), w = Math.Acos(Math.Max(-1, Math.Min(1, -dist / R)));
@@ -220,6 +220,69 @@ namespace Rhino.Geometry
                 result.AddRange(Reg.Clip(Seg2.Line(R * x, y0, R * x, y1), tol));
             }
             return result;
+        }
+
+        /// <summary>Where the plane cuts the face, as 3D curves: lines and arcs, or on a cylinder cut obliquely exact ellipse arcs.</summary>
+        internal List<Curve> PlaneSection(Plane plane, double tol)
+        {
+            double along = plane.ZAxis * Fr.ZAxis;
+            if (Kind != 1 || Math.Abs(along) <= 1e-9 || Math.Abs(along) > 1 - 1e-9) return PlaneCut(plane, tol).Select(To3d).ToList();
+            // the section is C + cos(t) X + sin(t) Y at height H(t) = -(dist + R (a cos t + b sin t)) / along
+            Vector3d n = plane.ZAxis;
+            double dist = plane.DistanceTo(Fr.Origin), a = n * Fr.XAxis, b = n * Fr.YAxis;
+            double H(double t) => -(dist + R * (a * Math.Cos(t) + b * Math.Sin(t))) / along;
+            // angles where it crosses the face's boundary (chart lines: sampled sign changes, then bisection)
+            var ts = new List<double> { Th0, Th0 + 2 * Math.PI };
+            foreach (var seg in Reg.Loops.SelectMany(l => l))
+            {
+                double G(double u) { seg.At(u, out double x, out double y); return y - H(x / R); }
+                const int m = 64;
+                double u0 = 0, g0 = G(0);
+                for (int k = 1; k <= m; k++)
+                {
+                    double u1 = (double)k / m, g1 = G(u1);
+                    if (g0 == 0) ts.Add(Angle(seg, u0));
+                    else if (g0 * g1 < 0)
+                    {
+                        double lo = u0, hi = u1, glo = g0;
+                        for (int it = 0; it < 100 && hi - lo > 1e-16; it++)
+                        {
+                            double mid = (lo + hi) / 2, gm = G(mid);
+                            if (gm * glo > 0) { lo = mid; glo = gm; } else hi = mid;
+                        }
+                        ts.Add(Angle(seg, (lo + hi) / 2));
+                    }
+                    u0 = u1; g0 = g1;
+                }
+                if (g0 == 0) ts.Add(Angle(seg, 1));
+            }
+            ts = ts.Where(t => t >= Th0 && t <= Th0 + 2 * Math.PI).OrderBy(t => t).ToList();
+            // keep the spans between crossings whose middle lies on the face; join neighbouring spans (also across the window's ends)
+            var spans = new List<double[]>();
+            for (int i = 0; i + 1 < ts.Count; i++)
+            {
+                if (ts[i + 1] - ts[i] <= 1e-12) continue;
+                double mid = (ts[i] + ts[i + 1]) / 2;
+                if (Reg.Classify(R * mid, H(mid), tol) == PointFaceRelation.Exterior) continue;
+                if (spans.Count > 0 && ts[i] - spans[spans.Count - 1][1] <= 1e-12) spans[spans.Count - 1][1] = ts[i + 1];
+                else spans.Add(new[] { ts[i], ts[i + 1] });
+            }
+            if (spans.Count > 1 && spans[0][0] <= Th0 + 1e-12 && spans[spans.Count - 1][1] >= Th0 + 2 * Math.PI - 1e-12)
+            {
+                spans[spans.Count - 1][1] = spans[0][1] + 2 * Math.PI;
+                spans.RemoveAt(0);
+            }
+            Point3d c = Fr.Origin - (dist / along) * Fr.ZAxis;
+            Vector3d ex = R * (Fr.XAxis - (a / along) * Fr.ZAxis), ey = R * (Fr.YAxis - (b / along) * Fr.ZAxis);
+            return spans.Select(sp => (Curve)new NurbsCurve(new[] { new Piece(new ArcSeg(c, ex, ey, sp[0], sp[1]), sp[0], sp[1], false) })).ToList();
+        }
+
+        /// <summary>The angle (in the face's window) of a chart point of a boundary piece.</summary>
+        double Angle(Seg2 seg, double u)
+        {
+            seg.At(u, out double x, out _);
+            double th = x / R;
+            return th - Math.Floor((th - Th0) / (2 * Math.PI)) * 2 * Math.PI;
         }
 
         void Exact()

@@ -11,7 +11,7 @@ namespace Rhino.Geometry.Intersect
         public static bool BrepPlane(Brep brep, Plane plane, double tolerance, out Curve[] intersectionCurves, out Point3d[] intersectionPoints)
         {
             double tol = Math.Max(tolerance, Brep.Tol);
-            intersectionCurves = Brep.Curves3d(brep.F.SelectMany(f => f.Chart.PlaneCut(plane, tol).Select(s => f.Chart.To3d(s))), tol);
+            intersectionCurves = Brep.Curves3d(brep.F.SelectMany(f => f.Chart.PlaneSection(plane, tol)), tol);
             intersectionPoints = new Point3d[0];
             return true;
         }

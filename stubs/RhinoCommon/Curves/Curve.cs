@@ -243,16 +243,19 @@ namespace Rhino.Geometry
         public Curve Trim(double t0, double t1)
         {
             Interval d = Domain;
-            if (t0 > t1)
-            {
-                if (!IsClosed) return null;
-                Piece[] a = Cut(t0, d.Max), b = Cut(d.Min, t1);
-                if (a == null || b == null) return a != null ? Make(a) : b != null ? Make(b) : null;
-                double shift = d.Max - d.Min;
-                return Make(a.Concat(b.Select((x, k) => new Piece(x.G, x.T0 + shift, x.T1 + shift, k == 0 || x.Joint))).ToArray());
-            }
+            if (t0 > t1) return IsClosed ? Wrap(t0, t1) : null;
             Piece[] c = Cut(Math.Max(t0, d.Min), Math.Min(t1, d.Max));
             return c == null ? null : Make(c);
+        }
+
+        /// <summary>A closed curve from t0 through its seam to t1.</summary>
+        Curve Wrap(double t0, double t1)
+        {
+            Interval d = Domain;
+            Piece[] a = Cut(t0, d.Max), b = Cut(d.Min, t1);
+            if (a == null || b == null) return a != null ? Make(a) : b != null ? Make(b) : null;
+            double shift = d.Max - d.Min;
+            return Make(a.Concat(b.Select((x, k) => new Piece(x.G, x.T0 + shift, x.T1 + shift, k == 0 || x.Joint))).ToArray());
         }
 
         /// <summary>The pieces between t0 &lt; t1 (inside the domain), keeping their parameters; null when empty.</summary>
@@ -309,14 +312,20 @@ namespace Rhino.Geometry
             return Make(p.ToArray());
         }
 
-        /// <summary>Splits at the parameters inside the domain; a closed curve splits into as many parts as parameters, through its seam.</summary>
+        /// <summary>
+        /// Splits at the parameters inside the domain; a closed curve splits into as many parts as parameters, through
+        /// its seam (a parameter at the domain's start or end is a split point there).
+        /// </summary>
         public Curve[] Split(IEnumerable<double> t)
         {
             Interval d = Domain;
             double eps = 1e-9 * d.Length;
             var ts = t.Where(x => x > d.Min + eps && x < d.Max - eps).OrderBy(x => x).ToList();
             var result = new List<Curve>();
-            if (IsClosed && ts.Count > 0)
+            bool closed = IsClosed;
+            if (closed && t.Any(x => Math.Abs(x - d.Min) <= eps || Math.Abs(x - d.Max) <= eps)) ts.Insert(0, d.Min);
+            if (closed && ts.Count == 1) return new[] { ts[0] == d.Min ? DuplicateCurve() : Wrap(ts[0], ts[0]) };
+            if (closed && ts.Count > 0)
             {
                 for (int i = 0; i < ts.Count; i++)
                 {
