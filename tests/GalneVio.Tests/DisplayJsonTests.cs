@@ -97,12 +97,11 @@ namespace GalneVio.Tests
             Assert.True(Host.Out1<bool>(compare, 0));
             Assert.Equal(0, Host.Out1<int>(compare, 3));
 
-            // The thicker sheet differs in thickness and in the outer bend face's radius (4 against 4.5).
+            // The thicker sheet has the same faces and inner bend radius: only the thickness differs.
             Host.Set(compare, 1, Host.Out1<string>(thicker, 0));
             Host.Solve(compare);
             Assert.False(Host.Out1<bool>(compare, 0));
-            Assert.Equal(new[] { "Thickness", "Face[1].BendableData.LocalBendRadius", "Bend[A].Radius" },
-                Host.Out<string>(compare, 1).Select(d => d.Substring(0, d.IndexOf(':'))));
+            Assert.Equal("Thickness: Reference=2.000000, Comparison=2.500000, Diff=0.500000", Host.Out<string>(compare, 1).Single());
             Host.Set(compare, 2, 0.6);
             Host.Solve(compare);
             Assert.True(Host.Out1<bool>(compare, 0));

@@ -224,6 +224,7 @@ namespace Grasshopper.Kernel
         public partial class GH_OutputParamManager : GH_ParamManager
         {
             internal GH_OutputParamManager(GH_Component owner) : base(owner, false) { }
+            public int AddBrepParameter(string name, string nickname, string description) => AddBrepParameter(name, nickname, description, GH_ParamAccess.item);
         }
     }
 }

@@ -211,7 +211,7 @@ namespace Rhino.Geometry
             foreach (var g in defs.SelectMany(d => d.Loops.SelectMany(l => l)).Where(td => td.Key is BrepEdge).GroupBy(td => td.Key)
                          .OrderBy(g => { var s = ((BrepEdge)g.Key).B; if (!sources.Contains(s)) sources.Add(s); return sources.IndexOf(s); })
                          .ThenBy(g => ((BrepEdge)g.Key).Index))
-                byKey[g.Key] = new BrepEdge(b, ((BrepEdge)g.Key).C.DuplicateCurve()) { Tolerance = ((BrepEdge)g.Key).Tolerance };
+                byKey[g.Key] = new BrepEdge(b, EdgeCurve(g.First().C, ((BrepEdge)g.Key).C)) { Tolerance = ((BrepEdge)g.Key).Tolerance };
             foreach (var d in defs)
             {
                 var f = new BrepFace(b, d.Rev ? d.S.ReversedForBrep() : Dup(d.S), false);
@@ -240,6 +240,20 @@ namespace Rhino.Geometry
             }
             b.Finish(tol);
             return b;
+        }
+
+        /// <summary>
+        /// The new edge's curve: the source edge's own curve (its direction kept) when the trim lies on it; else (a moved
+        /// copy, e.g. an offset) the trim's curve turned the source edge's way, on the source edge's domain.
+        /// </summary>
+        static Curve EdgeCurve(Curve trim, Curve source)
+        {
+            Point3d a = trim.PointAtStart, z = trim.PointAtEnd, s0 = source.PointAtStart, s1 = source.PointAtEnd;
+            if ((a.DistanceTo(s0) <= Tol && z.DistanceTo(s1) <= Tol) || (a.DistanceTo(s1) <= Tol && z.DistanceTo(s0) <= Tol)) return source.DuplicateCurve();
+            Curve c = trim.DuplicateCurve();
+            if (Opposite(c, source)) c.Reverse();
+            c.Domain = source.Domain;
+            return c;
         }
 
         /// <summary>True when c runs against the edge curve ec (same geometry).</summary>

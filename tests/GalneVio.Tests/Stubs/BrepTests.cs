@@ -74,6 +74,34 @@ namespace GalneVio.Tests.Stubs
         }
 
         [Fact]
+        public void CopiesKeepEdgeDirections_AndAnOffsetFlatSheetIsOneClosedSolid()
+        {
+            // three coplanar faces joined (130 x 40: 10 edges, 8 naked) as the Unroller flattens them
+            var faces = new[] { Rectangle(0, 0, 40, 40), Rectangle(40, 0, 90, 40), Rectangle(90, 0, 130, 40) }.Select(r => Brep.CreatePlanarBreps(new[] { r }, 1e-6)[0]);
+            Brep flat = Brep.JoinBreps(faces, 1e-6).Single();
+            Assert.Equal(8, flat.Edges.Count(e => e.Valence == EdgeAdjacency.Naked));
+
+            // R1: a face's copy keeps each edge's direction (face nodes hold single-face copies)
+            for (int f = 0; f < 3; f++)
+            {
+                Brep copy = flat.Faces[f].DuplicateFace(false);
+                foreach (int e in flat.Faces[f].AdjacentEdges())
+                {
+                    BrepEdge source = flat.Edges[e];
+                    BrepEdge same = copy.Edges.Single(x => x.PointAt(x.Domain.Mid).DistanceTo(source.PointAt(source.Domain.Mid)) < 1e-9);
+                    Assert.True(same.PointAtStart.DistanceTo(source.PointAtStart) < 1e-9);
+                }
+            }
+
+            // R2 (Unroller "Thicken"): walls along the naked edges only, one closed solid
+            Brep[] solid = Brep.CreateOffsetBrep(flat, -2, true, true, 1e-6, out _, out _);
+            Assert.Single(solid);
+            Assert.True(solid[0].IsSolid);
+            Assert.Equal(3 + 3 + 8, solid[0].Faces.Count);
+            Assert.Equal(130 * 40 * 2, solid[0].GetVolume(), 9);
+        }
+
+        [Fact]
         public void IsPointOnFace_TellsInsideOutsideHoleAndBoundary()
         {
             BrepFace face = Brep.CreatePlanarBreps(new[] { Rectangle(0, 0, 10, 10), Rectangle(4, 4, 6, 6) }, 1e-6)[0].Faces[0];
@@ -100,6 +128,26 @@ namespace GalneVio.Tests.Stubs
             Assert.Equal(32, level[0].GetLength(), 9);
             Assert.True(across.Length == 1 && across[0].IsClosed);
             Assert.Equal(20, across[0].GetLength(), 9);
+        }
+
+        [Fact]
+        public void BrepPlane_CutsBendsObliquelyInExactEllipseArcs()
+        {
+            // B12 (corner relief, BrepConverter.ValidateSeamSpacing): a tilted plane crossing the whole L plate and its
+            // bend faces gives one closed section on the plane whose shadow along the depth is the profile's outline
+            double r = 2, t = 1;
+            Brep plate = LPlate(r, t, 20);
+            var plane = new Plane(new Point3d(0, 0, -10), new Vector3d(0.1, 0.1, 1));
+            Intersection.BrepPlane(plate, plane, 1e-6, out Curve[] section, out _);
+            Assert.True(section.Length == 1 && section[0].IsClosed);
+            for (int k = 0; k <= 200; k++)
+            {
+                Point3d p = section[0].PointAt(section[0].Domain.ParameterAt(k / 200.0));
+                Assert.True(Math.Abs(plane.DistanceTo(p)) < 1e-9 && plate.ClosestPoint(p).DistanceTo(p) < 1e-9, $"{p} off the plane or the plate");
+            }
+            Curve shadow = section[0].DuplicateCurve();
+            shadow.Transform(Transform.PlanarProjection(Plane.WorldXY));
+            Assert.Equal(2 * ((40 - r) + (30 - r)) + Math.PI * (2 * r + t) / 2 + 2 * t, shadow.GetLength(), 9);
         }
     }
 }

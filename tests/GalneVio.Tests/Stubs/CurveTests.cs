@@ -89,6 +89,17 @@ namespace GalneVio.Tests.Stubs
         }
 
         [Fact]
+        public void SplitOfAClosedCurveCountsItsSeamAsASplitPoint()
+        {
+            // B13 (Hem Detection, ThicknessBuilder.BuildSlice): a circle split at pi and at its seam gives the two halves
+            Curve[] halves = new Circle(Plane.WorldXY, 2).ToNurbsCurve().Split(new[] { Math.PI, 0 });
+            Assert.Equal(2, halves.Length);
+            Assert.All(halves, h => Assert.Equal(2 * Math.PI, h.GetLength(), 12));
+            Near(new Point3d(-2, 0, 0), halves[0].PointAtEnd);
+            Near(new Point3d(2, 0, 0), halves[1].PointAtEnd);
+        }
+
+        [Fact]
         public void FilletBetweenLinesTouchesEachLineOnce()
         {
             var a = new LineCurve(new Point3d(0, 0, 0), new Point3d(10, 0, 0));

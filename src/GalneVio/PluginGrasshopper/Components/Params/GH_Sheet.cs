@@ -165,7 +165,7 @@ namespace GalneVio.PluginGrasshopper.Components.Params
             return false;
         }
 
-        public virtual bool CastTo<T>(ref T target)
+        public override bool CastTo<T>(ref T target)
         {
             if (Value == null) return false;
 
