@@ -78,7 +78,6 @@ namespace GalneVio.PluginGrasshopper.Upgraders
 
         private static void CopyPersistentData(IGH_Param from, IGH_Param to)
         {
-            if (from.GetType() != to.GetType()) return;
             if (from.GetType().GetProperty("PersistentData")?.GetValue(from) is not IGH_Structure data || data.IsEmpty) return;
             to.GetType().GetMethod("SetPersistentData", new[] { typeof(object[]) })
                 ?.Invoke(to, new object[] { data.AllData(true).Cast<object>().ToArray() });

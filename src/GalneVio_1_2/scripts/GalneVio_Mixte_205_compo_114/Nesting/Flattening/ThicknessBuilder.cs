@@ -367,7 +367,7 @@ namespace Flattening {
         private Rhino.Geometry.BrepFace SelectClosestFace(Rhino.Geometry.Brep brep, Rhino.Geometry.Curve reference) {
             BrepFaceSorter sorter = new BrepFaceSorter();
             sorter.reference = reference.PointAtNormalizedLength(0.5);
-            return System.Linq.Enumerable.First(System.Linq.Enumerable.OrderBy(brep.Faces, new System.Func<Rhino.Geometry.BrepFace, double>(sorter.DistanceToReference))).DuplicateFace(false).Faces[0];
+            return System.Linq.Enumerable.First(System.Linq.Enumerable.OrderByDescending(brep.Faces, new System.Func<Rhino.Geometry.BrepFace, double>(sorter.DistanceToReference))).DuplicateFace(false).Faces[0];
         }
 
         public static Rhino.Geometry.Rectangle3d BuildRectangle(Rhino.Geometry.Line firstLine, Rhino.Geometry.Line secondLine) {
