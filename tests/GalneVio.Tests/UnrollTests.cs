@@ -73,6 +73,10 @@ namespace GalneVio.Tests
             Assert.Equal(2, region.Count);
             double Gap(Curve c) => new Line(c.PointAtStart, c.PointAtEnd).DistanceTo(axis.PointAtNormalizedLength(0.5), false);
             Assert.Equal(Math.PI / 2 * (2 + 0.45 * 2), Gap(region[0]) + Gap(region[1]), 6);
+
+            var byDefault = Geometry.Downstream(L(), Unroller);
+            Host.Solve(byDefault);
+            Assert.Equal(Flat(0.45) * 50, Area(byDefault), 6);
             Assert.Equal(Gap(region[0]), Gap(region[1]), 6);
         }
 

@@ -96,6 +96,7 @@ namespace GalneVio.PluginGrasshopper.Components.Unrolling
                 "component (K-factor table, bend correction table, hem allowance). Leave " +
                 "empty to use K = 0.45.",
                 GH_ParamAccess.item);
+            pManager[1].Optional = true;
 
             pManager.AddBooleanParameter("Back Side Up", "BSU",
                 "Unrolls with the back of the root face up. The flat comes out mirrored.",
