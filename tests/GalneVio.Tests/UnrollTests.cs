@@ -355,5 +355,27 @@ namespace GalneVio.Tests
             Assert.False(Host.Out1<bool>(other, 0));
             Assert.True(Host.Out1<int>(other, 3) > 0);
         }
+
+        [Fact]
+        public void ObsoleteUnrollUtilities_StillSolve()
+        {
+            var u = Unroll(L(), 0.45);
+            var transforms = Downstream(u, "b7e2d4f1-3a5c-4e9b-8d6a-2f9c1b4e7d3a");
+            Assert.Empty(Host.Errors(transforms));
+            Assert.Equal(Host.Out<int>(transforms, 0).Count, Host.Out<Transform>(transforms, 1).Count);
+            Assert.NotEmpty(Host.Out<int>(transforms, 0));
+            var result = Downstream(u, "951D7D96-2810-4DAC-ACBF-95166C70E4EE");
+            Assert.Empty(Host.Errors(result));
+            Assert.Single(Host.Out<string>(result, 0));
+
+            var kByAngle = Strategy(L(), "80E06D9F-D8D8-4F4A-B129-27C127692DAB", new object[] { 0.0, 180.0 }, new object[] { 0.4, 0.5 });
+            Host.Solve(kByAngle);
+            Assert.Contains("Use the Direction-Sensitive K-Factor", Host.Errors(kByAngle).Single());
+            Assert.Single(Host.Out<object>(kByAngle, 0));
+            var table = Strategy(L(), "A1EB2622-FC4C-4CFF-9D1C-B7FC92F5E082", new object[] { 2.0 }, new object[] { 2.0 }, new object[] { 90.0 }, new object[] { -3.5 });
+            Host.Solve(table);
+            Assert.Empty(Host.Errors(table));
+            Assert.Single(Host.Out<object>(table, 0));
+        }
     }
 }
