@@ -78,10 +78,16 @@ namespace GalneVio.PluginGrasshopper.Upgraders
 
         private static void CopyPersistentData(IGH_Param from, IGH_Param to)
         {
-            if (from.GetType().GetProperty("PersistentData")?.GetValue(from) is not IGH_Structure data || data.IsEmpty) return;
-            to.GetType().GetMethod("SetPersistentData", new[] { typeof(object[]) })
-                ?.Invoke(to, new object[] { data.AllData(true).Cast<object>().ToArray() });
+            var data = PersistentData(from);
+            if (data != null) SetPersistentData(to, data.AllData(true).Cast<object>().ToArray());
         }
+
+        /// <summary>The typed-in values of a persistent parameter, null when it has none.</summary>
+        internal static IGH_Structure PersistentData(IGH_Param param)
+            => param.GetType().GetProperty("PersistentData")?.GetValue(param) is IGH_Structure data && !data.IsEmpty ? data : null;
+
+        internal static void SetPersistentData(IGH_Param param, object[] values)
+            => param.GetType().GetMethod("SetPersistentData", new[] { typeof(object[]) })?.Invoke(param, new object[] { values });
     }
 
     /// <summary>Converts an angle input that older versions stored in radians.</summary>
@@ -93,10 +99,11 @@ namespace GalneVio.PluginGrasshopper.Upgraders
             if (upgraded is not IGH_Component component || index >= component.Params.Input.Count) return upgraded;
             var param = component.Params.Input[index];
             if (param.SourceCount > 0) return upgraded;
-            if (param.GetType().GetProperty("PersistentData")?.GetValue(param) is not IGH_Structure data || data.IsEmpty) return upgraded;
+            var data = GH_ComponentUpgradeHelper.PersistentData(param);
+            if (data == null) return upgraded;
 
             var degrees = data.AllData(true).Select(g => (object)(Convert.ToDouble(g.ScriptVariable()) * 180.0 / Math.PI)).ToArray();
-            param.GetType().GetMethod("SetPersistentData", new[] { typeof(object[]) })?.Invoke(param, new object[] { degrees });
+            GH_ComponentUpgradeHelper.SetPersistentData(param, degrees);
             return upgraded;
         }
     }

@@ -121,25 +121,17 @@ namespace Grasshopper.Kernel
         }
         public bool SetDataList(string paramName, IEnumerable data) => SetDataList(OutputIndex(paramName), data);
 
-        public bool SetDataTree(int paramIndex, IGH_Structure tree)
+        public bool SetDataTree(int paramIndex, IGH_Structure tree) => SetBranches(paramIndex, tree.Paths, tree.get_Branch);
+        public bool SetDataTree(int paramIndex, IGH_DataTree tree) => SetBranches(paramIndex, tree.Paths, tree.get_Branch);
+
+        private bool SetBranches(int paramIndex, IList<GH_Path> paths, Func<GH_Path, IList> branch)
         {
             var p = Output(paramIndex);
             bool ok = true;
-            foreach (var path in tree.Paths)
+            foreach (var path in paths)
             {
                 p.VolatileData.EnsurePath(path);
-                foreach (var item in tree.get_Branch(path)) ok &= p.AddVolatileData(path, item);
-            }
-            return ok;
-        }
-        public bool SetDataTree(int paramIndex, IGH_DataTree tree)
-        {
-            var p = Output(paramIndex);
-            bool ok = true;
-            foreach (var path in tree.Paths)
-            {
-                p.VolatileData.EnsurePath(path);
-                foreach (var item in tree.get_Branch(path)) ok &= p.AddVolatileData(path, item);
+                foreach (var item in branch(path)) ok &= p.AddVolatileData(path, item);
             }
             return ok;
         }
