@@ -12,7 +12,8 @@ namespace GalneVio.Contracts
         Version PluginVersion { get; }
         string PluginVersionLabel { get; }
         ISheet CreateSheet(Brep brep, CreateSheetOptions options = null);
-        ISheet ConvertNonManifold(Brep brep, double thickness, double kFactor, NonManifoldOptions options = null);
+        /// <summary>A sheet from a surface (non-manifold) model, thickened to <paramref name="thickness"/>; <paramref name="innerBendRadius"/> is the inner bend radius of its bends.</summary>
+        ISheet ConvertNonManifold(Brep brep, double thickness, double innerBendRadius, NonManifoldOptions options = null);
         IFlatPattern Unroll(ISheet sheet, UnrollOptions options = null);
     }
 

@@ -61,9 +61,9 @@ namespace GalneVio.Tests
             var a = Brep.CreatePlanarBreps(new[] { new PolylineCurve(new[] { new Point3d(0, 0, 0), new Point3d(100, 0, 0), new Point3d(100, 50, 0), new Point3d(0, 50, 0), new Point3d(0, 0, 0) }) }, 1e-6)[0];
             var b = Brep.CreatePlanarBreps(new[] { new PolylineCurve(new[] { new Point3d(100, 0, 0), new Point3d(100, 0, 60), new Point3d(100, 50, 60), new Point3d(100, 50, 0), new Point3d(100, 0, 0) }) }, 1e-6)[0];
             var model = Brep.JoinBreps(new[] { a, b }, 1e-6)[0];
-            var sheet = Api.ConvertNonManifold(model, 2, 2, new NonManifoldOptions());
+            var sheet = Api.ConvertNonManifold(model, 2, innerBendRadius: 3, new NonManifoldOptions());
             Assert.Equal(2, sheet.Thickness, 6);
-            Assert.Single(sheet.Bends);
+            Assert.Equal(3, sheet.Bends.Single().Radius, 6);
         }
     }
 }

@@ -187,6 +187,8 @@ namespace GalneVio.Tests
             Assert.Equal((162 - 3.5) * 50, Area(u), 6);
             var strict = Unroll(l, Strategy(l, BendDeduction, new object[] { 1.0, 6.0 }, new object[] { 45.0, 135.0 }, new object[] { true }));
             Assert.Contains("not in the bend deduction table", Host.Errors(strict).Single());
+            var outside = Unroll(l, Strategy(l, BendDeduction, new object[] { 5.0, 6.0 }, new object[] { 120.0, 135.0 }, new object[] { false }));
+            Assert.Contains("Table range: 120° to 135°.", Host.Errors(outside).Single());
         }
 
         [Fact]
@@ -200,6 +202,9 @@ namespace GalneVio.Tests
             Assert.Equal((162 - 3.5) * 50, Area(Unroll(l, Strategy(l, CorrectionTable, t, new object[] { 2.0, 2.0, 2.0 }, angles, c))), 6);
             var none = Unroll(l, Strategy(l, CorrectionTable, t, new object[] { 3.0, 3.0, 3.0 }, angles, c));
             Assert.Contains("no bucket fits", Host.Errors(none).Single());
+            var two = new object[] { 2.0, 2.0 };
+            var outside = Unroll(l, Strategy(l, CorrectionTable, two, two, new object[] { 120.0, 135.0 }, new object[] { -7.0, -8.0 }));
+            Assert.Contains("outside supported range [120, 135]", Host.Errors(outside).Single());
         }
 
         [Fact]
@@ -290,6 +295,12 @@ namespace GalneVio.Tests
             Assert.Equal("B-A: 2", Host.Out1<string>(info, 3));
             Assert.Equal(0, Host.Out1<Point3d>(info, 4).DistanceTo(Host.Out1<Curve>(u, 1).PointAtNormalizedLength(0.5)), 6);
             Assert.Equal("B-A", Host.Out1<string>(info, 5));
+
+            // A Z profile bends once each way: the Down bend's allowance is a length, the Up bend's.
+            var z = Unroll(Geometry.SheetFrom(new PolylineCurve(new[] { new Point3d(0, 60, 0), new Point3d(0, 0, 0), new Point3d(100, 0, 0), new Point3d(100, -60, 0) })), 0.45);
+            var zInfo = Downstream(z, BendInfo);
+            Assert.Equal(new[] { "Down", "Up" }, Host.Out<string>(zInfo, 1).Select(d => d.Split(' ').Last()).OrderBy(d => d));
+            Assert.All(Host.Out<string>(zInfo, 2), a => Assert.EndsWith($": {Math.Round(Math.PI / 2 * 2.9, 3)}", a));
 
             // Each unrolled flange's transform takes its 3D face onto its flat face.
             var t = Downstream(u, Transforms);

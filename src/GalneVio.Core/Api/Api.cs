@@ -14,8 +14,9 @@ namespace GalneVio
 
         public static ISheet CreateSheet(Brep brep, CreateSheetOptions options = null) => Instance.CreateSheet(brep, options);
 
-        public static ISheet ConvertNonManifold(Brep brep, double thickness, double kFactor, NonManifoldOptions options = null)
-            => Instance.ConvertNonManifold(brep, thickness, kFactor, options);
+        /// <summary>A sheet from a surface (non-manifold) model, thickened to <paramref name="thickness"/>; <paramref name="innerBendRadius"/> is the inner bend radius of its bends.</summary>
+        public static ISheet ConvertNonManifold(Brep brep, double thickness, double innerBendRadius, NonManifoldOptions options = null)
+            => Instance.ConvertNonManifold(brep, thickness, innerBendRadius, options);
 
         public static IFlatPattern Unroll(ISheet sheet, UnrollOptions options = null) => Instance.Unroll(sheet, options);
     }

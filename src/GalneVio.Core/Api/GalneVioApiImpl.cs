@@ -30,7 +30,8 @@ namespace GalneVio.Core.Api
             return PartFactory2.BuildPart(brep, options.RootFace, options.MergeCoplanarFaces);
         }
 
-        public ISheet ConvertNonManifold(Brep brep, double thickness, double kFactor,
+        /// <summary>A sheet from a surface (non-manifold) model, thickened to <paramref name="thickness"/>; <paramref name="innerBendRadius"/> is the inner bend radius of its bends.</summary>
+        public ISheet ConvertNonManifold(Brep brep, double thickness, double innerBendRadius,
             NonManifoldOptions? options = null)
         {
             if (brep == null)
@@ -38,7 +39,7 @@ namespace GalneVio.Core.Api
                 throw new ArgumentNullException(nameof(brep));
             }
 
-            var flattener = new BrepFlattener(brep, thickness, kFactor,
+            var flattener = new BrepFlattener(brep, thickness, innerBendRadius,
                 options ?? new NonManifoldOptions());
             return flattener.Build();
         }

@@ -119,7 +119,7 @@ namespace GalneVio.Core.Unroller.CompensationStrategies
                     if (!_interpolator.IsWithinTolerance(angleDegrees, UnitSettings.AngleToleranceDegrees()))
                     {
                         throw new ArgumentOutOfRangeException(null, string.Format(LocalizationHelper.Instance.bendDeductionAngleOutsideTableRange, angleDegrees) +
-                                                                    string.Format(LocalizationHelper.Instance.bendDeductionAvailableRange, _interpolator.DomainStart, _interpolator.DomainEnd));
+                                                                    string.Format(LocalizationHelper.Instance.bendDeductionAvailableRange, _interpolator.DomainStart(), _interpolator.DomainEnd()));
                     }
                     // Interpolate between neighboring table entries
                     bendDeductionValue = _interpolator.Evaluate(angleDegrees);

@@ -131,7 +131,7 @@ public class GH_UnrolledBendInfo : GH_Component
                 var angle = bendableFace.GetBendAngle();
                 var direction = bendableFace.GetBendDirection();
                 var thickness = bend.Thickness;
-                var bendAllowance = angle * (thickness * sheetThickness + bendableFace.GetBendSign());
+                var bendAllowance = Math.Abs(angle) * (thickness * sheetThickness + bendableFace.GetBendSign());
 
                 // Label prefix: "B-" plus the bend name for bends, "HB-" plus the
                 // bend name for hems.

@@ -160,7 +160,7 @@ namespace GalneVio.Core.Unroller.CompensationStrategies
             if (!table.IsWithinTolerance(angleDegrees, UnitSettings.AngleToleranceDegrees()))
                 throw new ArgumentOutOfRangeException(null,
                     $"ConfigurableBendCorrection: bend angle {angleDegrees} outside supported range " +
-                    $"[{table.DomainStart}, {table.DomainEnd}]" +
+                    $"[{table.DomainStart()}, {table.DomainEnd()}]" +
                     $" for bucket (r={bucketKey.Radius:G}, t={bucketKey.Thickness:G}).");
 
             // Tables store corrections to add to the developed length; the
