@@ -4,6 +4,7 @@ using System.Linq;
 using Grasshopper;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Data;
+using Grasshopper.Kernel.Parameters;
 
 namespace GalneVio.PluginGrasshopper.Upgraders
 {
@@ -59,6 +60,7 @@ namespace GalneVio.PluginGrasshopper.Upgraders
                 var newParam = upgraded.Params.Input[to];
                 foreach (var source in oldParam.Sources.ToList()) newParam.AddSource(source);
                 CopyPersistentData(oldParam, newParam);
+                if (oldParam is Param_Number oldNumber && newParam is Param_Number newNumber) newNumber.UseDegrees = oldNumber.UseDegrees;
             }
 
             foreach (var (from, to) in _outputs)

@@ -149,6 +149,59 @@ namespace GalneVio.Tests
                 g => g is EdgeReliefOptions o ? $"{o.Shape} {o.Width} {o.Setback} {o.InnerExtension} {o.CircleRadius} {o.Depth}" : null,
                 new V("094E4C68-1FA2-48D1-9536-66DBC57CA51F", all),
                 new V("41781CE8-2E36-4248-B458-BD96C5E801F9", all));
+
+            // The old flange's angle typed in degrees (90) stands the flange up before and after the upgrade.
+            var old = Host.Emit("56E2D672-1682-44F9-BD01-1460CD63ED33");
+            var doc = old.OnPingDocument();
+            foreach (var (input, value) in new (int, object)[] { (0, plate), (1, SurfaceModels.EdgeAt(plate, new Point3d(5, 20, 0))), (2, 6.0), (3, 90.0) }) Host.Set(old, input, value);
+            ((Param_Number)old.Params.Input[3]).UseDegrees = true;
+            var target = Target(doc, old.Params.Output[0]);
+            doc.NewSolution(true);
+            var standing = BoxKey(Data(target).Single().ScriptVariable());
+            Assert.Equal("0.000 20.000 0.000 10.000 20.000 6.000", standing);
+            Host.Server.UpgradeComponents(doc);
+            doc.NewSolution(true);
+            Assert.Equal(new Guid("081159D2-3BFE-47BA-A6D1-199CEC1D6793"), GH_Document.TopLevel(target.Sources.Single()).ComponentGuid);
+            Assert.Equal(standing, BoxKey(Data(target).Single().ScriptVariable()));
+        }
+
+        // C7: Corner Relief Options 1.0 and its beta, wired into Non-Manifold To Sheet on the box corner (root the
+        // wall), upgrade to the current component with the wire and the beta's values on inputs 0-5; the sheet is then
+        // the one the current component gives with those values.
+        [Fact]
+        public void CornerReliefOptions_UpgradeToTheCurrentComponent()
+        {
+            var seam = new LineCurve(new Point3d(0, 0, 0), new Point3d(20, 20, 0));
+            foreach (var (id, values) in new[] { ("57219D0A-1F15-4C65-95EB-C91A537893FD", new object[] { 1, 0.5 }),
+                                                 ("3C4E2B7A-9D51-4F0E-8B6C-2A7D1E5F9C31", new object[] { seam, false, null, 1.0, null, 0.0, true }) })
+            {
+                var doc = new GH_Document();
+                bool beta = values.Length > 2;
+                IGH_Component Sheet(string options, int count)
+                {
+                    var sheet = Host.Emit("B6D3F2A8-4C1E-4E7B-9A05-7F2C8D1E3B64", doc);
+                    foreach (var (input, value) in new (int, object)[] { (0, SurfaceModels.BoxCorner()), (1, 2.0), (2, 2.0), (8, 1) }) Host.Set(sheet, input, value);
+                    var o = Host.Emit(options, doc);
+                    for (int i = 0; i < count; i++) if (values[i] != null) Host.Set(o, i, values[i]);
+                    Host.Wire(o, 0, sheet, 7);
+                    return sheet;
+                }
+                var upgraded = Sheet(id, values.Length);
+                var twin = Sheet("CD805AB4-6569-4F0C-AD15-672F28257030", beta ? 6 : 0);
+                doc.NewSolution(true);
+                var old = (IGH_Component)GH_Document.TopLevel(upgraded.Params.Input[7].Sources.Single());
+                Assert.Empty(Host.Errors(old));
+                Assert.Equal(beta, Host.Out1<CornerReliefOptions>(old, 0).Automatic); // the beta's when asked, never the 1.0's
+
+                Host.Server.UpgradeComponents(doc);
+                doc.NewSolution(true);
+                var current = (IGH_Component)GH_Document.TopLevel(upgraded.Params.Input[7].Sources.Single());
+                Assert.Equal(new Guid("CD805AB4-6569-4F0C-AD15-672F28257030"), current.ComponentGuid);
+                for (int i = 0; i < 6 && beta; i++)
+                    Assert.Equal(values[i]?.ToString() ?? "", string.Join(",", Stored(current.Params.Input[i]).AllData(true).Select(g => g.ScriptVariable())));
+                string Result(IGH_Component c) => string.Join("; ", Host.Out<Nesting.Sheet>(c, 0).Select(SheetKey).Concat(Host.Errors(c)));
+                Assert.Equal(Result(twin), Result(upgraded));
+            }
         }
 
         // U1: Unroller 0.7 → before Analytic → V2 → before Finish → current: the L sheet with a K-factor, Back Side Up
@@ -286,8 +339,8 @@ namespace GalneVio.Tests
         }
 
         // Obsolete components that no upgrader replaces still solve: Polyline To Sheet 0.4 and its radians copy make the
-        // L sheet with its angle in radians, Edge Relief Options 1.0 reads 0 as automatic, the older Corner Relief Options
-        // give options (automatic only in the beta, when asked), and Set Tolerances in radians sets the angle in radians.
+        // L sheet with its angle in radians, Edge Relief Options 1.0 reads 0 as automatic, and Set Tolerances in radians
+        // sets the angle in radians.
         [Fact]
         public void ObsoleteComponentsWithoutAnUpgrader_StillSolve()
         {
@@ -309,15 +362,6 @@ namespace GalneVio.Tests
             Host.Solve(edge);
             var o = Host.Out1<EdgeReliefOptions>(edge, 0);
             Assert.Equal((EdgeReliefShape.Filleted, (double?)null, (double?)null), (o.Shape, o.Width, o.Setback));
-
-            var corner = Host.Emit("57219D0A-1F15-4C65-95EB-C91A537893FD");
-            var beta = Host.Emit("3C4E2B7A-9D51-4F0E-8B6C-2A7D1E5F9C31", corner.OnPingDocument());
-            Host.Set(beta, 3, 1.0);
-            Host.Set(beta, 6, true);
-            Host.Solve(corner);
-            Assert.False(Host.Out1<CornerReliefOptions>(corner, 0).Automatic);
-            var b = Host.Out1<CornerReliefOptions>(beta, 0);
-            Assert.Equal((true, (double?)1.0), (b.Automatic, b.Margin));
 
             var tolerance = Host.Emit("3C7E9A15-6B24-4E88-9D0F-5A1C82B7E436");
             Host.Set(tolerance, 0, 0.05);
