@@ -23,7 +23,7 @@ namespace GalneVio.Tests
 
         public static string PluginPath => Path.Combine(Path.GetDirectoryName(typeof(Host).Assembly.Location), "GalneVio.dll");
 
-        /// <summary>The host's component server, with the plug-in loaded.</summary>
+        /// <summary>The host's component server, with the plug-in loaded without load errors.</summary>
         public static GH_ComponentServer Server
         {
             get
@@ -35,6 +35,8 @@ namespace GalneVio.Tests
                         s_loaded = true;
                         Assembly.Load("GalneVio"); // the same assembly the tests compile against
                         Instances.ComponentServer.LoadAssembly(PluginPath);
+                        if (Instances.ComponentServer.LoadingExceptions.Count > 0) // S0: the plug-in loads with every component, one class per GUID
+                            throw new InvalidOperationException(string.Join("; ", Instances.ComponentServer.LoadingExceptions));
                     }
                 }
                 return Instances.ComponentServer;

@@ -291,10 +291,11 @@ namespace GalneVio.Tests
         {
             var parts = new[] { Item("", 0, 120, 40, 3), Item("", 0, 60, 60, 2), Item("", 0, 90, 30, 2) };
             var settings = new Nesting.NestSettings { DefaultSpacing = 4, Mode = GalneVio.Core.Nesting.Model.NestMode.Deep, MaxIterations = 300, Seed = 1 };
-            var watch = System.Diagnostics.Stopwatch.StartNew();
             var result = new Nesting.NestingEngine(null).Nest(parts, new[] { Stock(200, 150, "", 0) }, settings);
 
-            Assert.InRange(watch.ElapsedMilliseconds, 250, 5000);
+            // When the budget ends the search, the best layout found is kept: never more sheets than the plain (Fast) order.
+            var fast = new Nesting.NestingEngine(null).Nest(parts, new[] { Stock(200, 150, "", 0) }, new Nesting.NestSettings { DefaultSpacing = 4 });
+            Assert.InRange(result.SheetList().Count, 1, fast.SheetList().Count);
             Assert.Empty(result.UnplacedList());
             Assert.Equal(7, result.SheetList().Sum(s => s.GetPlacements().Count));
             var placed = result.SheetList().SelectMany((s, i) => s.GetPlacements().Select(p =>

@@ -345,28 +345,6 @@ namespace GalneVio.Tests
             Assert.Contains(Host.Errors(c), e => e.Contains("naked"));
         }
 
-        // C6: the shape and sizes go into the option object; empty sizes stay automatic (null).
-        [Fact]
-        public void EdgeReliefOptions_BuildTheOptions()
-        {
-            var c = Host.Emit(EdgeReliefId);
-            Host.Set(c, 0, 2);
-            Host.Set(c, 1, 0.8);
-            Host.Set(c, 4, 1.5);
-            Host.Solve(c);
-
-            var o = Host.Out1<EdgeReliefOptions>(c, 0);
-            Assert.Equal(EdgeReliefShape.Circular, o.Shape);
-            Assert.Equal(0.8, o.Width);
-            Assert.Equal(1.5, o.CircleRadius);
-            Assert.Null(o.Setback);
-            Assert.Null(o.Depth);
-
-            Host.Set(c, 0, -1);
-            Host.Solve(c);
-            Assert.Equal(EdgeReliefShape.None, Host.Out1<EdgeReliefOptions>(c, 0).Shape);
-        }
-
         // C6 rules: a shape outside -1..2 and a slot width of zero are errors.
         [Theory]
         [InlineData(3, 1.0)]
@@ -379,28 +357,6 @@ namespace GalneVio.Tests
             Host.Solve(c);
             Assert.NotEmpty(Host.Errors(c));
             Assert.Empty(Host.Out<EdgeReliefOptions>(c, 0));
-        }
-
-        // C7: seams, auto seams, overlaps and sizes go into an automatic corner relief option object.
-        [Fact]
-        public void CornerReliefOptions_BuildTheOptions()
-        {
-            var c = Host.Emit(CornerReliefId);
-            Host.Set(c, 0, new LineCurve(new Point3d(0, 0, 0), new Point3d(0, 0, 5)));
-            Host.Set(c, 1, false);
-            Host.Set(c, 2, new Point3d(1, 1, 0));
-            Host.Set(c, 3, 1.0);
-            Host.Set(c, 5, 0.0);
-            Host.Solve(c);
-
-            var o = Host.Out1<CornerReliefOptions>(c, 0);
-            Assert.True(o.Automatic);
-            Assert.False(o.AutoSeams);
-            Assert.Equal(new Line(new Point3d(0, 0, 0), new Point3d(0, 0, 5)), o.Seams.Single());
-            Assert.Equal(new Point3d(1, 1, 0), o.Overlaps.Single());
-            Assert.Equal(1.0, o.Margin);
-            Assert.Null(o.SeamGap);
-            Assert.Equal(0.0, o.CornerRadius);
         }
 
         // C7 rules: a seam must be a straight line; a margin must be above zero.

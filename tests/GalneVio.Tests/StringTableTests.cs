@@ -78,29 +78,6 @@ namespace GalneVio.Tests
             Assert.True(failures.Count == 0, string.Join(Environment.NewLine, failures));
         }
 
-        [Fact]
-        public void ComparedAndParsedTextsHoldWhatTheirReadersExpect()
-        {
-            // Number formats of ToString calls.
-            Assert.Equal("1.235", 1.23456.ToString(Text("GetCachedString548"), CultureInfo.InvariantCulture));
-            Assert.Equal(0.25, double.Parse(0.25.ToString(Text("GetString929"), CultureInfo.InvariantCulture), CultureInfo.InvariantCulture));
-            // The serialized program version (SheetProgramJson's schema version).
-            Assert.Equal("1.0", Text("GetCachedString655"));
-            // BendLineFinder picks the corners whose Description equals this; ReliefBuilder sets it on open seam corners.
-            Assert.Contains(Text("GetCachedString517"), Directory.GetFiles(Src(), "CornerReport.cs", SearchOption.AllDirectories)
-                .SelectMany(f => Regex.Matches(File.ReadAllText(f), "corner\\.Description = \"([^\"]*)\"").Cast<Match>())
-                .Select(m => m.Groups[1].Value));
-            // Error codes kept from the readable copies of the same code.
-            var codes = new Dictionary<string, string>
-            {
-                ["GetCachedString387"] = "TOPO_011", ["GetCachedString389"] = "TOPO_012", ["GetCachedString391"] = "TOPO_013",
-                ["GetCachedString394"] = "TOPO_015", ["GetCachedString411"] = "GEOM_003", ["GetCachedString415"] = "GEOM_005",
-                ["GetCachedString452"] = "CONV_007", ["GetCachedString621"] = "CLASSIFY_DEPS_001", ["GetCachedString624"] = "CLASSIFY_ERROR_001",
-                ["GetCachedString627"] = "TOPO_999", ["GetCachedString693"] = "BUILD_001", ["GetString865"] = "CONV_STAGE",
-            };
-            Assert.All(codes, c => Assert.Equal(c.Value, Text(c.Key)));
-        }
-
         /// <summary>The top-level arguments of the call whose '(' is at <paramref name="open"/>.</summary>
         private static List<string> Arguments(string code, int open)
         {

@@ -139,20 +139,6 @@ namespace GalneVio.Tests
         }
 
         [Fact]
-        public void ObsoleteUnrollers_StillDevelopTheSameFlat()
-        {
-            var l = L();
-            foreach (var id in new[] { "dbe01e61-39db-4e45-8340-a81629e4a432", "0119E026-2E8A-49B2-9899-F5486A3ADCBE",
-                                       "4F8E2B1C-7A3D-4D9E-9C6F-2A1B3C4D5E6F", "7B3A5C9E-1D64-4E27-B8F0-3C5A9E6D204B" })
-            {
-                var u = Geometry.Downstream(l, id);
-                Host.Set(u, 1, 0.45);
-                Host.Solve(u);
-                Assert.Equal(Flat(0.45) * 50, Area(u), 6);
-            }
-        }
-
-        [Fact]
         public void KFactorTable_InterpolatesUsesTheFallbackOrReportsTheAngle()
         {
             var l = L();

@@ -50,8 +50,9 @@ namespace GalneVio.Tests
         /// <summary>
         /// Places each older version (all but the last) in one document beside a current component (the last version) fed
         /// alike: a wired input by one shared source, other inputs typed in; each output read feeds a target parameter.
-        /// Every older version solves without errors; Upgrade Components leaves only current components, each with the
-        /// sources, typed-in values and targets on the mapped ports, and each gives what its current twin gives.
+        /// Every older version solves without errors and gives on its first output read what its current twin gives; Upgrade
+        /// Components leaves only current components, each with the sources, typed-in values and targets on the mapped ports,
+        /// and each gives what its current twin gives.
         /// </summary>
         private static void Chain(object[] inputs, bool[] wired, Func<object, string> key, params V[] versions)
         {
@@ -77,11 +78,12 @@ namespace GalneVio.Tests
             var targets = older.Select(v => Place(v.Id, v.In, v.Out, v.In)).ToList();
             var twins = older.Select(v => Place(current.Id, current.In, current.Out.Zip(v.Out, (c, o) => o < 0 ? -1 : c).ToArray(), v.In)).ToList();
             doc.NewSolution(true);
-            foreach (var (v, ts) in older.Zip(targets, (v, ts) => (v, ts)))
+            for (int i = 0; i < older.Count; i++)
             {
-                var c = GH_Document.TopLevel(ts[0].Sources.Single());
-                Assert.True(Host.Errors(c).Count == 0, v.Id + ": " + string.Join("; ", Host.Errors(c)));
-                Assert.NotEmpty(Data(ts[0]));
+                var c = GH_Document.TopLevel(targets[i][0].Sources.Single());
+                Assert.True(Host.Errors(c).Count == 0, older[i].Id + ": " + string.Join("; ", Host.Errors(c)));
+                Assert.NotEmpty(Data(targets[i][0]));
+                Assert.Equal(Data(twins[i][0]).Select(g => key(g.ScriptVariable())), Data(targets[i][0]).Select(g => key(g.ScriptVariable())));
             }
 
             Host.Server.UpgradeComponents(doc);

@@ -202,6 +202,7 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
 
         public partial class SolveResults
         {
+            public global::Nesting.Sheet Sheet { get; set; }
             public string Warning { get; set; }
             public string Error { get; set; }
         }
