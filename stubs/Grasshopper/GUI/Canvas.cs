@@ -34,8 +34,6 @@ namespace Grasshopper.GUI.Canvas
         }
 
         public GH_ObjectResponse MouseDown(MouseEventArgs e) => Dispatch(e, (a, ev) => a.RespondToMouseDown(this, ev));
-        public GH_ObjectResponse MouseUp(MouseEventArgs e) => Dispatch(e, (a, ev) => a.RespondToMouseUp(this, ev));
-        public GH_ObjectResponse MouseMove(MouseEventArgs e) => Dispatch(e, (a, ev) => a.RespondToMouseMove(this, ev));
 
         private GH_ObjectResponse Dispatch(MouseEventArgs e, Func<Kernel.IGH_Attributes, GH_CanvasMouseEvent, GH_ObjectResponse> respond)
         {

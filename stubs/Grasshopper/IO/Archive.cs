@@ -28,7 +28,6 @@ namespace GH_IO.Serialization
     {
         void SetBoolean(string item_name, bool item_value);
         void SetInt32(string item_name, int item_value);
-        void SetInt64(string item_name, long item_value);
         void SetDouble(string item_name, double item_value);
         void SetString(string item_name, string item_value);
         void SetGuid(string item_name, Guid item_value);
@@ -40,7 +39,6 @@ namespace GH_IO.Serialization
     {
         bool GetBoolean(string item_name);
         int GetInt32(string item_name);
-        long GetInt64(string item_name);
         double GetDouble(string item_name);
         string GetString(string item_name);
         Guid GetGuid(string item_name);
@@ -57,7 +55,6 @@ namespace GH_IO.Serialization
         public GH_Chunk(string name) { Name = name; }
         public string Name { get; }
         public int ItemCount => m_items.Count;
-        public IEnumerable<GH_Chunk> Chunks => m_chunks;
         public bool ItemExists(string item_name) => m_items.Any(i => i.Key == item_name);
 
         private void Set(string name, object value)
@@ -78,14 +75,12 @@ namespace GH_IO.Serialization
 
         public void SetBoolean(string item_name, bool item_value) => Set(item_name, item_value);
         public void SetInt32(string item_name, int item_value) => Set(item_name, item_value);
-        public void SetInt64(string item_name, long item_value) => Set(item_name, item_value);
         public void SetDouble(string item_name, double item_value) => Set(item_name, item_value);
         public void SetString(string item_name, string item_value) => Set(item_name, item_value);
         public void SetGuid(string item_name, Guid item_value) => Set(item_name, item_value);
         public void SetByteArray(string item_name, byte[] item_value) => Set(item_name, item_value);
         public bool GetBoolean(string item_name) => Get<bool>(item_name);
         public int GetInt32(string item_name) => Get<int>(item_name);
-        public long GetInt64(string item_name) => Get<long>(item_name);
         public double GetDouble(string item_name) => Get<double>(item_name);
         public string GetString(string item_name) => Get<string>(item_name);
         public Guid GetGuid(string item_name) => Get<Guid>(item_name);
@@ -146,7 +141,6 @@ namespace GH_IO.Serialization
     {
         public GH_Archive() { Root = new GH_Chunk("Archive"); }
         public GH_Chunk Root { get; private set; }
-        public GH_IWriter GetRootNode => Root;
 
         /// <summary>Writes the object into a new chunk of that name.</summary>
         public bool AppendObject(GH_ISerializable obj, string name) => obj.Write(Root.CreateChunk(name));

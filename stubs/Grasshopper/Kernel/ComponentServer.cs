@@ -19,7 +19,6 @@ namespace Grasshopper.Kernel
         public virtual Guid Id => Guid.Empty;
         public virtual string Version => Assembly?.GetName().Version?.ToString() ?? "";
         public virtual string AuthorName => "";
-        public virtual string AuthorContact => "";
         public Assembly Assembly => GetType().Assembly;
         public string Location => Assembly.Location;
     }

@@ -5,7 +5,6 @@ using System.Drawing;
 using System.Globalization;
 using System.Text;
 using Grasshopper.Kernel.Types;
-using Rhino.FileIO;
 using Rhino.Geometry;
 using Rhino.Runtime;
 
@@ -17,7 +16,7 @@ namespace Grasshopper.Kernel
 
         /// <summary>The object in the stand-in's plain text format (CommonObject.ToJSON), as UTF-8 bytes.</summary>
         public static byte[] CommonObjectToByteArray(CommonObject data) =>
-            data == null ? null : Encoding.UTF8.GetBytes(data.ToJSON(new SerializationOptions()));
+            data == null ? null : Encoding.UTF8.GetBytes(data.ToJSON());
 
         public static T ByteArrayToCommonObject<T>(byte[] data) where T : CommonObject =>
             data == null ? null : CommonObject.FromJSON(Encoding.UTF8.GetString(data)) as T;

@@ -68,7 +68,6 @@ namespace Grasshopper.Kernel.Data
 
         public List<T> get_Branch(GH_Path path) => m_branches.TryGetValue(path, out var b) ? b : null;
         public List<T> this[GH_Path path] => get_Branch(path);
-        public T get_DataItem(GH_Path path, int index) => get_Branch(path) is List<T> b && index >= 0 && index < b.Count ? b[index] : default(T);
 
         public List<T> EnsurePath(GH_Path path)
         {
@@ -100,7 +99,6 @@ namespace Grasshopper
     public interface IGH_DataTree
     {
         IList<GH_Path> Paths { get; }
-        int BranchCount { get; }
         int DataCount { get; }
         IList get_Branch(GH_Path path);
     }
@@ -113,7 +111,6 @@ namespace Grasshopper
         public DataTree() { }
 
         public IList<GH_Path> Paths => m_branches.Keys.ToList();
-        public int BranchCount => m_branches.Count;
         public int DataCount => m_branches.Values.Sum(b => b.Count);
         public List<T> Branch(GH_Path path) => m_branches.TryGetValue(path, out var b) ? b : null;
         public List<T> Branch(params int[] path) => Branch(new GH_Path(path));

@@ -12,9 +12,6 @@ namespace Grasshopper.Kernel
         private readonly List<IGH_DocumentObject> m_objects = new List<IGH_DocumentObject>();
         private bool m_solving, m_again;
 
-        public GH_Document() { DocumentID = Guid.NewGuid(); }
-
-        public Guid DocumentID { get; }
         public IList<IGH_DocumentObject> Objects => m_objects.AsReadOnly();
         public int ObjectCount => m_objects.Count;
         public GH_PreviewMode PreviewMode { get; set; } = GH_PreviewMode.Shaded;
@@ -44,17 +41,6 @@ namespace Grasshopper.Kernel
             obj.RemovedFromDocument(this);
             if (obj is GH_DocumentObject d) d.m_document = null;
             return true;
-        }
-
-        /// <summary>The object (or a component's parameter) with this instance id.</summary>
-        public IGH_DocumentObject FindObject(Guid instanceId, bool topLevelOnly)
-        {
-            foreach (var o in m_objects)
-            {
-                if (o.InstanceGuid == instanceId) return o;
-                if (!topLevelOnly) foreach (var p in ParamsOf(o)) if (p.InstanceGuid == instanceId) return p;
-            }
-            return null;
         }
 
         /// <summary>Solves every expired object, upstream first. Called during a solution, it runs again once that one ends.</summary>
@@ -93,12 +79,6 @@ namespace Grasshopper.Kernel
             }
         }
 
-        /// <summary>Stand-in only: tells every object the document was loaded, unloaded, closed ... (Grasshopper's document server does this).</summary>
-        public void ChangeContext(GH_DocumentContext context)
-        {
-            foreach (var o in m_objects.ToList()) o.DocumentContextChanged(this, context);
-        }
-
         /// <summary>The top-level object that owns a parameter (the parameter itself when it floats).</summary>
         public static IGH_ActiveObject TopLevel(IGH_Param p) => (p as GH_DocumentObject)?.m_parent as IGH_ActiveObject ?? p;
 
@@ -128,18 +108,6 @@ namespace Grasshopper.Kernel
                 o.Phase = GH_SolutionPhase.Blank;
                 var outs = o is IGH_Component c ? c.Params.Output : o is IGH_Param p ? new List<IGH_Param> { p } : new List<IGH_Param>();
                 foreach (var r in outs.SelectMany(x => x.Recipients)) todo.Push(TopLevel(r));
-            }
-        }
-
-        /// <summary>Stand-in only: draws the preview of every shown object into a display pipeline, as Rhino's viewport does.</summary>
-        public void DrawPreviews(DisplayPipeline display)
-        {
-            var args = new GH_PreviewArgs(this, display);
-            foreach (var o in m_objects.OfType<IGH_PreviewObject>())
-            {
-                if (o.Hidden || !o.IsPreviewCapable || (o is IGH_ActiveObject a && a.Locked)) continue;
-                o.DrawViewportMeshes(args);
-                o.DrawViewportWires(args);
             }
         }
     }

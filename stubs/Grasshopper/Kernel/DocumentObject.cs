@@ -83,7 +83,6 @@ namespace Grasshopper.Kernel
         public abstract Guid ComponentGuid { get; }
         public virtual GH_Exposure Exposure => GH_Exposure.primary;
         protected virtual Bitmap Icon => null;
-        public Bitmap Icon_24x24 => Icon;
 
         /// <summary>Created on first use, as the canvas does when an object is placed.</summary>
         public IGH_Attributes Attributes
@@ -96,8 +95,7 @@ namespace Grasshopper.Kernel
         public GH_Document OnPingDocument() => m_document ?? m_parent?.OnPingDocument();
 
         /// <summary>Counts the requests to redraw the canvas (there is no canvas to redraw).</summary>
-        public int DisplayExpiredCount { get; private set; }
-        public void OnDisplayExpired(bool redrawCanvas) => DisplayExpiredCount++;
+        public void OnDisplayExpired(bool redrawCanvas) { }
 
         public virtual void ExpireSolution(bool recompute)
         {

@@ -25,7 +25,6 @@ namespace Grasshopper.Kernel
         void RemoveSource(IGH_Param source);
         void RemoveAllSources();
         IGH_Structure VolatileData { get; }
-        int VolatileDataCount { get; }
         /// <summary>Stand-in only: appends a value (converted to this parameter's goo) to its volatile data.</summary>
         bool AddVolatileData(GH_Path path, object data);
     }
@@ -78,7 +77,6 @@ namespace Grasshopper.Kernel
         }
 
         public IGH_Structure VolatileData => m_data;
-        public int VolatileDataCount => m_data.DataCount;
 
         protected virtual T InstantiateT() =>
             typeof(T).IsAbstract || typeof(T).IsInterface ? null : (T)Activator.CreateInstance(typeof(T));
@@ -224,8 +222,6 @@ namespace Grasshopper.Kernel
             return true;
         }
 
-        public bool UnregisterInputParameter(IGH_Param param) => Input.Remove(param);
-        public bool UnregisterOutputParameter(IGH_Param param) => Output.Remove(param);
     }
 }
 
@@ -318,11 +314,5 @@ namespace Grasshopper.Kernel.Parameters
     {
         public Param_Brep() : base(new GH_InstanceDescription("Brep", "Brep", "Contains a collection of Breps", "Params", "Geometry")) { }
         public override Guid ComponentGuid => new Guid("8B6A6D9E-4C1B-4E61-9E1F-3C0F6B2D7A0D");
-    }
-
-    public partial class Param_Mesh : GH_PersistentGeometryParam<GH_Mesh>
-    {
-        public Param_Mesh() : base(new GH_InstanceDescription("Mesh", "M", "Contains a collection of polygon meshes", "Params", "Geometry")) { }
-        public override Guid ComponentGuid => new Guid("8B6A6D9E-4C1B-4E61-9E1F-3C0F6B2D7A0E");
     }
 }

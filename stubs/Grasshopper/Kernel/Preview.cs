@@ -17,7 +17,6 @@ namespace Grasshopper.Kernel
         RhinoViewport Viewport { get; }
         MeshingParameters MeshingParameters { get; }
         Color WireColour { get; }
-        Color WireColour_Selected { get; }
         DisplayMaterial ShadeMaterial { get; }
         DisplayMaterial ShadeMaterial_Selected { get; }
         int DefaultCurveThickness { get; }
@@ -37,7 +36,6 @@ namespace Grasshopper.Kernel
         public RhinoViewport Viewport { get; }
         public MeshingParameters MeshingParameters => MeshingParameters.Default;
         public Color WireColour => Color.FromArgb(150, 0, 0);
-        public Color WireColour_Selected => Color.FromArgb(0, 150, 0);
         public DisplayMaterial ShadeMaterial { get; } = new DisplayMaterial(Color.FromArgb(150, 0, 0));
         public DisplayMaterial ShadeMaterial_Selected { get; } = new DisplayMaterial(Color.FromArgb(0, 150, 0));
         public int DefaultCurveThickness => 2;

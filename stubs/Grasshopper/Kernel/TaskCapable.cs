@@ -15,8 +15,6 @@ namespace Grasshopper.Kernel
         protected GH_TaskCapableComponent(string name, string nickname, string description, string category, string subCategory)
             : base(name, nickname, description, category, subCategory) { }
 
-        /// <summary>Off: one plain pass (InPreSolve false, GetSolveResults false), as with parallel computing switched off.</summary>
-        public bool UseTasks { get; set; } = true;
         protected bool InPreSolve { get; set; }
         protected List<Task<T>> TaskList { get; } = new List<Task<T>>();
         protected CancellationToken CancelToken => m_cancel.Token;
@@ -31,7 +29,6 @@ namespace Grasshopper.Kernel
             TaskList.Clear();
             m_byIteration = null;
             InPreSolve = false;
-            if (!UseTasks) { base.SolveAllIterations(); return; }
             var byIteration = new List<Task<T>>();
             InPreSolve = true;
             foreach (var da in Iterations())

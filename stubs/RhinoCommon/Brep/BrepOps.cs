@@ -263,17 +263,6 @@ namespace Rhino.Geometry
             Append(other);
         }
 
-        public Brep[] UnjoinEdges(IEnumerable<int> edgesToUnjoin)
-        {
-            var split = new HashSet<int>(edgesToUnjoin);
-            var defs = F.Select(f => new FaceDef
-            {
-                S = f.S,
-                Loops = f.Li.Select(li => L[li].Ti.Select(ti => new TrimDef(T[ti].Curve3d(), split.Contains(T[ti].Ei) ? new object() : (object)E[T[ti].Ei])).ToList()).ToList()
-            }).ToList();
-            return Build(defs, Tol).GetConnectedComponents();
-        }
-
         /// <summary>The stand-in builds only valid topology; Repair checks it.</summary>
         public bool Repair(double tolerance) => IsValid;
     }

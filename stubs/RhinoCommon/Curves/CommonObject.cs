@@ -3,7 +3,6 @@ using System;
 using System.Globalization;
 using System.Reflection;
 using System.Text;
-using Rhino.FileIO;
 
 namespace Rhino.Runtime
 {
@@ -19,14 +18,14 @@ namespace Rhino.Runtime
             return ok;
         }
 
-        // ToJSON/FromJSON use the stand-in's own plain text format, not Rhino's:
+        // ToJSON/FromJSON (for File3dm and the Grasshopper stand-in's archives) use the stand-in's own plain text format:
         //   {"type":"<class name in Rhino.Geometry>","data":"<text>"}
         // where <text> is what the class writes in ToText() and reads back in its static FromText(string)
         // (the nearest one up its base classes: Curve and Surface read all their kinds).
-        public string ToJSON(SerializationOptions options) =>
+        internal string ToJSON() =>
             "{\"type\":\"" + GetType().Name + "\",\"data\":\"" + Escape(ToText()) + "\"}";
 
-        public static CommonObject FromJSON(string json)
+        internal static CommonObject FromJSON(string json)
         {
             string type = Field(json, "type"), data = Field(json, "data");
             Type t = type == null ? null : typeof(CommonObject).Assembly.GetType("Rhino.Geometry." + type);

@@ -20,7 +20,6 @@ namespace Rhino.Display
         public DisplayMaterial() : this(Color.White) { }
         public DisplayMaterial(Color diffuse) { Diffuse = diffuse; }
         public Color Diffuse { get; set; }
-        public double Transparency { get; set; }
     }
 
     public partial class Text3d : IDisposable

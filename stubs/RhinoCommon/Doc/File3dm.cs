@@ -12,11 +12,6 @@ using Rhino.Runtime;
 
 namespace Rhino.FileIO
 {
-    public partial class SerializationOptions
-    {
-        public SerializationOptions() { }
-    }
-
     public partial class File3dmSettings
     {
         public double ModelAbsoluteTolerance { get; set; } = 0.001;
@@ -64,7 +59,7 @@ namespace Rhino.FileIO
             sb.Append("angle_tolerance_degrees=").Append(Settings.ModelAngleToleranceDegrees.ToString("R", inv)).Append('\n');
             foreach (var o in Objects)
             {
-                var json = o.Geometry.ToJSON(new SerializationOptions());
+                var json = o.Geometry.ToJSON();
                 sb.Append("object ").Append(o.Id).Append(' ').Append(json.Length).Append('\n').Append(json).Append('\n');
             }
             File.WriteAllText(path, sb.ToString(), new UTF8Encoding(false));

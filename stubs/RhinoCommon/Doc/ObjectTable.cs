@@ -14,8 +14,6 @@ namespace Rhino.DocObjects
     public partial class ObjectAttributes
     {
         public string Name { get; set; }
-        public Color ObjectColor { get; set; } = Color.Black;
-        public int LayerIndex { get; set; }
         public ObjectAttributes Duplicate() => (ObjectAttributes)MemberwiseClone();
     }
 
@@ -113,7 +111,6 @@ namespace Rhino.DocObjects.Tables
     /// <summary>No views are shown; a redraw is only counted.</summary>
     public partial class ViewTable
     {
-        public int RedrawCount { get; private set; }
-        public void Redraw() => RedrawCount++;
+        public void Redraw() { }
     }
 }

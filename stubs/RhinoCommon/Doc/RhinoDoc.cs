@@ -17,14 +17,6 @@ namespace Rhino
             Views = new ViewTable();
         }
 
-        /// <summary>A new document (millimetres, 0.001 absolute, 1 degree angle tolerance); raises NewDocument.</summary>
-        public static RhinoDoc CreateHeadless(string file3dmTemplatePath)
-        {
-            var doc = new RhinoDoc();
-            NewDocument?.Invoke(null, new DocumentEventArgs { Document = doc });
-            return doc;
-        }
-
         /// <summary>Rhino always has a document open: a new one is made on first use. Setting it raises ActiveDocumentChanged.</summary>
         public static RhinoDoc ActiveDoc
         {
@@ -51,9 +43,6 @@ namespace Rhino
         public static event EventHandler<DocumentEventArgs> DocumentPropertiesChanged;
         public static event EventHandler<DocumentOpenEventArgs> EndOpenDocument;
         public static event EventHandler<DocumentEventArgs> NewDocument;
-
-        /// <summary>Stand-in only: raises EndOpenDocument for this document, as Rhino does once a file is open.</summary>
-        public void RaiseEndOpenDocument() => EndOpenDocument?.Invoke(null, new DocumentOpenEventArgs { Document = this });
     }
 
     public partial class DocumentEventArgs
