@@ -418,5 +418,30 @@ namespace GalneVio.Tests
             Assert.Contains(Host.Errors(c), e => e.Contains("Margin"));
             Assert.Empty(Host.Out<CornerReliefOptions>(c, 0));
         }
+
+        // C1 and C2 with a round hole (r 5) in a 60 x 40 plate. With a 40 x 15 wall joined on x = 60, Non-Manifold To
+        // Sheet (T 2, R 3, material inside the corner) gives flanges 55 and 10 long, a bend of radii 3 and 5 and the
+        // hole: 40 x 2 x 65 + 40 x pi / 4 x (25 - 9) - 2 x 25 pi. The plate face offset by 2 into a solid is a flat
+        // part for Manifold To Sheet: 60 x 40 x 2 - 2 x 25 pi. Both keep the hole as an isolated hole.
+        [Fact]
+        public void RoundHole_IsAnIsolatedHoleInBothSheetJobs()
+        {
+            var outline = new Polyline(new[] { new Point3d(0, 0, 0), new Point3d(60, 0, 0), new Point3d(60, 40, 0), new Point3d(0, 40, 0), new Point3d(0, 0, 0) });
+            var hole = new Circle(new Plane(new Point3d(30, 20, 0), Vector3d.ZAxis), 5).ToNurbsCurve();
+            var plate = Brep.CreatePlanarBreps(new Curve[] { outline.ToNurbsCurve(), hole }, SurfaceModels.Tol)[0];
+            var nm = ToSheet(SurfaceModels.Join(plate, SurfaceModels.Face(new Point3d(60, 0, 0), new Point3d(60, 40, 0), new Point3d(60, 40, 15), new Point3d(60, 0, 15))), 2.0, 3.0);
+            var mts = Host.Emit("118c9285-eba4-40dd-b8b3-aedc1002bea5");
+            Host.Set(mts, 0, Brep.CreateFromOffsetFace(plate.Faces[0], 2, SurfaceModels.Tol, false, true));
+            Host.Set(mts, 1, -1);
+            foreach (var (c, counts, volume) in new[] { (nm, new[] { 2.0, 1, 1 }, 5200 + 110 * Math.PI), (mts, new[] { 0.0, 0, 1 }, 4800 - 50 * Math.PI) })
+            {
+                var info = Host.Emit(Geometry.SheetInfo, c.OnPingDocument());
+                Host.Wire(c, 0, info, 0);
+                Host.Solve(info);
+                Assert.Equal(counts, new[] { 0, 1, 3 }.Select(i => Host.Out1<double>(info, i)));
+                Assert.Equal(volume, Host.Out1<Nesting.Sheet>(c, 0).Brep.GetVolume(), 6);
+            }
+            Assert.True(Host.Out1<Nesting.Sheet>(mts, 0).IsFlatPart);
+        }
     }
 }

@@ -377,5 +377,16 @@ namespace GalneVio.Tests
             Assert.Empty(Host.Errors(table));
             Assert.Single(Host.Out<object>(table, 0));
         }
+
+        // U8 with a cut curve: a circle of radius 3 drawn on the flat of the long flange of the L sheet of thickness 3
+        // (flanges 96.5 and 56.5, bend radii 2 and 5, depth 50) is cut through the sheet, which loses a disc 3 thick.
+        [Fact]
+        public void Reroll_CutsACircleThroughTheSheet()
+        {
+            var u = Unroll(Geometry.SheetFrom(Geometry.LPolyline(), 3), 0.45);
+            var reroll = Downstream(u, Reroll, (2, new Circle(new Plane(new Point3d(40, 25, 0), Vector3d.ZAxis), 3).ToNurbsCurve()));
+            Assert.Empty(Host.Errors(reroll));
+            Assert.Equal(50 * 3 * (96.5 + 56.5) + 50 * Math.PI / 4 * (25 - 4) - Math.PI * 9 * 3, Host.Out1<Brep>(reroll, 0).GetVolume(), 4);
+        }
     }
 }

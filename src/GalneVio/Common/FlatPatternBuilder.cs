@@ -376,7 +376,7 @@ namespace Common
                 var contained = true;
                 foreach (var curve in curves)
                 {
-                    if (curve.Contains(containmentPoint, Rhino.Geometry.Plane.WorldXY, tolerance) == Rhino.Geometry.PointContainment.Outside)
+                    if (curve.Contains(containmentPoint, Rhino.Geometry.Plane.WorldXY, tolerance) != Rhino.Geometry.PointContainment.Outside)
                     {
                         contained = false;
                         break;

@@ -277,6 +277,7 @@ namespace Rhino.Geometry
             {
                 foreach (int li in f.Li) L[li].MakeTrims2d();
                 f.ChartCache = null;
+                if (!f.S.IsValid) continue; // a degenerate surface (e.g. a cylinder scaled to its axis) has no side to turn its loops by
                 var ch = f.Chart;
                 for (int k = 0; k < f.Li.Count; k++)
                 {

@@ -16,6 +16,7 @@ namespace Rhino.Geometry
         internal readonly double R;     // cylinder radius
         internal double Th0 = -Math.PI; // cylinder: the angle window [Th0, Th0 + 2 pi) holding the face
         internal readonly double Sense; // +1 when the chart turns like the surface parameters (same normal)
+        internal readonly Vector3d Sweep; // surface parameters: the ruled surface A + v Sweep, a straight sweep of its curve A (else zero)
         internal readonly Region2 Reg = new Region2();
 
         internal Chart(BrepFace f)
@@ -24,7 +25,7 @@ namespace Rhino.Geometry
             Surface s = f.S;
             if (s.TryGetPlane(out Plane pl, Brep.Tol)) { Kind = 0; Fr = pl; }
             else if (s.TryGetFiniteCylinder(out Cylinder cy, Brep.Tol)) { Kind = 1; Fr = cy.BasePlane; R = cy.Radius; }
-            else Kind = 2;
+            else { Kind = 2; if (s is NurbsSurface ns && ns.Translation(out Vector3d d)) Sweep = d; }
             var b = f.B;
             foreach (int li in f.Li)
             {
@@ -80,6 +81,13 @@ namespace Rhino.Geometry
                     segs.Add(Seg2.Line(x0, y0, last * R, y0));
                     return;
                 }
+            }
+            // on a plane, a piece within Brep.Tol of the circular arc through its ends and middle (e.g. a resampled circle) maps as that arc
+            var arc = Kind == 0 && !(g is ArcSeg) ? new Arc(g.At(0), g.At(0.5), g.At(1)) : new Arc();
+            if (arc.IsValid && Enumerable.Range(1, 7).All(k => Math.Abs(g.At(k / 8.0).DistanceTo(arc.Center) - arc.Radius) <= Brep.Tol))
+            {
+                Add(segs, arc.ToNurbsCurve().P[0].G, ref last);
+                return;
             }
             const int n = 24;
             ToChart(g.At(0), ref last, out double px, out double py);
@@ -156,8 +164,22 @@ namespace Rhino.Geometry
         /// <summary>A curve on the face's surface in the chart (on a cylinder: moved into the face's angle window).</summary>
         internal List<Seg2> MapCurve(Curve c)
         {
-            if (Kind == 2) throw new NotSupportedException("Curves on a Brep face that is neither planar nor cylindrical (" + Face.S.GetType().Name + ")");
             var segs = new List<Seg2>();
+            if (Kind == 2)
+            {
+                // in the surface parameters: pieces along an iso-curve (v constant) or a ruling (u constant), from their ends
+                foreach (var x in c.P)
+                {
+                    ToChart(x.G.At(0), out double x0, out double y0);
+                    ToChart(x.G.At(1), out double x1, out double y1);
+                    Face.S.Derivatives(x0, y0, out Vector3d du, out Vector3d dv);
+                    if (Math.Abs(y1 - y0) * dv.Length <= Brep.Tol) y1 = y0;
+                    else if (Math.Abs(x1 - x0) * du.Length <= Brep.Tol) x1 = x0;
+                    else throw new NotSupportedException("A curve across the iso-curves of a Brep face that is neither planar nor cylindrical (" + Face.S.GetType().Name + ")");
+                    segs.Add(Seg2.Line(x0, y0, x1, y1));
+                }
+                return segs;
+            }
             double last = double.NaN;
             foreach (var x in c.P) Add(segs, x.G, ref last);
             if (Kind == 1 && segs.Count > 0)
@@ -177,7 +199,13 @@ namespace Rhino.Geometry
                 return new NurbsCurve(new[] { new Piece(new ArcSeg(Fr.Origin + s.Y0 * Fr.ZAxis, R * Fr.XAxis, R * Fr.YAxis, s.X0 / R, s.X1 / R), 0, Math.Abs(s.X1 - s.X0) / R, false) });
             if (Kind == 1 && Math.Abs(s.X1 - s.X0) > 1e-12 * (1 + Math.Abs(s.X0)))
                 throw new NotSupportedException("A helix on a cylindrical Brep face");
-            if (Kind == 2) throw new NotSupportedException("Curves on a Brep face that is neither planar nor cylindrical");
+            if (Kind == 2 && s.Y1 == s.Y0 && s.X1 != s.X0)
+            {
+                Curve iso = Face.S.IsoCurve(0, s.Y0).Trim(Math.Min(s.X0, s.X1), Math.Max(s.X0, s.X1));
+                if (s.X1 < s.X0) iso.Reverse();
+                return iso;
+            }
+            if (Kind == 2 && s.X1 != s.X0) throw new NotSupportedException("Curves on a Brep face that is neither planar nor cylindrical");
             return new LineCurve(At(s.X0, s.Y0), At(s.X1, s.Y1));
         }
 
@@ -185,7 +213,17 @@ namespace Rhino.Geometry
         internal List<Seg2> PlaneCut(Plane plane, double tol)
         {
             var result = new List<Seg2>();
-            if (Kind == 2) throw new NotSupportedException("Intersecting a plane with a Brep face that is neither planar nor cylindrical (" + Face.S.GetType().Name + ")");
+            if (Kind == 2)
+            {
+                // a straight sweep A + v Sweep cut parallel to A's plane: the iso-curve at the v where A + v Sweep meets the plane
+                Curve curve = Sweep.IsZero ? null : ((NurbsSurface)Face.S).A;
+                double rise = Sweep * plane.ZAxis;
+                if (curve == null || !curve.TryGetPlane(out Plane pa, Brep.Tol) || Math.Abs(pa.ZAxis * plane.ZAxis) < 1 - 1e-9 || Math.Abs(rise) <= 1e-12 * Sweep.Length)
+                    throw new NotSupportedException("Intersecting a plane with a Brep face that is neither planar nor cylindrical (" + Face.S.GetType().Name + "), unless a straight sweep of a planar curve cut parallel to it");
+                Interval u = Face.S.Domain(0);
+                double v = -plane.DistanceTo(curve.PointAtStart) / rise;
+                return Reg.Clip(Seg2.Line(u.Min, v, u.Max, v), tol);
+            }
             var box = Reg.Polygons(Math.PI / 2).SelectMany(p => p).ToList();
             double x0 = box.Min(p => p[0]) - 1, x1 = box.Max(p => p[0]) + 1, y0 = box.Min(p => p[1]) - 1, y1 = box.Max(p => p[1]) + 1;
             double big = 2 * (x1 - x0 + y1 - y0);
@@ -285,17 +323,33 @@ namespace Rhino.Geometry
             return th - Math.Floor((th - Th0) / (2 * Math.PI)) * 2 * Math.PI;
         }
 
-        void Exact()
+        /// <summary>False for a degenerate surface (no area, e.g. a cylinder scaled onto its axis).</summary>
+        bool Exact()
         {
-            if (Kind == 2) throw new NotSupportedException("Area and volume of a Brep face that is neither planar nor cylindrical (" + Face.S.GetType().Name + ")");
+            if (!Face.S.IsValid) return false;
+            if (Kind == 2 && Sweep.IsZero) throw new NotSupportedException("Area and volume of a Brep face that is neither planar nor cylindrical nor a straight sweep (" + Face.S.GetType().Name + ")");
+            return true;
         }
 
-        internal double Area() { Exact(); return Reg.Area; }
+        internal double Area() => !Exact() ? 0 : Kind == 2 ? OverParameters((p, du, dv) => Vector3d.CrossProduct(du, dv).Length) : Reg.Area;
+
+        /// <summary>The integral of f(point, dP/du, dP/dv) du dv over the face's region in the surface parameters (Green's theorem, Gauss along u).</summary>
+        double OverParameters(Func<Point3d, Vector3d, Vector3d, double> f)
+        {
+            double u0 = Face.S.Domain(0).Min;
+            return Reg.Integral((x, y) => Enumerable.Range(0, Region2.GaussX.Length).Sum(g =>
+            {
+                double u = u0 + (x - u0) * (1 + Region2.GaussX[g]) / 2;
+                Face.S.Derivatives(u, y, out Vector3d du, out Vector3d dv);
+                return f(Face.S.PointAt(u, y), du, dv) * Region2.GaussW[g] * (x - u0) / 2;
+            }));
+        }
 
         /// <summary>The integral of the position over the face (area times centroid).</summary>
         internal Vector3d Moment()
         {
-            Exact();
+            if (!Exact()) return Vector3d.Zero;
+            if (Kind == 2) throw new NotSupportedException("Centroid of a Brep face that is neither planar nor cylindrical (" + Face.S.GetType().Name + ")");
             double a = Reg.Area, iy = Reg.Integral((x, y) => x * y);
             Vector3d o = (Vector3d)Fr.Origin;
             if (Kind == 0) return a * o + Reg.Integral((x, y) => x * x / 2) * Fr.XAxis + iy * Fr.YAxis;
@@ -309,8 +363,9 @@ namespace Rhino.Geometry
         /// <summary>The integral of position . outward normal over the face (a third of it is the face's share of the volume).</summary>
         internal double VolumeTerm()
         {
-            Exact();
+            if (!Exact()) return 0;
             double sigma = Sense * (Face.Rev ? -1 : 1);
+            if (Kind == 2) return sigma * OverParameters((p, du, dv) => (Vector3d)p * Vector3d.CrossProduct(du, dv));
             Vector3d o = (Vector3d)Fr.Origin;
             if (Kind == 0) return sigma * (o * Fr.ZAxis) * Reg.Area;
             return sigma * ((o * Fr.XAxis) * Cos(R) + (o * Fr.YAxis) * Sin(R) + R * Reg.Area);

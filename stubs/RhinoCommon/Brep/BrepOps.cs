@@ -126,8 +126,12 @@ namespace Rhino.Geometry
         {
             var breps = brepsToJoin.Where(b => b != null && b.F.Count > 0).ToList();
             if (breps.Count == 0) return new Brep[0];
-            var defs = breps.SelectMany(b => b.Defs(Enumerable.Range(0, b.F.Count))).ToList();
-            Brep joined = JoinDefs(defs, tolerance);
+            return Parts(JoinDefs(breps.SelectMany(b => b.Defs(Enumerable.Range(0, b.F.Count))).ToList(), tolerance));
+        }
+
+        /// <summary>The joined Brep's connected parts, closed ones turned outward.</summary>
+        internal static Brep[] Parts(Brep joined)
+        {
             var comps = joined.Components();
             var result = comps.Count == 1 ? new[] { joined } : comps.Select(c => joined.DuplicateSubBrep(c)).ToArray();
             foreach (var r in result)
@@ -148,20 +152,24 @@ namespace Rhino.Geometry
         {
             double tol = Math.Max(tolerance, Tol);
             var naked = Naked(defs);
-            // a naked edge along which shorter naked edges run is cut where they end
-            for (int pass = 0, cuts = 1; cuts > 0 && pass < 64; pass++, naked = Naked(defs))
+            List<BoundingBox> Boxes() => naked.Select(i => { var x = Td(defs, i).C.GetBoundingBox(true); x.Inflate(tol); return x; }).ToList();
+            var box = Boxes();
+            // a naked edge along which shorter naked edges run is cut where they end (only edges whose boxes meet are compared)
+            for (int pass = 0, cuts = 1; cuts > 0 && pass < 64; pass++, naked = Naked(defs), box = Boxes())
             {
                 cuts = 0;
-                foreach (var i in naked)
+                for (int n = 0; n < naked.Count; n++)
                 {
+                    var i = naked[n];
                     Curve c = Td(defs, i).C;
                     var ts = new List<double>();
-                    foreach (var j in naked)
+                    for (int m = 0; m < naked.Count; m++)
                     {
-                        if (j.face == i.face) continue;
+                        var j = naked[m];
+                        if (j.face == i.face || !Near(box[n], box[m])) continue;
                         Curve o = Td(defs, j).C;
-                        foreach (var (end, inner) in new[] { (o.PointAtStart, o.PointAtNormalizedLength(0.25)), (o.PointAtEnd, o.PointAtNormalizedLength(0.75)) })
-                            if (c.ClosestPoint(end, out double t) && c.PointAt(t).DistanceTo(end) <= tol && end.DistanceTo(c.PointAtStart) > tol && end.DistanceTo(c.PointAtEnd) > tol && OnCurve(c, inner, tol))
+                        foreach (var (end, inner) in new[] { (o.PointAtStart, 0.25), (o.PointAtEnd, 0.75) })
+                            if (end.DistanceTo(c.PointAtStart) > tol && end.DistanceTo(c.PointAtEnd) > tol && c.ClosestPoint(end, out double t) && c.PointAt(t).DistanceTo(end) <= tol && OnCurve(c, o.PointAtNormalizedLength(inner), tol))
                                 ts.Add(t);
                     }
                     if (ts.Count == 0) continue;
@@ -179,7 +187,7 @@ namespace Rhino.Geometry
             int Find(int i) => group[i] == i ? i : group[i] = Find(group[i]);
             for (int i = 0; i < naked.Count; i++)
                 for (int j = i + 1; j < naked.Count; j++)
-                    if (naked[i].face != naked[j].face && Find(i) != Find(j) && SameCurve(Td(defs, naked[i]).C, Td(defs, naked[j]).C, tol))
+                    if (naked[i].face != naked[j].face && Find(i) != Find(j) && Near(box[i], box[j]) && SameCurve(Td(defs, naked[i]).C, Td(defs, naked[j]).C, tol))
                         group[Find(j)] = Find(i);
             var keys = new Dictionary<int, object>();
             for (int i = 0; i < naked.Count; i++)
@@ -192,6 +200,10 @@ namespace Rhino.Geometry
             Brep b = Build(defs, tol);
             return b.OrientFaces() ? Build(b.Defs(Enumerable.Range(0, b.F.Count)), tol) : b;
         }
+
+        /// <summary>True when the boxes overlap.</summary>
+        internal static bool Near(BoundingBox a, BoundingBox b) =>
+            a.Min.X <= b.Max.X && b.Min.X <= a.Max.X && a.Min.Y <= b.Max.Y && b.Min.Y <= a.Max.Y && a.Min.Z <= b.Max.Z && b.Min.Z <= a.Max.Z;
 
         static TrimDef Td(List<FaceDef> defs, (int face, int loop, int trim) i) => defs[i.face].Loops[i.loop][i.trim];
 

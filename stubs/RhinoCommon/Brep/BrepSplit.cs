@@ -1,6 +1,7 @@
 // Stand-in for RhinoCommon (Rhino 3D SDK): not the real SDK. Splitting Breps and faces along curves and along
 // other Breps, and the Brep intersections (plane, Brep, curve) they rest on. Works in each face's chart: planes
-// and cylinders cut by planes (axis-parallel or perpendicular on a cylinder), lines and arcs.
+// and cylinders cut by planes (axis-parallel or perpendicular on a cylinder), straight sweeps of a planar curve cut parallel
+// to it, lines and arcs; faces whose boxes do not meet are not intersected.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -85,7 +86,7 @@ namespace Rhino.Geometry
             bool Inside(BrepFace f, Brep other)
             {
                 Point3d p = Middle(f, out Vector3d n);
-                return other.IsPointInside(p, tol);
+                return other.IsPointInside(p, tol, n);
             }
             var aIn = a.F.Where(f => Inside(f, cutter)).ToList();
             var aOut = a.F.Where(f => !Inside(f, cutter)).ToList();
@@ -99,7 +100,7 @@ namespace Rhino.Geometry
             foreach (var d in defs.Where(x => x.Count > 0))
             {
                 foreach (var fd in d) fd.Loops = fd.Loops.Select(l => l.Select(t => new TrimDef(t.C, null)).ToList()).ToList();
-                result.AddRange(JoinBreps(new[] { JoinDefs(d, tol) }, tol));
+                result.AddRange(Parts(JoinDefs(d, tol)));
             }
             return result.ToArray();
         }
@@ -128,11 +129,17 @@ namespace Rhino.Geometry
             return p3;
         }
 
-        /// <summary>Inside a closed Brep: a ray from the point crosses its faces an odd number of times.</summary>
-        internal bool IsPointInside(Point3d p, double tol)
+        /// <summary>
+        /// Inside: a ray from the point crosses the faces an odd number of times. An open Brep (a cutter tube without caps)
+        /// is entered only through its faces, so the ray runs along the tested face (across its normal) and not out of the ends.
+        /// </summary>
+        internal bool IsPointInside(Point3d p, double tol, Vector3d normal)
         {
-            if (ClosestPoint(p).DistanceTo(p) <= tol) return false;
+            var box = GetBoundingBox(true);
+            box.Inflate(tol);
+            if (!box.Contains(p) || ClosestPoint(p).DistanceTo(p) <= tol) return false;
             var dir = new Vector3d(0.5773411, 0.5773703, 0.5773388);
+            if (!IsSolid && !normal.IsZero) { dir = Vector3d.CrossProduct(normal, dir); dir.Unitize(); }
             int crossings = 0;
             foreach (var f in F)
                 crossings += RayFace(f, p, dir).Count;
@@ -157,7 +164,21 @@ namespace Rhino.Geometry
                 double a = dp * dp, b = wp * dp, c = wp * wp - ch.R * ch.R, disc = b * b - a * c;
                 if (a > 1e-12 && disc > 0) { candidates.Add((-b - Math.Sqrt(disc)) / a); candidates.Add((-b + Math.Sqrt(disc)) / a); }
             }
-            else throw new NotSupportedException("Ray through a Brep face that is neither planar nor cylindrical");
+            else if (!ch.Sweep.IsZero)
+            {
+                // a straight sweep A(u) + v d: where (A(u) - p) . (dir x d) changes sign along A (sampled, then bisection); then t from (A - p) x d = t dir x d
+                Vector3d k = Vector3d.CrossProduct(dir, ch.Sweep);
+                foreach (var x in ((NurbsSurface)f.S).A.P)
+                    for (int i = 0; i < 16 && k.SquareLength > 0; i++)
+                    {
+                        double G(double s) => (x.G.At(s) - p) * k;
+                        double lo = i / 16.0, hi = (i + 1) / 16.0, glo = G(lo), ghi = G(hi);
+                        if (glo * ghi > 0 || ghi == 0) continue;
+                        for (int it = 0; it < 60; it++) { double mid = (lo + hi) / 2; if (G(mid) * glo > 0) lo = mid; else hi = mid; }
+                        candidates.Add(Vector3d.CrossProduct(x.G.At(lo) - p, ch.Sweep) * k / (k * k));
+                    }
+            }
+            else throw new NotSupportedException("Ray through a Brep face that is neither planar nor cylindrical nor a straight sweep");
             foreach (double t in candidates.Where(t => t > 0))
             {
                 Point3d q = p + t * dir;
@@ -170,6 +191,9 @@ namespace Rhino.Geometry
         /// <summary>Where two faces meet, as chart pieces of face a (a face and a plane, either way round).</summary>
         internal static List<Seg2> FaceFace(BrepFace a, BrepFace b, double tol)
         {
+            var box = a.GetBoundingBox(true);
+            box.Inflate(tol);
+            if (!Near(box, b.GetBoundingBox(true))) return new List<Seg2>(); // faces that do not reach each other
             Chart cb = b.Chart;
             if (cb.Kind == 0)
                 return a.Chart.PlaneCut(cb.Fr, tol)

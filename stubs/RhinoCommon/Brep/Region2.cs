@@ -118,8 +118,8 @@ namespace Rhino.Geometry
             return best;
         }
 
-        static readonly double[] GaussX = { -0.9739065285171717, -0.8650633666889845, -0.6794095682990244, -0.4333953941292472, -0.1488743389816312, 0.1488743389816312, 0.4333953941292472, 0.6794095682990244, 0.8650633666889845, 0.9739065285171717 };
-        static readonly double[] GaussW = { 0.0666713443086881, 0.1494513491505806, 0.2190863625159820, 0.2692667193099963, 0.2955242247147529, 0.2955242247147529, 0.2692667193099963, 0.2190863625159820, 0.1494513491505806, 0.0666713443086881 };
+        internal static readonly double[] GaussX = { -0.9739065285171717, -0.8650633666889845, -0.6794095682990244, -0.4333953941292472, -0.1488743389816312, 0.1488743389816312, 0.4333953941292472, 0.6794095682990244, 0.8650633666889845, 0.9739065285171717 };
+        internal static readonly double[] GaussW = { 0.0666713443086881, 0.1494513491505806, 0.2190863625159820, 0.2692667193099963, 0.2955242247147529, 0.2955242247147529, 0.2692667193099963, 0.2190863625159820, 0.1494513491505806, 0.0666713443086881 };
 
         /// <summary>Line integral of q(x,y) dy around every loop (Green: the area integral of dq/dx), signed by loop direction.</summary>
         public static double LoopIntegral(List<Seg2> loop, Func<double, double, double> q)
@@ -317,7 +317,7 @@ namespace Rhino.Geometry
             foreach (var p in parts)
             {
                 int a = Vert(p.s, 0), b = Vert(p.s, 1);
-                if (a == b) continue;
+                if (a == b && !(p.s.IsArc && Math.Abs(p.s.A1 - p.s.A0) > Math.PI)) continue; // a whole circle is its own cycle
                 from.Add(a); to.Add(b); geo.Add(p);               // half-edge 2k: forward
                 from.Add(b); to.Add(a); geo.Add((p.s.Reversed(), p.tag)); // 2k+1: backward
             }

@@ -1,6 +1,6 @@
 // Stand-in for RhinoCommon (Rhino 3D SDK): not the real SDK. Mesh.CreateFromBrep: each face's region is taken in
 // its chart (Clipper2 cleans it and cuts a bend into strips no wider than the meshing angle), ear-clipped, and
-// mapped back onto the plane or cylinder.
+// mapped back onto the plane or cylinder (a straight sweep: in its surface parameters).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -21,7 +21,7 @@ namespace Rhino.Geometry
         static Mesh FaceMesh(BrepFace f, double maxAngle)
         {
             Chart ch = f.Chart;
-            if (ch.Kind == 2) throw new NotSupportedException("Meshing a Brep face that is neither planar nor cylindrical (" + f.S.GetType().Name + ")");
+            if (ch.Kind == 2 && ch.Sweep.IsZero) throw new NotSupportedException("Meshing a Brep face that is neither planar nor cylindrical nor a straight sweep (" + f.S.GetType().Name + ")");
             double strip = ch.Kind == 1 ? ch.R * maxAngle : double.MaxValue;
             var subject = new PathsD(ch.Reg.Polygons(maxAngle, strip).Select(p => new PathD(p.Select(q => new PointD(q[0], q[1])))));
             RectD box = Clipper.GetBounds(subject);
@@ -37,6 +37,7 @@ namespace Rhino.Geometry
                 Point3d p = ch.At(q.x, q.y);
                 Vector3d nv = normalPlane;
                 if (ch.Kind == 1) { nv = p - ch.Fr.Origin; nv -= (nv * ch.Fr.ZAxis) * ch.Fr.ZAxis; nv.Unitize(); nv *= sigma; }
+                if (ch.Kind == 2) nv = f.S.NormalAt(q.x, q.y) * sigma;
                 mesh.V.Add(new Point3f((float)p.X, (float)p.Y, (float)p.Z));
                 mesh.N.Add(new Vector3f((float)nv.X, (float)nv.Y, (float)nv.Z));
                 return index[key] = mesh.V.Count - 1;

@@ -29,6 +29,25 @@ namespace Rhino.Geometry
         }
         internal override List<Point3d> DefiningPoints() => A.P.Concat(B.P).SelectMany(x => x.G.Defining()).ToList();
         public override bool IsValid => A.IsValid && B.IsValid;
+        public override bool IsClosed(int direction) => direction == 0 && A.IsClosed && B.IsClosed;
+
+        /// <summary>Samples u only (along a ruling the nearest point is a projection), then Newton steps.</summary>
+        public override bool ClosestPoint(Point3d testPoint, out double u, out double v)
+        {
+            u = A.Domain.Min; v = 0;
+            double best = double.MaxValue;
+            foreach (var x in A.P)
+                for (int i = 0; i <= 8; i++)
+                {
+                    double a = x.Param(i / 8.0);
+                    Point3d p = A.PointAt(a);
+                    Vector3d r = B.PointAt(OnB(a)) - p;
+                    double b = r.IsZero ? 0 : Math.Max(0, Math.Min(1, (testPoint - p) * r / (r * r))), d = (p + b * r).DistanceToSquared(testPoint);
+                    if (d < best) { best = d; u = a; v = b; }
+                }
+            Newton(testPoint, ref u, ref v);
+            return true;
+        }
 
         /// <summary>A cylinder when A and B are one circular arc each and B is A moved along the arc's axis.</summary>
         public override bool TryGetFiniteCylinder(out Cylinder cylinder, double tolerance)
@@ -40,7 +59,7 @@ namespace Rhino.Geometry
         }
 
         // True when B is A moved by d (compared at the pieces' defining points).
-        bool Translation(out Vector3d d)
+        internal bool Translation(out Vector3d d)
         {
             d = B.PointAtStart - A.PointAtStart;
             if (A.P.Length != B.P.Length) return false;
@@ -62,6 +81,7 @@ namespace Rhino.Geometry
             }
             double v = constantParameter;
             if (v == 0) return A.DuplicateCurve();
+            if (v == 1) { Curve b = B.DuplicateCurve(); b.Domain = A.Domain; return b; }
             // Pieces of one kind over the same share of the domain (arcs over the same angles) blend exactly.
             Interval da = A.Domain, db = B.Domain;
             var p = new Piece[A.P.Length];

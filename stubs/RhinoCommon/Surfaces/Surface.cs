@@ -41,6 +41,14 @@ namespace Rhino.Geometry
                     double d = PointAt(a, b).DistanceToSquared(testPoint);
                     if (d < best) { best = d; u = a; v = b; }
                 }
+            Newton(testPoint, ref u, ref v);
+            return true;
+        }
+
+        /// <summary>Newton steps towards the closest point from (u, v), kept inside the domain.</summary>
+        internal void Newton(Point3d testPoint, ref double u, ref double v)
+        {
+            Interval du = Domain(0), dv = Domain(1);
             for (int k = 0; k < 50; k++)
             {
                 Derivatives(u, v, out Vector3d su, out Vector3d sv);
@@ -54,7 +62,6 @@ namespace Rhino.Geometry
                 u = nu; v = nv;
                 if (done) break;
             }
-            return true;
         }
 
         public virtual bool IsPlanar(double tolerance) => TryGetPlane(out _, tolerance);
