@@ -418,5 +418,19 @@ namespace GalneVio.Tests
             Assert.Contains(Host.Errors(c), e => e.Contains("Margin"));
             Assert.Empty(Host.Out<CornerReliefOptions>(c, 0));
         }
+
+        // C1 into A2: a 60 x 40 base joined to a 40 x 20 wall in the plane x = 0 with a round hole (r 4, centre
+        // (0, 20, 10)); T 2, R 3: 2 flanges, 1 bend, and the hole (z 6..14, above the bend's end at z = R + T = 5)
+        // isolated in the wall.
+        [Fact(Skip = "Waits for item 1: the ruled wall from the hole's circle to its offset is not yet a closed face, so the sheet is not solid")]
+        public void NonManifoldToSheet_RoundHoleInTheWall()
+        {
+            var wall = Brep.CreatePlanarBreps(new[] {
+                new Polyline(new[] { new Point3d(0, 0, 0), new Point3d(0, 40, 0), new Point3d(0, 40, 20), new Point3d(0, 0, 20), new Point3d(0, 0, 0) }).ToNurbsCurve(),
+                new Circle(new Plane(new Point3d(0, 20, 10), Vector3d.XAxis), 4).ToNurbsCurve() }, SurfaceModels.Tol).Single();
+            var info = Geometry.Downstream(ToSheet(SurfaceModels.Join(SurfaceModels.Rectangle(60, 40), wall), 2.0, 3.0), Geometry.SheetInfo);
+            Host.Solve(info);
+            Assert.Equal(new[] { 2.0, 1.0, 1.0 }, new[] { 0, 1, 3 }.Select(i => Host.Out1<double>(info, i)));
+        }
     }
 }

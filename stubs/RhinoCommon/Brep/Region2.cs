@@ -317,7 +317,7 @@ namespace Rhino.Geometry
             foreach (var p in parts)
             {
                 int a = Vert(p.s, 0), b = Vert(p.s, 1);
-                if (a == b) continue;
+                if (a == b && Math.Abs(p.s.A1 - p.s.A0) < 2 * Math.PI - 1e-9) continue; // a full circle stays one closed piece
                 from.Add(a); to.Add(b); geo.Add(p);               // half-edge 2k: forward
                 from.Add(b); to.Add(a); geo.Add((p.s.Reversed(), p.tag)); // 2k+1: backward
             }

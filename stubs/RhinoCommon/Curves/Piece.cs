@@ -127,7 +127,7 @@ namespace Rhino.Geometry
             Point3d c = x * C;
             return new ArcSeg(c, (x * (C + X)) - c, (x * (C + Y)) - c, A0, A1);
         }
-        internal override Point3d[] Defining() => new[] { C, At(0), At(0.5), At(1) };
+        internal override Point3d[] Defining() => new[] { C, At(0), At(0.25), At(0.5), At(1) }; // the quarter point: a full circle spans its plane
 
         internal override void AddToBox(ref BoundingBox box)
         {
