@@ -14,7 +14,7 @@ namespace GalneVio
 
         public static ISheet CreateSheet(Brep brep, CreateSheetOptions options = null) => Instance.CreateSheet(brep, options);
 
-        /// <summary>A sheet from a surface (non-manifold) model, thickened to <paramref name="thickness"/>; <paramref name="innerBendRadius"/> is the inner bend radius of its bends.</summary>
+        /// <inheritdoc cref="IGalneVioApi.ConvertNonManifold"/>
         public static ISheet ConvertNonManifold(Brep brep, double thickness, double innerBendRadius, NonManifoldOptions options = null)
             => Instance.ConvertNonManifold(brep, thickness, innerBendRadius, options);
 

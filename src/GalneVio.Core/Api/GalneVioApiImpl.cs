@@ -30,7 +30,7 @@ namespace GalneVio.Core.Api
             return PartFactory2.BuildPart(brep, options.RootFace, options.MergeCoplanarFaces);
         }
 
-        /// <summary>A sheet from a surface (non-manifold) model, thickened to <paramref name="thickness"/>; <paramref name="innerBendRadius"/> is the inner bend radius of its bends.</summary>
+        /// <inheritdoc/>
         public ISheet ConvertNonManifold(Brep brep, double thickness, double innerBendRadius,
             NonManifoldOptions? options = null)
         {
