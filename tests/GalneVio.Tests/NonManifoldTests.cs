@@ -246,21 +246,24 @@ namespace GalneVio.Tests
             Assert.Empty(Host.Out<Nesting.Sheet>(c, 0));
         }
 
+        /// <summary>Non-Manifold Flange or Hem on the far edge (y = 20) of a 10 x 20 plate, with the other inputs by index, solved.</summary>
+        static IGH_Component OnFarEdge(string id, params (int input, object value)[] more)
+        {
+            var plate = SurfaceModels.Rectangle(10, 20);
+            var c = Host.Emit(id);
+            Host.Set(c, 0, plate);
+            Host.Set(c, 1, SurfaceModels.EdgeAt(plate, new Point3d(5, 20, 0)));
+            foreach (var (input, value) in more) Host.Set(c, input, value);
+            Host.Solve(c);
+            return c;
+        }
+
         // C4: a 5 high flange at 90 degrees on the far edge (y = 20) of a 10 x 20 plate, kept 1 and 2 in
         // from the edge's ends, its top edge shortened by 1 and 0.5: a trapezoid standing on y = 20.
         [Fact]
         public void NonManifoldFlange_AddsTheFlangeOnTheEdge()
         {
-            var plate = SurfaceModels.Rectangle(10, 20);
-            var c = Host.Emit(FlangeId);
-            Host.Set(c, 0, plate);
-            Host.Set(c, 1, SurfaceModels.EdgeAt(plate, new Point3d(5, 20, 0)));
-            Host.Set(c, 2, 5.0);
-            Host.Set(c, 5, 1.0);
-            Host.Set(c, 6, 2.0);
-            Host.Set(c, 7, 1.0);
-            Host.Set(c, 8, 0.5);
-            Host.Solve(c);
+            var c = OnFarEdge(FlangeId, (2, 5.0), (5, 1.0), (6, 2.0), (7, 1.0), (8, 0.5));
 
             Assert.Empty(Host.Errors(c));
             var flange = Host.Out1<Brep>(c, 0);
@@ -277,13 +280,7 @@ namespace GalneVio.Tests
         [Fact]
         public void NonManifoldFlange_AngleAndFlip()
         {
-            var plate = SurfaceModels.Rectangle(10, 20);
-            var c = Host.Emit(FlangeId);
-            Host.Set(c, 0, plate);
-            Host.Set(c, 1, SurfaceModels.EdgeAt(plate, new Point3d(5, 20, 0)));
-            Host.Set(c, 2, 5.0);
-            Host.Set(c, 3, 0.0);
-            Host.Solve(c);
+            var c = OnFarEdge(FlangeId, (2, 5.0), (3, 0.0));
             var flat = Host.Out1<Brep>(c, 0).GetBoundingBox(true);
             Assert.Equal(25, flat.Max.Y, 6);
             Assert.Equal(0, flat.Max.Z, 6);
@@ -299,13 +296,7 @@ namespace GalneVio.Tests
         [Fact]
         public void NonManifoldHem_FoldsTheEdgeBack()
         {
-            var plate = SurfaceModels.Rectangle(10, 20);
-            var c = Host.Emit(HemId);
-            Host.Set(c, 0, plate);
-            Host.Set(c, 1, SurfaceModels.EdgeAt(plate, new Point3d(5, 20, 0)));
-            Host.Set(c, 2, 4.0);
-            Host.Set(c, 3, 3.0);
-            Host.Solve(c);
+            var c = OnFarEdge(HemId, (2, 4.0), (3, 3.0));
 
             Assert.Empty(Host.Errors(c));
             var hem = Host.Out1<Brep>(c, 0);
