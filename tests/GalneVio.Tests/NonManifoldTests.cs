@@ -376,18 +376,24 @@ namespace GalneVio.Tests
             var outline = new Polyline(new[] { new Point3d(0, 0, 0), new Point3d(60, 0, 0), new Point3d(60, 40, 0), new Point3d(0, 40, 0), new Point3d(0, 0, 0) });
             var hole = new Circle(new Plane(new Point3d(30, 20, 0), Vector3d.ZAxis), 5).ToNurbsCurve();
             var plate = Brep.CreatePlanarBreps(new Curve[] { outline.ToNurbsCurve(), hole }, SurfaceModels.Tol)[0];
-            var nm = ToSheet(SurfaceModels.Join(plate, SurfaceModels.Face(new Point3d(60, 0, 0), new Point3d(60, 40, 0), new Point3d(60, 40, 15), new Point3d(60, 0, 15))), 2.0, 3.0);
+            var side = SurfaceModels.Face(new Point3d(60, 0, 0), new Point3d(60, 40, 0), new Point3d(60, 40, 15), new Point3d(60, 0, 15));
+            var nm = ToSheet(SurfaceModels.Join(plate, side), 2.0, 3.0);
+            // Flip Offset puts the material outside the corner: flanges 57 and 12, the bend's inner radius 3 on the surfaces.
+            var flipped = ToSheet(SurfaceModels.Join(plate, side), 2.0, 3.0, (3, true));
             // The hole (r 4, centre (0, 20, 10)) in a 40 x 20 wall standing in the plane x = 0 on a 60 x 40 base: flanges 55
             // and 15, the same bend, and the hole: 40 x 2 x 70 + 40 x pi / 4 x 16 - 2 x 16 pi.
             var wall = Brep.CreatePlanarBreps(new Curve[] {
                 new Polyline(new[] { new Point3d(0, 0, 0), new Point3d(0, 40, 0), new Point3d(0, 40, 20), new Point3d(0, 0, 20), new Point3d(0, 0, 0) }).ToNurbsCurve(),
                 new Circle(new Plane(new Point3d(0, 20, 10), Vector3d.XAxis), 4).ToNurbsCurve() }, SurfaceModels.Tol).Single();
             var standing = ToSheet(SurfaceModels.Join(SurfaceModels.Rectangle(60, 40), wall), 2.0, 3.0);
+            // Joined wall first, the holed wall is the root face.
+            var rooted = ToSheet(SurfaceModels.Join(wall, SurfaceModels.Rectangle(60, 40)), 2.0, 3.0);
             var mts = Host.Emit("118c9285-eba4-40dd-b8b3-aedc1002bea5");
             Host.Set(mts, 0, Brep.CreateFromOffsetFace(plate.Faces[0], 2, SurfaceModels.Tol, false, true));
             Host.Set(mts, 1, -1);
             foreach (var (c, counts, volume) in new[] { (nm, new[] { 2.0, 1, 1 }, 5200 + 110 * Math.PI), (mts, new[] { 0.0, 0, 1 }, 4800 - 50 * Math.PI),
-                                                                (standing, new[] { 2.0, 1, 1 }, 5600 + 128 * Math.PI) })
+                                                                (flipped, new[] { 2.0, 1, 1 }, 5520 + 110 * Math.PI),
+                                                                (standing, new[] { 2.0, 1, 1 }, 5600 + 128 * Math.PI), (rooted, new[] { 2.0, 1, 1 }, 5600 + 128 * Math.PI) })
             {
                 var info = Host.Emit(Geometry.SheetInfo, c.OnPingDocument());
                 Host.Wire(c, 0, info, 0);

@@ -79,6 +79,7 @@ namespace Rhino.Geometry
                 if (s <= 0) continue;
                 double a = Math.Atan2(fy + s * dy, fx + s * dx);
                 while (a < lo) a += 2 * Math.PI;
+                while (a >= lo + 2 * Math.PI) a -= 2 * Math.PI;
                 if (a < hi) n++;
             }
             return n;
