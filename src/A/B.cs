@@ -70,7 +70,17 @@ namespace Flattening
                 }
             }
 
-            var mergedBrep = Brep.JoinBreps(modifiedFaces, _toleranceVal)[0];
+            var joinedBreps = Brep.JoinBreps(modifiedFaces, _toleranceVal);
+            Brep? mergedBrep = null;
+            if (joinedBreps != null && joinedBreps.Length > 0)
+            {
+                mergedBrep = joinedBreps[0];
+                for (int i = 1; i < joinedBreps.Length; i++)
+                {
+                    mergedBrep.Append(joinedBreps[i]);
+                }
+            }
+
             return FinalizeBrep(mergedBrep);
         }
 
