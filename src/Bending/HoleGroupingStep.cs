@@ -151,8 +151,7 @@ internal class HoleGroupingStep : FeatureBase, IBendFeature
         var ordered = allSubHolesFaces
             .Select(g => new { Group = g, Volume = ComputeGroupVolume(g) })
             .OrderByDescending(x => x.Volume)
-            .First()
-            .Group;
+            .FirstOrDefault()?.Group;
 
         return ordered;
     }
