@@ -61,7 +61,7 @@ namespace Bending
             }
 
 
-            if (_graph.GetFaceNodes().IsSolid)
+            if (_graph.GetFaceNodes().IsSolid && startFaceIndex >= 0 && faces.ContainsKey(startFaceIndex))
             {
                 FaceNode startFace = ((FaceGraph)_graph).GetFaceNodes()[startFaceIndex];
                 var oppositeFace = _graph.FindOpposingFace(startFace, visited);
