@@ -247,7 +247,7 @@ namespace Common
 
         //// --- Parameter range validation ---
         public static bool IsWithinDegenerateRange(double value) => value >= DegenerateTolerance() && value <= MaximumCoordinate();
-        public static bool IsWithinCoordinateRange(double value) => value >= MinimumCoordinate() && value <= MidpointRatio();
+        public static bool IsWithinCoordinateRange(double value) => value >= MinimumCoordinate() && value <= MaximumCoordinate();
         public static bool IsWithinAngleRange(double value) => value >= SmallAngleStep() && value <= MaximumAngle();
     }
 }
