@@ -57,6 +57,11 @@ namespace GalneVio.Tests
             preview = Preview(display);
             Assert.All(preview.CallsOf("BrepShaded"), c => Assert.Equal(Color.CornflowerBlue, c.Color));
             Assert.Empty(preview.CallsOf("2dText"));
+
+            // Face Types left empty shows every face.
+            Host.Set(display, 5);
+            Host.Solve(display);
+            Assert.Equal(10, Host.Out<Brep>(display, 0).Count);
         }
 
         [Fact]

@@ -126,6 +126,7 @@ namespace GalneVio.PluginGrasshopper.Components.Analysis
 
             // Filter index:
             pManager.AddIntegerParameter("Face Types", "FT", "Face types to show: 1 Bend, 2 Hem, 3 Flange, 4 Thickness, 5 Hole. A checklist is attached when you place the component. Leave empty to show all.", GH_ParamAccess.list);
+            pManager[filterIndexParam].Optional = true;
 
             if (HasGrainSpacing)
             {
