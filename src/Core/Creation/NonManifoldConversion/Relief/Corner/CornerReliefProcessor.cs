@@ -315,14 +315,17 @@ if (curveOnFaceB != null)
                 tangent2.Unitize();
 
                 var chain1 = TraceEdgeChain(edge, tangent2);
-                var chain2 = TraceEdgeChain(edge, tangent1);
+                var chain2 = TraceEdgeChain(edge, -tangent1);
 
                 var joinedCurve1 = Curve.JoinCurves(chain1.Select(e => e.EdgeCurve).ToList(), Tolerances.AbsoluteTolerance);
                 var joinedCurve2 = Curve.JoinCurves(chain2.Select(e => e.EdgeCurve).ToList(), Tolerances.AbsoluteTolerance);
 
-                _ = (chain1.Count > chain2.Count ? joinedCurve1[0] : joinedCurve2[0])
-                    .Extend(CurveEnd.Both, Thickness, CurveExtensionStyle.Line)
-                    .TryGetPlane(out var widthCenterPlane, Tolerances.AbsoluteTolerance);
+                var extendedChainCurve = (chain1.Count > chain2.Count ? joinedCurve1[0] : joinedCurve2[0])
+                    .Extend(CurveEnd.Both, Thickness, CurveExtensionStyle.Line);
+                if (extendedChainCurve == null || !extendedChainCurve.TryGetPlane(out var widthCenterPlane, Tolerances.AbsoluteTolerance))
+                {
+                    continue;
+                }
 
                 var plane1 = new Plane(
                     widthCenterPlane.Origin + widthCenterPlane.ZAxis * (_options.CornerConstantWidth / 2),
@@ -418,8 +421,8 @@ if (curveOnFaceB != null)
 
             // ** 1. Determine which vertex and outward tangent to start tracing from **
 
-            double dotEnd = Math.Abs(Vector3d.Multiply(initialTangent, endTan));
-            double dotStart = Math.Abs(Vector3d.Multiply(initialTangent, startTan));
+            double dotEnd = Vector3d.Multiply(initialTangent, endTan);
+            double dotStart = -Vector3d.Multiply(initialTangent, startTan);
 
             Point3d currentVertex;
             Vector3d outwardTangent;
