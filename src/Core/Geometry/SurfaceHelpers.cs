@@ -166,7 +166,7 @@ namespace GalneVio.Core.Geometry
 
             Point3d startPoint = curve.PointAtStart;
             Point3d centerPoint = curve.PointAt(curve.Domain.Mid);
-            Point3d endPoint = curve.PointAtEnd;
+            Point3d endPoint = curve.IsClosed ? curve.PointAt(curve.Domain.ParameterAt(0.75)) : curve.PointAtEnd;
 
             Circle circle = new Circle(startPoint, centerPoint, endPoint);
             double radius = Math.Round(circle.Radius, 2);
