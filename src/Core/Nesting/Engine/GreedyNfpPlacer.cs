@@ -144,7 +144,20 @@ namespace GalneVio.Core.Nesting.Engine
                     }
                 }
 
-                Paths64 free = _kernel.Difference(new Paths64 { bbox }, blocked);
+                Paths64 free;
+                if (tMaxX == tMinX || tMaxY == tMinY)
+                {
+                    // Zero-area translation range: clip it as an open segment instead.
+                    var lineClipper = new Clipper64();
+                    lineClipper.AddOpenSubject(new Paths64 { new Path64 { new Point64(tMinX, tMinY), new Point64(tMaxX, tMaxY) } });
+                    lineClipper.AddClip(blocked);
+                    free = new Paths64();
+                    lineClipper.Execute(ClipType.Difference, FillRule.NonZero, new Paths64(), free);
+                }
+                else
+                {
+                    free = _kernel.Difference(new Paths64 { bbox }, blocked);
+                }
                 if (free.Count == 0)
                 {
                     sheet.RejectedVariants.Add(variant);
