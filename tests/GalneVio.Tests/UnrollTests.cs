@@ -113,6 +113,15 @@ namespace GalneVio.Tests
                 else Assert.Equal(Flat(0.45), box.Max.X, 6);                               // long side along X
             }
 
+            // A plate notched at one corner, its material toward -X: oriented along +X, the flat is turned a half turn in its plane, not mirrored.
+            var plate = Host.Emit(ManifoldToSheet);
+            var rim = new Polyline(new[] { new Point3d(0, 0, 0), new Point3d(60, 0, 0), new Point3d(60, 30, 0), new Point3d(40, 30, 0), new Point3d(40, 40, 0), new Point3d(0, 40, 0), new Point3d(0, 0, 0) });
+            Host.Set(plate, 0, Brep.CreateFromOffsetFace(Brep.CreatePlanarBreps(new Curve[] { rim.ToNurbsCurve() }, 0.001)[0].Faces[0], 2, 0.001, false, true));
+            Host.Set(plate, 1, -1);
+            var shifts = new[] { 0, 2 }.Select(mode => Host.Out1<Brep>(Unroll(plate, 0.45, (4, mode)), 0))
+                .Select(flat => AreaMassProperties.Compute(flat).Centroid - flat.GetBoundingBox(true).Center).ToList();
+            Assert.Equal(0, (shifts[0] + shifts[1]).Length, 6);
+
             // Reference: the flat image of the plane on the first flange lands on the target frame.
             var r3d = new Plane(new Point3d(50, -1, -25), Vector3d.XAxis, -Vector3d.ZAxis);
             var r = Unroll(l, 0.45, (4, 4), (5, r3d), (6, Plane.WorldXY));

@@ -36,7 +36,8 @@ namespace GalneVio.Core.Unroller
             Vector3d direction = ResolveDirection(result, outline, orientation);
 
             // Align the direction with the sheet +X axis.
-            var align = Transform.Rotation(direction, Vector3d.XAxis, Point3d.Origin);
+            var align = Transform.Rotation(
+                -Math.Atan2(direction.Y, direction.X), Vector3d.ZAxis, Point3d.Origin);
             Transform offset = OriginOffset(outline, align);
             return result.ApplyTransform(offset * align);
         }
