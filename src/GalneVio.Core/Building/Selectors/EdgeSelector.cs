@@ -184,6 +184,7 @@ namespace GalneVio.Core.Building.Selectors
             {
                 Point3d mid = edge.PointAtNormalizedLength(0.5);
                 Vector3d dir = edge.PointAtEnd - edge.PointAtStart;
+                dir.Unitize();
                 double length = edge.GetLength();
                 Vector3d outward = ComputeOutward(edge, mid, dir);
                 return new AttachableEdge(mid, dir, length, outward);
