@@ -150,12 +150,13 @@ public class BaseClassifier : IClassifier, IClassifierDependencies
 
             foreach (FaceNode adjacent in current.AdjacentFaces)
             {
-                if (!processedFaces.Add(adjacent.FaceIndex))
+                if (processedFaces.Contains(adjacent.FaceIndex))
                     continue;
 
                 EdgeNode edge = GetSharedEdgeCached(current, adjacent);
                 if (edge.IsSoftEdge(Utils.Tolerances.SoftEdgeMaxTangentAngleRadians))
                 {
+                    processedFaces.Add(adjacent.FaceIndex);
                     toProcess.Enqueue(adjacent);
                 }
             }
