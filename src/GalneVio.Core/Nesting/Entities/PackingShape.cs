@@ -24,7 +24,8 @@ public class PackingShape
     /// <summary>
     /// Outer boundary polyline of the shape
     /// </summary>
-    public Polyline Boundary { get; set; } = null!;
+    public Polyline Boundary { get => _boundary; set { _boundary = value; _isDirty = true; } }
+    private Polyline _boundary = null!;
     
     /// <summary>
     /// Inner hole polylines (typically one per hole)
@@ -34,12 +35,14 @@ public class PackingShape
     /// <summary>
     /// X,Y position offset for the shape
     /// </summary>
-    public Point2d Position { get; set; }
+    public Point2d Position { get => _position; set { _position = value; _isDirty = true; } }
+    private Point2d _position;
     
     /// <summary>
     /// Rotation angle in radians
     /// </summary>
-    public double Rotation { get; set; }
+    public double Rotation { get => _rotation; set { _rotation = value; _isDirty = true; } }
+    private double _rotation;
     
     /// <summary>
     /// Minimum spacing distance from this shape to neighbors
@@ -49,7 +52,8 @@ public class PackingShape
     /// <summary>
     /// Whether the shape is flipped (mirrored)
     /// </summary>
-    public bool IsFlipped { get; set; }
+    public bool IsFlipped { get => _isFlipped; set { _isFlipped = value; _isDirty = true; } }
+    private bool _isFlipped;
     
     /// <summary>
     /// Gets the transformed boundary polyline with position and rotation applied
