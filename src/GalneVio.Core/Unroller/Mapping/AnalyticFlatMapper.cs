@@ -152,7 +152,7 @@ namespace GalneVio.Core.Unroller.Mapping
             foreach (var c in candidates)
             {
                 if (c?.GetBrepFace() == null) continue;
-                var cp = c.GetBrepFace().Brep.ClosestPoint(point);
+                var cp = c.GetBrepFace().DuplicateFace(false).ClosestPoint(point);
                 double d = cp.DistanceTo(point);
                 if (d + tieEps < bestDist)
                 {
@@ -308,7 +308,7 @@ namespace GalneVio.Core.Unroller.Mapping
             foreach (var c in candidates)
             {
                 if (c?.GetBrepFace() == null) continue;
-                var cp = c.GetBrepFace().Brep.ClosestPoint(point);
+                var cp = c.GetBrepFace().DuplicateFace(false).ClosestPoint(point);
                 double d = cp.DistanceTo(point);
                 if (d + tieEps < bestDist)
                 {
