@@ -31,7 +31,10 @@ namespace GalneVio.Core.Utils
             breps.Add(flange.Face3D.Brep);
         }
 
-        Brep unifiedBrep = Rhino.Geometry.Brep.JoinBreps(breps, Tolerances.AbsoluteTolerance)[0];
+        Brep[] joinedBreps = Rhino.Geometry.Brep.JoinBreps(breps, Tolerances.AbsoluteTolerance);
+        Brep unifiedBrep = joinedBreps[0];
+        for (int i = 1; i < joinedBreps.Length; i++)
+          unifiedBrep.Append(joinedBreps[i]);
         unifiedBrep.MergeCoplanarFaces(Tolerances.AbsoluteTolerance, Tolerances.AngleToleranceRadians * 2);
         unifiedBrep.Flip();
         return unifiedBrep;
