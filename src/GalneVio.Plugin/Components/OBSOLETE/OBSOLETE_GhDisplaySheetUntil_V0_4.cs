@@ -230,7 +230,7 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
 
                 foreach (var ghSheet in branch)
                 {
-                    if (ghSheet.ScriptVariable() is Sheet sheet)
+                    if (ghSheet?.ScriptVariable() is Sheet sheet)
                     {
                         _shmTree.Add(sheet);
                     }
