@@ -312,7 +312,7 @@ public class Nesting : GH_Component
                 // Get all naked edges from the unrolled geometry
                 var edges = unrolledGeom.Brep.DuplicateNakedEdgeCurves(
                     nakedOuter: true, 
-                    nakedInner: false);
+                    nakedInner: true);
 
                 if (edges == null || edges.Length == 0)
                 {
