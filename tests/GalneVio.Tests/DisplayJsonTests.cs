@@ -116,6 +116,13 @@ namespace GalneVio.Tests
             Assert.Equal(9, Host.Out1<int>(compare, 3));
             Assert.Contains("NumberOfBends: Reference=1, Comparison=2", Host.Out<string>(compare, 1));
 
+            // A number against null is a difference, not an error.
+            Host.Set(compare, 0, "{ \"Thickness\": null }");
+            Host.Set(compare, 1, "{ \"Thickness\": 2 }");
+            Host.Solve(compare);
+            Assert.False(Host.Out1<bool>(compare, 0));
+            Assert.Equal("Thickness: Reference=, Comparison=2", Host.Out<string>(compare, 1).Single());
+
             Host.Set(compare, 1, "{ not json");
             Host.Solve(compare);
             Assert.StartsWith("Invalid JSON", Host.Errors(compare).Single());

@@ -212,13 +212,18 @@ namespace GalneVio.PluginGrasshopper.Components.Utilities
                 differences.Add($"{prefix}{propertyName}: Missing in comparison");
                 return;
             }
-            if (refValue.TryGetDouble(out double refNum) && cmpValue.TryGetDouble(out double cmpNum))
+            if (refValue.ValueKind == System.Text.Json.JsonValueKind.Number && cmpValue.ValueKind == System.Text.Json.JsonValueKind.Number
+                && refValue.TryGetDouble(out double refNum) && cmpValue.TryGetDouble(out double cmpNum))
             {
                 double diff = Math.Abs(refNum - cmpNum);
                 if (diff > tolerance)
                 {
                     differences.Add($"{prefix}{propertyName}: Reference={refNum:F6}, Comparison={cmpNum:F6}, Diff={diff:F6}");
                 }
+            }
+            else
+            {
+                CompareValue(refEl, cmpEl, propertyName, differences, prefix);
             }
         }
     }
