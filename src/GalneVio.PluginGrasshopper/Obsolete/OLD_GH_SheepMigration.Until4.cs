@@ -110,18 +110,29 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
                 isRunning = true;
                 try
                 {
-                    var operations = new List<MigrationOperation>();
+                    var solveDoc = OnPingDocument();
+                    solveDoc?.ScheduleSolution(1, d =>
+                    {
+                        try
+                        {
+                            var operations = new List<MigrationOperation>();
 
-                    // Collect all migration operations first
-                    CollectUpgradeSheetInfo(operations);
-                    CollectUpgradeSheet(operations);
-                    CollectUpgradeUnroller(operations);
-                    CollectUpgradeDisplay(operations);
-                    CollectRemoveNodeCollection(operations);
-                    CollectReplacePolylineToSheet(operations); // Here we are using the last version as we didnt mark it as obsolete
+                            // Collect all migration operations first
+                            CollectUpgradeSheetInfo(operations);
+                            CollectUpgradeSheet(operations);
+                            CollectUpgradeUnroller(operations);
+                            CollectUpgradeDisplay(operations);
+                            CollectRemoveNodeCollection(operations);
+                            CollectReplacePolylineToSheet(operations); // Here we are using the last version as we didnt mark it as obsolete
 
-                    // Apply all operations at once
-                    ApplyMigrations(operations);
+                            // Apply all operations at once
+                            ApplyMigrations(operations);
+                        }
+                        catch (Exception ex)
+                        {
+                            AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Migration failed: " + ex.Message);
+                        }
+                    });
                 }
                 catch (Exception ex)
                 {
@@ -309,6 +320,15 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
                         newSheetInfo.Params.Input[0].AddSource(source);
                     }
                     
+                    // Move downstream connections to the new SheetInfo
+                    for (int i = 0; i < Math.Min(sheetInfo.Params.Output.Count, newSheetInfo.Params.Output.Count); i++)
+                    {
+                        foreach (var recipient in sheetInfo.Params.Output[i].Recipients)
+                        {
+                            recipient.AddSource(newSheetInfo.Params.Output[i]);
+                        }
+                    }
+
                     // Now delete the old components without setting recipients to null
                     doc.RemoveObject(sheetInfo, false);
                 }

@@ -11,6 +11,9 @@ namespace Grasshopper.Kernel
     {
         private readonly List<IGH_DocumentObject> m_objects = new List<IGH_DocumentObject>();
         private bool m_solving, m_again;
+        private readonly List<GH_ScheduleDelegate> m_scheduled = new List<GH_ScheduleDelegate>();
+
+        public delegate void GH_ScheduleDelegate(GH_Document doc);
 
         public IList<IGH_DocumentObject> Objects => m_objects.AsReadOnly();
         public int ObjectCount => m_objects.Count;
@@ -55,11 +58,19 @@ namespace Grasshopper.Kernel
                 do
                 {
                     m_again = false;
+                    foreach (var callback in m_scheduled.ToList()) { m_scheduled.Remove(callback); callback(this); }
                     var visiting = new HashSet<IGH_ActiveObject>();
                     foreach (var a in m_objects.OfType<IGH_ActiveObject>().ToList()) Solve(a, visiting);
                 } while (m_again);
             }
             finally { m_solving = false; }
+        }
+
+        /// <summary>Runs the callback before the next pass of the solution (at once when none runs); the delay is ignored.</summary>
+        public void ScheduleSolution(int delay, GH_ScheduleDelegate callback)
+        {
+            m_scheduled.Add(callback);
+            NewSolution(false);
         }
 
         private static void Solve(IGH_ActiveObject obj, HashSet<IGH_ActiveObject> visiting)
