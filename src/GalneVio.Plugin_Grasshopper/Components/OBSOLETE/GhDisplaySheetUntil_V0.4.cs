@@ -1,5 +1,5 @@
 using System.Drawing;
-using Grasshopper.Instances;
+using Grasshopper;
 using Grasshopper.Kernel;
 using Grasshopper.Kernel.Data;
 using Grasshopper.Kernel.Parameters;
