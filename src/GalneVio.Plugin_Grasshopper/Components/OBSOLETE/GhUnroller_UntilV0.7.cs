@@ -153,8 +153,8 @@ namespace GalneVio.Plugin_Grasshopper.Components.OBSOLETE
                     return;
                 case GH_String goString:
                     // Parse the string as a double
-                    double.TryParse(goString.Value, out var kFactor);
-                    if (kFactor >= 0 && kFactor <= 1)
+                    var parsed = double.TryParse(goString.Value, out var kFactor);
+                    if (parsed && kFactor >= 0 && kFactor <= 1)
                         settings.BendCompensationStrategy = new ConstantKFactorCompensation(kFactor);
                     else
                         AddRuntimeMessage(GH_RuntimeMessageLevel.Error,
