@@ -164,7 +164,7 @@ internal class BendFace(FaceNode i) : BendableFace(i)
         global::Rhino.Geometry.Curve curve, global::Rhino.Geometry.Point3d pt)
     {
         var p = pt;
-        var flangeFace = AdjacentFlanges.OrderBy(f => f.GetBrepFace().Brep.ClosestPoint(p).DistanceTo(p)).FirstOrDefault();
+        var flangeFace = AdjacentFlanges.OrderBy(f => f.GetBrepFace().DuplicateFace(false).ClosestPoint(p).DistanceTo(p)).FirstOrDefault();
         var faceEdge = this.GetEdge(flangeFace);
         var item = faceEdge!.GetCurve();
         var p2 = p;
