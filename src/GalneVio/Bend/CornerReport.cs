@@ -94,7 +94,7 @@ namespace Flattening
                 problems.Add(loopProblem);
             }
             List<string> notes = new List<string>();
-            foreach (CornerEdgeInfo sharpEdge in corner.Edges.Where((CornerEdgeInfo edge) => edge.Kind == CornerEdgeKind.Free && edge.Height > SharpEdgeAngle))
+            foreach (CornerEdgeInfo sharpEdge in corner.Edges.Where((CornerEdgeInfo edge) => edge.Kind == CornerEdgeKind.Bend && edge.Height > SharpEdgeAngle))
             {
                 notes.Add($"Bend edge {sharpEdge.Index} folds by {FormatDegrees(sharpEdge.Height)}.");
             }
