@@ -305,6 +305,7 @@ namespace GalneVio.Core.Building
             var baseFeature = (BaseSurfaceFeature)features[0];
             BuildState state = BuildState.Seed(baseFeature.Surface, baseFeature.RootFaceIndex);
             EdgeRef lastEdge = null;
+            FlangeHandle lastFlange = null;
             var faults = new List<FeatureFault>();
 
             for (int i = 1; i < features.Count; i++)
@@ -320,6 +321,10 @@ namespace GalneVio.Core.Building
                 }
                 state = applied.State;
                 lastEdge = EdgeRefOf(feature);
+                if (feature is FlangeFeature flange)
+                {
+                    lastFlange = new FlangeHandle(flange.Id, flange.Name, state, lastEdge);
+                }
             }
 
             return new SheetBuilder(
@@ -329,7 +334,7 @@ namespace GalneVio.Core.Building
                 lastEdge,
                 faults,
                 tieBreak,
-                lastFlange: null);
+                lastFlange);
         }
 
         private static EdgeRef EdgeRefOf(SheetFeature feature)
