@@ -566,7 +566,7 @@ public class HemProcessor
         var trimCenter = trimCurve.PointAtNormalizedLength(0.5);
         
         return brep.Faces
-            .OrderBy(f =>
+            .OrderByDescending(f =>
             {
                 var faceCenter = f.GetBoundingBox(true).Center;
                 return faceCenter.DistanceTo(trimCenter);
