@@ -226,7 +226,7 @@ namespace GalneVio.Core.Creation.NonManifoldConversion.Relief.Corner
             WalkCurvedEdges(anchorEdge.PointAtStart, curvedEdgesOnFace, visitedIndices, collected);
             WalkCurvedEdges(anchorEdge.PointAtEnd, curvedEdgesOnFace, visitedIndices, collected);
 
-            var joined = Curve.JoinCurves(collected.Select(e => e.EdgeCurve).ToArray(), Tolerances.AbsoluteTolerance);
+            var joined = Curve.JoinCurves(collected.Select(e => e.DuplicateCurve()).ToArray(), Tolerances.AbsoluteTolerance);
             if (joined == null || joined.Length == 0)
                 return null;
 
