@@ -112,7 +112,7 @@ namespace GalneVio.Core.Creation.NonManifoldConversion.Relief.Corner
 
         private double CalculateSphereRadius()
         {
-            return _thickness * 4.0;
+            return _bendRadius + _thickness * 4.0;
         }
 
         private Curve BuildClosedProfile(Curve intersectionCurve, Point3d cornerPoint, double tolerance)
