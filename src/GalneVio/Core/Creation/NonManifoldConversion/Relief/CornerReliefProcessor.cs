@@ -360,6 +360,8 @@ public class CornerReliefProcessor
                  // Endpoints of the joined cutting curves, nearest to the corner point first
                 List<Point3d> curveEndPoints = Curve.JoinCurves(cuttingCurvesPerFace.SelectMany(kv => kv.Value).ToList(), Tolerances.AbsoluteTolerance).SelectMany(c => new[] { c.PointAtStart, c.PointAtEnd }).OrderBy(p => p.DistanceTo(closerPoint)).ToList();
                  
+                 if (curveEndPoints.Count < 2)
+                     continue;
                  var midPointOnClosestEdge = curveEndPoints[0];
                  var midPointOnClosestEdgeSecondCopy = curveEndPoints[1];
                  var midpointLine = new Line(midPointOnClosestEdge, midPointOnClosestEdgeSecondCopy);
