@@ -51,7 +51,10 @@ namespace GalneVio.Core.Creation.NonManifoldConversion.Relief;
         newFaces.Add(DuplicateFaceBrep(index));
       }
 
-      var resultBrep = Brep.JoinBreps(newFaces, _tolerance)[0];
+      var joinedBreps = Brep.JoinBreps(newFaces, _tolerance);
+      var resultBrep = joinedBreps is not { Length: > 0 }
+        ? null
+        : joinedBreps.Length == 1 ? joinedBreps[0] : Brep.MergeBreps(joinedBreps, _tolerance);
 
       return FinalizeBrep(resultBrep);
     }
