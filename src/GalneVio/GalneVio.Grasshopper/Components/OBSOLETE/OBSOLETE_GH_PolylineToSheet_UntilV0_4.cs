@@ -84,7 +84,11 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
                 _ => CurveUtilities.OffsetMode.Centered
             };
 
-            polyline.TryGetPolyline(out var polylineCurve);
+            if (!polyline.TryGetPolyline(out var polylineCurve))
+            {
+                AddRuntimeMessage(GH_RuntimeMessageLevel.Error, "Polyline must be composed of only linear segments.");
+                return;
+            }
             var offsetCurve = CurveUtilities.OffsetPolyline(polylineCurve, thickness, offsetMode, plane, -1);
             var curve = offsetCurve.ToNurbsCurve().DuplicateSegments();
 
