@@ -300,7 +300,7 @@ namespace FaceTraversal
             {
                 if (candidate?.GetBrepFace() != null)
                 {
-                    double distance = candidate.GetBrepFace().Brep.ClosestPoint(point).DistanceTo(point);
+                    double distance = candidate.GetBrepFace().DuplicateFace(false).ClosestPoint(point).DistanceTo(point);
                     if (distance + tolerance < nearestDistance)
                     {
                         nearest = candidate;
@@ -410,7 +410,7 @@ namespace FaceTraversal
             {
                 if (faceNode2?.GetBrepFace() != null)
                 {
-                    double distance = faceNode2.GetBrepFace().Brep.ClosestPoint(point).DistanceTo(point);
+                    double distance = faceNode2.GetBrepFace().DuplicateFace(false).ClosestPoint(point).DistanceTo(point);
                     if (distance + tolerance < nearestDistance)
                     {
                         nearest = faceNode2;
