@@ -101,6 +101,11 @@ namespace GalneVio.Core.Unroller.CompensationStrategies
 
             double angleDeg = angleMag * Tolerances.RadiansToDegrees; // Convert radians to degrees
 
+            // Match table angles at single precision so conversion rounding does not miss a listed angle
+            foreach (double key in _bdPerAngle.Keys)
+                if ((float)key == (float)angleDeg)
+                    return _bdPerAngle[key];
+
             if (_bdPerAngle.TryGetValue(angleDeg, out double bendDeduction))
                 return bendDeduction;
             else if (!_strictMode)
