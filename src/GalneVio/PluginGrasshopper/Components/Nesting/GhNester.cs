@@ -460,7 +460,7 @@ namespace GalneVio.PluginGrasshopper.Components.Nesting
             bool allowFlip = false;
             if (HasAllowFlip)
             {
-                DA.GetData(AllowFlipIndex, ref allowFlip);
+                DA.GetData(HasRespectGrain ? AllowFlipIndex : AllowFlipIndex - 1, ref allowFlip);
             }
 
             var parts = new List<object>();
