@@ -110,7 +110,7 @@ public class GH_Sheet : GH_GeometricGoo<SheetMetalData>, IGH_PreviewData, IGH_Ba
         return false;
     }
 
-    public virtual bool CastTo<T>(ref T? target)
+    public override bool CastTo<T>(ref T target)
     {
         if (Value == null) return false;
 
