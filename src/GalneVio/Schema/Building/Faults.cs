@@ -91,7 +91,7 @@ namespace Flattening
 				return EdgeMatchResult.NoMatch(StringTable.GetCachedString679());
 			}
 
-			return this.ByExtreme(StringTable.GetCachedString680() + FormatVector(normalized), c => -System.Math.Abs(c.Direction * normalized));
+			return this.ByExtreme(StringTable.GetCachedString680() + FormatVector(normalized), c => -System.Math.Abs(c.Direction * normalized) / c.Direction.Length);
 		}
 
 		public EdgeMatchResult ReferenceNearPoint(Point3d point)
