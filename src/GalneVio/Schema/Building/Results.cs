@@ -78,7 +78,7 @@ namespace Flattening
 
 		public bool IsFailure()
 		{
-			return this.Fault == null;
+			return this.Fault != null;
 		}
 
 		public static StepResult Success(BrepFace2 model)
