@@ -40,7 +40,7 @@ namespace GalneVio.Core.Creation.NonManifoldConversion
             bool flipOffset = false,
             bool flipBendDirection = false)
         {
-            _nMBrep = ValidationHelpers.ThrowIfNull(brep, "VALIDATE_002", "Input brep cannot be null");
+            _nMBrep = ValidationHelpers.ThrowIfNull(brep, "VALIDATE_002", "Input brep cannot be null").DuplicateBrep();
             _options = ValidationHelpers.ThrowIfNull(options, "VALIDATE_003", "Preprocessing options cannot be null");
 
             ValidationHelpers.ThrowIfTrue(thickness <= 0, "VALIDATE_004",
