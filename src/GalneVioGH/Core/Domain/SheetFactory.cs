@@ -156,7 +156,7 @@ namespace GalneVio.Core.Domain
             // Cylinder faces were handled above.
             if (mergeCoplanarFaces)
             {
-                brep.MergeCoplanarFaces(Tolerances.AngleToleranceDegrees);
+                brep.MergeCoplanarFaces(Tolerances.AbsoluteTolerance, RhinoMath.ToRadians(Tolerances.AngleToleranceDegrees));
 
                 ValidationResult postMergeValidation = ValidateSheetMetalBrep(brep, -1);
                 if (strict && !postMergeValidation.IsValid)
