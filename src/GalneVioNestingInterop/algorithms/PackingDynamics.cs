@@ -15,6 +15,7 @@ namespace GalneVio.Core.Nesting.Algorithms
     {
         private readonly PackingConfiguration _config;
         private readonly OptimizerBFGS _optimizer;
+        private bool _optimizerConfigured;
 
         public PackingDynamics(PackingConfiguration config)
         {
@@ -124,7 +125,10 @@ namespace GalneVio.Core.Nesting.Algorithms
             // Initialize shapes in grid layout
             solCollection.InitializeGridLayout(gridStep, null);
 
-            AutoTuneOptimizerSettings(shapes.Count, maxShapeSize, avgShapeSize, problemScale);
+            if (!_optimizerConfigured)
+            {
+                AutoTuneOptimizerSettings(shapes.Count, maxShapeSize, avgShapeSize, problemScale);
+            }
 
             // Setup cost function
             var costFunction = new CostCompound(new List<ICost> {
@@ -246,6 +250,7 @@ namespace GalneVio.Core.Nesting.Algorithms
             _optimizer.HistorySize = historySize;
             _optimizer.MaxStep = maxStep;
             _optimizer.ToleranceRelChange = tolerance;
+            _optimizerConfigured = true;
         }
     }
 }
