@@ -54,7 +54,9 @@ namespace GalneVio.Core.Nesting.Algorithms
 
             // Detailed geometry check
             var distance = MinimumDistance(a.GetTransformedBoundary(), b.GetTransformedBoundary());
-            if (distance >= currentSpacing)
+            if (distance >= currentSpacing
+                && !IsPointInsidePolyline(a.GetTransformedBoundary()[0], b.GetTransformedBoundary())
+                && !IsPointInsidePolyline(b.GetTransformedBoundary()[0], a.GetTransformedBoundary()))
                 return false;
 
             // Check for containment
