@@ -499,7 +499,7 @@ namespace GalneVio.Core.Geometry
                     edgeIndices.ToArray(),
                     radiiValues.ToArray(),
                     radiiValues.ToArray(),
-                    BlendType.Chamfer,
+                    BlendType.Fillet,
                     RailType.RollingBall,
                     Tolerances.AbsoluteTolerance);
             }
@@ -596,7 +596,7 @@ namespace GalneVio.Core.Geometry
                 if (!faceNormal.IsValid || !rootNormal.IsValid)
                     continue;
 
-                if (Math.Abs(faceNormal * rootNormal) - normalThreshold >= 0.1)
+                if (Math.Abs(faceNormal * rootNormal) < normalThreshold)
                     continue;
 
                 var normalDistance = Math.Abs((faceCenter - rootCenter) * rootNormal);
