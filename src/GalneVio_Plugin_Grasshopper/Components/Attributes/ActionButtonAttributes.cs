@@ -48,7 +48,7 @@ namespace GalneVio.Plugin_Grasshopper.Components.Attributes
     {
       base.Render(canvas, graphics, channel);
 
-      if (channel == GH_CanvasChannel.Wires)
+      if (channel == GH_CanvasChannel.Objects)
       {
         // Draw the button
         using (var capsule = GH_Capsule.CreateCapsule(_buttonBounds, GH_Palette.Normal, 3, 0))
