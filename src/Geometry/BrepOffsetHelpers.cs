@@ -116,6 +116,8 @@ namespace GalneVio.Core.Geometry
 
                     // Check if we flip the cylinder (so it scales outward)
                     var surfaceNormal = underlyingSurface.NormalAt(0.5, 0.5);
+                    if (subFace.OrientationIsReversed)
+                        surfaceNormal.Reverse();
                     var pointOnCylindricalFace = underlyingSurface.PointAt(0.5, 0.5);
 
                     // project point to plane
