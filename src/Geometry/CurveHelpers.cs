@@ -145,7 +145,7 @@ namespace GalneVio.Core.Geometry
 
                 var angle = Vector3d.VectorAngle(t1, t2, referencePlane);
 
-                angle = angle > RhinoMath.Pi ? -(angle - RhinoMath.Pi) : angle;
+                angle = angle > RhinoMath.Pi ? angle - 2 * RhinoMath.Pi : angle;
                 angles.Add(angle);
             }
 
