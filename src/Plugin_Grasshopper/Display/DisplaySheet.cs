@@ -74,7 +74,7 @@ public class DisplaySheet
             var faceColor = GetDisplayNodeColor(face, bendGroupColors, directionColors);
             var pointOnFace = GetPointOnTrimmedFace(face.GetBrepFace());
             var displayInfo = FormatFaceInfo(face);
-            var displayNode = new DisplayNode(face.GetBrepFace().Brep.DuplicateBrep(), faceColor, displayInfo, pointOnFace,
+            var displayNode = new DisplayNode(face.GetBrepFace().DuplicateFace(false), faceColor, displayInfo, pointOnFace,
                 faceIndex);
             DisplayNodes.Add(displayNode);
         }
