@@ -381,7 +381,7 @@ namespace Flattening
         private Vector3d GetEdgeDirection(BrepEdge edge, Point3d vertex)
         {
             bool flag = edge.PointAtStart.DistanceTo(vertex) < edge.PointAtEnd.DistanceTo(vertex);
-            Vector3d vector = (flag ? edge.TangentAt(0.1) : edge.TangentAt(0.9));
+            Vector3d vector = (flag ? edge.TangentAt(edge.Domain.ParameterAt(0.1)) : edge.TangentAt(edge.Domain.ParameterAt(0.9)));
             if (!flag)
             {
                 vector.Reverse();
