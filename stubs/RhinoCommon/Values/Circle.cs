@@ -23,7 +23,7 @@ namespace Rhino.Geometry
         public double Radius { get; set; }
         internal Plane Plane { get; set; }
         internal Point3d Center => Plane.Origin;
-        internal bool IsValid => Plane.IsValid && RhinoMath.IsValidDouble(Radius) && Radius > 0.0;
+        public bool IsValid => Plane.IsValid && RhinoMath.IsValidDouble(Radius) && Radius > 0.0;
         internal Point3d PointAt(double angle) => Plane.Origin + (Radius * Math.Cos(angle)) * Plane.XAxis + (Radius * Math.Sin(angle)) * Plane.YAxis;
 
         /// <summary>The closed curve from the plane's X axis, counter-clockwise (domain 0..2pi); null for an invalid circle.</summary>

@@ -86,6 +86,7 @@ namespace Nesting
             var mid = iso.PointAt(iso.Domain.Mid);
             var end = iso.PointAtEnd;
             var circle = new Circle(start, mid, end);
+            if (!circle.IsValid) { return false; }
 
             var radius = Math.Round(circle.Radius, 2);
             if (!UnitSettings.IsWithinDegenerateRange(radius))
