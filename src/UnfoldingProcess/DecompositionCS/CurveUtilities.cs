@@ -91,6 +91,13 @@ namespace Nesting
                 Curve next = curves[index + 1];
                 double radius = cornerAngles[index] < 0 ? negativeRadius : positiveRadius;
                 Arc filletArc = Curve.CreateFillet(current, next, radius, current.Domain.Max, next.Domain.Min);
+                if (!filletArc.IsValid)
+                {
+                    result.Add(current);
+                    if (index == curves.Length - 2)
+                        result.Add(next);
+                    continue;
+                }
                 NurbsCurve fillet = filletArc.ToNurbsCurve();
                 global::Rhino.Geometry.Intersect.CurveIntersections currentHits = global::Rhino.Geometry.Intersect.Intersection.CurveCurve(current, fillet, tolerance, tolerance);
 
@@ -170,7 +177,7 @@ namespace Nesting
             {
                 case OffsetMode.Centered:
                     Polyline centered = OffsetHalfDistance(polyline, -distance, plane, tolerance);
-                    return centered.ToNurbsCurve();
+                    return centered?.ToNurbsCurve();
 
                 case OffsetMode.Outside:
                     return polyline.ToNurbsCurve().Offset(plane, -distance, tolerance, CurveOffsetCornerStyle.Sharp)[0];
@@ -193,7 +200,9 @@ namespace Nesting
         private static Polyline OffsetHalfDistance
             (Polyline polyline, double distance, Plane plane, double tolerance)
         {
-            polyline.ToNurbsCurve().Offset(plane, distance / 2.0, tolerance, CurveOffsetCornerStyle.Sharp)[0].TryGetPolyline(out Polyline result);
+            Curve[] offsets = polyline.ToNurbsCurve().Offset(plane, distance / 2.0, tolerance, CurveOffsetCornerStyle.Sharp);
+            if (offsets == null || offsets.Length == 0 || !offsets[0].TryGetPolyline(out Polyline result))
+                return null;
             return result;
         }
     }

@@ -31,7 +31,7 @@ namespace Rhino.Geometry
         internal double Radius { get; set; }
         internal double Angle { get; set; }
         internal Point3d Center => Plane.Origin;
-        internal bool IsValid => Plane.IsValid && Radius > 0.0 && Angle > 0.0 && Angle <= 2.0 * Math.PI;
+        public bool IsValid => Plane.IsValid && Radius > 0.0 && Angle > 0.0 && Angle <= 2.0 * Math.PI;
         internal Point3d PointAt(double angle) => Plane.Origin + (Radius * Math.Cos(angle)) * Plane.XAxis + (Radius * Math.Sin(angle)) * Plane.YAxis;
         internal Point3d StartPoint => PointAt(0.0);
         internal Point3d EndPoint => PointAt(Angle);
