@@ -197,7 +197,7 @@ namespace Nesting
         /// <returns>The resulting Brep.</returns>
         public static Brep ExtrudeOffsetProfile(Curve curve, double distance, Plane plane, double extrusionLength)
         {
-            Curve offset = curve.Offset(plane, distance, UnitSettings.AbsoluteTolerance(), CurveOffsetCornerStyle.None)[0];
+            Curve offset = curve.Offset(plane, distance, UnitSettings.AbsoluteTolerance(), CurveOffsetCornerStyle.None)?.FirstOrDefault();
             if (offset == null || !offset.IsValid)
                 throw new InvalidOperationException(StringTable.CurveOffsetFailedMessage());
 
@@ -210,15 +210,15 @@ namespace Nesting
             NurbsCurve endConnector = new Line(curveEnd, offsetEnd).ToNurbsCurve();
 
             List<Curve> profileParts = new List<Curve> { curve, offset, startConnector, endConnector };
-            Curve profile = Curve.JoinCurves(profileParts, UnitSettings.AbsoluteTolerance())[0];
-            if (!profile.IsPlanar())
-                throw new InvalidOperationException(StringTable.ProfileNotPlanarMessage());
-
+            Curve profile = Curve.JoinCurves(profileParts, UnitSettings.AbsoluteTolerance())?.FirstOrDefault();
             if (profile == null || !profile.IsClosed)
                 throw new InvalidOperationException(StringTable.ProfileNotClosedMessage());
 
+            if (!profile.IsPlanar())
+                throw new InvalidOperationException(StringTable.ProfileNotPlanarMessage());
+
             Extrusion extrusion = Extrusion.Create(profile, extrusionLength, true);
-            return extrusion.ToBrep() ?? throw new InvalidOperationException(StringTable.ExtrusionToBrepFailedMessage());
+            return extrusion?.ToBrep() ?? throw new InvalidOperationException(StringTable.ExtrusionToBrepFailedMessage());
         }
 
         /// <summary>
@@ -245,7 +245,7 @@ namespace Nesting
                 for (int curveIndex = 0; curveIndex < faceCurves.Count; curveIndex++)
                 {
                     bool skip;
-                    BrepEdge edge = loop.Trims[curveIndex].Edge;
+                    BrepEdge edge = loop.Trims.Where(t => t.Edge != null).ElementAt(curveIndex).Edge;
                     if (edge == null)
                         skip = true;
                     else
