@@ -94,7 +94,7 @@ namespace Bending
 
                 foreach (var adj in face.GetAdjacentFaces())
                 {
-                    if (visited.Add(adj.GetIndex()) && GetValence(face, adj).IsBelowLimit(UnitSettings.AngleStep()))
+                    if (GetValence(face, adj).IsBelowLimit(UnitSettings.AngleStep()) && visited.Add(adj.GetIndex()))
                     {
                         queue.Enqueue(adj);
                     }
