@@ -288,11 +288,11 @@ public class CornerReliefProcessor
 
             // Trace the edge chain in both directions to find all connected edges forming a line
             List<BrepEdge> directEdges = TraceEdgeChain(brepEdge, edgeTangentAtEnd);
-            List<BrepEdge> oppositeEdges = TraceEdgeChain(brepEdge, edgeTangentAtStart);
+            List<BrepEdge> oppositeEdges = TraceEdgeChain(brepEdge, -edgeTangentAtStart);
 
             // Get the direct edges joined curve for the plane
-            Curve[] joinedCurve1 = Curve.JoinCurves(directEdges.Select(e => e.EdgeCurve).ToList(), Tolerances.AbsoluteTolerance);
-             Curve[] joinedCurve2 = Curve.JoinCurves(oppositeEdges.Select(e => e.EdgeCurve).ToList(), Tolerances.AbsoluteTolerance);
+            Curve[] joinedCurve1 = Curve.JoinCurves(directEdges.Select(e => e.DuplicateCurve()).ToList(), Tolerances.AbsoluteTolerance);
+             Curve[] joinedCurve2 = Curve.JoinCurves(oppositeEdges.Select(e => e.DuplicateCurve()).ToList(), Tolerances.AbsoluteTolerance);
 
              Curve joinedCurveEdge = directEdges.Count > oppositeEdges.Count 
                  ? joinedCurve1[0] 
@@ -300,7 +300,8 @@ public class CornerReliefProcessor
 
              joinedCurveEdge = joinedCurveEdge.Extend(CurveEnd.Both, Thickness, CurveExtensionStyle.Line);
 
-             joinedCurveEdge.TryGetPlane(out var plane, Tolerances.AbsoluteTolerance);
+             if (joinedCurveEdge == null || !joinedCurveEdge.TryGetPlane(out var plane, Tolerances.AbsoluteTolerance))
+                 continue;
             
           
                 // Create 2 copies of the plane at (plane.Origin + plane.ZAxis * distance) and (plane.Origin - plane.ZAxis * distance)
@@ -409,8 +410,8 @@ public class CornerReliefProcessor
         tangentAtEnd.Unitize();
 
         // Determine the correct direction and starting point based on the initial tangent
-        double dotProductWithStart = Math.Abs(Vector3d.Multiply(initialTangent, tangentAtEnd));
-        double dotProductWithEnd = Math.Abs(Vector3d.Multiply(initialTangent, tangentAtStart));
+        double dotProductWithStart = Vector3d.Multiply(initialTangent, tangentAtEnd);
+        double dotProductWithEnd = -Vector3d.Multiply(initialTangent, tangentAtStart);
 
         Point3d startPoint;
         Vector3d currentTangent;
