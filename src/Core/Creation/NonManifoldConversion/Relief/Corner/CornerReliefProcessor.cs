@@ -317,8 +317,8 @@ if (curveOnFaceB != null)
                 var chain1 = TraceEdgeChain(edge, tangent2);
                 var chain2 = TraceEdgeChain(edge, -tangent1);
 
-                var joinedCurve1 = Curve.JoinCurves(chain1.Select(e => e.EdgeCurve).ToList(), Tolerances.AbsoluteTolerance);
-                var joinedCurve2 = Curve.JoinCurves(chain2.Select(e => e.EdgeCurve).ToList(), Tolerances.AbsoluteTolerance);
+                var joinedCurve1 = Curve.JoinCurves(chain1.Select(e => e.DuplicateCurve()).ToList(), Tolerances.AbsoluteTolerance);
+                var joinedCurve2 = Curve.JoinCurves(chain2.Select(e => e.DuplicateCurve()).ToList(), Tolerances.AbsoluteTolerance);
 
                 var extendedChainCurve = (chain1.Count > chain2.Count ? joinedCurve1[0] : joinedCurve2[0])
                     .Extend(CurveEnd.Both, Thickness, CurveExtensionStyle.Line);
@@ -382,6 +382,8 @@ if (curveOnFaceB != null)
                 // get all points of the intersection curves and create a circle on the face
 
                 var allPoints = Curve.JoinCurves(cuttingCurvesPerFace.SelectMany(kv => kv.Value).ToList(), Tolerances.AbsoluteTolerance).SelectMany(c => new[] { c.PointAtStart, c.PointAtEnd }).OrderBy(p => p.DistanceTo(closerPoint)).ToList();
+                if (allPoints.Count < 2)
+                    continue;
                 var expectedStart = allPoints[0];
                 var expectedEnd = allPoints[1];
 
