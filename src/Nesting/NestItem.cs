@@ -16,7 +16,7 @@ namespace Nesting
         public string Label { get; set; } = string.Empty;
 
         /// <summary>Sheet thickness; 0 for a part without thickness (a plain curve).</summary>
-        public double Area { get; set; }
+        public double Thickness { get; set; }
 
         public int Quantity { get; set; } = 1;
 

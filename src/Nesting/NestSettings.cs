@@ -50,7 +50,7 @@ namespace Nesting
         public Action<NestProgress> ProgressCallback { get; set; }
 
         /// <summary>The gap kept around <paramref name="part"/>.</summary>
-        public double GetItemSpacing(NestItem part) => part.SpacingOverride ?? DefaultSpacing ?? AutoGap(part.Area);
+        public double GetItemSpacing(NestItem part) => part.SpacingOverride ?? DefaultSpacing ?? AutoGap(part.Thickness);
 
         /// <summary>The border kept free on <paramref name="sheet"/> for parts of <paramref name="thickness"/>.</summary>
         public double GetSheetSpacing(NestPart sheet, double thickness) =>

@@ -41,8 +41,8 @@ namespace Nesting
         /// </summary>
         public double GetThickness()
         {
-            if (GetPlacements().Count > 0 && GetPlacements()[0].GetPart().Area > 0.0)
-                return GetPlacements()[0].GetPart().Area;
+            if (GetPlacements().Count > 0 && GetPlacements()[0].GetPart().Thickness > 0.0)
+                return GetPlacements()[0].GetPart().Thickness;
             return GetStock().Rotation();
         }
 

@@ -49,7 +49,7 @@ internal sealed class NestingEngine
             cancellationToken.ThrowIfCancellationRequested();
             List<NestItem> materialGroup = nestable.Value;
             string material = materialGroup[0].Label;
-            double thickness = materialGroup[0].Area;
+            double thickness = materialGroup[0].Thickness;
             List<NestPart> usableSheets = PartGrouping.FilterByMaterialAndThickness(sheets, material, thickness);
 
             if (usableSheets.Count == 0)
@@ -160,7 +160,7 @@ internal sealed class NestingEngine
         {
             IReadOnlyList<RotatedShape> partCandidates = candidatesByPart[unplaced.Key];
             string reason = usableSheets.Any(predicate: sheet => placementFinder.FindBestCandidate(
-                    new PlacementFinder.PlacementAttempt(sheet, groupKey, options.GetSheetSpacing(sheet, unplaced.Key.Area)),
+                    new PlacementFinder.PlacementAttempt(sheet, groupKey, options.GetSheetSpacing(sheet, unplaced.Key.Thickness)),
                     partCandidates).HasValue)
                 ? StringTable.NestingPartNoSheetFit()
                 : StringTable.NestingPartNoSheetFitNoFlip();

@@ -62,7 +62,7 @@ namespace Nesting
                     int? remaining = remainingSheets[sheet];
                     if (!remaining.HasValue || remaining.Value > 0)
                     {
-                        double spacing = settings.GetSheetSpacing(sheet, part.Stock().Area);
+                        double spacing = settings.GetSheetSpacing(sheet, part.Stock().Thickness);
                         PlacementFinder.PlacementAttempt attempt = new PlacementFinder.PlacementAttempt(sheet, runId, spacing);
                         PlacementFinder.PlacementCandidate? newCandidate = placementFinder.FindBestCandidate(attempt, part.Shapes());
                         if (newCandidate.HasValue)

@@ -32,7 +32,7 @@ namespace Nesting
             }
 
             var part = FromOuterCurves(joined, partName, tolerance, minHoleArea);
-            part.Area = unrollerResult.SheetThickness();
+            part.Thickness = unrollerResult.SheetThickness();
             part.ItemId = unrollerResult.Spec?.Id;
             var src = unrollerResult.Spec?.Metadata;
             if (src != null)

@@ -15,45 +15,45 @@ namespace Nesting
         /// Computes a key from a material and a value
         /// Returns a simple string that's easy to compare
         /// </summary>
-        public static string FormatLabel(string material, double area)
+        public static string FormatLabel(string material, double thickness)
         {
             var mat = string.IsNullOrWhiteSpace(material) ? "MAT" : material.Trim().ToLowerInvariant();
-            return $"{mat}_{area:F6}";
+            return $"{mat}_{thickness:F6}";
         }
 
         /// <summary>
-        /// Groups parts by material and area
-        /// Returns: Dictionary where Key = material_area (e.g., "mat_0.250000")
+        /// Groups parts by material and thickness
+        /// Returns: Dictionary where Key = material_thickness (e.g., "mat_0.250000")
         ///          and Value = list of parts with that combination
         /// </summary>
         public static Dictionary<string, List<NestItem>> GroupByMaterial(IEnumerable<NestItem> parts, bool useSourceIndex = false)
         {
             var result = new Dictionary<string, List<NestItem>>();
-            var areaToKey = new Dictionary<string, List<double>>();
+            var thicknessToKey = new Dictionary<string, List<double>>();
             int sourceCounter = 0;
 
             foreach (var part in parts)
             {
                 var mat = string.IsNullOrWhiteSpace(part.Label) ? "MAT" : part.Label.Trim().ToLowerInvariant();
                 
-                // If areaToKey doesn't exist for this material, create it
-                if (!areaToKey.TryGetValue(mat, out var areaList))
+                // If thicknessToKey doesn't exist for this material, create it
+                if (!thicknessToKey.TryGetValue(mat, out var thicknessList))
                 {
-                    areaList = new List<double>();
-                    areaToKey[mat] = areaList;
+                    thicknessList = new List<double>();
+                    thicknessToKey[mat] = thicknessList;
                 }
 
-                // Find existing area value or add new one
-                var area = part.Area;
-                var existingArea = areaList.FindIndex(a => Math.Abs(a - area) <= PositionTolerance);
-                if (existingArea < 0)
+                // Find existing thickness value or add new one
+                var thickness = part.Thickness;
+                var existingThickness = thicknessList.FindIndex(a => Math.Abs(a - thickness) <= PositionTolerance);
+                if (existingThickness < 0)
                 {
-                    areaList.Add(area);
-                    existingArea = areaList.Count - 1;
+                    thicknessList.Add(thickness);
+                    existingThickness = thicknessList.Count - 1;
                 }
 
-                var areaKey = areaList[existingArea];
-                var key = FormatLabel(mat, areaKey);
+                var thicknessKey = thicknessList[existingThickness];
+                var key = FormatLabel(mat, thicknessKey);
 
                 // Variant assignment: optionally split the same bucket by name
                 if (useSourceIndex)

@@ -243,7 +243,7 @@ namespace GalneVio.Tests
         {
             var item = Nesting.PartFactory.FromOuterCurves(new[] { Rect(0, 0, w, h) }, material + thickness, 0.1);
             item.Label = material;
-            item.Area = thickness;
+            item.Thickness = thickness;
             item.Quantity = quantity;
             return item;
         }

@@ -308,7 +308,7 @@ namespace GalneVio.PluginGrasshopper.Components.Nesting
         private static void WarnOnWildcardStock(List<NestItem> parts, List<NestPart> stock, List<string> warnings)
         {
             var thicknesses = parts
-                .Select(p => p.Area)
+                .Select(p => p.Thickness)
                 .Where(t => t > 0.0)
                 .Distinct()
                 .OrderBy(t => t)

@@ -423,7 +423,7 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
             }
             NestItem source = sheet.GetPlacements()[ 0 ].GetPart();
             string gauge = string.IsNullOrWhiteSpace( source.Label ) ? null : source.Label.Trim();
-            string thickness = source.Area > 0 ? $"t = {source.Area:0.##}" : null;
+            string thickness = source.Thickness > 0 ? $"t = {source.Thickness:0.##}" : null;
             if ( gauge != null && thickness != null )
             {
                 return gauge + "  " + thickness;

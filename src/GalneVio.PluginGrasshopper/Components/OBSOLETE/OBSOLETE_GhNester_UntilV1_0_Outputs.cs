@@ -404,7 +404,7 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
 
             var part = sheet.GetPlacements()[0].GetPart();
             string name = string.IsNullOrWhiteSpace(part.Label) ? null : part.Label.Trim();
-            string material = part.Area > 0 ? string.Format("t = {0:0.##}", part.Area) : null;
+            string material = part.Thickness > 0 ? string.Format("t = {0:0.##}", part.Thickness) : null;
 
             if (name != null && material != null)
                 return name + "  " + material;
