@@ -183,7 +183,7 @@ namespace Nesting
 
                     UnknownFace newFace = new UnknownFace(index, brepFace);
 
-                    if (index == _actualSeedFaceIndex) newFace.SetMarked(true);
+                    if (index == _actualSeedFaceIndex) newFace.SetRootFace(true);
 
                     _allFaces.Add(index, newFace);
                 }

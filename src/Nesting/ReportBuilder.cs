@@ -91,12 +91,12 @@ namespace Nesting
                 : StringTable.NoBounds();
 
             string typeName = face.GetType().Name;
-            string marked  = face.GetMarked() ? StringTable.MarkedTag() : StringTable.EmptyText();
+            string rootTag = face.IsRootFace() ? StringTable.MarkedTag() : StringTable.EmptyText();
             string group = face.GetGroupId() == -1 ? StringTable.NoGroup() : face.GetGroupId().ToString().PadLeft(3);
             string label = string.IsNullOrEmpty(face.GetLabel()) ? StringTable.EmptyText() : StringTable.LabelPrefix() + face.GetLabel();
 
             string line = string.Format(StringTable.FaceLineFormat(),
-                face.GetIndex(), typeName, group, marked, label, boundsText);
+                face.GetIndex(), typeName, group, rootTag, label, boundsText);
 
             if (includeDetails)
                 line += DescribeFaceDetails(face);

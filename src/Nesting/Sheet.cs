@@ -330,10 +330,10 @@ namespace Nesting
         }
 
         /// <summary>
-        /// Gets the first marked node of the sheet.
+        /// Gets the first root-face node of the sheet.
         /// </summary>
         public GalneVio.Core.FaceNodes.FaceNode GetRootFace() =>
-            this.GetFaceNodes().FirstOrDefault(n => n.Value.GetMarked()).Value;
+            this.GetFaceNodes().FirstOrDefault(n => n.Value.IsRootFace()).Value;
 
         /// <summary>
         /// Gets bounding box

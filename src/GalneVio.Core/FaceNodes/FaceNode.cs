@@ -21,7 +21,7 @@ public abstract partial class FaceNode
 
     private EdgeLink[] _adjacencies;
 
-    private bool _addedEdge;
+    private bool _isRootFace;
 
     private readonly int _index;
 
@@ -55,7 +55,7 @@ public abstract partial class FaceNode
 
         _index = faceNode.GetIndex();
         SetBrepFace(faceNode.GetBrepFace());
-        SetMarked(faceNode.GetMarked());
+        SetRootFace(faceNode.IsRootFace());
         SetAnchorValue(faceNode.GetAnchorValue());
         _adjacentFaces = new List<FaceNode>(faceNode.GetAdjacentFaces());
         _edges = new List<EdgeLink>(faceNode.GetEdges());
@@ -68,14 +68,14 @@ public abstract partial class FaceNode
         SetNormalValue(faceNode.GetNormalValue());
     }
 
-    public bool GetMarked()
+    public bool IsRootFace()
     {
-        return _addedEdge;
+        return _isRootFace;
     }
 
-    public void SetMarked(bool addedEdge)
+    public void SetRootFace(bool isRootFace)
     {
-        _addedEdge = addedEdge;
+        _isRootFace = isRootFace;
     }
 
     public int GetIndex()

@@ -186,7 +186,7 @@ namespace GalneVio.Core.Testing
                     FaceType = face.GetType().Name,
                     DisplayId = face.GetLabel(),
                     SideIndex = face.GetGroupId(),
-                    IsRootFace = face.GetMarked()
+                    IsRootFace = face.IsRootFace()
                 };
 
                 // Type-specific properties using pattern matching

@@ -112,7 +112,7 @@ public class DisplaySheet
         Dictionary<Guid, Color>? bendGroupColors,
         Dictionary<BendDirection, Color> directionColors)
     {
-        if (face.GetMarked())
+        if (face.IsRootFace())
             return Color.DarkSeaGreen;
 
         switch (SheetDisplayMode)
