@@ -74,8 +74,8 @@ namespace Bending
             adjustedFaces.Clear();
             EnsureRadiusPresent();
             foreach (List<BendableFace> bendGroup in (from f in ((FaceGraph)faceTopology).GetFaceNodes().Values.OfType<BendableFace>()
-                                                      where f.GetMarked() != Guid.Empty
-                                                      group f by f.GetMarked()).ToDictionary((IGrouping<System.Guid, BendableFace> g) => g.Key, (IGrouping<System.Guid, BendableFace> g) => g.ToList()).Values)
+                                                      where f.GetBendGroupId() != Guid.Empty
+                                                      group f by f.GetBendGroupId()).ToDictionary((IGrouping<System.Guid, BendableFace> g) => g.Key, (IGrouping<System.Guid, BendableFace> g) => g.ToList()).Values)
             {
                 var num = FindSmallestRadius(bendGroup);
                 if (num < double.MaxValue)
@@ -116,7 +116,7 @@ namespace Bending
         private void ApplyUngrouped()
         {
             var list = (from f in ((FaceGraph)faceTopology).GetFaceNodes().Values.OfType<BendableFace>()
-                        where f.GetMarked() == Guid.Empty
+                        where f.GetBendGroupId() == Guid.Empty
                         select f).ToList();
             foreach (BendableFace item in list)
             {

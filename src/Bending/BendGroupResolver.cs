@@ -284,7 +284,7 @@ namespace Bending
         private void ValidateFlanges()
         {
             var bendableFaces = ((FaceGraph)faceTopology).GetFaceNodes().Values.OfType<BendableFace>().ToList();
-            var allBendFaces = bendableFaces.AsParallel().Where(bf => bf.GetMarked() == Guid.Empty).ToList();
+            var allBendFaces = bendableFaces.AsParallel().Where(bf => bf.GetBendGroupId() == Guid.Empty).ToList();
             var allInputFlanges = bendableFaces.AsParallel().Where(IsProperFlange).ToList();
             var missingInput = allBendFaces.Except(allInputFlanges).ToList();
             if (missingInput.Any())

@@ -90,7 +90,7 @@ namespace Bending
             {
                 if (face is BendableFace bendableFace)
                 {
-                    var key = bendableFace.GetMarked() != Guid.Empty ? (object)bendableFace.GetMarked() : (object)face.GetIndex();
+                    var key = bendableFace.GetBendGroupId() != Guid.Empty ? (object)bendableFace.GetBendGroupId() : (object)face.GetIndex();
                     if (!bendGroups.TryGetValue(key, out var members))
                     {
                         members = new List<FaceNode>();
@@ -100,7 +100,7 @@ namespace Bending
                 }
                 else if (face is HoleFace holeFace)
                 {
-                    var holeKey = holeFace.GetMarked() != Guid.Empty ? (object)holeFace.GetMarked() : (object)face.GetIndex();
+                    var holeKey = holeFace.GetHoleGroupId() != Guid.Empty ? (object)holeFace.GetHoleGroupId() : (object)face.GetIndex();
                     if (!holeGroups.TryGetValue(holeKey, out var holeMembers))
                     {
                         holeMembers = new List<FaceNode>();
@@ -120,7 +120,7 @@ namespace Bending
             foreach (var bendGroup in bendGroups.Values)
             {
                 var firstBend = (BendableFace)bendGroup[0];
-                var bendKey = firstBend.GetMarked() != Guid.Empty ? (object)firstBend.GetMarked() : (object)firstBend.GetIndex();
+                var bendKey = firstBend.GetBendGroupId() != Guid.Empty ? (object)firstBend.GetBendGroupId() : (object)firstBend.GetIndex();
                 var bendLabel = ToLetters(countersByType[typeof(BendableFace)]++);
                 labelsByType[typeof(BendableFace)][bendKey] = bendLabel;
                 foreach (var bendMember in bendGroup)
@@ -131,7 +131,7 @@ namespace Bending
             foreach (var holeGroup in holeGroups.Values)
             {
                 var firstHole = (HoleFace)holeGroup[0];
-                var groupKey = firstHole.GetMarked() != Guid.Empty ? (object)firstHole.GetMarked() : (object)firstHole.GetIndex();
+                var groupKey = firstHole.GetHoleGroupId() != Guid.Empty ? (object)firstHole.GetHoleGroupId() : (object)firstHole.GetIndex();
                 var holeLabel = ToLetters(countersByType[typeof(HoleFace)]++);
                 labelsByType[typeof(HoleFace)][groupKey] = holeLabel;
                 foreach (var holeMember in holeGroup)

@@ -137,10 +137,10 @@ internal sealed class FlatPattern : IFlatPattern
         Dictionary<Guid, List<UnrolledFace>> facesByBend = res.Faces.Values
             .Where(f => f?.Face is BendableFace)
             .OrderBy(f => f.Face.GetIndex())
-            .GroupBy(f => ((BendableFace)f.Face).GetMarked())
+            .GroupBy(f => ((BendableFace)f.Face).GetBendGroupId())
             .ToDictionary(g => g.Key, g => g.ToList());
         Nesting.Sheet? spec = res.Spec;
-        List<Guid>? bendOrder = spec?.GetFaceNodes().Values.OfType<BendableFace>().OrderBy(b => ((FaceNode)b).GetIndex()).Select(b => b.GetMarked())
+        List<Guid>? bendOrder = spec?.GetFaceNodes().Values.OfType<BendableFace>().OrderBy(b => ((FaceNode)b).GetIndex()).Select(b => b.GetBendGroupId())
             .Distinct()
             .ToList();
         foreach (Guid key in bendOrder ?? facesByBend.Keys.ToList())
@@ -245,14 +245,14 @@ internal sealed class FlatPattern : IFlatPattern
         double thickness = part.Thickness;
         Dictionary<Guid, double> allowances = res.Faces.Values
             .Where(f => f?.Face is BendableFace)
-            .GroupBy(f => ((BendableFace)f.Face).GetMarked())
+            .GroupBy(f => ((BendableFace)f.Face).GetBendGroupId())
             .ToDictionary(g => g.Key, g => g.Sum(f =>
             {
                 BendableFace bend = (BendableFace)f.Face;
                 return Math.Abs(bend.GetBendAngle()) * (bend.GetBendSign() + f.Thickness * thickness);
             }));
         return part.GetFaceNodes().Values.OfType<BendableFace>().OrderBy(b => ((FaceNode)b).GetIndex())
-            .Select(b => b.GetMarked())
+            .Select(b => b.GetBendGroupId())
             .Distinct()
             .Select(id => allowances.TryGetValue(id, out double value) ? value : double.NaN)
             .ToList();

@@ -115,21 +115,21 @@ internal class BendAnalyzer(FaceTopology faceTopology)
 
         var linkedHemIds = folds
             .OfType<HemFace>()
-            .Select(h => ((BendableFace)h).GetMarked())
+            .Select(h => ((BendableFace)h).GetBendGroupId())
             .Where(id => id != Guid.Empty)
             .ToHashSet();
 
         var pairedSides = folds
             .OfType<HemFace>()
-            .Count(h => ((BendableFace)h).GetMarked() == Guid.Empty) / 2;
+            .Count(h => ((BendableFace)h).GetBendGroupId() == Guid.Empty) / 2;
 
         int uniqueLines = linkedHemIds.Count + pairedSides;
 
         int bendCount = ((FaceGraph)faceTopology).GetFaceNodes().Values
             .Where(fn => fn is BendFace)
             .OfType<BendFace>()
-            .Where(b => ((BendableFace)b).GetMarked() != Guid.Empty && !linkedHemIds.Contains(((BendableFace)b).GetMarked()))
-            .GroupBy(b => ((BendableFace)b).GetMarked())
+            .Where(b => ((BendableFace)b).GetBendGroupId() != Guid.Empty && !linkedHemIds.Contains(((BendableFace)b).GetBendGroupId()))
+            .GroupBy(b => ((BendableFace)b).GetBendGroupId())
             .Count();
 
         return (bendCount, uniqueLines);

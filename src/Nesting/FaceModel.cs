@@ -28,7 +28,7 @@ namespace Nesting
             var ordered = nodes.OrderBy(n => n.GetIndex()).ToList();
 
             var bendLabels = ordered.OfType<BendableFace>()
-                .GroupBy(b => b.GetMarked())
+                .GroupBy(b => b.GetBendGroupId())
                 .SelectMany(g =>
                 {
                     string label = BendInfoImpl.BuildBendLabel(g.First());

@@ -65,10 +65,10 @@ namespace Nesting
             List<HoleFace> list = faces.OfType<HoleFace>().ToList();
             List<List<HoleFace>> list2 = new List<List<HoleFace>>();
             list2.AddRange((from g in list
-                            where g.GetMarked() == Guid.Empty
+                            where g.GetHoleGroupId() == Guid.Empty
                             select new List<HoleFace> { g }));
-            list2.AddRange((from g in list.Where((HoleFace h) => h.GetMarked() != Guid.Empty)
-                            group g by g.GetMarked()).Select((IGrouping<Guid, HoleFace> grouping) =>
+            list2.AddRange((from g in list.Where((HoleFace h) => h.GetHoleGroupId() != Guid.Empty)
+                            group g by g.GetHoleGroupId()).Select((IGrouping<Guid, HoleFace> grouping) =>
                                 (from f in grouping
                                  orderby f.GetIndex()
                                  select f).ToList()));

@@ -125,14 +125,14 @@ namespace Nesting
                 double radius  = cylinder.Radius;
 
                 string hemTag  = bend is GalneVio.Core.FaceNodes.HemFace ? StringTable.HemTag() : StringTable.EmptyText();
-                string bendId  = bend.GetMarked() == System.Guid.Empty ? StringTable.NoId() : bend.GetMarked().ToString().Substring(0, 4);
+                string bendId  = bend.GetBendGroupId() == System.Guid.Empty ? StringTable.NoId() : bend.GetBendGroupId().ToString().Substring(0, 4);
 
                 return string.Format(StringTable.BendDetailFormat(), axis.X, axis.Y, axis.Z, radius, angleDegrees, bend.GetIndex(), bendId, hemTag);
             }
 
             if (current is GalneVio.Core.FaceNodes.HoleFace hole)
             {
-                string holeId  = hole.GetMarked() == System.Guid.Empty ? StringTable.NoId() : hole.GetMarked().ToString().Substring(0, 4);
+                string holeId  = hole.GetHoleGroupId() == System.Guid.Empty ? StringTable.NoId() : hole.GetHoleGroupId().ToString().Substring(0, 4);
                 return StringTable.HoleIdPrefix() + holeId;
             }
 
@@ -192,8 +192,8 @@ namespace Nesting
         {
             var groups = ((FaceGraph)topology).GetFaceNodes().Values
                 .OfType<GalneVio.Core.FaceNodes.BendableFace>()
-                .Where(face => face.GetMarked() != System.Guid.Empty)
-                .GroupBy(face => face.GetMarked())
+                .Where(face => face.GetBendGroupId() != System.Guid.Empty)
+                .GroupBy(face => face.GetBendGroupId())
                 .ToList();
 
             if (groups.Count == 0)
@@ -218,7 +218,7 @@ namespace Nesting
                 System.Linq.Enumerable.Select(
                     ((FaceGraph)topology).GetFaceNodes().Values
                         .OfType<GalneVio.Core.FaceNodes.BendableFace>()
-                        .Where(face => face.GetMarked() == System.Guid.Empty),
+                        .Where(face => face.GetBendGroupId() == System.Guid.Empty),
                     (GalneVio.Core.FaceNodes.BendableFace face) => face.GetIndex()),
                 (int id) => id).ToList();
 
@@ -234,8 +234,8 @@ namespace Nesting
         {
             var groups = ((FaceGraph)topology).GetFaceNodes().Values
                 .OfType<GalneVio.Core.FaceNodes.HoleFace>()
-                .Where(face => face.GetMarked() != System.Guid.Empty)
-                .GroupBy(face => face.GetMarked())
+                .Where(face => face.GetHoleGroupId() != System.Guid.Empty)
+                .GroupBy(face => face.GetHoleGroupId())
                 .ToList();
 
             if (groups.Count == 0)

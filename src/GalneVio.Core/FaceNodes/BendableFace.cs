@@ -53,7 +53,7 @@ namespace GalneVio.Core.FaceNodes
         }
 
         /// <summary>The bend this face belongs to (shared by the faces of one bend).</summary>
-        public new Guid GetMarked() => GetBendId();
+        public Guid GetBendGroupId() => GetBendId();
 
         public BendDirection GetBendDirection()
         {

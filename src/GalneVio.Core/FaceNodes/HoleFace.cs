@@ -6,7 +6,7 @@ internal abstract class HoleFace(FaceNode i) : FaceNode(i)
     public Guid HoleGroupId { get; set; } = (i as HoleFace)?.HoleGroupId ?? Guid.Empty;
 
     /// <summary>The hole this face belongs to (shared by the faces of one hole).</summary>
-    public new Guid GetMarked() => HoleGroupId;
+    public Guid GetHoleGroupId() => HoleGroupId;
 
     public void SetHoleId(Guid id)
     {

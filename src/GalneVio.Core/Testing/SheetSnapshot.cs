@@ -149,9 +149,9 @@ namespace GalneVio.Core.Testing
                 .OfType<BendableFace>()
                 .OrderBy(b => ((FaceNode)b).GetLabel(), StringComparer.Ordinal))
             {
-                if (!indices.ContainsKey(bend.GetMarked()))
+                if (!indices.ContainsKey(bend.GetBendGroupId()))
                 {
-                    indices[bend.GetMarked()] = indices.Count;
+                    indices[bend.GetBendGroupId()] = indices.Count;
                 }
             }
 
@@ -205,7 +205,7 @@ namespace GalneVio.Core.Testing
                         BendingAngleDegrees = Math.Round(bendable.GetBendAngle() * 180.0 / Math.PI, 2),
                         BendingAngleRadians = Math.Round(bendable.GetBendAngle(), 6),
                         LocalBendRadius = Math.Round(bendable.GetBendSign(), 6),
-                        BendGroupIndex = bendGroupIndices[bendable.GetMarked()],
+                        BendGroupIndex = bendGroupIndices[bendable.GetBendGroupId()],
                         IsHem = bendable is HemFace
                     };
                 }
@@ -231,7 +231,7 @@ namespace GalneVio.Core.Testing
                 .OfType<BendableFace>()
                 .OrderBy(b => ((FaceNode)b).GetLabel(), StringComparer.Ordinal))
             {
-                if (!seen.Add(bend.GetMarked()))
+                if (!seen.Add(bend.GetBendGroupId()))
                 {
                     continue;
                 }
@@ -244,7 +244,7 @@ namespace GalneVio.Core.Testing
                     AngleRadians = Math.Round(bend.GetBendAngle(), 6),
                     Direction = bend.GetBendDirection().ToString(),
                     Radius = Math.Round(bend.GetBendSign(), 6),
-                    BendGroupIndex = bendGroupIndices[bend.GetMarked()]
+                    BendGroupIndex = bendGroupIndices[bend.GetBendGroupId()]
                 });
             }
 

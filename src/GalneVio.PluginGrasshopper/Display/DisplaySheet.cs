@@ -90,8 +90,8 @@ public class DisplaySheet
         var random = new Random(42);
 
         foreach (var group in faceDict.Values.OfType<BendableFace>()
-                     .Where(b => b.GetMarked() != Guid.Empty)
-                     .Select(b => b.GetMarked()).Distinct().ToList())
+                     .Where(b => b.GetBendGroupId() != Guid.Empty)
+                     .Select(b => b.GetBendGroupId()).Distinct().ToList())
             colors[group] = Color.FromArgb(255, random.Next(50, 220), random.Next(50, 220), random.Next(50, 220));
 
         return colors;
@@ -124,9 +124,9 @@ public class DisplaySheet
 
             case SheetDisplayModes.ByBendGroup:
                 if (face is not BendableFace bendFace ||
-                    bendFace.GetMarked() == Guid.Empty ||
+                    bendFace.GetBendGroupId() == Guid.Empty ||
                     bendGroupColors is null ||
-                    !bendGroupColors.TryGetValue(bendFace.GetMarked(), out var color))
+                    !bendGroupColors.TryGetValue(bendFace.GetBendGroupId(), out var color))
                     return Color.LightGray;
                 return color;
 

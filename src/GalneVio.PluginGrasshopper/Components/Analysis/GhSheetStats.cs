@@ -151,8 +151,8 @@ namespace GalneVio.PluginGrasshopper.Components.Analysis
             foreach (var face in sheet.GetFaceNodes().Values.OfType<BendableFace>().OrderBy(f => ((FaceNode)f).GetIndex()))
             {
                 // List each bend only once.
-                if (handled.Contains(face.GetMarked())) continue;
-                handled.Add(face.GetMarked());
+                if (handled.Contains(face.GetBendGroupId())) continue;
+                handled.Add(face.GetBendGroupId());
                 var prefix = face is HemFace ? "HB" : "B";
                 results.Add(new BendFeature
                 {
