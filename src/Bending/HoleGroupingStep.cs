@@ -223,7 +223,7 @@ internal class HoleGroupingStep : FeatureBase, IBendFeature
             FlangeFace[] f1Edges = f1.GetAdjacentFaces().OfType<FlangeFace>().ToArray();
             FlangeFace[] f2Edges = f2.GetAdjacentFaces().OfType<FlangeFace>().ToArray();
 
-            if (f1Edges.Length == 1 && f2Edges.Length == 1 && f1Edges[0].GetIndex() != f2Edges[0].GetIndex())
+            if (f1Edges.Length == 1 && f2Edges.Length == 1 && f1Edges[0].GetPlane() != f2Edges[0].GetPlane())
             {
                 _topology.ConvertFace(f1.GetIndex(), FaceType.CounterSinkHole);
                 _topology.ConvertFace(f2.GetIndex(), FaceType.CounterSinkHole);

@@ -33,12 +33,12 @@ namespace Model {
         private Nesting.UnrollContext AnalyzeFlange(GalneVio.Core.FaceNodes.FlangeFace flange, Nesting.BendParameters parameters) {
             try {
                 Rhino.Geometry.BrepFace brepFace = flange.GetBrepFace();
-                Rhino.Geometry.Plane plane = flange.GetIndex();
+                Rhino.Geometry.Plane plane = flange.GetPlane();
                 if (!plane.IsValid) {
                     return CreateFallback(
                         flange,
                         GalneVio.Core.Unroller.AnalyticFallbackReason.DegenerateFace,
-                        string.Format(App.Resources.StringTable.GetString740(), ((GalneVio.Core.FaceNodes.FaceNode)flange).GetIndex()));
+                        string.Format(App.Resources.StringTable.GetString740(), flange.GetIndex()));
                 }
 
                 if (brepFace.OrientationIsReversed) {
@@ -80,7 +80,7 @@ namespace Model {
                     return CreateFallback(
                         flange,
                         GalneVio.Core.Unroller.AnalyticFallbackReason.AnalyticException,
-                        string.Format(App.Resources.StringTable.GetString742(), ((GalneVio.Core.FaceNodes.FaceNode)flange).GetIndex(), segments.Count));
+                        string.Format(App.Resources.StringTable.GetString742(), flange.GetIndex(), segments.Count));
                 }
 
                 return new Nesting.UnrollContext {

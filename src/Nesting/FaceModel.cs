@@ -93,7 +93,7 @@ namespace Nesting
             if (nodes == null) return Array.Empty<IFlangeInfo>();
 
             var flanges = new List<IFlangeInfo>();
-            foreach (var f in nodes.OfType<FlangeFace>().OrderBy(f => ((FaceNode)f).GetIndex()))
+            foreach (var f in nodes.OfType<FlangeFace>().OrderBy(f => f.GetIndex()))
             {
                 if (TryGetPlane2(f, out var plane))
                 {
@@ -120,7 +120,7 @@ namespace Nesting
         {
             if (node is FlangeFace fe)
             {
-                plane = fe.GetIndex();
+                plane = fe.GetPlane();
                 return plane.IsValid;
             }
             if (node?.GetBrepFace() is Surface s && s.TryGetPlane(out plane, UnitSettings.AbsoluteTolerance()))

@@ -139,7 +139,7 @@ namespace Nesting
                 }
             }
             IEnumerable<KeyValuePair<FlangeFace, double>> source = (dictionary.Keys.Any((FlangeFace f) => f.GetGroupId() == 0) ? dictionary.Where((KeyValuePair<FlangeFace, double> kv) => kv.Key.GetGroupId() == 0) : dictionary);
-            return source.OrderByDescending((KeyValuePair<FlangeFace, double> kv) => kv.Value).ThenBy((KeyValuePair<FlangeFace, double> kv) => kv.Key.GetIndex())
+            return source.OrderByDescending((KeyValuePair<FlangeFace, double> kv) => kv.Value).ThenBy((KeyValuePair<FlangeFace, double> kv) => kv.Key.GetPlane())
                 .Select((KeyValuePair<FlangeFace, double> kv) => kv.Key)
                 .FirstOrDefault();
         }

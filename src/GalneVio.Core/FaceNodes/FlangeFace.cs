@@ -35,7 +35,7 @@ internal class FlangeFace : UnrollableFace
         _name = name;
     }
 
-    public Plane GetIndex()
+    public Plane GetPlane()
     {
         if (!_hasSamplePlane)
         {
