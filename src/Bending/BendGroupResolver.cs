@@ -217,7 +217,7 @@ namespace Bending
                 {
                     var bend = neighbor as BendFace;
                     if (bend == null || bend.GetBendId() == hem.GetBendId() || bend.GetBendId() == Guid.Empty) continue;
-                    var edge = faceTopology.FindEdgeBetween(hem.GetIndex(), ((FaceNode)bend).GetIndex());
+                    var edge = faceTopology.FindEdgeBetween(hem.GetIndex(), bend.GetIndex());
                     if (edge != null && edge.IsBelowLimit(UnitSettings.AngleStep()) && Math.Abs(bend.GetBendRadius() - hem.GetBendRadius()) <= faceTopology.GetMetric())
                         hemGroupIds[bend.GetBendId()] = hem.GetBendId();
                 }

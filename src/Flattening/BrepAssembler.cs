@@ -70,7 +70,7 @@ internal class BrepAssembler
             var faces = new List<Brep>();
             foreach (var fn in faceGroup)
             {
-                if (fn is BendFace bendFace) faces.AddRange(bendFace.GetIndex());
+                if (fn is BendFace bendFace) faces.AddRange(bendFace.GetVirtualSharpFaces());
                 if (fn is HemFace hemFace) faces.Add(hemFace.GetBrepFace().Brep);
                 if (fn is FlangeFace flangeFace) faces.Add(flangeFace.GetBrepFace().Brep);
             }

@@ -7,7 +7,7 @@ internal class BendFace(FaceNode i) : BendableFace(i)
         return global::GalneVio.Core.FaceNodes.Enums.FaceType.Bend;
     }
 
-    public List<global::Rhino.Geometry.Brep> GetMarked()
+    public List<global::Rhino.Geometry.Brep> BuildVirtualSharpFaces()
     {
         var list = new List<global::Rhino.Geometry.Brep>();
         var num = GetBendAngle();
@@ -155,9 +155,9 @@ internal class BendFace(FaceNode i) : BendableFace(i)
         return list;
     }
 
-    public List<global::Rhino.Geometry.Brep> GetIndex()
+    public List<global::Rhino.Geometry.Brep> GetVirtualSharpFaces()
     {
-        return GetMarked();
+        return BuildVirtualSharpFaces();
     }
 
     private IEnumerable<(global::Rhino.Geometry.Point3d W, global::Rhino.Geometry.Vector3d V)> GetTangentsNearPoint(
