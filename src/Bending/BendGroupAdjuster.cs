@@ -109,7 +109,7 @@ namespace Bending
         {
             foreach (BendableFace item in faces)
             {
-                item.SetBendSign(value);
+                item.SetLocalBendRadius(value);
             }
         }
 
@@ -120,7 +120,7 @@ namespace Bending
                         select f).ToList();
             foreach (BendableFace item in list)
             {
-                item.SetBendSign(item.GetBendRadius());
+                item.SetLocalBendRadius(item.GetBendRadius());
                 adjustedFaces.Add(item.GetIndex());
             }
         }
@@ -149,7 +149,7 @@ namespace Bending
                 throw new InvalidOperationException(StringTable.GetString902() + message + StringTable.GetCachedString520());
             }
             var invalid = (from f in list
-                           where f.GetBendSign() <= 0.0
+                           where f.GetLocalBendRadius() <= 0.0
                            select f).ToList();
             if (!invalid.Any())
             {

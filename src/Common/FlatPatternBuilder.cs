@@ -254,16 +254,16 @@ namespace Common
 
         private double ClampOffset(GalneVio.Core.FaceNodes.FaceNode face, Rhino.Geometry.Point3d point, double offset)
         {
-            if (offset != 0.0 && face is GalneVio.Core.FaceNodes.BendableFace bend && !(bend.GetBendSign() <= 0.0) && this.TryGetAxisDistance(face, point, 0.0, out var current))
+            if (offset != 0.0 && face is GalneVio.Core.FaceNodes.BendableFace bend && !(bend.GetLocalBendRadius() <= 0.0) && this.TryGetAxisDistance(face, point, 0.0, out var current))
             {
-                var probeOffset = System.Math.Sign(offset) * 0.5 * bend.GetBendSign();
+                var probeOffset = System.Math.Sign(offset) * 0.5 * bend.GetLocalBendRadius();
                 if (!this.TryGetAxisDistance(face, point, probeOffset, out var probed))
                 {
                     return offset;
                 }
 
                 var radialRate = (probed - current) / probeOffset;
-                var halfOuterRadius = 0.5 * bend.GetBendSign();
+                var halfOuterRadius = 0.5 * bend.GetLocalBendRadius();
                 if (!(current + radialRate * offset > 0.0))
                 {
                     return (halfOuterRadius - current) / radialRate;

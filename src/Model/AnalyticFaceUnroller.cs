@@ -149,7 +149,7 @@ namespace Model {
                     FlangeEdges = segments,
                     EdgeIndexMap = indexMap,
                     Thickness = (frame.Radius > 0d && parameters.Angle > 0d)
-                        ? (frame.Radius - bend.GetBendSign()) / parameters.Angle
+                        ? (frame.Radius - bend.GetLocalBendRadius()) / parameters.Angle
                         : 0d,
                     Metrics = new Common.BendContext {
                         Frame = frame
@@ -199,14 +199,14 @@ namespace Model {
 
         private static double ComputeRadius(GalneVio.Core.FaceNodes.BendableFace bend, Nesting.BendParameters parameters) {
             if (bend is GalneVio.Core.FaceNodes.HemFace &&
-                GalneVio.Core.Unroller.CompensationStrategies.HemAllowance.IsWithinMaxGap(bend.GetBendSign(), parameters.Angle) &&
+                GalneVio.Core.Unroller.CompensationStrategies.HemAllowance.IsWithinMaxGap(bend.GetLocalBendRadius(), parameters.Angle) &&
                 parameters.Compensation is GalneVio.Core.Unroller.CompensationStrategies.HemCorrectionFunctionStrategy correction) {
                 return GalneVio.Core.Unroller.CompensationStrategies.HemAllowance.ToPiFraction(
-                    correction.ComputeCorrectedLength(parameters.Angle, bend.GetBendSign()));
+                    correction.ComputeCorrectedLength(parameters.Angle, bend.GetLocalBendRadius()));
             }
 
             if (bend is GalneVio.Core.FaceNodes.HemFace &&
-                GalneVio.Core.Unroller.CompensationStrategies.HemAllowance.IsWithinMaxGap(bend.GetBendSign(), parameters.Angle) &&
+                GalneVio.Core.Unroller.CompensationStrategies.HemAllowance.IsWithinMaxGap(bend.GetLocalBendRadius(), parameters.Angle) &&
                 parameters.Compensation is GalneVio.Core.Unroller.CompensationStrategies.IHemAllowanceStrategy hemStrategy) {
                 double? allowance = hemStrategy.GetHemCompensation(parameters.Angle, bend.GetBendDirection());
                 if (allowance.HasValue) {
@@ -219,7 +219,7 @@ namespace Model {
                 factor = parameters.Compensation?.GetBendCompensation(
                     bend.GetBendAngle(),
                     parameters.Angle,
-                    bend.GetBendSign(),
+                    bend.GetLocalBendRadius(),
                     bend.GetBendDirection()) ?? 0.0;
             } catch (System.ArgumentException ex) {
                 string prefix = (bend is GalneVio.Core.FaceNodes.HemFace)
@@ -231,7 +231,7 @@ namespace Model {
                     ex);
             }
 
-            return bend.GetBendSign() + factor * parameters.Angle;
+            return bend.GetLocalBendRadius() + factor * parameters.Angle;
         }
 
         private static bool TryFindReferenceDirection(

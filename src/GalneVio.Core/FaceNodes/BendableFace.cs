@@ -26,7 +26,7 @@ namespace GalneVio.Core.FaceNodes
         private double bendAngle;
         private Cylinder radiusCylinder;
         private Guid bendId = Guid.Empty;
-        private double bendSign = -1d;
+        private double localBendRadius = -1d;
 
         public BendableFace(FaceNode fn) : base(fn)
         {
@@ -35,7 +35,7 @@ namespace GalneVio.Core.FaceNodes
                 SetBendDirection(bendableFace.GetBendDirection());
                 SetBendAngle(bendableFace.GetBendAngle());
                 SetBendId(bendableFace.GetBendId());
-                SetBendSign(bendableFace.GetBendSign());
+                SetLocalBendRadius(bendableFace.GetLocalBendRadius());
                 SetBendCylinder(bendableFace.GetBendCylinder());
                 radius = bendableFace.radius;
                 radiusSet = bendableFace.radiusSet;
@@ -75,14 +75,14 @@ namespace GalneVio.Core.FaceNodes
             bendAngle = value;
         }
 
-        public double GetBendSign()
+        public double GetLocalBendRadius()
         {
-            return bendSign;
+            return localBendRadius;
         }
 
-        public void SetBendSign(double value)
+        public void SetLocalBendRadius(double value)
         {
-            bendSign = value;
+            localBendRadius = value;
         }
 
         public Cylinder GetBendCylinder()

@@ -204,7 +204,7 @@ namespace GalneVio.Core.Testing
                         BendDirection = bendable.GetBendDirection().ToString(),
                         BendingAngleDegrees = Math.Round(bendable.GetBendAngle() * 180.0 / Math.PI, 2),
                         BendingAngleRadians = Math.Round(bendable.GetBendAngle(), 6),
-                        LocalBendRadius = Math.Round(bendable.GetBendSign(), 6),
+                        LocalBendRadius = Math.Round(bendable.GetLocalBendRadius(), 6),
                         BendGroupIndex = bendGroupIndices[bendable.GetBendGroupId()],
                         IsHem = bendable is HemFace
                     };
@@ -243,7 +243,7 @@ namespace GalneVio.Core.Testing
                     AngleDegrees = Math.Round(bend.GetBendAngle() * 180.0 / Math.PI, 2),
                     AngleRadians = Math.Round(bend.GetBendAngle(), 6),
                     Direction = bend.GetBendDirection().ToString(),
-                    Radius = Math.Round(bend.GetBendSign(), 6),
+                    Radius = Math.Round(bend.GetLocalBendRadius(), 6),
                     BendGroupIndex = bendGroupIndices[bend.GetBendGroupId()]
                 });
             }

@@ -159,7 +159,7 @@ namespace GalneVio.PluginGrasshopper.Components.Analysis
                     ID = $"{prefix}-{((FaceNode)face).GetLabel()}",
                     Angle = AnglesInRadians ? face.GetBendAngle() : face.GetBendAngle() * UnitSettings.DegreesPerRadian(),
                     Direction = face.GetBendDirection().ToString(),
-                    Radius = face.GetBendSign()
+                    Radius = face.GetLocalBendRadius()
                 });
             }
 

@@ -280,7 +280,7 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
                 {
                     var angleDeg = bfDiag.GetBendAngle() * 180.0 / Math.PI;
                     var rCyl = bfDiag.GetBendCylinder().IsValid ? bfDiag.GetBendCylinder().Radius : double.NaN;
-                    extra = $" (angle={angleDeg:F1}\u00b0 r_local={bfDiag.GetBendSign():F3} r_cyl={rCyl:F3})";
+                    extra = $" (angle={angleDeg:F1}\u00b0 r_local={bfDiag.GetLocalBendRadius():F3} r_cyl={rCyl:F3})";
                 }
                 var kind = fallbackFaceIds.Contains(face.GetIndex()) ? "[FALLBACK]" : "[analytic]";
 

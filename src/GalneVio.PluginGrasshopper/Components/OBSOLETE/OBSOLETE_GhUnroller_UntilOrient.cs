@@ -305,7 +305,7 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
                 {
                     double angleDeg = bf.GetBendAngle() * 180.0 / Math.PI;
                     double cylR = bf.GetBendCylinder().IsValid ? bf.GetBendCylinder().Radius : double.NaN;
-                    extra = $" (angle={angleDeg:F1}° r_local={bf.GetBendSign():F3} r_cyl={cylR:F3})";
+                    extra = $" (angle={angleDeg:F1}° r_local={bf.GetLocalBendRadius():F3} r_cyl={cylR:F3})";
                 }
 
                 string source = fallbackFaceIds.Contains(node.GetIndex()) ? "[FALLBACK]" : "[analytic]";

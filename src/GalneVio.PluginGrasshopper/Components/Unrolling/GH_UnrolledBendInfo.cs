@@ -131,7 +131,7 @@ public class GH_UnrolledBendInfo : GH_Component
                 var angle = bendableFace.GetBendAngle();
                 var direction = bendableFace.GetBendDirection();
                 var thickness = bend.Thickness;
-                var bendAllowance = Math.Abs(angle) * (thickness * sheetThickness + bendableFace.GetBendSign());
+                var bendAllowance = Math.Abs(angle) * (thickness * sheetThickness + bendableFace.GetLocalBendRadius());
 
                 // Label prefix: "B-" plus the bend name for bends, "HB-" plus the
                 // bend name for hems.
@@ -146,7 +146,7 @@ public class GH_UnrolledBendInfo : GH_Component
 
                 string angleValue = $"{bendName}: {Math.Round(angle * 180 / Math.PI, 3)}";
                 string bendAllowanceValue = $"{bendName}: {Math.Round(bendAllowance, 3)}";
-                string bendRadiusValue = $"{bendName}: {Math.Round(bendableFace.GetBendSign(), 3)}";
+                string bendRadiusValue = $"{bendName}: {Math.Round(bendableFace.GetLocalBendRadius(), 3)}";
 
                 angleList.Add(angleValue);
                 allowanceList.Add(bendAllowanceValue);

@@ -410,7 +410,7 @@ namespace GalneVio.PluginGrasshopper.Components.Unrolling
                 {
                     double angleDeg = b.GetBendAngle() * 180.0 / Math.PI;
                     double cylR = b.GetBendCylinder().IsValid ? b.GetBendCylinder().Radius : double.NaN;
-                    extra = $" (angle={angleDeg:F1}° r_local={b.GetBendSign():F3} r_cyl={cylR:F3})";
+                    extra = $" (angle={angleDeg:F1}° r_local={b.GetLocalBendRadius():F3} r_cyl={cylR:F3})";
                 }
 
                 string src = fallbackIds.Contains(face.GetIndex()) ? "[FALLBACK]" : "[analytic]";
@@ -500,7 +500,7 @@ namespace GalneVio.PluginGrasshopper.Components.Unrolling
                 return;
 
             int hemCount = sheet.GetFaceNodes().Values.OfType<HemFace>()
-                .Count(h => HemAllowance.IsWithinMaxGap(h.GetBendSign(), sheet.Thickness));
+                .Count(h => HemAllowance.IsWithinMaxGap(h.GetLocalBendRadius(), sheet.Thickness));
             if (hemCount == 0)
                 return;
 
