@@ -228,11 +228,11 @@ namespace Common
 			UnrollContext res = _uvLayoutStrategy.UnrollFace( face, ctx );
 			_AddUvWarning( res );
 
-			if( !res.HasHems )
-				throw new InvalidOperationException( $"Unroll failed: {res.Label}" );
+			if( !res.Success )
+				throw new InvalidOperationException( $"Unroll failed: {res.ErrorMessage}" );
 
 			var uFace = new UnrolledFace( face );
-			uFace.Brep = res.SourceBrep;
+			uFace.Brep = res.FlatFace;
 			_unrolledFaces[ face ] = uFace;
 
 			if( res.Metrics != null )
@@ -310,8 +310,8 @@ namespace Common
 
 		private void _AddUvWarning( UnrollContext res )
 		{
-			if( res?.Model != null )
-				_fallbacks.Add( res.Model );
+			if( res?.FallbackEvent != null )
+				_fallbacks.Add( res.FallbackEvent );
 		}
 		
 		private void _Add( FaceNode face, string code, Exception ex )
@@ -423,11 +423,11 @@ namespace Common
 
 			_AddUvWarning( res );
 			
-			if( !res.HasHems )
-				throw new InvalidOperationException( res.Label );
+			if( !res.Success )
+				throw new InvalidOperationException( res.ErrorMessage );
 			
-			warn.Thickness = res.Thickness;
-			warn.Brep = res.SourceBrep;
+			warn.Thickness = res.KFactor;
+			warn.Brep = res.FlatFace;
 			
 			if( res.Metrics != null ) 
 			{

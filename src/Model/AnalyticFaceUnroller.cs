@@ -7,8 +7,8 @@ namespace Model {
         public Nesting.UnrollContext UnrollFace(GalneVio.Core.FaceNodes.FaceNode face, Nesting.BendParameters parameters) {
             if (face == null || face.GetBrepFace() == null) {
                 return new Nesting.UnrollContext {
-                    HasHems = false,
-                    Label = App.Resources.StringTable.GetString737()
+                    Success = false,
+                    ErrorMessage = App.Resources.StringTable.GetString737()
                 };
             }
 
@@ -84,12 +84,12 @@ namespace Model {
                 }
 
                 return new Nesting.UnrollContext {
-                    HasHems = true,
-                    SourceBrep = flat,
+                    Success = true,
+                    FlatFace = flat,
                     BoundaryCurves = curves.ToArray(),
                     FlangeEdges = segments,
                     EdgeIndexMap = indexMap,
-                    Thickness = 0d,
+                    KFactor = 0d,
                     Metrics = new Common.BendContext {
                         CachedInverse = toWorld
                     }
@@ -143,12 +143,12 @@ namespace Model {
                 }
 
                 return new Nesting.UnrollContext {
-                    HasHems = true,
-                    SourceBrep = brepResult.GetBrep(),
+                    Success = true,
+                    FlatFace = brepResult.GetBrep(),
                     BoundaryCurves = curves.ToArray(),
                     FlangeEdges = segments,
                     EdgeIndexMap = indexMap,
-                    Thickness = (frame.Radius > 0d && parameters.Angle > 0d)
+                    KFactor = (frame.Radius > 0d && parameters.Angle > 0d)
                         ? (frame.Radius - bend.GetLocalBendRadius()) / parameters.Angle
                         : 0d,
                     Metrics = new Common.BendContext {
@@ -398,9 +398,9 @@ namespace Model {
             GalneVio.Core.Unroller.AnalyticFallbackReason reason,
             string message) {
             return new Nesting.UnrollContext {
-                HasHems = false,
-                Label = message,
-                Model = new Common.AnalyticFallback {
+                Success = false,
+                ErrorMessage = message,
+                FallbackEvent = new Common.AnalyticFallback {
                     Index = node.GetIndex(),
                     Name = node.GetType().Name,
                     Reason = reason,

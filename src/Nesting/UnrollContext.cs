@@ -10,9 +10,9 @@ namespace Nesting
     internal class UnrollContext
     {
         /// <summary>
-        /// Original, unmodified brep representing the 3D part to be unrolled.
+        /// Unrolled (flattened) face geometry.
         /// </summary>
-        public Brep SourceBrep { get; set; }
+        public Brep FlatFace { get; set; }
 
         /// <summary>
         /// Boundary curves of the part.
@@ -30,24 +30,24 @@ namespace Nesting
         public Dictionary<int, int> EdgeIndexMap { get; set; }
 
         /// <summary>
-        /// Sheet thickness.
+        /// K-factor used for unrolling this face.
         /// </summary>
-        public double Thickness { get; set; }
+        public double KFactor { get; set; }
 
         /// <summary>
-        /// Gets or sets a value indicating whether the part has hems.
+        /// Whether unrolling succeeded.
         /// </summary>
-        public bool HasHems { get; set; }
+        public bool Success { get; set; }
 
         /// <summary>
-        /// Label of the unroll.
+        /// Error message if unrolling failed.
         /// </summary>
-        public string Label { set; get; }
+        public string ErrorMessage { set; get; }
 
         /// <summary>
         /// Analytic fallback of the unroll.
         /// </summary>
-        public AnalyticFallback Model { get; set; }
+        public AnalyticFallback FallbackEvent { get; set; }
 
         /// <summary>
         /// Bend context of the unroll.
