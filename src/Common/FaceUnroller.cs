@@ -426,7 +426,7 @@ namespace Common
 			if( !res.Success )
 				throw new InvalidOperationException( res.ErrorMessage );
 			
-			warn.Thickness = res.KFactor;
+			warn.KFactor = res.KFactor;
 			warn.Brep = res.FlatFace;
 			
 			if( res.Metrics != null ) 

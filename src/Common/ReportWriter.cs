@@ -76,8 +76,8 @@ namespace Common
                 var diag = pair.Value;
                 var type = face.GetType().Name;
                 var status = diag.Brep != null ? App.Resources.StringTable.@as() : App.Resources.StringTable.aS();
-                var angle = face is GalneVio.Core.FaceNodes.BendableFace ? string.Format(App.Resources.StringTable.at(), diag.Thickness) : App.Resources.StringTable.aT();
-                builder.AppendLine(string.Format(App.Resources.StringTable.aU(), face.GetIndex(), type, status, angle));
+                var kFactorText = face is GalneVio.Core.FaceNodes.BendableFace ? string.Format(App.Resources.StringTable.at(), diag.KFactor) : App.Resources.StringTable.aT();
+                builder.AppendLine(string.Format(App.Resources.StringTable.aU(), face.GetIndex(), type, status, kFactorText));
             }
 
             builder.AppendLine();

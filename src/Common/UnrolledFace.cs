@@ -21,7 +21,7 @@ namespace Common
             Transform = Transform.Identity;
         }
 
-        public double Thickness { get; set; }
+        public double KFactor { get; set; }
 
         public Line EdgeLine { get; set; }
 

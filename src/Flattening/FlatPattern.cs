@@ -249,7 +249,7 @@ internal sealed class FlatPattern : IFlatPattern
             .ToDictionary(g => g.Key, g => g.Sum(f =>
             {
                 BendableFace bend = (BendableFace)f.Face;
-                return Math.Abs(bend.GetBendAngle()) * (bend.GetLocalBendRadius() + f.Thickness * thickness);
+                return Math.Abs(bend.GetBendAngle()) * (bend.GetLocalBendRadius() + f.KFactor * thickness);
             }));
         return part.GetFaceNodes().Values.OfType<BendableFace>().OrderBy(b => ((FaceNode)b).GetIndex())
             .Select(b => b.GetBendGroupId())

@@ -460,7 +460,7 @@ namespace GalneVio.Core.Unroller
         private static UnrolledFace TransformNode(UnrolledFace src, Transform xform)
         {
             var n = new UnrolledFace(src.Face);
-            n.Thickness = src.Thickness;
+            n.KFactor = src.KFactor;
             n.Transform = xform * src.Transform;
 
             Brep transformedFlatBrep = null;

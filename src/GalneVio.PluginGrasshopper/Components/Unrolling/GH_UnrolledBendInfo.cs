@@ -130,8 +130,8 @@ public class GH_UnrolledBendInfo : GH_Component
             {
                 var angle = bendableFace.GetBendAngle();
                 var direction = bendableFace.GetBendDirection();
-                var thickness = bend.Thickness;
-                var bendAllowance = Math.Abs(angle) * (thickness * sheetThickness + bendableFace.GetLocalBendRadius());
+                var kFactor = bend.KFactor;
+                var bendAllowance = Math.Abs(angle) * (kFactor * sheetThickness + bendableFace.GetLocalBendRadius());
 
                 // Label prefix: "B-" plus the bend name for bends, "HB-" plus the
                 // bend name for hems.
