@@ -663,10 +663,10 @@ namespace Common
 		BendParameters _MakeCtx(bool withCorner)
 			=> new BendParameters
 			{
-				Angle        = _thickness,
+				Thickness    = _thickness,
 				Compensation = _opts.BendCompensation,
-				Segment      = _opts.Adjustments,
-				IsEnabled    = withCorner
+				ReliefOverrides = _opts.Adjustments,
+				CollectTrackedEdges = withCorner
 			};
 
 		private void _HandleMissingUVs()

@@ -57,7 +57,7 @@ namespace Model {
                     flat.Transform(Rhino.Geometry.Transform.PlanarProjection(Rhino.Geometry.Plane.WorldXY));
                 }
 
-                System.Collections.Generic.List<Nesting.BendSegmentState> segments = parameters.IsEnabled ? CollectSegments(flange) : new System.Collections.Generic.List<Nesting.BendSegmentState>();
+                System.Collections.Generic.List<Nesting.BendSegmentState> segments = parameters.CollectTrackedEdges ? CollectSegments(flange) : new System.Collections.Generic.List<Nesting.BendSegmentState>();
                 var curves = new System.Collections.Generic.List<Rhino.Geometry.Curve>(segments.Count);
                 var indexMap = new System.Collections.Generic.Dictionary<int, int>();
                 for (int i = 0; i < segments.Count; i++) {
@@ -114,7 +114,7 @@ namespace Model {
                 }
 
                 Nesting.FaceBrepBuilder.BrepResult brepResult = Nesting.FaceBrepBuilder.BuildBrep(bend, frame, null);
-                System.Collections.Generic.List<Nesting.BendSegmentState> segments = parameters.IsEnabled ? CollectSegments(bend) : new System.Collections.Generic.List<Nesting.BendSegmentState>();
+                System.Collections.Generic.List<Nesting.BendSegmentState> segments = parameters.CollectTrackedEdges ? CollectSegments(bend) : new System.Collections.Generic.List<Nesting.BendSegmentState>();
                 var curves = new System.Collections.Generic.List<Rhino.Geometry.Curve>(brepResult.GetCurveMap().Count);
                 var indexMap = new System.Collections.Generic.Dictionary<int, int>();
                 var added = new System.Collections.Generic.HashSet<Rhino.Geometry.Curve>();
@@ -148,8 +148,8 @@ namespace Model {
                     BoundaryCurves = curves.ToArray(),
                     FlangeEdges = segments,
                     EdgeIndexMap = indexMap,
-                    KFactor = (frame.Radius > 0d && parameters.Angle > 0d)
-                        ? (frame.Radius - bend.GetLocalBendRadius()) / parameters.Angle
+                    KFactor = (frame.Radius > 0d && parameters.Thickness > 0d)
+                        ? (frame.Radius - bend.GetLocalBendRadius()) / parameters.Thickness
                         : 0d,
                     Metrics = new Common.BendContext {
                         Frame = frame
@@ -199,16 +199,16 @@ namespace Model {
 
         private static double ComputeRadius(GalneVio.Core.FaceNodes.BendableFace bend, Nesting.BendParameters parameters) {
             if (bend is GalneVio.Core.FaceNodes.HemFace &&
-                GalneVio.Core.Unroller.CompensationStrategies.HemAllowance.IsWithinMaxGap(bend.GetLocalBendRadius(), parameters.Angle) &&
+                GalneVio.Core.Unroller.CompensationStrategies.HemAllowance.IsWithinMaxGap(bend.GetLocalBendRadius(), parameters.Thickness) &&
                 parameters.Compensation is GalneVio.Core.Unroller.CompensationStrategies.HemCorrectionFunctionStrategy correction) {
                 return GalneVio.Core.Unroller.CompensationStrategies.HemAllowance.ToPiFraction(
-                    correction.ComputeCorrectedLength(parameters.Angle, bend.GetLocalBendRadius()));
+                    correction.ComputeCorrectedLength(parameters.Thickness, bend.GetLocalBendRadius()));
             }
 
             if (bend is GalneVio.Core.FaceNodes.HemFace &&
-                GalneVio.Core.Unroller.CompensationStrategies.HemAllowance.IsWithinMaxGap(bend.GetLocalBendRadius(), parameters.Angle) &&
+                GalneVio.Core.Unroller.CompensationStrategies.HemAllowance.IsWithinMaxGap(bend.GetLocalBendRadius(), parameters.Thickness) &&
                 parameters.Compensation is GalneVio.Core.Unroller.CompensationStrategies.IHemAllowanceStrategy hemStrategy) {
-                double? allowance = hemStrategy.GetHemCompensation(parameters.Angle, bend.GetBendDirection());
+                double? allowance = hemStrategy.GetHemCompensation(parameters.Thickness, bend.GetBendDirection());
                 if (allowance.HasValue) {
                     return GalneVio.Core.Unroller.CompensationStrategies.HemAllowance.ToPiFraction(allowance.Value);
                 }
@@ -218,7 +218,7 @@ namespace Model {
             try {
                 factor = parameters.Compensation?.GetBendCompensation(
                     bend.GetBendAngle(),
-                    parameters.Angle,
+                    parameters.Thickness,
                     bend.GetLocalBendRadius(),
                     bend.GetBendDirection()) ?? 0.0;
             } catch (System.ArgumentException ex) {
@@ -231,7 +231,7 @@ namespace Model {
                     ex);
             }
 
-            return bend.GetLocalBendRadius() + factor * parameters.Angle;
+            return bend.GetLocalBendRadius() + factor * parameters.Thickness;
         }
 
         private static bool TryFindReferenceDirection(

@@ -9,9 +9,9 @@ namespace Nesting
     internal class BendParameters
     {
         /// <summary>
-        /// The bend angle.
+        /// Sheet thickness.
         /// </summary>
-        public double Angle { get; set; }
+        public double Thickness { get; set; }
 
         /// <summary>
         /// The bend strategy in use here.
@@ -21,11 +21,11 @@ namespace Nesting
         /// <summary>
         /// Relief overrides of the bend.
         /// </summary>
-        public ReliefOverrides Segment { get; set; }
+        public ReliefOverrides ReliefOverrides { get; set; }
 
         /// <summary>
-        /// Whether the bend is enabled.
+        /// Whether to collect the bend segments (tracked edges) of the face.
         /// </summary>
-        public bool IsEnabled { get; set; } = true;
+        public bool CollectTrackedEdges { get; set; } = true;
     }
 }
