@@ -44,7 +44,7 @@ internal sealed class NestingEngine
             keySelector: sheet => sheet,
             elementSelector: sheet => sheet.Quantity());
 
-        foreach (KeyValuePair<string, List<NestItem>> nestable in PartGrouping.GroupByMaterial(parts, options.AllowRotation))
+        foreach (KeyValuePair<string, List<NestItem>> nestable in PartGrouping.GroupByMaterial(parts, options.SeparateParts))
         {
             cancellationToken.ThrowIfCancellationRequested();
             List<NestItem> materialGroup = nestable.Value;
@@ -180,7 +180,7 @@ internal sealed class NestingEngine
         bool allowFlip = part.CanBeDenselyPacked(options);
         double orientationOffset;
 
-        if (options.OptimizeDensity && TryGetLengthwiseOrientationOffset(part, shapeBuilder, out orientationOffset))
+        if (options.RespectGrain && TryGetLengthwiseOrientationOffset(part, shapeBuilder, out orientationOffset))
         {
             List<RotatedShape> orientationCandidates = new List<RotatedShape>();
             foreach (bool flipped in allowFlip

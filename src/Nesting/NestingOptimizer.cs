@@ -74,14 +74,14 @@ namespace Nesting
                 }
             }
 
-            using var cts = new CancellationTokenSource(Math.Max(1, dto.MaxIterations)); //ограничение по времени работы
+            using var cts = new CancellationTokenSource(Math.Max(1, dto.TimeBudgetMs)); //ограничение по времени работы
             using var linked = CancellationTokenSource.CreateLinkedTokenSource(ct, cts.Token); //таймер или отмена пользователем
             Individual best = null;
             try
             {
                 EvaluateAll(population.SelectMany(list => list).ToList(), evaluate, linked.Token);
                 best = FindBest(population);
-                for (int generation = 0; generation < dto.StepLimit; generation++)
+                for (int generation = 0; generation < dto.MaxGenerations; generation++)
                 {
                     //Ранняя остановка алгоритма для высвобождения процессорного времени
                     linked.Token.ThrowIfCancellationRequested();

@@ -82,7 +82,7 @@ internal sealed class ShapeBuilder
         }
 
         Path64 rawPath = PathConverter.EnsurePositiveOrientation(PathConverter.ToPath(part.Outline));
-        long simplificationTolerance = PathConverter.ToScaledLong(_settings.Clearance);
+        long simplificationTolerance = PathConverter.ToScaledLong(_settings.PolygonTolerance);
         if (simplificationTolerance > 0)
         {
             Paths64 simplifiedPaths = Clipper.SimplifyPaths(new Paths64 { rawPath }, simplificationTolerance, true);

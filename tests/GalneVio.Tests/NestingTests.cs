@@ -282,7 +282,7 @@ namespace GalneVio.Tests
             var parts = new[] { Item("", 0, 50, 50, 2), Item("", 0, 40, 40) };
             var stock = new[] { Stock(300, 300, "", 0) };
             Assert.Single(new Nesting.NestingEngine(null).Nest(parts, stock, new Nesting.NestSettings()).SheetList());
-            var separate = new Nesting.NestingEngine(null).Nest(parts, stock, new Nesting.NestSettings { AllowRotation = true }).SheetList();
+            var separate = new Nesting.NestingEngine(null).Nest(parts, stock, new Nesting.NestSettings { SeparateParts = true }).SheetList();
             Assert.Equal(new[] { 2, 1 }, separate.Select(s => s.GetPlacements().Count));
         }
 
@@ -290,7 +290,7 @@ namespace GalneVio.Tests
         public void Engine_DeepModeSearchesWithinItsBudget_AndPlacesEveryPart()
         {
             var parts = new[] { Item("", 0, 120, 40, 3), Item("", 0, 60, 60, 2), Item("", 0, 90, 30, 2) };
-            var settings = new Nesting.NestSettings { DefaultSpacing = 4, Mode = GalneVio.Core.Nesting.Model.NestMode.Deep, MaxIterations = 300, Seed = 1 };
+            var settings = new Nesting.NestSettings { DefaultSpacing = 4, Mode = GalneVio.Core.Nesting.Model.NestMode.Deep, TimeBudgetMs = 300, Seed = 1 };
             var result = new Nesting.NestingEngine(null).Nest(parts, new[] { Stock(200, 150, "", 0) }, settings);
 
             // When the budget ends the search, the best layout found is kept: never more sheets than the plain (Fast) order.
@@ -330,7 +330,7 @@ namespace GalneVio.Tests
             // Grain along the part's 45° diagonal: it is laid along the sheet's X, either way round.
             part.HasSideFinish = false;
             part.Grain = new Vector3d(1, 1, 0);
-            steps.OptimizeDensity = true;
+            steps.RespectGrain = true;
             Assert.Equal(new[] { (315.0, false), (135.0, false), (45.0, true), (225.0, true) }, Candidates(part, steps));
         }
     }

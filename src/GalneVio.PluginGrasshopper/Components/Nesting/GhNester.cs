@@ -439,7 +439,7 @@ namespace GalneVio.PluginGrasshopper.Components.Nesting
             double angleValue = 0.0;
             DA.GetData(6, ref angleValue);
 
-            double holeAreaValue = NestSettings.DefaultMaxArea;
+            double holeAreaValue = NestSettings.DefaultMinHoleArea;
             DA.GetData(7, ref holeAreaValue);
 
             bool optimize = false;
@@ -481,7 +481,7 @@ namespace GalneVio.PluginGrasshopper.Components.Nesting
                 Margin = hasMargin && !double.IsNaN(marginValue) ? marginValue : (double?)null,
                 RotationSteps = Math.Max(1, stepsValue),
                 RotationOffsetDeg = double.IsNaN(angleValue) ? 0.0 : angleValue,
-                PolygonTolerance = NestSettings.DefaultClearance(),
+                PolygonTolerance = NestSettings.DefaultPolygonTolerance(),
                 MinHoleArea = Math.Max(0.0, holeAreaValue),
                 Optimize = optimize,
                 BudgetSeconds = Math.Max(0.5, budgetValue),
@@ -573,14 +573,14 @@ namespace GalneVio.PluginGrasshopper.Components.Nesting
             var options = new NestSettings
             {
                 DefaultSpacing = inputs.Spacing,
-                SheetSpacing = inputs.Margin,
+                SheetMargin = inputs.Margin,
                 RotationAngles = angles,
-                Clearance = inputs.PolygonTolerance,
-                MaxArea = inputs.MinHoleArea,
+                PolygonTolerance = inputs.PolygonTolerance,
+                MinHoleArea = inputs.MinHoleArea,
                 Mode = inputs.Optimize ? NestMode.Deep : NestMode.Quick,
-                MaxIterations = (int)(inputs.BudgetSeconds * 1000.0),
-                AllowRotation = inputs.SeparateParts,
-                OptimizeDensity = inputs.RespectGrain,
+                TimeBudgetMs = (int)(inputs.BudgetSeconds * 1000.0),
+                SeparateParts = inputs.SeparateParts,
+                RespectGrain = inputs.RespectGrain,
                 AllowMirroring = inputs.AllowFlip,
             };
 

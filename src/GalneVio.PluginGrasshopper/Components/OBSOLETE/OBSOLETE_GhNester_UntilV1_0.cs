@@ -268,7 +268,7 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
                 Spacing = hasSpacing && !double.IsNaN( spacing ) ? spacing : (double?)null,
                 Margin = hasMargin && !double.IsNaN( margin ) ? margin : (double?)null,
                 RotationSteps = Math.Max( 1, rotationSteps ),
-                PolygonTolerance = NestSettings.DefaultClearance(),
+                PolygonTolerance = NestSettings.DefaultPolygonTolerance(),
                 MinHoleArea = Math.Max( 0, minHoleArea ),
                 Optimize = optimize,
                 BudgetSeconds = Math.Max( 0.5, budgetSeconds ),
@@ -320,13 +320,13 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
 
             var nestingParameters = new NestSettings();
             nestingParameters.DefaultSpacing = inputs.Spacing;
-            nestingParameters.SheetSpacing = inputs.Margin;
+            nestingParameters.SheetMargin = inputs.Margin;
             nestingParameters.RotationAngles = rotations;
-            nestingParameters.Clearance = inputs.PolygonTolerance;
-            nestingParameters.MaxArea = inputs.MinHoleArea;
+            nestingParameters.PolygonTolerance = inputs.PolygonTolerance;
+            nestingParameters.MinHoleArea = inputs.MinHoleArea;
             nestingParameters.Mode = inputs.Optimize ? NestMode.Deep : NestMode.Quick;
-            nestingParameters.MaxIterations = (int)( inputs.BudgetSeconds * 1000.0 );
-            nestingParameters.AllowRotation = inputs.SeparateParts;
+            nestingParameters.TimeBudgetMs = (int)( inputs.BudgetSeconds * 1000.0 );
+            nestingParameters.SeparateParts = inputs.SeparateParts;
 
             var nester = new NestingEngine( null );
             result.Result = nester.Nest( parts, stockSheets, nestingParameters, cancellation );

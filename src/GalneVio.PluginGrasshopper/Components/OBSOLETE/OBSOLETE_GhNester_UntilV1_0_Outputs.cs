@@ -256,7 +256,7 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
                 Margin = marginSet && !double.IsNaN(marginIn) ? marginIn : (double?)null,
                 RotationSteps = Math.Max(1, rotationSteps),
                 RotationOffsetDeg = double.IsNaN(rotationOffsetDeg) ? 0.0 : rotationOffsetDeg,
-                PolygonTolerance = NestSettings.DefaultClearance(),
+                PolygonTolerance = NestSettings.DefaultPolygonTolerance(),
                 MinHoleArea = Math.Max(0, minHoleAreaIn),
                 Optimize = optimize,
                 BudgetSeconds = Math.Max(0.5, budgetSecondsIn),
@@ -309,13 +309,13 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
 
             var options = new NestSettings();
             options.DefaultSpacing = inputs.Spacing;
-            options.SheetSpacing = inputs.Margin;
+            options.SheetMargin = inputs.Margin;
             options.RotationAngles = angles;
-            options.Clearance = inputs.PolygonTolerance;
-            options.MaxArea = inputs.MinHoleArea;
+            options.PolygonTolerance = inputs.PolygonTolerance;
+            options.MinHoleArea = inputs.MinHoleArea;
             options.Mode = inputs.Optimize ? NestMode.Deep : NestMode.Quick;
-            options.MaxIterations = (int)(inputs.BudgetSeconds * 1000.0);
-            options.AllowRotation = inputs.SeparateParts;
+            options.TimeBudgetMs = (int)(inputs.BudgetSeconds * 1000.0);
+            options.SeparateParts = inputs.SeparateParts;
 
             solveResult.Result = new NestingEngine(null).Nest(parts, sheets, options, cancellation);
 
