@@ -8,11 +8,11 @@ namespace Nesting
         private readonly double _width;
         private readonly double _height;
         private Polyline _outline;
-        private double _rotation;
+        private double _thickness;
         private int? _quantity;
-        private bool _isFlipped;
-        private double? _tolerance;
-        private string _label = string.Empty;
+        private bool _isRemnant;
+        private double? _margin;
+        private string _material = string.Empty;
 
         public NestPart(
             double width,
@@ -44,25 +44,25 @@ namespace Nesting
         /// </summary>
         public bool HasDetailedOutline() => Outline() != null && Outline().Count > 5;
 
-        public string Label() => _label;
+        public string Material() => _material;
 
-        public void Label(string label) => _label = label;
+        public void Material(string material) => _material = material;
 
-        public double Rotation() => _rotation;
+        public double Thickness() => _thickness;
 
-        public void Rotation(double rotation) => _rotation = rotation;
+        public void Thickness(double thickness) => _thickness = thickness;
 
         public int? Quantity() => _quantity;
 
         public void Quantity(int? quantity) => _quantity = quantity;
 
-        public bool IsFlipped() => _isFlipped;
+        public bool IsRemnant() => _isRemnant;
 
-        public void IsFlipped(bool isFlipped) => _isFlipped = isFlipped;
+        public void IsRemnant(bool isRemnant) => _isRemnant = isRemnant;
 
-        public double? Tolerance() => _tolerance;
+        public double? Margin() => _margin;
 
-        public void Tolerance(double? tolerance) => _tolerance = tolerance;
+        public void Margin(double? margin) => _margin = margin;
 
         /// <summary>
         /// The total area of the sheet (without consideration for geometry).
@@ -71,8 +71,8 @@ namespace Nesting
 
         public override string ToString()
         {
-            string flippedText = IsFlipped() ? StringTable.CK() : string.Empty;
-            return string.Format(StringTable.Ck(), Width(), Height(), flippedText);
+            string remnantText = IsRemnant() ? StringTable.CK() : string.Empty;
+            return string.Format(StringTable.Ck(), Width(), Height(), remnantText);
         }
     }
 }

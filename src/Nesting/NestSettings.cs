@@ -54,7 +54,7 @@ namespace Nesting
 
         /// <summary>The border kept free on <paramref name="sheet"/> for parts of <paramref name="thickness"/>.</summary>
         public double GetSheetSpacing(NestPart sheet, double thickness) =>
-            sheet.Tolerance() ?? SheetMargin ?? DefaultSpacing ?? AutoGap(thickness);
+            sheet.Margin() ?? SheetMargin ?? DefaultSpacing ?? AutoGap(thickness);
 
         /// <summary>The rotations tried for <paramref name="part"/>.</summary>
         public double[] GetRotationAngles(NestItem part) => RotationAngles;

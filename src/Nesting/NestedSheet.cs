@@ -43,7 +43,7 @@ namespace Nesting
         {
             if (GetPlacements().Count > 0 && GetPlacements()[0].GetPart().Thickness > 0.0)
                 return GetPlacements()[0].GetPart().Thickness;
-            return GetStock().Rotation();
+            return GetStock().Thickness();
         }
 
         public double UsedArea => usedArea;
@@ -62,7 +62,7 @@ namespace Nesting
         /// <summary>
         /// Whether this stock is a remnant/scrap rather than new full-size stock
         /// </summary>
-        bool INestSheet.IsRemnant => GetStock().IsFlipped();
+        bool INestSheet.IsRemnant => GetStock().IsRemnant();
 
         IReadOnlyList<INestPlacement> INestSheet.Placements => GetPlacements();
 
@@ -72,8 +72,8 @@ namespace Nesting
             {
                 if (GetPlacements().Count > 0 && !string.IsNullOrWhiteSpace(GetPlacements()[0].GetPart().Label))
                     return GetPlacements()[0].GetPart().Label.Trim();
-                if (!string.IsNullOrWhiteSpace(GetStock().Label()))
-                    return GetStock().Label().Trim();
+                if (!string.IsNullOrWhiteSpace(GetStock().Material()))
+                    return GetStock().Material().Trim();
                 return string.Empty;
             }
         }

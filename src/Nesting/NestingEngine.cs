@@ -97,7 +97,7 @@ internal sealed class NestingEngine
             .ToList();
 
         List<NestPart> usableSheetsOrdered = usableSheets
-            .OrderByDescending(keySelector: sheet => sheet.IsFlipped())
+            .OrderByDescending(keySelector: sheet => sheet.IsRemnant())
             .ThenBy(keySelector: sheet => sheet.Area())
             .ToList();
 

@@ -83,9 +83,9 @@ namespace Nesting
             var mat = string.IsNullOrWhiteSpace(material) ? "MAT" : material.Trim().ToLowerInvariant();
             return stocks.Where(s =>
             {
-                var stockMat = string.IsNullOrWhiteSpace(s.Label()) ? null : s.Label().Trim().ToLowerInvariant();
+                var stockMat = string.IsNullOrWhiteSpace(s.Material()) ? null : s.Material().Trim().ToLowerInvariant();
                 bool materialMatches = stockMat == null || stockMat == mat;
-                bool thicknessMatches = s.Rotation() == 0.0 || Math.Abs(s.Rotation() - thickness) <= PositionTolerance;
+                bool thicknessMatches = s.Thickness() == 0.0 || Math.Abs(s.Thickness() - thickness) <= PositionTolerance;
                 return materialMatches & thicknessMatches;
             }).ToList();
         }

@@ -209,9 +209,9 @@ namespace GalneVio.Tests
             Assert.Contains("Shape must be a rectangle or a closed planar curve.", Host.Errors(open));
             Assert.IsType<GalneVio.PluginGrasshopper.Components.Params.Param_SheetStock>(thick.Params.Output[0]);
             var t = Host.Out1<NestPart>(thick, 0);
-            Assert.Equal((500.0, 500.0, 2.0, "S235", (int?)null, false), (t.Width(), t.Height(), t.Rotation(), t.Label(), t.Quantity(), t.IsFlipped()));
+            Assert.Equal((500.0, 500.0, 2.0, "S235", (int?)null, false), (t.Width(), t.Height(), t.Thickness(), t.Material(), t.Quantity(), t.IsRemnant()));
             var s = Host.Out1<NestPart>(shaped, 0);
-            Assert.Equal((250.0, 200.0, 0.0, 1, true, 7.0), (s.Width(), s.Height(), s.Rotation(), s.Quantity().Value, s.IsFlipped(), s.Tolerance().Value));
+            Assert.Equal((250.0, 200.0, 0.0, 1, true, 7.0), (s.Width(), s.Height(), s.Thickness(), s.Quantity().Value, s.IsRemnant(), s.Margin().Value));
 
             // Curves have no thickness: both go onto the 250 x 200 stock, 7 from its edge.
             Assert.Empty(Host.Errors(nest));
@@ -251,8 +251,8 @@ namespace GalneVio.Tests
         private static NestPart Stock(double w, double h, string material, double thickness, int? quantity = null)
         {
             var stock = new NestPart(w, h);
-            stock.Label(material);
-            stock.Rotation(thickness);
+            stock.Material(material);
+            stock.Thickness(thickness);
             stock.Quantity(quantity);
             return stock;
         }

@@ -320,7 +320,7 @@ namespace GalneVio.PluginGrasshopper.Components.Nesting
                 return;
             }
 
-            if (stock.Count(s => s.Rotation() <= 0.0 && s.Quantity().HasValue) == 0)
+            if (stock.Count(s => s.Thickness() <= 0.0 && s.Quantity().HasValue) == 0)
             {
                 // No limited sheet without a thickness; nothing is left to race over.
                 return;

@@ -146,11 +146,11 @@ public class GhSheetStock : GH_Component
         var margin = double.NaN;
         var hasMargin = DA.GetData(5, ref margin);
 
-        stock.Rotation(thickness);
-        stock.Label(normalised);
+        stock.Thickness(thickness);
+        stock.Material(normalised);
         stock.Quantity(quantity > 0 ? quantity : (int?)null);
-        stock.IsFlipped(remnant);
-        stock.Tolerance(hasMargin && !double.IsNaN(margin) ? margin : (double?)null);
+        stock.IsRemnant(remnant);
+        stock.Margin(hasMargin && !double.IsNaN(margin) ? margin : (double?)null);
 
         if (stock.HasDetailedOutline())
         {

@@ -308,7 +308,7 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
                 Rectangle3d rect = inputs.Sheets[ i ];
                 var sheet = new NestPart( rect.Width, rect.Height );
                 sheet.Quantity( ResolveSheetQuantity( inputs.SheetQuantities, i ) );
-                sheet.IsFlipped( i < inputs.Remnants.Count && inputs.Remnants[ i ] );
+                sheet.IsRemnant( i < inputs.Remnants.Count && inputs.Remnants[ i ] );
                 stockSheets.Add( sheet );
             }
 

@@ -298,7 +298,7 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
                 var size = inputs.Sheets[i];
                 var sheet = new NestPart(size.Width, size.Height);
                 sheet.Quantity(ResolveSheetQuantity(inputs.SheetQuantities, i));
-                sheet.IsFlipped(i < inputs.Remnants.Count && inputs.Remnants[i]);
+                sheet.IsRemnant(i < inputs.Remnants.Count && inputs.Remnants[i]);
                 sheets.Add(sheet);
             }
 

@@ -35,10 +35,10 @@ namespace GalneVio.PluginGrasshopper.Components.Params
         {
             if (Value == null) return "Null Sheet Stock";
             var parts = new List<string> { $"{Value.Width():0.##}×{Value.Height():0.##}" };
-            if (Value.Rotation() > 0) parts.Add($"t {Value.Rotation():0.##}");
-            if (!string.IsNullOrWhiteSpace(Value.Label())) parts.Add(Value.Label());
+            if (Value.Thickness() > 0) parts.Add($"t {Value.Thickness():0.##}");
+            if (!string.IsNullOrWhiteSpace(Value.Material())) parts.Add(Value.Material());
             parts.Add(Value.Quantity().HasValue ? $"×{Value.Quantity()}" : "unlimited");
-            if (Value.IsFlipped()) parts.Add("remnant");
+            if (Value.IsRemnant()) parts.Add("remnant");
             if (Value.HasDetailedOutline()) parts.Add("shaped");
             return string.Join(", ", parts);
         }
