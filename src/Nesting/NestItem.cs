@@ -13,7 +13,7 @@ namespace Nesting
         public string Name { get; set; } = string.Empty;
 
         /// <summary>Material; stock of another material is not used for this part.</summary>
-        public string Label { get; set; } = string.Empty;
+        public string Material { get; set; } = string.Empty;
 
         /// <summary>Sheet thickness; 0 for a part without thickness (a plain curve).</summary>
         public double Thickness { get; set; }

@@ -70,8 +70,8 @@ namespace Nesting
         {
             get
             {
-                if (GetPlacements().Count > 0 && !string.IsNullOrWhiteSpace(GetPlacements()[0].GetPart().Label))
-                    return GetPlacements()[0].GetPart().Label.Trim();
+                if (GetPlacements().Count > 0 && !string.IsNullOrWhiteSpace(GetPlacements()[0].GetPart().Material))
+                    return GetPlacements()[0].GetPart().Material.Trim();
                 if (!string.IsNullOrWhiteSpace(GetStock().Material()))
                     return GetStock().Material().Trim();
                 return string.Empty;

@@ -48,7 +48,7 @@ internal sealed class NestingEngine
         {
             cancellationToken.ThrowIfCancellationRequested();
             List<NestItem> materialGroup = nestable.Value;
-            string material = materialGroup[0].Label;
+            string material = materialGroup[0].Material;
             double thickness = materialGroup[0].Thickness;
             List<NestPart> usableSheets = PartGrouping.FilterByMaterialAndThickness(sheets, material, thickness);
 

@@ -37,7 +37,7 @@ namespace Nesting
             var src = unrollerResult.Spec?.Metadata;
             if (src != null)
             {
-                part.Label = src.Material;
+                part.Material = src.Material;
                 if (src.Quantity > 0) part.Quantity = src.Quantity;
                 if (!string.IsNullOrWhiteSpace(src.Name)) part.Name = src.Name;
                 else if (!string.IsNullOrWhiteSpace(src.PartNumber)) part.Name = src.PartNumber;

@@ -34,7 +34,7 @@ namespace Nesting
 
             foreach (var part in parts)
             {
-                var mat = string.IsNullOrWhiteSpace(part.Label) ? "MAT" : part.Label.Trim().ToLowerInvariant();
+                var mat = string.IsNullOrWhiteSpace(part.Material) ? "MAT" : part.Material.Trim().ToLowerInvariant();
                 
                 // If thicknessToKey doesn't exist for this material, create it
                 if (!thicknessToKey.TryGetValue(mat, out var thicknessList))

@@ -242,7 +242,7 @@ namespace GalneVio.Tests
         private static Nesting.NestItem Item(string material, double thickness, double w, double h, int quantity = 1)
         {
             var item = Nesting.PartFactory.FromOuterCurves(new[] { Rect(0, 0, w, h) }, material + thickness, 0.1);
-            item.Label = material;
+            item.Material = material;
             item.Thickness = thickness;
             item.Quantity = quantity;
             return item;

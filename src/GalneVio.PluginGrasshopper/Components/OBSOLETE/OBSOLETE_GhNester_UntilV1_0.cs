@@ -422,13 +422,13 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
                 return null;
             }
             NestItem source = sheet.GetPlacements()[ 0 ].GetPart();
-            string gauge = string.IsNullOrWhiteSpace( source.Label ) ? null : source.Label.Trim();
+            string material = string.IsNullOrWhiteSpace( source.Material ) ? null : source.Material.Trim();
             string thickness = source.Thickness > 0 ? $"t = {source.Thickness:0.##}" : null;
-            if ( gauge != null && thickness != null )
+            if ( material != null && thickness != null )
             {
-                return gauge + "  " + thickness;
+                return material + "  " + thickness;
             }
-            return gauge ?? thickness;
+            return material ?? thickness;
         }
 
         protected override void BeforeSolveInstance()

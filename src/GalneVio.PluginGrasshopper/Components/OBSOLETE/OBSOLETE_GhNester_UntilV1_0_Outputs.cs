@@ -403,13 +403,13 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
                 return null;
 
             var part = sheet.GetPlacements()[0].GetPart();
-            string name = string.IsNullOrWhiteSpace(part.Label) ? null : part.Label.Trim();
-            string material = part.Thickness > 0 ? string.Format("t = {0:0.##}", part.Thickness) : null;
+            string material = string.IsNullOrWhiteSpace(part.Material) ? null : part.Material.Trim();
+            string thicknessText = part.Thickness > 0 ? string.Format("t = {0:0.##}", part.Thickness) : null;
 
-            if (name != null && material != null)
-                return name + "  " + material;
+            if (material != null && thicknessText != null)
+                return material + "  " + thicknessText;
 
-            return name ?? material;
+            return material ?? thicknessText;
         }
 
         protected override void BeforeSolveInstance()
