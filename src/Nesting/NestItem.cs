@@ -45,6 +45,6 @@ namespace Nesting
         public double? SpacingOverride { get; set; }
 
         /// <summary>Whether mirrored placements may be tried for this part.</summary>
-        public bool CanBeDenselyPacked(NestSettings options) => options.AllowMirroring && !HasSideFinish;
+        public bool CanBeMirrored(NestSettings options) => options.AllowMirroring && !HasSideFinish;
     }
 }

@@ -177,7 +177,7 @@ internal sealed class NestingEngine
         NestSettings options,
         ShapeBuilder shapeBuilder)
     {
-        bool allowFlip = part.CanBeDenselyPacked(options);
+        bool allowFlip = part.CanBeMirrored(options);
         double orientationOffset;
 
         if (options.RespectGrain && TryGetLengthwiseOrientationOffset(part, shapeBuilder, out orientationOffset))
