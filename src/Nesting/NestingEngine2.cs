@@ -8,20 +8,20 @@ namespace Nesting
     {
         public readonly struct OrderLine
         {
-            private readonly NestItem _stock;
-            private readonly int _quantity;
+            private readonly NestItem _part;
+            private readonly int _copyIndex;
             private readonly IReadOnlyList<RotatedShape> _shapes;
 
-            public OrderLine(NestItem part, int quantity, IReadOnlyList<RotatedShape> alternativeNestables)
+            public OrderLine(NestItem part, int copyIndex, IReadOnlyList<RotatedShape> shapes)
             {
-                _stock = part;
-                _quantity = quantity;
-                _shapes = alternativeNestables;
+                _part = part;
+                _copyIndex = copyIndex;
+                _shapes = shapes;
             }
 
-            public NestItem Stock() => _stock;
+            public NestItem Part() => _part;
 
-            public int Quantity() => _quantity;
+            public int CopyIndex() => _copyIndex;
 
             public IReadOnlyList<RotatedShape> Shapes() => _shapes;
         }
@@ -46,7 +46,7 @@ namespace Nesting
                     PlacementFinder.PlacementCandidate? candidate = placementFinder.FindBestCandidate(placedSheet, part.Shapes());
                     if (candidate.HasValue)
                     {
-                        placementFinder.CommitPlacement(placedSheet, candidate.Value, part.Stock(), part.Quantity());
+                        placementFinder.CommitPlacement(placedSheet, candidate.Value, part.Part(), part.CopyIndex());
                         placed = true;
                         break;
                     }
@@ -62,12 +62,12 @@ namespace Nesting
                     int? remaining = remainingSheets[sheet];
                     if (!remaining.HasValue || remaining.Value > 0)
                     {
-                        double spacing = settings.GetSheetSpacing(sheet, part.Stock().Thickness);
+                        double spacing = settings.GetSheetSpacing(sheet, part.Part().Thickness);
                         PlacementFinder.PlacementAttempt attempt = new PlacementFinder.PlacementAttempt(sheet, runId, spacing);
                         PlacementFinder.PlacementCandidate? newCandidate = placementFinder.FindBestCandidate(attempt, part.Shapes());
                         if (newCandidate.HasValue)
                         {
-                            placementFinder.CommitPlacement(attempt, newCandidate.Value, part.Stock(), part.Quantity());
+                            placementFinder.CommitPlacement(attempt, newCandidate.Value, part.Part(), part.CopyIndex());
                             nestResult.Placements().Add(attempt);
                             if (remaining.HasValue)
                             {
@@ -84,8 +84,8 @@ namespace Nesting
 
                 if (!placed)
                 {
-                    nestResult.UnplacedCounts().TryGetValue(part.Stock(), out var unplacedCount);
-                    nestResult.UnplacedCounts()[part.Stock()] = unplacedCount + 1;
+                    nestResult.UnplacedCounts().TryGetValue(part.Part(), out var unplacedCount);
+                    nestResult.UnplacedCounts()[part.Part()] = unplacedCount + 1;
                 }
             }
 

@@ -34,7 +34,7 @@ namespace Nesting
         /// <param name="compoPerRing">Компоновки для каждой инстанции</param>
         /// <param name="dto">Общие параметры раскладки</param>
         /// <returns></returns>
-        public NestingEngine2.NestResult Optimize(string templateName, IReadOnlyList<(NestItem rep, int cnt)> instances, IReadOnlyList<IReadOnlyList<RotatedShape>> compoPerRing, IReadOnlyList<NestPart> shapeCompList, IReadOnlyDictionary<NestPart, int?> componentArticleOrder, NestSettings dto, PlacementFinder searchTask, CancellationToken ct)
+        public NestingEngine2.NestResult Optimize(string templateName, IReadOnlyList<(NestItem Part, int CopyIndex)> instances, IReadOnlyList<IReadOnlyList<RotatedShape>> compoPerRing, IReadOnlyList<NestPart> shapeCompList, IReadOnlyDictionary<NestPart, int?> componentArticleOrder, NestSettings dto, PlacementFinder searchTask, CancellationToken ct)
         {
             var instanceCount = instances.Count;
             var compoPerRingArray = new IReadOnlyList<RotatedShape>[instanceCount][];
@@ -51,7 +51,7 @@ namespace Nesting
                     IReadOnlyList<RotatedShape> shapes = individual.Rotations[instance] < 0
                         ? compoPerRing[instance]
                         : compoPerRingArray[instance][individual.Rotations[instance]];
-                    lines[slot] = new NestingEngine2.OrderLine(instances[instance].rep, instances[instance].cnt, shapes);
+                    lines[slot] = new NestingEngine2.OrderLine(instances[instance].Part, instances[instance].CopyIndex, shapes);
                 }
                 return NestingEngine2.Nest(templateName, lines, shapeCompList, componentArticleOrder, dto, searchTask, token);
             };

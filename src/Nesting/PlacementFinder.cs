@@ -179,10 +179,10 @@ namespace Nesting
             return result;
         }
 
-        public void CommitPlacement(PlacementAttempt placedSheet, PlacementCandidate placement, NestItem part, int fabricationQuantity)
+        public void CommitPlacement(PlacementAttempt placedSheet, PlacementCandidate placement, NestItem part, int copyIndex)
         {
             placedSheet.PlacedShapes.Add((placement.Shape(), placement.OffsetX(), placement.OffsetY()));
-            placedSheet.Sheet().GetPlacements().Add(new NestPlacement(part, fabricationQuantity, placement.Shape().Rotation(), placement.Shape().IsMirrored(), new Point2d(PathConverter.ScaleToDouble(placement.OffsetX()), PathConverter.ScaleToDouble(placement.OffsetY())), placement.Shape().Orientation()));
+            placedSheet.Sheet().GetPlacements().Add(new NestPlacement(part, copyIndex, placement.Shape().Rotation(), placement.Shape().IsMirrored(), new Point2d(PathConverter.ScaleToDouble(placement.OffsetX()), PathConverter.ScaleToDouble(placement.OffsetY())), placement.Shape().Orientation()));
             NestedSheet nestedSheet = placedSheet.Sheet();
             nestedSheet.SetUsedArea(nestedSheet.UsedArea + placement.Shape().NetArea());
         }
