@@ -108,11 +108,11 @@ namespace Nesting
 
             public int TotalUnplacedCount() => UnplacedCounts().Values.Sum();
 
-            public double TotalPartArea() => _placements.Sum((PlacementFinder.PlacementAttempt s) => s.Part().Area());
+            public double TotalStockArea() => _placements.Sum((PlacementFinder.PlacementAttempt s) => s.Stock().Area());
 
-            public double TotalSheetArea() => _placements.Sum((PlacementFinder.PlacementAttempt s) => s.Sheet().UsedArea);
+            public double TotalUsedArea() => _placements.Sum((PlacementFinder.PlacementAttempt s) => s.Sheet().UsedArea);
 
-            public double Waste() => TotalPartArea() - TotalSheetArea();
+            public double Waste() => TotalStockArea() - TotalUsedArea();
         }
     }
 }

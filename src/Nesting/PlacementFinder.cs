@@ -10,7 +10,7 @@ namespace Nesting
     {
         public class PlacementAttempt
         {
-            private readonly NestPart _part;
+            private readonly NestPart _stock;
             private readonly NestedSheet _sheet;
             private readonly long _minX;
             private readonly long _minY;
@@ -21,7 +21,7 @@ namespace Nesting
 
             public PlacementAttempt(NestPart sheet, string runId, double spacing)
             {
-                _part = sheet;
+                _stock = sheet;
                 _sheet = new NestedSheet(sheet, runId);
                 _minX = PathConverter.ToScaledLong(spacing);
                 _minY = PathConverter.ToScaledLong(spacing);
@@ -29,7 +29,7 @@ namespace Nesting
                 _maxY = PathConverter.ToScaledLong(sheet.Height() - spacing);
             }
 
-            public NestPart Part() => _part;
+            public NestPart Stock() => _stock;
 
             public NestedSheet Sheet() => _sheet;
 
