@@ -15,17 +15,17 @@ namespace Nesting
         private readonly int copyIndex;
         private readonly double rotationDegrees;
         private readonly bool mirrored;
-        private readonly double flipAngleDegrees;
+        private readonly double orientationDegrees;
         private readonly Point2d origin;
 
-        public NestPlacement(NestItem part, int copyIndex, double rotationDegrees, bool mirrored, Point2d origin, double flipAngleDegrees = 0.0)
+        public NestPlacement(NestItem part, int copyIndex, double rotationDegrees, bool mirrored, Point2d origin, double orientationDegrees = 0.0)
         {
             this.part = part;
             this.copyIndex = copyIndex;
             this.rotationDegrees = rotationDegrees;
             this.mirrored = mirrored;
             this.origin = origin;
-            this.flipAngleDegrees = flipAngleDegrees;
+            this.orientationDegrees = orientationDegrees;
         }
 
         public NestItem GetPart() => part;
@@ -36,7 +36,7 @@ namespace Nesting
 
         public bool IsMirrored() => mirrored;
 
-        public double GetExtraRotation() => flipAngleDegrees;
+        public double GetExtraRotation() => orientationDegrees;
 
         public Point2d GetPosition() => origin;
 
@@ -83,8 +83,8 @@ namespace Nesting
             // Apply extra rotation on top of the base angle
             if (GetExtraRotation() != 0.0)
             {
-                var flip = Transform.Rotation(Rhino.RhinoMath.ToRadians(GetExtraRotation()), Point3d.Origin);
-                transform = transform * flip;
+                var orientation = Transform.Rotation(Rhino.RhinoMath.ToRadians(GetExtraRotation()), Point3d.Origin);
+                transform = transform * orientation;
             }
 
             return transform;
