@@ -9,7 +9,7 @@ namespace Nesting
     /// </summary>
     internal static class PartGrouping
     {
-        private const double PositionTolerance = 0.0001; // tolerance for grouping
+        private const double ThicknessTolerance = 0.0001; // tolerance for grouping
 
         /// <summary>
         /// Computes a key from a material and a value
@@ -26,7 +26,7 @@ namespace Nesting
         /// Returns: Dictionary where Key = material_thickness (e.g., "mat_0.250000")
         ///          and Value = list of parts with that combination
         /// </summary>
-        public static Dictionary<string, List<NestItem>> GroupByMaterial(IEnumerable<NestItem> parts, bool useSourceIndex = false)
+        public static Dictionary<string, List<NestItem>> GroupByMaterial(IEnumerable<NestItem> parts, bool separateParts = false)
         {
             var result = new Dictionary<string, List<NestItem>>();
             var thicknessToKey = new Dictionary<string, List<double>>();
@@ -45,7 +45,7 @@ namespace Nesting
 
                 // Find existing thickness value or add new one
                 var thickness = part.Thickness;
-                var existingThickness = thicknessList.FindIndex(a => Math.Abs(a - thickness) <= PositionTolerance);
+                var existingThickness = thicknessList.FindIndex(a => Math.Abs(a - thickness) <= ThicknessTolerance);
                 if (existingThickness < 0)
                 {
                     thicknessList.Add(thickness);
@@ -56,7 +56,7 @@ namespace Nesting
                 var key = FormatLabel(mat, thicknessKey);
 
                 // Variant assignment: optionally split the same bucket by name
-                if (useSourceIndex)
+                if (separateParts)
                 {
                     var src = string.IsNullOrWhiteSpace(part.Name) ? $"Source{sourceCounter}" : part.Name.Trim();
                     key = $"{key}_{src}_{sourceCounter}";
@@ -85,7 +85,7 @@ namespace Nesting
             {
                 var stockMat = string.IsNullOrWhiteSpace(s.Material()) ? null : s.Material().Trim().ToLowerInvariant();
                 bool materialMatches = stockMat == null || stockMat == mat;
-                bool thicknessMatches = s.Thickness() == 0.0 || Math.Abs(s.Thickness() - thickness) <= PositionTolerance;
+                bool thicknessMatches = s.Thickness() == 0.0 || Math.Abs(s.Thickness() - thickness) <= ThicknessTolerance;
                 return materialMatches & thicknessMatches;
             }).ToList();
         }
