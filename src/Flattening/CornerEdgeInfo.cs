@@ -21,14 +21,14 @@ namespace Flattening
         /// <summary>Corner point.</summary>
         public Point3d Point { get; set; }
 
-        /// <summary>Width of the corner edge.</summary>
-        public double Width { get; set; }
+        /// <summary>Length of the corner edge.</summary>
+        public double Length { get; set; }
 
-        /// <summary>Height of the corner edge.</summary>
-        public double Height { get; set; }
+        /// <summary>Angle (radians) between the normals of the two faces at the corner edge.</summary>
+        public double Angle { get; set; }
 
-        /// <summary>Offset of the corner edge.</summary>
-        public double Offset { get; set; }
+        /// <summary>Bend radius at the corner edge.</summary>
+        public double Radius { get; set; }
 
         /// <summary>Line segment of the corner edge.</summary>
         public Line Segment { get; set; }

@@ -17,11 +17,11 @@ namespace Flattening
 
         public static List<CornerVertex2> BuildCorners(Brep brep, double thickness, double radius, IReadOnlyList<Line> seamLines)
         {
-            Dictionary<int, double> foldAngles = FilletRepair.GetBendCompensations(brep, thickness, radius);
+            Dictionary<int, double> bendRadii = FilletRepair.GetFilletRadii(brep, thickness, radius);
             List<CornerVertex2> corners = new List<CornerVertex2>();
             foreach (BrepVertex vertex in brep.Vertices)
             {
-                CornerVertex2 corner = AnalyzeVertex(brep, vertex, foldAngles, seamLines);
+                CornerVertex2 corner = AnalyzeVertex(brep, vertex, bendRadii, seamLines);
                 if (corner != null)
                 {
                     corners.Add(corner);
@@ -30,7 +30,7 @@ namespace Flattening
             return corners;
         }
 
-        private static CornerVertex2 AnalyzeVertex(Brep brep, BrepVertex vertex, Dictionary<int, double> foldAngles, IReadOnlyList<Line> seamLines)
+        private static CornerVertex2 AnalyzeVertex(Brep brep, BrepVertex vertex, Dictionary<int, double> bendRadii, IReadOnlyList<Line> seamLines)
         {
             double tolerance = UnitSettings.AbsoluteTolerance();
             double angleTolerance = UnitSettings.AngleTolerance();
@@ -57,7 +57,7 @@ namespace Flattening
                     Direction = EdgeDirectionFrom(brepEdge, vertexIndex),
                     Index = edgeIndex,
                     Point = ((brepEdge.StartVertex.VertexIndex == vertexIndex) ? brepEdge.PointAtEnd : brepEdge.PointAtStart),
-                    Width = brepEdge.GetLength()
+                    Length = brepEdge.GetLength()
                 };
                 int[] adjacentFaces = brepEdge.AdjacentFaces();
                 if (adjacentFaces.Length > 2)
@@ -66,11 +66,11 @@ namespace Flattening
                 }
                 else if (adjacentFaces.Length == 2)
                 {
-                    edgeInfo.Height = Vector3d.VectorAngle(FaceNormalAt(brep.Faces[adjacentFaces[0]], location), FaceNormalAt(brep.Faces[adjacentFaces[1]], location));
-                    if (!(edgeInfo.Height <= angleTolerance) && foldAngles.TryGetValue(edgeIndex, out var foldAngle) && !(foldAngle <= 0.0))
+                    edgeInfo.Angle = Vector3d.VectorAngle(FaceNormalAt(brep.Faces[adjacentFaces[0]], location), FaceNormalAt(brep.Faces[adjacentFaces[1]], location));
+                    if (!(edgeInfo.Angle <= angleTolerance) && bendRadii.TryGetValue(edgeIndex, out var bendRadius) && !(bendRadius <= 0.0))
                     {
                         edgeInfo.Kind = CornerEdgeKind.Bend;
-                        edgeInfo.Offset = foldAngle;
+                        edgeInfo.Radius = bendRadius;
                     }
                     else
                     {
@@ -94,9 +94,9 @@ namespace Flattening
                 problems.Add(loopProblem);
             }
             List<string> notes = new List<string>();
-            foreach (CornerEdgeInfo sharpEdge in corner.Edges.Where((CornerEdgeInfo edge) => edge.Kind == CornerEdgeKind.Bend && edge.Height > SharpEdgeAngle))
+            foreach (CornerEdgeInfo sharpEdge in corner.Edges.Where((CornerEdgeInfo edge) => edge.Kind == CornerEdgeKind.Bend && edge.Angle > SharpEdgeAngle))
             {
-                notes.Add($"Bend edge {sharpEdge.Index} folds by {FormatDegrees(sharpEdge.Height)}.");
+                notes.Add($"Bend edge {sharpEdge.Index} folds by {FormatDegrees(sharpEdge.Angle)}.");
             }
             foreach (FaceRecord wedge in corner.FaceLoop.Where((FaceRecord sector) => sector.AngleSpan >= System.Math.PI - angleTolerance && corner.Edges[sector.StartEdge].Kind != CornerEdgeKind.Free && corner.Edges[sector.EndEdge].Kind != CornerEdgeKind.Free))
             {
@@ -204,7 +204,7 @@ namespace Flattening
                                 Kind = CornerEdgeKind.Seam,
                                 Direction = direction,
                                 Point = point,
-                                Width = point.DistanceTo(location),
+                                Length = point.DistanceTo(location),
                                 Segment = seamLine
                             });
                             sectors[sectorIndex] = new FaceRecord

@@ -110,10 +110,10 @@ namespace Flattening
                             r.Edges.Add(new ReliefEdge
                             {
                                 EdgeIndex = attachedEdges[i].Index,
-                                StartOffset = attachedEdges[i].Width,
+                                StartOffset = attachedEdges[i].Length,
                                 Segment = new Line(apexPoint, attachedEdges[i].Point),
-                                EndOffset = attachedEdges[i].Height * 180.0 / System.Math.PI,
-                                Angle = attachedEdges[i].Offset,
+                                EndOffset = attachedEdges[i].Angle * 180.0 / System.Math.PI,
+                                Angle = attachedEdges[i].Radius,
                                 Thickness = BendSetback(attachedEdges[i]),
                                 Depth = array[i],
                                 Length = array2[i]
@@ -203,7 +203,7 @@ namespace Flattening
                     return BendSetback(edge) + material.Overlap;
                 case CornerEdgeKind.Seam:
                     {
-                        double num = (System.Math.PI - edge.Height) / 2.0;
+                        double num = (System.Math.PI - edge.Angle) / 2.0;
                         double num2 = (edge.IsFlipped ? material.Gap : 0.0);
                         return (material.Margin / 2.0 + num2 * System.Math.Cos(num)) / System.Math.Sin(num);
                     }
@@ -223,7 +223,7 @@ namespace Flattening
             }
 
             double num = material.Gap;
-            double num2 = System.Math.PI - e.Height;
+            double num2 = System.Math.PI - e.Angle;
             if (material.SelectedIds.Contains(freeEdgeIndex))
             {
                 return e.IsFlipped ? 0.0 : (-num / System.Math.Tan(num2 / 2.0));
@@ -235,7 +235,7 @@ namespace Flattening
 
         private static double BendSetback(CornerEdgeInfo edge)
         {
-            return edge.Offset * System.Math.Tan(edge.Height / 2.0);
+            return edge.Radius * System.Math.Tan(edge.Angle / 2.0);
         }
 
         private static CornerVertex CreateVertex(FaceRecord path, int index, List<CornerEdgeInfo> edges, double start, double[] freeOffsets)

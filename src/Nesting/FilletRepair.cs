@@ -701,7 +701,7 @@ namespace Nesting
             return SurfaceMath.SignedAngle(firstNormal, secondNormal, tangent) > 0.0 ? BendDirection.Down : BendDirection.Up;
         }
 
-        internal static Dictionary<int, double> GetBendCompensations(Brep brep, double thickness, double radius)
+        internal static Dictionary<int, double> GetFilletRadii(Brep brep, double thickness, double radius)
         {
             return FilletRepair.ComputeBendCompensations(new FaceGraph(brep, 0).GetEdges(), thickness, radius, null);
         }
