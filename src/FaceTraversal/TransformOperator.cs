@@ -5,7 +5,7 @@ using App.Resources;
 
 namespace FaceTraversal
 {
-	internal sealed class TransformOperator : W
+	internal sealed class TransformOperator : TransformFaceMap
 	{
 		public TransformOperator(Transform transform)
 		{

@@ -6,7 +6,7 @@ namespace FaceTraversal
     /// <summary>
     /// A face map that moves its face by a transform.
     /// </summary>
-    internal abstract class W : FaceMap
+    internal abstract class TransformFaceMap : FaceMap
     {
         public abstract Point3d TransformPoint(Point3d point);
 
