@@ -112,7 +112,7 @@ internal sealed class NestingEngine
             .Select(selector: queueItem => candidatesByPart[queueItem.Part])
             .ToList();
 
-        NestingEngine2.NestResult nestResult;
+        FirstFitNester.NestResult nestResult;
         if (options.Mode == NestMode.Deep)
         {
             NestingOptimizer deepAlgorithm = new NestingOptimizer();
@@ -128,11 +128,11 @@ internal sealed class NestingEngine
         }
         else
         {
-            List<NestingEngine2.OrderLine> orderLines = partCopies
-                .Select((queueItem, index) => new NestingEngine2.OrderLine(queueItem.Part, queueItem.CopyIndex, queueCandidates[index]))
+            List<FirstFitNester.OrderLine> orderLines = partCopies
+                .Select((queueItem, index) => new FirstFitNester.OrderLine(queueItem.Part, queueItem.CopyIndex, queueCandidates[index]))
                 .ToList();
 
-            nestResult = NestingEngine2.Nest(
+            nestResult = FirstFitNester.Nest(
                 groupKey,
                 orderLines,
                 usableSheetsOrdered,

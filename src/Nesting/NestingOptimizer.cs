@@ -34,7 +34,7 @@ namespace Nesting
         /// <param name="compoPerRing">Компоновки для каждой инстанции</param>
         /// <param name="dto">Общие параметры раскладки</param>
         /// <returns></returns>
-        public NestingEngine2.NestResult Optimize(string templateName, IReadOnlyList<(NestItem Part, int CopyIndex)> instances, IReadOnlyList<IReadOnlyList<RotatedShape>> compoPerRing, IReadOnlyList<NestPart> shapeCompList, IReadOnlyDictionary<NestPart, int?> componentArticleOrder, NestSettings dto, PlacementFinder searchTask, CancellationToken ct)
+        public FirstFitNester.NestResult Optimize(string templateName, IReadOnlyList<(NestItem Part, int CopyIndex)> instances, IReadOnlyList<IReadOnlyList<RotatedShape>> compoPerRing, IReadOnlyList<NestPart> shapeCompList, IReadOnlyDictionary<NestPart, int?> componentArticleOrder, NestSettings dto, PlacementFinder searchTask, CancellationToken ct)
         {
             var instanceCount = instances.Count;
             var compoPerRingArray = new IReadOnlyList<RotatedShape>[instanceCount][];
@@ -42,18 +42,18 @@ namespace Nesting
                 compoPerRingArray[i] = compoPerRing[i].Select(r => (IReadOnlyList<RotatedShape>)new RotatedShape[] { r }).ToArray();
             var bestGeneral = new Individual { Order = IdentityPermutation(instanceCount), Rotations = Filled(-1, instanceCount) };
 
-            Func<Individual, CancellationToken, NestingEngine2.NestResult> evaluate = (individual, token) =>
+            Func<Individual, CancellationToken, FirstFitNester.NestResult> evaluate = (individual, token) =>
             {
-                var lines = new NestingEngine2.OrderLine[instanceCount];
+                var lines = new FirstFitNester.OrderLine[instanceCount];
                 for (int slot = 0; slot < instanceCount; slot++)
                 {
                     int instance = individual.Order[slot];
                     IReadOnlyList<RotatedShape> shapes = individual.Rotations[instance] < 0
                         ? compoPerRing[instance]
                         : compoPerRingArray[instance][individual.Rotations[instance]];
-                    lines[slot] = new NestingEngine2.OrderLine(instances[instance].Part, instances[instance].CopyIndex, shapes);
+                    lines[slot] = new FirstFitNester.OrderLine(instances[instance].Part, instances[instance].CopyIndex, shapes);
                 }
-                return NestingEngine2.Nest(templateName, lines, shapeCompList, componentArticleOrder, dto, searchTask, token);
+                return FirstFitNester.Nest(templateName, lines, shapeCompList, componentArticleOrder, dto, searchTask, token);
             };
 
             var defaultSeed = dto.Seed ?? Environment.TickCount;
@@ -176,7 +176,7 @@ namespace Nesting
         /// <summary>
         /// Параллельно вычисляет приспособленность ещё не оценённых особей
         /// </summary>
-        private static void EvaluateAll(List<Individual> individuals, Func<Individual, CancellationToken, NestingEngine2.NestResult> evaluate, CancellationToken token)
+        private static void EvaluateAll(List<Individual> individuals, Func<Individual, CancellationToken, FirstFitNester.NestResult> evaluate, CancellationToken token)
         {
             var pending = individuals.Where(individual => !individual.IsEvaluated).ToList();
             Parallel.For(0, pending.Count, new ParallelOptions { CancellationToken = token }, index =>
@@ -191,7 +191,7 @@ namespace Nesting
         /// <summary>
         /// Площадь габарита деталей на последнем листе
         /// </summary>
-        private static double LastSheetArea(NestingEngine2.NestResult result)
+        private static double LastSheetArea(FirstFitNester.NestResult result)
         {
             if (result.Placements().Count == 0)
                 return 0d;

@@ -4,7 +4,7 @@ using System.Threading;
 
 namespace Nesting
 {
-    internal static class NestingEngine2
+    internal static class FirstFitNester
     {
         public readonly struct OrderLine
         {
