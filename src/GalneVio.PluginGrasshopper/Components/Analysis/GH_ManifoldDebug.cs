@@ -46,7 +46,7 @@ namespace GalneVio.PluginGrasshopper.Components.Analysis
             string diag = "";
             try
             {
-                graph = PartFactory2.BuildPartTimed(
+                graph = SolidSheetFactory.BuildPartTimed(
                     brep, rootFaceIndex,
                     out failedClassifier, out failedException,
                     out timings, false);

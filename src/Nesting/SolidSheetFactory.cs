@@ -16,7 +16,7 @@ namespace Nesting;
 /// budowa topologii, klasyfikacja ścianek i walidacja.
 /// Diagnostyka: wariant z czasomierzami zwraca listę timingów poszczególnych etapów.
 /// </summary>
-internal static class PartFactory2
+internal static class SolidSheetFactory
 {
     /// <summary>Domyślna ścieżka C#: rzuca wyjątki przy nieprawidłowej geometrii, nie zbiera timingów.</summary>
     public static Sheet BuildPart(Brep brep, int thicknessFaceIndex = -1, bool allowCoplanarMerge = false)
