@@ -117,7 +117,7 @@ namespace Flattening
 					out Point3d first, out Point3d second)
 						? first.DistanceTo(second) : 0d;
 				if(spacing < minimumSpacing - (10 * tolerance))
-					problems.Add(string.Format(StringTable.GetCachedString529(), ReliefBuilder.FormatPoint(apex), spacing) + string.Format(StringTable.GetCachedString530(), ReliefBuilder.FormatPoint(midpoint), minimumSpacing));
+					problems.Add(string.Format(StringTable.GetCachedString529(), CornerClassifier.FormatPoint(apex), spacing) + string.Format(StringTable.GetCachedString530(), CornerClassifier.FormatPoint(midpoint), minimumSpacing));
 			}
 
 			if(problems.Count > 0) throw new ConversionException(StringTable.GetCachedString531(), string.Format(StringTable.GetCachedString532(), problems.Count, string.Join(StringTable.GetCachedString483(), problems)));

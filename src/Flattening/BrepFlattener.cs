@@ -197,7 +197,7 @@ namespace Flattening
             var cornerReliefOptions = _options.CornerReliefOptions
                 ?? throw new ConversionException("Could not build non-manifold geometry.", "Corner relief options are not configured.");
             var seams = cornerReliefOptions.Seams ?? new List<Line>();
-            var corners = ReliefBuilder.BuildCorners(_originalBrep, _thickness, _gap, seams);
+            var corners = CornerClassifier.BuildCorners(_originalBrep, _thickness, _gap, seams);
 
             if (cornerReliefOptions.AutoSeams)
             {
@@ -205,7 +205,7 @@ namespace Flattening
 
                 if (extraSeams.Count > 0)
                 {
-                    corners = ReliefBuilder.BuildCorners(_originalBrep, _thickness, _gap, seams.Concat(extraSeams).ToList());
+                    corners = CornerClassifier.BuildCorners(_originalBrep, _thickness, _gap, seams.Concat(extraSeams).ToList());
                 }
             }
 

@@ -134,13 +134,13 @@ namespace Flattening
                         AppendEdgePoints(path2, endAnnotation, outsidePoint, apexPoint, isStart: true);
                         foreach (Point3d first in path2.Skip(1).Where(predicate))
                         {
-                            r.AppendText(App.Resources.StringTable.GetCachedString540(), string.Format(App.Resources.StringTable.GetCachedString541(), ReliefBuilder.FormatPoint(apexPoint), fc.FaceIndex, ReliefBuilder.FormatPoint(first)));
+                            r.AppendText(App.Resources.StringTable.GetCachedString540(), string.Format(App.Resources.StringTable.GetCachedString541(), CornerClassifier.FormatPoint(apexPoint), fc.FaceIndex, CornerClassifier.FormatPoint(first)));
                             break;
                         }
 
                         foreach (int num6 in new int[2] { fc.StartEdge, fc.EndEdge }.Where((Func<int, bool>)((int num) => attachedEdges[num].Kind == CornerEdgeKind.Seam && attachedEdges[num].Index < 0 && isInsideFace(fc.FaceIndex, attachedEdges[num].Point) == PointFaceRelation.Interior)))
                         {
-                            r.AppendText(App.Resources.StringTable.GetCachedString521(), string.Format(App.Resources.StringTable.GetCachedString542(), ReliefBuilder.FormatPoint(apexPoint), ReliefBuilder.FormatPoint(attachedEdges[num6].Point), fc.FaceIndex));
+                            r.AppendText(App.Resources.StringTable.GetCachedString521(), string.Format(App.Resources.StringTable.GetCachedString542(), CornerClassifier.FormatPoint(apexPoint), CornerClassifier.FormatPoint(attachedEdges[num6].Point), fc.FaceIndex));
                         }
 
                         Polyline outline = BuildOutline(path2);

@@ -10,7 +10,7 @@ using GalneVio.Core.Creation.NonManifoldConversion.Relief.Corner;
 namespace Flattening
 {
     // Corner classifier.
-    internal static class ReliefBuilder
+    internal static class CornerClassifier
     {
         // Angle between face normals (150 degrees) above which an unfolded edge is reported.
         private const double SharpEdgeAngle = 2.6179938779914944;
