@@ -219,7 +219,7 @@ namespace Flattening
                     .Select(face => face.FaceIndex))
             };
 
-            return ReliefBuilder2.BuildReliefs(corners, tolerances, (faceIndex, point) => ClassifyPoint(_originalBrep.Faces[faceIndex], point));
+            return CornerReliefPlanner.BuildReliefs(corners, tolerances, (faceIndex, point) => ClassifyPoint(_originalBrep.Faces[faceIndex], point));
         }
 
         public List<ReliefInput> BuildContourResults()
@@ -233,13 +233,13 @@ namespace Flattening
         private double GetMargin()
         {
             var requestedMargin = _options.CornerReliefOptions.Margin;
-            return requestedMargin ?? ReliefBuilder2.ReliefLimitHalf(_thickness);
+            return requestedMargin ?? CornerReliefPlanner.ReliefLimitHalf(_thickness);
         }
 
         private double GetSeamGap()
         {
             var requestedGap = _options.CornerReliefOptions.SeamGap;
-            return requestedGap ?? ReliefBuilder2.ReliefLimitTwoFifths(_thickness);
+            return requestedGap ?? CornerReliefPlanner.ReliefLimitTwoFifths(_thickness);
         }
 
         private double GetCornerRadius()

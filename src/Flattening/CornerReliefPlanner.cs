@@ -10,7 +10,7 @@ using Rhino.Geometry;
 
 namespace Flattening
 {
-    internal static class ReliefBuilder2
+    internal static class CornerReliefPlanner
     {
         public static double ReliefLimitHalf(double value)
         {
