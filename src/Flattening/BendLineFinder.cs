@@ -11,7 +11,7 @@ namespace Flattening
 {
     internal static class BendLineFinder
     {
-        public static List<Line> FindBendLines(Brep brep, IReadOnlyList<CornerVertex2> corners, int startFaceIndex, IReadOnlyList<Line> protoLines)
+        public static List<Line> FindBendLines(Brep brep, IReadOnlyList<BrepCorner> corners, int startFaceIndex, IReadOnlyList<Line> protoLines)
         {
             var tolerance       = UnitSettings.AbsoluteTolerance();
             var bendLines = new List<Line>();

@@ -15,13 +15,13 @@ namespace Flattening
         // Angle between face normals (150 degrees) above which an unfolded edge is reported.
         private const double SharpEdgeAngle = 2.6179938779914944;
 
-        public static List<CornerVertex2> BuildCorners(Brep brep, double thickness, double radius, IReadOnlyList<Line> seamLines)
+        public static List<BrepCorner> BuildCorners(Brep brep, double thickness, double radius, IReadOnlyList<Line> seamLines)
         {
             Dictionary<int, double> bendRadii = FilletRepair.GetFilletRadii(brep, thickness, radius);
-            List<CornerVertex2> corners = new List<CornerVertex2>();
+            List<BrepCorner> corners = new List<BrepCorner>();
             foreach (BrepVertex vertex in brep.Vertices)
             {
-                CornerVertex2 corner = AnalyzeVertex(brep, vertex, bendRadii, seamLines);
+                BrepCorner corner = AnalyzeVertex(brep, vertex, bendRadii, seamLines);
                 if (corner != null)
                 {
                     corners.Add(corner);
@@ -30,12 +30,12 @@ namespace Flattening
             return corners;
         }
 
-        private static CornerVertex2 AnalyzeVertex(Brep brep, BrepVertex vertex, Dictionary<int, double> bendRadii, IReadOnlyList<Line> seamLines)
+        private static BrepCorner AnalyzeVertex(Brep brep, BrepVertex vertex, Dictionary<int, double> bendRadii, IReadOnlyList<Line> seamLines)
         {
             double tolerance = UnitSettings.AbsoluteTolerance();
             double angleTolerance = UnitSettings.AngleTolerance();
             int vertexIndex = vertex.VertexIndex;
-            CornerVertex2 corner = new CornerVertex2
+            BrepCorner corner = new BrepCorner
             {
                 VertexIndex = vertexIndex,
                 Position = vertex.Location
@@ -160,7 +160,7 @@ namespace Flattening
 
         // Marks a free edge as a seam when a seam line runs along it; otherwise splits the face sector
         // the seam line passes through and adds the seam as a new corner edge.
-        private static void SplitSectorsAtSeams(CornerVertex2 corner, List<FaceRecord> sectors, IReadOnlyList<Line> seamLines, double tolerance, double angleTolerance)
+        private static void SplitSectorsAtSeams(BrepCorner corner, List<FaceRecord> sectors, IReadOnlyList<Line> seamLines, double tolerance, double angleTolerance)
         {
             Point3d location = corner.Position;
             foreach (Line seamLine in seamLines)
@@ -230,7 +230,7 @@ namespace Flattening
             }
         }
 
-        private static string BuildFaceLoop(CornerVertex2 corner, List<FaceRecord> sectors)
+        private static string BuildFaceLoop(BrepCorner corner, List<FaceRecord> sectors)
         {
             Dictionary<int, List<FaceRecord>> sectorsByEdge = new Dictionary<int, List<FaceRecord>>();
             foreach (FaceRecord sector in sectors)
@@ -281,7 +281,7 @@ namespace Flattening
             return null;
         }
 
-        private static void Classify(CornerVertex2 corner, List<string> problems, List<string> notes, int seamCount, double angleTolerance)
+        private static void Classify(BrepCorner corner, List<string> problems, List<string> notes, int seamCount, double angleTolerance)
         {
             double angle = corner.Angle;
             if (problems.Count > 0)
@@ -325,7 +325,7 @@ namespace Flattening
             }
         }
 
-        private static void MarkUnsupported(CornerVertex2 corner, List<string> reasons)
+        private static void MarkUnsupported(BrepCorner corner, List<string> reasons)
         {
             corner.Classification = CornerClass.Unsupported;
             corner.Description = "The corner has faces that do not meet at a shared point.";

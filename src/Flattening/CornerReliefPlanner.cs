@@ -30,7 +30,7 @@ namespace Flattening
         /// <param name="isInsideFace">Classifies a point against the face with the given index.</param>
         /// <returns>One relief for each supplied corner.</returns>
         public static List<CornerRelief> BuildReliefs(
-            IReadOnlyList<CornerVertex2> corners,
+            IReadOnlyList<BrepCorner> corners,
             CornerTolerances material,
             System.Func<int, Point3d, PointFaceRelation> isInsideFace)
         {
@@ -45,7 +45,7 @@ namespace Flattening
             }
 
             List<CornerRelief> colleciton = corners.Select(
-                (Func<CornerVertex2, CornerRelief>)delegate(CornerVertex2 item)
+                (Func<BrepCorner, CornerRelief>)delegate(BrepCorner item)
                 {
                     List<CornerEdgeInfo> attachedEdges = item.Edges;
                     Point3d apexPoint = item.Position;
@@ -212,7 +212,7 @@ namespace Flattening
             }
         }
 
-        private static double ComputeSeamOffset(CornerVertex2 corner, int edgeIndex, int freeEdgeIndex, double structureOffset, CornerTolerances material)
+        private static double ComputeSeamOffset(BrepCorner corner, int edgeIndex, int freeEdgeIndex, double structureOffset, CornerTolerances material)
         {
             CornerEdgeInfo e = corner.Edges[edgeIndex];
             List<int> list = corner.FaceLoop.Where((FaceRecord fc) => fc.StartEdge == edgeIndex || fc.EndEdge == edgeIndex).Select(

@@ -4,7 +4,7 @@ using GalneVio.Core.Creation.NonManifoldConversion.Relief.Corner;
 
 namespace Flattening
 {
-    internal sealed class CornerVertex2
+    internal sealed class BrepCorner
     {
         private readonly List<CornerEdgeInfo> edges = new List<CornerEdgeInfo>();
 
