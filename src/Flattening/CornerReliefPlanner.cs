@@ -58,7 +58,7 @@ namespace Flattening
                     CornerRelief r = new CornerRelief();
                     r.Apex = apexPoint;
                     r.Classification = item.Classification;
-                    r.Radius = item.Angle * 180.0 / System.Math.PI;
+                    r.AngleDegrees = item.Angle * 180.0 / System.Math.PI;
                     r.IsClosed = item.IsClosed;
                     r.Axis = structureEdgeIndex < 0 ? (Line?)null : attachedEdges[structureEdgeIndex].Segment;
                     double num2;
@@ -75,7 +75,7 @@ namespace Flattening
                         num2 = 0.0;
                     }
 
-                    r.Tolerance = num2;
+                    r.SeamOffset = num2;
                     r.Summary = item.Description;
                     r.Details = item.Details;
 
@@ -110,11 +110,11 @@ namespace Flattening
                             r.Edges.Add(new ReliefEdge
                             {
                                 EdgeIndex = attachedEdges[i].Index,
-                                StartOffset = attachedEdges[i].Length,
+                                EdgeLength = attachedEdges[i].Length,
                                 Segment = new Line(apexPoint, attachedEdges[i].Point),
-                                EndOffset = attachedEdges[i].Angle * 180.0 / System.Math.PI,
-                                Angle = attachedEdges[i].Radius,
-                                Thickness = BendSetback(attachedEdges[i]),
+                                AngleDegrees = attachedEdges[i].Angle * 180.0 / System.Math.PI,
+                                Radius = attachedEdges[i].Radius,
+                                Setback = BendSetback(attachedEdges[i]),
                                 Depth = array[i],
                                 Length = array2[i]
                             });
@@ -342,7 +342,7 @@ namespace Flattening
             double absoluteTolerance = UnitSettings.AbsoluteTolerance();
             foreach (var item in from edgeGroup in corners.SelectMany((Func<CornerRelief, IEnumerable<(CornerRelief, ReliefEdge)>>)((CornerRelief corner) => corner.Edges.Select((ReliefEdge surface) => (corner, surface)))).GroupBy((Func<(CornerRelief, ReliefEdge), int>)((x) => x.Item2.EdgeIndex))
                 let list = edgeGroup.ToList()
-                let actualHeight = list[0].Item2.StartOffset
+                let actualHeight = list[0].Item2.EdgeLength
                 let usedHeight = actualHeight - list.Sum((Func<(CornerRelief, ReliefEdge), double>)((x) => x.Item2.Depth))
                 where !(usedHeight >= targetSheetHeight - absoluteTolerance)
                 let text = string.Join(App.Resources.StringTable.GetCachedString543(), list.Select((Func<(CornerRelief, ReliefEdge), string>)((x) => FormatNumber(x.Item2.Depth))))

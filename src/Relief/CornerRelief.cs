@@ -9,11 +9,11 @@ namespace Relief
     /// </summary>
     internal sealed class CornerRelief : CornerInfo
     {
-        public double Radius { get; set; }
+        public double AngleDegrees { get; set; }
 
         public bool IsClosed { get; set; }
 
-        public double Tolerance { get; set; }
+        public double SeamOffset { get; set; }
 
         public List<ReliefEdge> Edges { get; } = new List<ReliefEdge>();
 

@@ -9,15 +9,15 @@ namespace Relief
     {
         public int EdgeIndex { get; set; }
 
-        public double StartOffset { get; set; }
+        public double EdgeLength { get; set; }
 
         public Line Segment { get; set; }
 
-        public double EndOffset { get; set; }
+        public double AngleDegrees { get; set; }
 
-        public double Angle { get; set; }
+        public double Radius { get; set; }
 
-        public double Thickness { get; set; }
+        public double Setback { get; set; }
 
         public double Depth { get; set; }
 
