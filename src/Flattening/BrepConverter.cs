@@ -55,8 +55,8 @@ namespace Flattening
 					corner.StartVertex().Kind() == CornerEdgeKind.Seam ||
 					corner.EndVertex().Kind() == CornerEdgeKind.Seam);
 				List<CornerVertex> splices = corners.SelectMany(corner => new [] { corner.StartVertex(), corner.EndVertex() })
-					.Where(vertex => vertex.Kind() == CornerEdgeKind.Seam && vertex.Group() >= 0 && vertex.Weight() < -tolerance)
-					.GroupBy(vertex => vertex.Group())
+					.Where(vertex => vertex.Kind() == CornerEdgeKind.Seam && vertex.EdgeIndex() >= 0 && vertex.Offset() < -tolerance)
+					.GroupBy(vertex => vertex.EdgeIndex())
 					.Select(group => group.First())
 					.ToList();
 				Brep[] pieces = TrimFace(
@@ -105,7 +105,7 @@ namespace Flattening
 				CornerVertex vertex = pair.Item2;
 
 				Point3d midpoint = apex + ((vertex.Position() - apex) / 2);
-				Intersection.BrepPlane(brep, new Plane(midpoint, vertex.Normal()),
+				Intersection.BrepPlane(brep, new Plane(midpoint, vertex.Direction()),
 					tolerance, out Curve[] sections, out Point3d[] sectionPoints);
 				// Keep the two joined sections nearest the midpoint.
 				List<Curve> nearest = Curve.JoinCurves(sections ?? Array.Empty<Curve>(), tolerance)
@@ -141,10 +141,10 @@ namespace Flattening
 			for(int i = 0; i < count; i++)
 			{
 				Point3d start = points[i].GetPosition(), end = points[(i + 1) % count].GetPosition();
-				CornerVertex edgeVertex = vertices.FirstOrDefault(vertex => IsCollinear(start, origin, vertex.Normal(), tolerance) && IsCollinear(end, origin, vertex.Normal(), tolerance));
+				CornerVertex edgeVertex = vertices.FirstOrDefault(vertex => IsCollinear(start, origin, vertex.Direction(), tolerance) && IsCollinear(end, origin, vertex.Direction(), tolerance));
 				shifts[i] = edgeVertex == null
 					? Vector3d.Zero
-					: -(depth + SeamAllowance(edgeVertex)) * edgeVertex.Tangent();
+					: -(depth + SeamAllowance(edgeVertex)) * edgeVertex.CrossDirection();
 			}
 
 			List<LoopPoint> shifted = new List<LoopPoint>();
@@ -171,7 +171,7 @@ namespace Flattening
 			}
 
 			Vector3d normal = Vector3d.CrossProduct(
-				corner.StartVertex().Normal(), corner.StartVertex().Tangent());
+				corner.StartVertex().Direction(), corner.StartVertex().CrossDirection());
 			return BuildOutline(shifted, filletRadius, origin, normal, vertices, tolerance);
 		}
 
@@ -179,7 +179,7 @@ namespace Flattening
 		static double SeamAllowance(CornerVertex vertex)
 		{
 			return vertex.Kind() == CornerEdgeKind.Seam
-				? Math.Max(0, -vertex.Weight()) : 0;
+				? Math.Max(0, -vertex.Offset()) : 0;
 		}
 
 		// Appends the wall points contributed by one flanking vertex, in
@@ -189,22 +189,22 @@ namespace Flattening
 			switch(vertex.Kind())
 			{
 			case CornerEdgeKind.Bend:
-				Point3d bendBase = origin + (vertex.Clearance() * vertex.Normal());
-				Point3d bendTip = bendBase + (vertex.Weight() * vertex.Tangent());
+				Point3d bendBase = origin + (vertex.Extent() * vertex.Direction());
+				Point3d bendTip = bendBase + (vertex.Offset() * vertex.CrossDirection());
 				points.AddRange(reversed
 					? new [] { new LoopPoint(bendTip, true), new LoopPoint(bendBase) }
 					: new [] { new LoopPoint(bendBase), new LoopPoint(bendTip, true) });
 				break;
 			case CornerEdgeKind.Seam:
-				if(vertex.Weight() <= 0)
+				if(vertex.Offset() <= 0)
 				{
 					// Project the anchor onto the vertex line.
-					points.Add(new LoopPoint(origin + ((anchor - origin) * vertex.Normal() * vertex.Normal())));
+					points.Add(new LoopPoint(origin + ((anchor - origin) * vertex.Direction() * vertex.Direction())));
 					break;
 				}
 
-				Point3d seamBase = vertex.Position() + (depth * vertex.Normal());
-				Point3d seamTip = seamBase + (vertex.Weight() * vertex.Tangent());
+				Point3d seamBase = vertex.Position() + (depth * vertex.Direction());
+				Point3d seamTip = seamBase + (vertex.Offset() * vertex.CrossDirection());
 				points.AddRange(reversed
 					? new [] { new LoopPoint(seamTip), new LoopPoint(seamBase) }
 					: new [] { new LoopPoint(seamBase), new LoopPoint(seamTip) });
@@ -286,7 +286,7 @@ namespace Flattening
 				// Clamp the fillet near bend vertex lines.
 				foreach(CornerVertex vertex in vertices.Where(v => v.Kind() == CornerEdgeKind.Bend))
 				{
-					double distance = Vector3d.CrossProduct(corner - origin, vertex.Normal()).Length - vertex.Curvature();
+					double distance = Vector3d.CrossProduct(corner - origin, vertex.Direction()).Length - vertex.Setback();
 					fillet = Math.Min(fillet, 0.8 * Math.Max(0, distance) * Math.Tan(angle / 2));
 				}
 
@@ -391,14 +391,14 @@ namespace Flattening
 				if(trim.Edge == null) continue;
 				Curve segment = trim.Edge.DuplicateCurve();
 				if(trim.IsReversed()) segment.Reverse();
-				CornerVertex splice = splices.FirstOrDefault(vertex => vertex.Group() == trim.Edge.EdgeIndex);
+				CornerVertex splice = splices.FirstOrDefault(vertex => vertex.EdgeIndex() == trim.Edge.EdgeIndex);
 				if(splice == null)
 				{
 					segments.Add(segment);
 					continue;
 				}
 
-				Vector3d lift = splice.Weight() * splice.Tangent();
+				Vector3d lift = splice.Offset() * splice.CrossDirection();
 				segments.Add(new PolylineCurve(
 					new []
 					{
@@ -437,7 +437,7 @@ namespace Flattening
 			CornerVertex[] vertices,
 			double tolerance)
 		{
-			return vertices.Any(vertex => IsCollinear(point, origin, vertex.Normal(), tolerance));
+			return vertices.Any(vertex => IsCollinear(point, origin, vertex.Direction(), tolerance));
 		}
 
 		private readonly struct LoopPoint

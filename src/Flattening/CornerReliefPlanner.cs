@@ -244,12 +244,12 @@ namespace Flattening
             return new CornerVertex
             {
                 Kind = e.Kind,
-                Normal = e.Direction,
-                Group = e.Index,
-                Tangent = path.ComputeCrossDirection(index, e.Direction),
-                Weight = start,
-                Curvature = ((e.Kind == CornerEdgeKind.Bend) ? BendSetback(e) : 0.0),
-                Clearance = freeOffsets[index],
+                Direction = e.Direction,
+                EdgeIndex = e.Index,
+                CrossDirection = path.ComputeCrossDirection(index, e.Direction),
+                Offset = start,
+                Setback = ((e.Kind == CornerEdgeKind.Bend) ? BendSetback(e) : 0.0),
+                Extent = freeOffsets[index],
                 Position = e.Point
             };
         }
@@ -291,13 +291,13 @@ namespace Flattening
             {
                 case CornerEdgeKind.Bend:
                     {
-                        Point3d point3d = apexPoint + annotation.Clearance * annotation.Normal;
-                        Point3d point3d2 = point3d + annotation.Weight * annotation.Tangent;
+                        Point3d point3d = apexPoint + annotation.Extent * annotation.Direction;
+                        Point3d point3d2 = point3d + annotation.Offset * annotation.CrossDirection;
                         points.AddRange(isStart ? new Point3d[2] { point3d2, point3d } : new Point3d[2] { point3d, point3d2 });
                         break;
                     }
                 case CornerEdgeKind.Seam:
-                    points.Add(apexPoint + (outsidePoint - apexPoint) * annotation.Normal * annotation.Normal);
+                    points.Add(apexPoint + (outsidePoint - apexPoint) * annotation.Direction * annotation.Direction);
                     break;
             }
         }

@@ -50,17 +50,17 @@ namespace Relief
 
         public static GalneVio.Core.Creation.NonManifoldConversion.Relief.Corner.CornerEdgeKind Kind(this CornerVertex vertex) => vertex.Kind;
 
-        public static Rhino.Geometry.Vector3d Normal(this CornerVertex vertex) => vertex.Normal;
+        public static Rhino.Geometry.Vector3d Direction(this CornerVertex vertex) => vertex.Direction;
 
-        public static Rhino.Geometry.Vector3d Tangent(this CornerVertex vertex) => vertex.Tangent;
+        public static Rhino.Geometry.Vector3d CrossDirection(this CornerVertex vertex) => vertex.CrossDirection;
 
-        public static int Group(this CornerVertex vertex) => vertex.Group;
+        public static int EdgeIndex(this CornerVertex vertex) => vertex.EdgeIndex;
 
-        public static double Weight(this CornerVertex vertex) => vertex.Weight;
+        public static double Offset(this CornerVertex vertex) => vertex.Offset;
 
-        public static double Curvature(this CornerVertex vertex) => vertex.Curvature;
+        public static double Setback(this CornerVertex vertex) => vertex.Setback;
 
-        public static double Clearance(this CornerVertex vertex) => vertex.Clearance;
+        public static double Extent(this CornerVertex vertex) => vertex.Extent;
 
         public static Rhino.Geometry.Point3d Position(this CornerVertex vertex) => vertex.Position;
     }

@@ -11,19 +11,19 @@ namespace Relief
         public CornerEdgeKind Kind { get; set; }
 
         /// <summary>Direction of the edge away from the corner.</summary>
-        public Vector3d Normal { get; set; }
+        public Vector3d Direction { get; set; }
 
         /// <summary>Index of the Brep edge, or -1 for a seam through a face.</summary>
-        public int Group { get; set; }
+        public int EdgeIndex { get; set; }
 
         /// <summary>Direction across the edge into the face.</summary>
-        public Vector3d Tangent { get; set; }
+        public Vector3d CrossDirection { get; set; }
 
-        public double Weight { get; set; }
+        public double Offset { get; set; }
 
-        public double Curvature { get; set; }
+        public double Setback { get; set; }
 
-        public double Clearance { get; set; }
+        public double Extent { get; set; }
 
         public Point3d Position { get; set; }
     }
