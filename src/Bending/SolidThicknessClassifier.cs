@@ -61,7 +61,7 @@ namespace Bending
             }
 
 
-            if (_graph.GetFaceNodes().IsSolid && startFaceIndex >= 0 && faces.ContainsKey(startFaceIndex))
+            if (_graph.GetBrep().IsSolid && startFaceIndex >= 0 && faces.ContainsKey(startFaceIndex))
             {
                 FaceNode startFace = ((FaceGraph)_graph).GetFaceNodes()[startFaceIndex];
                 var oppositeFace = _graph.FindOpposingFace(startFace, visited);
@@ -110,7 +110,7 @@ namespace Bending
 
 
             bool isChamberedEdge = FaceShape.IsPlanarFace(face.GetBrepFace(), ((FaceGraph)_graph).GetMetric());
-            var brepFace = _graph.GetFaceNodes().Faces[face.GetIndex()];
+            var brepFace = _graph.GetBrep().Faces[face.GetIndex()];
 
             if (brepFace.Loops.Count > 1)
             {

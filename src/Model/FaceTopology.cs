@@ -22,12 +22,12 @@ namespace Model
         {
         }
 
-        public new Brep GetFaceNodes()
+        public Brep GetBrep()
         {
             return SourceBrep;
         }
 
-        public new FaceTopology GetEdges()
+        public FaceTopology Clone()
         {
             FaceTopology copy = new FaceTopology(SourceBrep, base.GetRootFace());
             ((FaceGraph)copy).GetFaceNodes().Clear();
@@ -335,7 +335,7 @@ namespace Model
             }
         }
 
-        public new FaceTopology GetRootFace()
+        public FaceTopology WithoutThicknessAndHoleFaces()
         {
             FaceTopology filtered = new FaceTopology(SourceBrep, base.GetRootFace());
             ((FaceGraph)filtered).GetFaceNodes().Clear();

@@ -249,7 +249,7 @@ namespace Nesting
         {
             var copy = new Sheet();
             copy.Brep = Brep.DuplicateBrep();
-            copy.FaceGraph = this.FaceGraph.GetEdges();
+            copy.FaceGraph = this.FaceGraph.Clone();
             copy.Id = Id;
             copy.Units = Units;
             copy.RootFaceIndex = RootFaceIndex;
@@ -352,7 +352,7 @@ namespace Nesting
         /// the group id of the returned nodes.
         /// </param>
         public List<GalneVio.Core.FaceNodes.FaceNode> GetFaceGroup(int groupId = 0) =>
-            ((FaceGraph)FaceGraph.GetRootFace()).GetFaceNodes()
+            ((FaceGraph)FaceGraph.WithoutThicknessAndHoleFaces()).GetFaceNodes()
                 .Where(n => n.Value.GetGroupId() == groupId)
                 .Select(n => n.Value)
                 .ToList();
