@@ -73,7 +73,7 @@ namespace Bending
         {
             adjustedFaces.Clear();
             EnsureRadiusPresent();
-            foreach (List<BendableFace> bendGroup in (from f in ((FaceGraph)faceTopology).GetFaceNodes().Values.OfType<BendableFace>()
+            foreach (List<BendableFace> bendGroup in (from f in faceTopology.GetFaceNodes().Values.OfType<BendableFace>()
                                                       where f.GetBendGroupId() != Guid.Empty
                                                       group f by f.GetBendGroupId()).ToDictionary((IGrouping<System.Guid, BendableFace> g) => g.Key, (IGrouping<System.Guid, BendableFace> g) => g.ToList()).Values)
             {
@@ -115,7 +115,7 @@ namespace Bending
 
         private void ApplyUngrouped()
         {
-            var list = (from f in ((FaceGraph)faceTopology).GetFaceNodes().Values.OfType<BendableFace>()
+            var list = (from f in faceTopology.GetFaceNodes().Values.OfType<BendableFace>()
                         where f.GetBendGroupId() == Guid.Empty
                         select f).ToList();
             foreach (BendableFace item in list)
@@ -127,7 +127,7 @@ namespace Bending
 
         private void EnsureRadiusPresent()
         {
-            var list = (from f in ((FaceGraph)faceTopology).GetFaceNodes().Values.OfType<BendableFace>()
+            var list = (from f in faceTopology.GetFaceNodes().Values.OfType<BendableFace>()
                         where f.GetBendRadius() <= 0.0
                         select f).ToList();
             if (list.Any())
@@ -139,7 +139,7 @@ namespace Bending
 
         private void Validate()
         {
-            var list = ((FaceGraph)faceTopology).GetFaceNodes().Values.OfType<BendableFace>().ToList();
+            var list = faceTopology.GetFaceNodes().Values.OfType<BendableFace>().ToList();
             var unassigned = (from f in list
                               where !adjustedFaces.Contains(f.GetIndex())
                               select f).ToList();

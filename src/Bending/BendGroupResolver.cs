@@ -54,7 +54,7 @@ namespace Bending
 
         private void ValidateBendRadii()
         {
-            var bendable = ((FaceGraph)faceTopology).GetFaceNodes().Values.OfType<BendableFace>().ToList();
+            var bendable = faceTopology.GetFaceNodes().Values.OfType<BendableFace>().ToList();
             var nonPositiveRadius = new List<int>();
             foreach (var bend in bendable)
             {
@@ -90,7 +90,7 @@ namespace Bending
 
         private List<(BendableFace bendFace, Cylinder cylinder, Line centerLine)> GetBendData()
         {
-            var bendFaces = ((FaceGraph)faceTopology).GetFaceNodes().Values.ToList().OfType<BendableFace>().Where(x => x.GetGroupId() == 0).ToList();
+            var bendFaces = faceTopology.GetFaceNodes().Values.ToList().OfType<BendableFace>().Where(x => x.GetGroupId() == 0).ToList();
             var bendData = new List<(BendableFace bendFace, Cylinder cylinder, Line centerLine)>();
             var invalidCylinderBends = new List<(int bendId, string reason)>();
 
@@ -210,7 +210,7 @@ namespace Bending
         private void MergeHemBendGroups()
         {
             var hemGroupIds = new Dictionary<Guid, Guid>();
-            var bendableFaces = ((FaceGraph)faceTopology).GetFaceNodes().Values.OfType<BendableFace>().ToList();
+            var bendableFaces = faceTopology.GetFaceNodes().Values.OfType<BendableFace>().ToList();
             foreach (var hem in bendableFaces.OfType<HemFace>())
             {
                 foreach (var neighbor in hem.GetAdjacentFaces())
@@ -283,7 +283,7 @@ namespace Bending
 
         private void ValidateFlanges()
         {
-            var bendableFaces = ((FaceGraph)faceTopology).GetFaceNodes().Values.OfType<BendableFace>().ToList();
+            var bendableFaces = faceTopology.GetFaceNodes().Values.OfType<BendableFace>().ToList();
             var allBendFaces = bendableFaces.AsParallel().Where(bf => bf.GetBendGroupId() == Guid.Empty).ToList();
             var allInputFlanges = bendableFaces.AsParallel().Where(IsProperFlange).ToList();
             var missingInput = allBendFaces.Except(allInputFlanges).ToList();
@@ -302,10 +302,10 @@ namespace Bending
 
         private void SplitGroupsByRadius()
         {
-            if (((FaceGraph)faceTopology).GetFaceNodes()?.Values == null) return;
+            if (faceTopology.GetFaceNodes()?.Values == null) return;
             var processedGroupIds = new HashSet<Guid>();
             var allBendFaces = new List<BendFace>();
-            foreach (var face in ((FaceGraph)faceTopology).GetFaceNodes().Values)
+            foreach (var face in faceTopology.GetFaceNodes().Values)
                 if (face is BendFace bf) allBendFaces.Add(bf);
             if (allBendFaces.Count == 0) return;
             var faceGroups = new Dictionary<Guid, List<BendFace>>();
@@ -358,7 +358,7 @@ namespace Bending
         private bool IsProperFlange(BendableFace face)
         {
             return face.GetGroupId() != 0
-                && !((FaceGraph)faceTopology).GetFaceNodes().Values.OfType<BendableFace>().Any(other =>
+                && !faceTopology.GetFaceNodes().Values.OfType<BendableFace>().Any(other =>
                     other.GetGroupId() == 0
                     && faceTopology.FindBendPartner(other) is BendableFace partner
                     && partner.GetIndex() == face.GetIndex());

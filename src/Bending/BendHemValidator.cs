@@ -33,10 +33,10 @@ namespace Bending
 
         private void HandleBendableFacesTypesByDirection()
         {
-            var concaveBendableFaces = ((FaceGraph)_graph).GetFaceNodes().Values
+            var concaveBendableFaces = _graph.GetFaceNodes().Values
                 .OfType<BendableFace>()
                 .Where(f => f.GetGroupId() == 0).ToList();
-            var convexBendableFaces = ((FaceGraph)_graph).GetFaceNodes().Values
+            var convexBendableFaces = _graph.GetFaceNodes().Values
                 .OfType<BendableFace>()
                 .Where(f => f.GetGroupId() == 1).ToList();
 

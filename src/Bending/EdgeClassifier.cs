@@ -30,7 +30,7 @@ namespace Bending
 
         public void Execute(FaceTopology topology, Sheet sheet)
         {
-            foreach (var topologyEdge in ((FaceGraph)faceTopology).GetEdges())
+            foreach (var topologyEdge in faceTopology.GetEdges())
             {
                 topologyEdge.SetRelationship(Classify(topologyEdge.GetFirstFace(), topologyEdge.GetSecondFace()));
             }

@@ -40,7 +40,7 @@ internal class FaceIndexingStep : FeatureBase, IBendFeature
         if (groups.Count < 1)
             throw new InvalidOperationException(StringTable.GetString908());
 
-        var rootIndex = ((FaceGraph)_topology).GetRootFace();
+        var rootIndex = _topology.GetRootFace();
         var rootGroup = groups.FindIndex(group => group.Any(face => face.GetIndex() == rootIndex));
         if (rootGroup > 0)
         {
@@ -50,7 +50,7 @@ internal class FaceIndexingStep : FeatureBase, IBendFeature
         for (var groupId = 0; groupId < groups.Count; groupId++)
         {
             foreach (FaceNode face in groups[groupId])
-                ((FaceGraph)_topology).GetFaceNodes()[face.GetIndex()].SetGroupId(groupId);
+                _topology.GetFaceNodes()[face.GetIndex()].SetGroupId(groupId);
         }
 
         return groups.Count;

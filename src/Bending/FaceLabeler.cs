@@ -86,7 +86,7 @@ namespace Bending
             var bendGroups = new Dictionary<object, List<FaceNode>>();
             var holeGroups = new Dictionary<object, List<FaceNode>>();
             var flanges = new List<FaceNode>();
-            foreach (var face in ((FaceGraph)faceTopology).GetFaceNodes().Values)
+            foreach (var face in faceTopology.GetFaceNodes().Values)
             {
                 if (face is BendableFace bendableFace)
                 {

@@ -54,7 +54,7 @@ internal class HoleGroupingStep : FeatureBase, IBendFeature
         HashSet<int> seen = new();
         var result = new Dictionary<int, FaceType>();
 
-        foreach (IsolatedHoleFace holeFace in ((FaceGraph)_topology).GetFaceNodes().Values.OfType<IsolatedHoleFace>())
+        foreach (IsolatedHoleFace holeFace in _topology.GetFaceNodes().Values.OfType<IsolatedHoleFace>())
         {
             if (seen.Contains(holeFace.GetIndex()))
                 continue;
@@ -68,7 +68,7 @@ internal class HoleGroupingStep : FeatureBase, IBendFeature
                 if (!seen.Add(currentIndex))
                     continue;
 
-                foreach (ThicknessFace isolatedHoleThicknessEdgeFace in ((FaceGraph)_topology).GetFaceNodes()[currentIndex]
+                foreach (ThicknessFace isolatedHoleThicknessEdgeFace in _topology.GetFaceNodes()[currentIndex]
                              .GetAdjacentFaces()
                              .OfType<ThicknessFace>())
                 {
@@ -91,7 +91,7 @@ internal class HoleGroupingStep : FeatureBase, IBendFeature
     /// </summary>
     private void FindNotIsolatedHolesFaces()
     {
-        var allThickness = ((FaceGraph)_topology).GetFaceNodes().Values.OfType<ThicknessFace>()
+        var allThickness = _topology.GetFaceNodes().Values.OfType<ThicknessFace>()
             .Select(x => x.GetIndex())
             .ToHashSet();
 
@@ -130,7 +130,7 @@ internal class HoleGroupingStep : FeatureBase, IBendFeature
                 var f = q.Dequeue();
                 group.Add(f);
 
-                foreach (FaceNode node in ((FaceGraph)_topology).GetFaceNodes()[f].GetAdjacentFaces())
+                foreach (FaceNode node in _topology.GetFaceNodes()[f].GetAdjacentFaces())
                 {
                     if (remaining.Remove(node.GetIndex()))
                         q.Enqueue(node.GetIndex());
@@ -163,7 +163,7 @@ internal class HoleGroupingStep : FeatureBase, IBendFeature
     {
         var bbox = BoundingBox.Empty;
         foreach (var index in indices)
-            bbox.Union(((FaceGraph)_topology).GetFaceNodes()[index].GetBrepFace().GetBoundingBox(false));
+            bbox.Union(_topology.GetFaceNodes()[index].GetBrepFace().GetBoundingBox(false));
         return bbox.Volume;
     }
 
@@ -173,7 +173,7 @@ internal class HoleGroupingStep : FeatureBase, IBendFeature
     /// <returns>A list of lists, where each inner list contains the indices of faces that together form a connected hole.</returns>
     private List<List<int>> BuildHoleGraph()
     {
-        var nodes = ((FaceGraph)_topology).GetFaceNodes().Values
+        var nodes = _topology.GetFaceNodes().Values
             .Where(f => f is HoleFace)
             .Select(f => f.GetIndex())
             .ToHashSet();
@@ -196,7 +196,7 @@ internal class HoleGroupingStep : FeatureBase, IBendFeature
                 var current = q.Dequeue();
                 group.Add(current);
 
-                foreach (HoleFace holeFace in ((FaceGraph)_topology).GetFaceNodes()[current].GetAdjacentFaces().OfType<HoleFace>())
+                foreach (HoleFace holeFace in _topology.GetFaceNodes()[current].GetAdjacentFaces().OfType<HoleFace>())
                 {
                     if (nodes.Contains(holeFace.GetIndex()) && visited.Add(holeFace.GetIndex()))
                         q.Enqueue(holeFace.GetIndex());
@@ -217,8 +217,8 @@ internal class HoleGroupingStep : FeatureBase, IBendFeature
     {
         foreach (List<int> list in graphGroups.Where(holeFaces => holeFaces.Count == 2))
         {
-            FaceNode f1 = ((FaceGraph)_topology).GetFaceNodes()[list[0]];
-            FaceNode f2 = ((FaceGraph)_topology).GetFaceNodes()[list[1]];
+            FaceNode f1 = _topology.GetFaceNodes()[list[0]];
+            FaceNode f2 = _topology.GetFaceNodes()[list[1]];
 
             FlangeFace[] f1Edges = f1.GetAdjacentFaces().OfType<FlangeFace>().ToArray();
             FlangeFace[] f2Edges = f2.GetAdjacentFaces().OfType<FlangeFace>().ToArray();
@@ -242,7 +242,7 @@ internal class HoleGroupingStep : FeatureBase, IBendFeature
             var unifiedId = Guid.NewGuid();
             foreach (var index in holeFaces)
             {
-                if (((FaceGraph)_topology).GetFaceNodes()[index] is HoleFace holeFace)
+                if (_topology.GetFaceNodes()[index] is HoleFace holeFace)
                 {
                     holeFace.SetHoleId(unifiedId);
                 }

@@ -51,8 +51,8 @@ namespace Bending
         }
         private void AssignInitialFaceTypes()
         {
-            var faces = ((FaceGraph)_graph).GetFaceNodes();
-            int startFaceIndex = ((FaceGraph)_graph).GetRootFace();
+            var faces = _graph.GetFaceNodes();
+            int startFaceIndex = _graph.GetRootFace();
             var visited = new HashSet<int>();
 
             if (startFaceIndex >= 0 && faces.ContainsKey(startFaceIndex))
@@ -63,7 +63,7 @@ namespace Bending
 
             if (_graph.GetBrep().IsSolid && startFaceIndex >= 0 && faces.ContainsKey(startFaceIndex))
             {
-                FaceNode startFace = ((FaceGraph)_graph).GetFaceNodes()[startFaceIndex];
+                FaceNode startFace = _graph.GetFaceNodes()[startFaceIndex];
                 var oppositeFace = _graph.FindOpposingFace(startFace, visited);
                 if (oppositeFace != null && faces.ContainsKey(oppositeFace.GetIndex()))
                 {
@@ -137,7 +137,7 @@ namespace Bending
                         continue;
                     }
 
-                    if (((FaceGraph)_graph).GetFaceNodes().TryGetValue(adj, out var adjFace) &&
+                    if (_graph.GetFaceNodes().TryGetValue(adj, out var adjFace) &&
                         !GetValence(face, adjFace).IsBelowLimit(UnitSettings.AngleStep()))
                     {
                         results.Faces[adjFace.GetIndex()] = FaceType.IsolatedHole;

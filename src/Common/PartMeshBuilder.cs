@@ -34,7 +34,7 @@ namespace Common
 			HashSet<FaceNode> flatFaces = new HashSet<FaceNode>(flatMap.Faces);
 			PartMeshBuilder.FaceMatcher matcher = new PartMeshBuilder.FaceMatcher(flatFaces, result.Spec.Thickness);
 			List<MeshPart> parts = new List<MeshPart>();
-			IOrderedEnumerable<FaceNode> faces = from f in ((FaceGraph)unfoldMapping).GetFaceNodes().Values
+			IOrderedEnumerable<FaceNode> faces = from f in unfoldMapping.GetFaceNodes().Values
 			orderby f.GetIndex()
 			select f;
 			using (IEnumerator<FaceNode> enumerator = faces.GetEnumerator())

@@ -74,7 +74,7 @@ namespace Flattening
 
         private int? GetRootSolidKey(Sheet result)
         {
-            if (!result.GetFaceNodes().TryGetValue(((FaceGraph)result.FaceGraph).GetRootFace(), out var rootFace)
+            if (!result.GetFaceNodes().TryGetValue(result.FaceGraph.GetRootFace(), out var rootFace)
                 || !rootFace.GetBrepFace().TryGetPlane(out var rootPlane, UnitSettings.AbsoluteTolerance()))
             {
                 return null;

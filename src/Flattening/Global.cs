@@ -135,7 +135,7 @@ namespace Flattening
             var root = solid.Clone().FaceGraph;
             var bendSides = new HashSet<int>();
 
-            foreach (var hem in ((FaceGraph)root).GetFaceNodes().Values.OfType<HemFace>().Where(hem => hem.GetGroupId() is 0 or 1))
+            foreach (var hem in root.GetFaceNodes().Values.OfType<HemFace>().Where(hem => hem.GetGroupId() is 0 or 1))
             {
                 if (root.FindBendPartner(hem) is BendableFace bendableNeighbor)
                 {
@@ -151,7 +151,7 @@ namespace Flattening
         {
             var root = solid.Clone().FaceGraph;
             var bends = new List<(Line Axis, double AxisOffset, double Width)>();
-            foreach (var bend in ((FaceGraph)root).GetFaceNodes().Values.OfType<BendFace>().Where(farFace => farFace.GetGroupId() == candidateRootFaceIndex))
+            foreach (var bend in root.GetFaceNodes().Values.OfType<BendFace>().Where(farFace => farFace.GetGroupId() == candidateRootFaceIndex))
             {
                 var cylinder = bend.GetBendCylinder();
                 var radius = Math.Abs(bend.GetBendAngle()) / 2.0;

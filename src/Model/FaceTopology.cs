@@ -30,8 +30,8 @@ namespace Model
         public FaceTopology Clone()
         {
             FaceTopology copy = new FaceTopology(SourceBrep, base.GetRootFace());
-            ((FaceGraph)copy).GetFaceNodes().Clear();
-            ((FaceGraph)copy).GetEdges().Clear();
+            copy.GetFaceNodes().Clear();
+            copy.GetEdges().Clear();
             copy.EdgesByFacePair.Clear();
             copy.EdgesByIndex.Clear();
 
@@ -59,7 +59,7 @@ namespace Model
                 newFace.GetEdges().Clear();
 
                 faceNodeMapping[key] = newFace;
-                ((FaceGraph)copy).GetFaceNodes()[key] = newFace;
+                copy.GetFaceNodes()[key] = newFace;
             }
 
             // Rebuild edge and adjacency nodes
@@ -72,7 +72,7 @@ namespace Model
                 newEdge.SetRelationship(templateEdge.GetRelationship());
                 newEdge.SetMidpoint(templateEdge.GetMidpoint());
 
-                ((FaceGraph)copy).GetEdges().Add(newEdge);
+                copy.GetEdges().Add(newEdge);
 
                 var key = new FacePair(newFaceA.GetIndex(), newFaceB.GetIndex());
                 if (!copy.EdgesByFacePair.ContainsKey(key)) copy.EdgesByFacePair[key] = newEdge;
@@ -141,8 +141,8 @@ namespace Model
                 throw new ArgumentNullException(nameof(faceTypes));
             }
             FaceTopology selection = new FaceTopology(SourceBrep, base.GetRootFace());
-            ((FaceGraph)selection).GetFaceNodes().Clear();
-            ((FaceGraph)selection).GetEdges().Clear();
+            selection.GetFaceNodes().Clear();
+            selection.GetEdges().Clear();
             selection.EdgesByFacePair.Clear();
             selection.EdgesByIndex.Clear();
             foreach (KeyValuePair<int, FaceNode> keyValuePair in base.GetFaceNodes())
@@ -165,14 +165,14 @@ namespace Model
                 }
                 if (keep)
                 {
-                    ((FaceGraph)selection).GetFaceNodes().Add(key, value);
+                    selection.GetFaceNodes().Add(key, value);
                 }
             }
             foreach (EdgeLink edge in base.GetEdges())
             {
-                if (((FaceGraph)selection).GetFaceNodes().ContainsKey(edge.GetFirstFace().GetIndex()) && ((FaceGraph)selection).GetFaceNodes().ContainsKey(edge.GetSecondFace().GetIndex()))
+                if (selection.GetFaceNodes().ContainsKey(edge.GetFirstFace().GetIndex()) && selection.GetFaceNodes().ContainsKey(edge.GetSecondFace().GetIndex()))
                 {
-                    ((FaceGraph)selection).GetEdges().Add(edge);
+                    selection.GetEdges().Add(edge);
                     FacePair key2 = new FacePair(edge.GetFirstFace().GetIndex(), edge.GetSecondFace().GetIndex());
                     if (!selection.EdgesByFacePair.ContainsKey(key2)) selection.EdgesByFacePair[key2] = edge;
                     selection.EdgesByIndex[edge.GetEdgeIndex()] = edge;
@@ -185,7 +185,7 @@ namespace Model
         {
             HashSet<int> visited = new HashSet<int>();
             List<List<FaceNode>> groups = new List<List<FaceNode>>();
-            foreach (FaceNode faceNode in ((FaceGraph)topology).GetFaceNodes().Values)
+            foreach (FaceNode faceNode in topology.GetFaceNodes().Values)
             {
                 if (!(faceNode is ThicknessFace) && !(faceNode is HoleFace) && !visited.Contains(faceNode.GetIndex()))
                 {
@@ -338,15 +338,15 @@ namespace Model
         public FaceTopology WithoutThicknessAndHoleFaces()
         {
             FaceTopology filtered = new FaceTopology(SourceBrep, base.GetRootFace());
-            ((FaceGraph)filtered).GetFaceNodes().Clear();
-            ((FaceGraph)filtered).GetEdges().Clear();
+            filtered.GetFaceNodes().Clear();
+            filtered.GetEdges().Clear();
             filtered.EdgesByFacePair.Clear();
             filtered.EdgesByIndex.Clear();
             foreach (var pair in base.GetFaceNodes())
             {
                 if (!(pair.Value is ThicknessFace) && !(pair.Value is HoleFace))
                 {
-                    ((FaceGraph)filtered).GetFaceNodes().Add(pair.Key, pair.Value);
+                    filtered.GetFaceNodes().Add(pair.Key, pair.Value);
                 }
             }
             foreach (var se in base.GetEdges())
@@ -354,7 +354,7 @@ namespace Model
                 if (!(se.GetFirstFace() is ThicknessFace) && !(se.GetFirstFace() is HoleFace) &&
                     !(se.GetSecondFace() is ThicknessFace) && !(se.GetSecondFace() is HoleFace))
                 {
-                    ((FaceGraph)filtered).GetEdges().Add(se);
+                    filtered.GetEdges().Add(se);
                     var key = new FacePair(se.GetFirstFace().GetIndex(), se.GetSecondFace().GetIndex());
                     if (!filtered.EdgesByFacePair.ContainsKey(key)) filtered.EdgesByFacePair[key] = se;
                     filtered.EdgesByIndex[se.GetEdgeIndex()] = se;

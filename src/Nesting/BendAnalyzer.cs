@@ -24,7 +24,7 @@ internal class BendAnalyzer(FaceTopology faceTopology)
     /// <returns>Lista unikalnych wartości z dokładnością <paramref name="decimals"/>.</returns>
     private List<double> CollectBendYLengths(int decimals = 3)
     {
-        var bendYs = ((FaceGraph)faceTopology).GetFaceNodes().Values
+        var bendYs = faceTopology.GetFaceNodes().Values
             .Where(fn => fn.GetFaceType() == FaceType.Bend)
             .OfType<BendFace>()
             .Select(b => Math.Round(b.GetBendRadius(), decimals))
@@ -55,7 +55,7 @@ internal class BendAnalyzer(FaceTopology faceTopology)
                 return foldHeights.Min();
 
             // Fallback: HemFace bez BendFace.
-            var hemHeights = ((FaceGraph)faceTopology).GetFaceNodes().Values
+            var hemHeights = faceTopology.GetFaceNodes().Values
                 .Where(fn => fn.GetFaceType() == FaceType.Hem)
                 .OfType<HemFace>()
                 .Select(h => Math.Round(h.GetBendRadius(), 3))
@@ -89,7 +89,7 @@ internal class BendAnalyzer(FaceTopology faceTopology)
     /// </summary>
     public double GetPlaneDistance()
     {
-        var flangeFace = ((FaceGraph)faceTopology).GetFaceNodes().Values.FirstOrDefault(fn => fn.GetFaceType() == FaceType.Flange);
+        var flangeFace = faceTopology.GetFaceNodes().Values.FirstOrDefault(fn => fn.GetFaceType() == FaceType.Flange);
         Guard.RequireNotNull(flangeFace, StringTable.GetCachedString389(), "Nie znaleziono krawędzi w trybie Simple!");
 
         var partnerFace = faceTopology.FindBendPartner(flangeFace);
@@ -111,7 +111,7 @@ internal class BendAnalyzer(FaceTopology faceTopology)
     /// </summary>
     public (int, int) GetFaceCounts()
     {
-        var folds = ((FaceGraph)faceTopology).GetFaceNodes().Values.ToList();
+        var folds = faceTopology.GetFaceNodes().Values.ToList();
 
         var linkedHemIds = folds
             .OfType<HemFace>()
@@ -125,7 +125,7 @@ internal class BendAnalyzer(FaceTopology faceTopology)
 
         int uniqueLines = linkedHemIds.Count + pairedSides;
 
-        int bendCount = ((FaceGraph)faceTopology).GetFaceNodes().Values
+        int bendCount = faceTopology.GetFaceNodes().Values
             .Where(fn => fn is BendFace)
             .OfType<BendFace>()
             .Where(b => ((BendableFace)b).GetBendGroupId() != Guid.Empty && !linkedHemIds.Contains(((BendableFace)b).GetBendGroupId()))
@@ -137,6 +137,6 @@ internal class BendAnalyzer(FaceTopology faceTopology)
 
     /// <summary>Liczba par ścianek typu Flange.</summary>
     public int CountPairedFaces()
-        => ((FaceGraph)faceTopology).GetFaceNodes().Values.ToList()
+        => faceTopology.GetFaceNodes().Values.ToList()
             .Count(fn => fn.GetFaceType() == FaceType.Flange) / 2;
 }

@@ -190,7 +190,7 @@ namespace Nesting
 
         private static void AppendBendGroups(System.Text.StringBuilder builder, global::Model.FaceTopology topology)
         {
-            var groups = ((FaceGraph)topology).GetFaceNodes().Values
+            var groups = topology.GetFaceNodes().Values
                 .OfType<GalneVio.Core.FaceNodes.BendableFace>()
                 .Where(face => face.GetBendGroupId() != System.Guid.Empty)
                 .GroupBy(face => face.GetBendGroupId())
@@ -216,7 +216,7 @@ namespace Nesting
 
             var unassigned = System.Linq.Enumerable.OrderBy(
                 System.Linq.Enumerable.Select(
-                    ((FaceGraph)topology).GetFaceNodes().Values
+                    topology.GetFaceNodes().Values
                         .OfType<GalneVio.Core.FaceNodes.BendableFace>()
                         .Where(face => face.GetBendGroupId() == System.Guid.Empty),
                     (GalneVio.Core.FaceNodes.BendableFace face) => face.GetIndex()),
@@ -232,7 +232,7 @@ namespace Nesting
 
         private static void AppendHoleGroups(System.Text.StringBuilder builder, global::Model.FaceTopology topology)
         {
-            var groups = ((FaceGraph)topology).GetFaceNodes().Values
+            var groups = topology.GetFaceNodes().Values
                 .OfType<GalneVio.Core.FaceNodes.HoleFace>()
                 .Where(face => face.GetHoleGroupId() != System.Guid.Empty)
                 .GroupBy(face => face.GetHoleGroupId())

@@ -45,7 +45,7 @@ namespace Nesting
         /// The face nodes of the face graph, by key.
         /// </summary>
         public IReadOnlyDictionary<int, GalneVio.Core.FaceNodes.FaceNode> GetFaceNodes() =>
-            ((FaceGraph)FaceGraph).GetFaceNodes();
+            FaceGraph.GetFaceNodes();
 
         /// <summary>
         /// The surface brep representation of the sheet.
@@ -121,20 +121,20 @@ namespace Nesting
         /// <summary>
         /// All bend records on this sheet.
         /// </summary>
-        public IReadOnlyList<IBendInfo> Bends => BendInfoImpl.CreateBendInfos(((FaceGraph)FaceGraph)?.GetFaceNodes().Values);
+        public IReadOnlyList<IBendInfo> Bends => BendInfoImpl.CreateBendInfos(FaceGraph?.GetFaceNodes().Values);
 
         /// <summary>
         /// All flange records on this sheet.
         /// </summary>
-        public IReadOnlyList<IFlangeInfo> Flanges => FlangeInfo.BuildFlangeInfos(((FaceGraph)FaceGraph)?.GetFaceNodes().Values);
+        public IReadOnlyList<IFlangeInfo> Flanges => FlangeInfo.BuildFlangeInfos(FaceGraph?.GetFaceNodes().Values);
 
         /// <summary>
         /// All hole records on this sheet.
         /// </summary>
-        public IReadOnlyList<IHoleInfo> Holes => HoleInfo.BuildHoles(((FaceGraph)FaceGraph)?.GetFaceNodes().Values);
+        public IReadOnlyList<IHoleInfo> Holes => HoleInfo.BuildHoles(FaceGraph?.GetFaceNodes().Values);
 
         /// <summary>All face records on this sheet.</summary>
-        IReadOnlyList<IFaceInfo> ISheet.Faces => FaceInfo.BuildFaceInfos(((FaceGraph)FaceGraph)?.GetFaceNodes().Values);
+        IReadOnlyList<IFaceInfo> ISheet.Faces => FaceInfo.BuildFaceInfos(FaceGraph?.GetFaceNodes().Values);
 
         /// <summary>
         /// Metadata of the sheet; empty when none was given.
@@ -207,7 +207,7 @@ namespace Nesting
             Brep = brep.DuplicateBrep();
             FaceGraph = graph;
             RootFaceIndex = rootFaceIndex;
-            IsFlatPart = brep.Faces.Count == 1 || !((FaceGraph)graph).GetFaceNodes().Values.Any(n => n is BendableFace);
+            IsFlatPart = brep.Faces.Count == 1 || !graph.GetFaceNodes().Values.Any(n => n is BendableFace);
 
             Thickness = core.GetPlaneDistance();
 
@@ -297,7 +297,7 @@ namespace Nesting
             if (!brepDup.Transform(xform)) return null;
             copy.Brep = brepDup;
 
-            foreach (var node in ((FaceGraph)copy.FaceGraph).GetFaceNodes().Values)
+            foreach (var node in copy.FaceGraph.GetFaceNodes().Values)
             {
                 var nodeFaceDup = node.GetBrepFace().DuplicateFace(false);
                 if (nodeFaceDup != null && nodeFaceDup.Faces.Count > 0)
@@ -308,7 +308,7 @@ namespace Nesting
                 node.ApplyTransform(xform);
             }
 
-            foreach (var edge in ((FaceGraph)copy.FaceGraph).GetEdges())
+            foreach (var edge in copy.FaceGraph.GetEdges())
             {
                 var edgeCurveDup = edge.GetCurve().DuplicateCurve();
 
@@ -352,7 +352,7 @@ namespace Nesting
         /// the group id of the returned nodes.
         /// </param>
         public List<GalneVio.Core.FaceNodes.FaceNode> GetFaceGroup(int groupId = 0) =>
-            ((FaceGraph)FaceGraph.WithoutThicknessAndHoleFaces()).GetFaceNodes()
+            FaceGraph.WithoutThicknessAndHoleFaces().GetFaceNodes()
                 .Where(n => n.Value.GetGroupId() == groupId)
                 .Select(n => n.Value)
                 .ToList();

@@ -19,8 +19,8 @@ namespace Nesting
         }
         public void ValidateFaces()
         {
-            bool flag = !((FaceGraph)_topology).GetFaceNodes().Values.Any((FaceNode fn) => fn is BendableFace);
-            foreach (KeyValuePair<int, FaceNode> item in ((FaceGraph)_topology).GetFaceNodes())
+            bool flag = !_topology.GetFaceNodes().Values.Any((FaceNode fn) => fn is BendableFace);
+            foreach (KeyValuePair<int, FaceNode> item in _topology.GetFaceNodes())
             {
                 FaceNode value = item.Value;
                 if (value.GetAdjacentFaces().Count == 0 && !flag)
@@ -59,7 +59,7 @@ namespace Nesting
             {
                 return;
             }
-            FaceNode flangeFace = ((FaceGraph)_topology).GetFaceNodes().Values.FirstOrDefault((FaceNode fn) => fn.GetFaceType() == FaceType.Flange);
+            FaceNode flangeFace = _topology.GetFaceNodes().Values.FirstOrDefault((FaceNode fn) => fn.GetFaceType() == FaceType.Flange);
             if (flangeFace != null)
             {
                 Vector3d vector3d = flangeFace.GetNormal();

@@ -131,8 +131,8 @@ namespace GalneVio.Core.Testing
                 BrepEdgeCount = sheet.Brep.Edges.Count,
                 BrepVertexCount = sheet.Brep.Vertices.Count,
                 BoundingBox = CaptureBoundingBox(sheet.GetBoundingBox2()),
-                GraphFaceCount = ((FaceGraph)sheet.FaceGraph).GetFaceNodes().Count,
-                GraphEdgeCount = ((FaceGraph)sheet.FaceGraph).GetEdges().Count,
+                GraphFaceCount = sheet.FaceGraph.GetFaceNodes().Count,
+                GraphEdgeCount = sheet.FaceGraph.GetEdges().Count,
                 Faces = CaptureFaces(sheet, bendGroupIndices),
                 BendFeatures = CaptureBendFeatures(sheet, bendGroupIndices)
             };

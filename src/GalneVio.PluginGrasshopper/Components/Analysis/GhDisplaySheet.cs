@@ -379,7 +379,7 @@ namespace GalneVio.PluginGrasshopper.Components.Analysis
             var displayMode2 = ConvertDisplayMode(displayMode);
 
             _displaySheets = dSheets
-                .Select(gs => new DisplaySheet(((FaceGraph)gs.FaceGraph).GetFaceNodes(), selectedSide, allowedTypes, displayMode2))
+                .Select(gs => new DisplaySheet(gs.FaceGraph.GetFaceNodes(), selectedSide, allowedTypes, displayMode2))
                 .ToList();
 
             // Build the grain lines, once every display sheet exists.
@@ -429,7 +429,7 @@ namespace GalneVio.PluginGrasshopper.Components.Analysis
 
                 for (int si = 0; si < rawList.Count; si++)
                 {
-                    var ds = new DisplaySheet(((FaceGraph)rawList[si].FaceGraph).GetFaceNodes(), selectedSide, allowedTypes,
+                    var ds = new DisplaySheet(rawList[si].FaceGraph.GetFaceNodes(), selectedSide, allowedTypes,
                         SheetDisplayModes.ByFaceType);
                     var childPath = new GH_Path(gpath).AppendElement(si);
 

@@ -214,7 +214,7 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
 
             //  Update the display
 
-            _displaySheets = shmTree.Select(gs => new DisplaySheet(((FaceGraph)gs.FaceGraph).GetFaceNodes(), side, ft, DisplaySheet.SheetDisplayModes.ByFaceType)).ToList();
+            _displaySheets = shmTree.Select(gs => new DisplaySheet(gs.FaceGraph.GetFaceNodes(), side, ft, DisplaySheet.SheetDisplayModes.ByFaceType)).ToList();
 
             _allBrepFaces = _displaySheets.SelectMany(ds => ds.DisplayNodes.Select(dn => dn.DisplayFace)).ToList();
 
@@ -238,7 +238,7 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
 
                 for (int i = 0; i < _shmTree.Count; i++)
                 {
-                    var displaySheet = new DisplaySheet(((FaceGraph)_shmTree[i].FaceGraph).GetFaceNodes(), side, ft, DisplaySheet.SheetDisplayModes.ByFaceType);
+                    var displaySheet = new DisplaySheet(_shmTree[i].FaceGraph.GetFaceNodes(), side, ft, DisplaySheet.SheetDisplayModes.ByFaceType);
 
                     var targetPath = new GH_Path(path).AppendElement(i);
 

@@ -214,7 +214,7 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
 
             _displaySheets = sheets
                 .Select(gs =>
-                    new DisplaySheet(((FaceGraph)gs.FaceGraph).GetFaceNodes(), side, filteredFaceTypes, 
+                    new DisplaySheet(gs.FaceGraph.GetFaceNodes(), side, filteredFaceTypes, 
                         DisplaySheet.SheetDisplayModes.ByFaceType))
                 .ToList();
             
@@ -236,7 +236,7 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
 
                 for (int i = 0; i < returnedSheets.Count; i++)
                 {
-                    var ds = new DisplaySheet(((FaceGraph)returnedSheets[i].FaceGraph).GetFaceNodes(), side, filteredFaceTypes, 
+                    var ds = new DisplaySheet(returnedSheets[i].FaceGraph.GetFaceNodes(), side, filteredFaceTypes, 
                         DisplaySheet.SheetDisplayModes.ByFaceType);
                     GH_Path newPath = new GH_Path(branch).AppendElement(i);
 
