@@ -226,7 +226,7 @@ namespace Common
 		{
 			var ctx = _MakeCtx( withCorner: false );
 			UnrollContext res = _uvLayoutStrategy.UnrollFace( face, ctx );
-			_AddUvWarning( res );
+			_RecordFallback( res );
 
 			if( !res.Success )
 				throw new InvalidOperationException( $"Unroll failed: {res.ErrorMessage}" );
@@ -308,7 +308,7 @@ namespace Common
 			}
 		}
 
-		private void _AddUvWarning( UnrollContext res )
+		private void _RecordFallback( UnrollContext res )
 		{
 			if( res?.FallbackEvent != null )
 				_fallbacks.Add( res.FallbackEvent );
@@ -330,9 +330,9 @@ namespace Common
 		{
 			try
 			{
-				var warn = _ProcessFace( face: root, prev: null, link: null );
+				var unrolled = _ProcessFace( face: root, prev: null, link: null );
 
-				_unrolledFaces[ root ] = warn;
+				_unrolledFaces[ root ] = unrolled;
 				ApplyTransformToUv( root, Transform.Identity );
 
 				_opts.Logger?.Invoke( "RootUnrolled", new { Id = root.GetIndex() } );
@@ -416,18 +416,18 @@ namespace Common
 			if( face == null || face.GetBrepFace( ) == null )
 				throw new ArgumentNullException( nameof( face ), "Face or geometry is null." );
 
-			var warn = new UnrolledFace( face );
+			var unrolled = new UnrolledFace( face );
 			
 			var ctx = _MakeCtx( withCorner: true );
 			UnrollContext res = _uvLayoutStrategy.UnrollFace( face, ctx );
 
-			_AddUvWarning( res );
+			_RecordFallback( res );
 			
 			if( !res.Success )
 				throw new InvalidOperationException( res.ErrorMessage );
 			
-			warn.KFactor = res.KFactor;
-			warn.Brep = res.FlatFace;
+			unrolled.KFactor = res.KFactor;
+			unrolled.Brep = res.FlatFace;
 			
 			if( res.Metrics != null ) 
 			{
@@ -445,7 +445,7 @@ namespace Common
 			_DropShortEdges(sm.FacesByKey, tol2d, link);
 
 			foreach( var pair in sm.FacesByKey )
-				warn.Edges[ pair.Key ] = pair.Value;
+				unrolled.Edges[ pair.Key ] = pair.Value;
 
 			if( sm.FacesByKey.Count == 0 && keys.Count > 0 )
 				throw new InvalidOperationException(
@@ -454,10 +454,10 @@ namespace Common
 
 			if( sm.FacesByKey.Count > 0 )
 			{
-				_PickPivotAndTransform(warn, pars: sm.FacesByKey, lk: keys, seedLink: link);
+				_PickPivotAndTransform(unrolled, edgeCurves: sm.FacesByKey, bendSegments: keys, seedLink: link);
 			}
 			
-			return warn;
+			return unrolled;
 		}
 
 		private void _DropShortEdges( Dictionary<EdgeLink, CurveRecord> edges, double minLength, EdgeLink keep = null )
@@ -475,17 +475,17 @@ namespace Common
 
 		private void _PickPivotAndTransform(
 
-			UnrolledFace warn, Dictionary<EdgeLink, CurveRecord> pars, IReadOnlyList<BendSegmentState> lk, EdgeLink seedLink)
+			UnrolledFace unrolled, Dictionary<EdgeLink, CurveRecord> edgeCurves, IReadOnlyList<BendSegmentState> bendSegments, EdgeLink seedLink)
 		{
 			
-			if( pars.Count == 0 )
+			if( edgeCurves.Count == 0 )
 			{
-				warn.Transform = Transform.Identity;
+				unrolled.Transform = Transform.Identity;
 				return;
 			}
 
 			
-			IReadOnlyList<BendSegmentState> ordered = lk;
+			IReadOnlyList<BendSegmentState> ordered = bendSegments;
 			
 			KeyValuePair<EdgeLink, CurveRecord> pivot;
 
@@ -493,14 +493,14 @@ namespace Common
 			
 			if( seedLink != null )
 			{
-				pivot = pars.FirstOrDefault(p => p.Key.GetId() == seedLink.GetId());
+				pivot = edgeCurves.FirstOrDefault(p => p.Key.GetId() == seedLink.GetId());
 				if( pivot.Key == null )
 				{
 					preferredSeed = ordered[0];
-					pivot = pars.FirstOrDefault( p => p.Key.GetId() == preferredSeed.Owner.GetId() );
+					pivot = edgeCurves.FirstOrDefault( p => p.Key.GetId() == preferredSeed.Owner.GetId() );
 					if( pivot.Key == null )
 					{
-						pivot = pars.First();
+						pivot = edgeCurves.First();
 						preferredSeed = ordered.FirstOrDefault( l => l.Owner.GetId() == pivot.Key.GetId() );
 					}
 				}
@@ -514,17 +514,17 @@ namespace Common
 			else
 			{
 				preferredSeed = ordered[0];
-				pivot = pars.FirstOrDefault(p => p.Key.GetId() == preferredSeed.Owner.GetId());
+				pivot = edgeCurves.FirstOrDefault(p => p.Key.GetId() == preferredSeed.Owner.GetId());
 				if( pivot.Key == null )
 				{
-					pivot = pars.First( );
+					pivot = edgeCurves.First( );
 					preferredSeed = ordered.FirstOrDefault( l => l.Owner.GetId() == pivot.Key.GetId() );
 				}
 			}
 			
 			if(pivot.Key == null || preferredSeed == null)
 			{
-				warn.Transform = Transform.Identity;
+				unrolled.Transform = Transform.Identity;
 				return;
 			}
 			
@@ -538,7 +538,7 @@ namespace Common
 
 				PlaneHelpers.CreatePlane( preferredSeed.Origin, seedAxis.TangentAtStart, dir ), root );
 			
-			warn.Transform = xToRoot;
+			unrolled.Transform = xToRoot;
 		}
 
 		private Transform AlignFaceToFeatureAxes(
@@ -646,13 +646,13 @@ namespace Common
 									   .Where( n => n.GetFaceType( ) == FaceType.Bend || n is BendableFace )
 									   .ToList( ) )
 			{
-				UnrolledFace DoubleJ;
-				if( _unrolledFaces.TryGetValue( face, out DoubleJ ) && DoubleJ != null )
+				UnrolledFace unrolled;
+				if( _unrolledFaces.TryGetValue( face, out unrolled ) && unrolled != null )
 				{
-					if( UnrollBendLines.TryCollectFlangeCurves( (BendableFace)face, DoubleJ.Edges,
+					if( UnrollBendLines.TryCollectFlangeCurves( (BendableFace)face, unrolled.Edges,
 												  out List<Curve> newCurve, out string reason ) )
 					{
-						DoubleJ.Curves = newCurve;
+						unrolled.Curves = newCurve;
 					}
 					else
 						_curveJoinIssue[ face ] = reason;
