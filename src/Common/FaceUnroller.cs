@@ -57,9 +57,9 @@ namespace Common
 			_thickness	= nodes.Thickness;
 			_bendRadius	= nodes.BendRadius;
 			
-			_uvLayoutStrategy = _opts.GeometryOrDefault();
-			_curveClassifier = _opts.OutlineOrDefault();
-			_bendAxisTransformStrategy	= _opts.ProfileOrDefault();
+			_uvLayoutStrategy = _opts.FaceUnrollerOrDefault();
+			_curveClassifier = _opts.EdgeMatcherOrDefault();
+			_bendAxisTransformStrategy	= _opts.AlignerOrDefault();
 			_linkFinder = _opts.WalkerOrDefault();
 		}
 
@@ -436,7 +436,7 @@ namespace Common
 			
 			List<BendSegmentState> keys = res.FlangeEdges ?? new List<BendSegmentState>();
 
-			double? adjusted = _opts.Adjustments?.ThirdOverride;
+			double? adjusted = _opts.ReliefOverrides?.ThirdOverride;
 
 			double tol2d = ( adjusted.HasValue ? adjusted.GetValueOrDefault() : UnitSettings.ScaledJoinTolerance() );
 
@@ -665,7 +665,7 @@ namespace Common
 			{
 				Thickness    = _thickness,
 				Compensation = _opts.BendCompensation,
-				ReliefOverrides = _opts.Adjustments,
+				ReliefOverrides = _opts.ReliefOverrides,
 				CollectTrackedEdges = withCorner
 			};
 

@@ -4,17 +4,17 @@ namespace Common
     {
         public GalneVio.Core.Unroller.CompensationStrategies.IBendCompensationStrategy BendCompensation { get; set; } = new GalneVio.Core.Unroller.CompensationStrategies.ConstantKFactorStrategy(0.45);
 
-        public Nesting.IUnrollOption Geometry { get; set; }
+        public Nesting.IUnrollOption FaceUnroller { get; set; }
 
-        public Nesting.BendMatcher Outline { get; set; }
+        public Nesting.BendMatcher EdgeMatcher { get; set; }
 
-        public Nesting.PlacementSolver Profile { get; set; }
+        public Nesting.PlacementSolver Aligner { get; set; }
 
         public Nesting.AdjacencyFinder Walker { get; set; }
 
         public GalneVio.Core.Unroller.FlatOrientation Orientation { get; set; }
 
-        public Nesting.ReliefOverrides Adjustments { get; set; }
+        public Nesting.ReliefOverrides ReliefOverrides { get; set; }
 
         public System.Action<string, object> Logger { get; set; }
 
@@ -22,9 +22,9 @@ namespace Common
 
         public bool IsEnabled { get; set; }
 
-        internal Nesting.IUnrollOption GeometryOrDefault() => this.Geometry ?? new Model.AnalyticFaceUnroller();
-        internal Nesting.BendMatcher OutlineOrDefault() => this.Outline ?? new Model.CurveSegmentMatcher();
-        internal Nesting.PlacementSolver ProfileOrDefault() => this.Profile ?? new Model.CurveAligner();
+        internal Nesting.IUnrollOption FaceUnrollerOrDefault() => this.FaceUnroller ?? new Model.AnalyticFaceUnroller();
+        internal Nesting.BendMatcher EdgeMatcherOrDefault() => this.EdgeMatcher ?? new Model.CurveSegmentMatcher();
+        internal Nesting.PlacementSolver AlignerOrDefault() => this.Aligner ?? new Model.CurveAligner();
         internal Nesting.AdjacencyFinder WalkerOrDefault() => this.Walker ?? new FaceTraversal.FaceChainWalker();
     }
 }

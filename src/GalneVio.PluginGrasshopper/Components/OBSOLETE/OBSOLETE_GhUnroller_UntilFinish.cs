@@ -82,7 +82,7 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
 
                 var sheet = sheetGoo?.ScriptVariable() as Sheet;
                 var settings = new UnrollSettings();
-                settings.Geometry = new AnalyticFaceUnroller();
+                settings.FaceUnroller = new AnalyticFaceUnroller();
                 settings.Orientation = ResolveOrientation(orientRaw);
 
                 var kFactorObject = kFactorGoo?.ScriptVariable();
@@ -115,7 +115,7 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
 
                 var sheet = sheetGoo?.ScriptVariable() as Sheet;
                 var settings = new UnrollSettings();
-                settings.Geometry = new AnalyticFaceUnroller();
+                settings.FaceUnroller = new AnalyticFaceUnroller();
                 settings.Orientation = ResolveOrientation(orientRaw);
 
                 var kFactorObject = kFactorGoo?.ScriptVariable();

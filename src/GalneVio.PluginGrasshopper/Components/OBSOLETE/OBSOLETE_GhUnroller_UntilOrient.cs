@@ -106,7 +106,7 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
                 var sheet = sheetParam?.ScriptVariable() as Sheet;
 
                 var settings = new UnrollSettings();
-                settings.Geometry = new AnalyticFaceUnroller();
+                settings.FaceUnroller = new AnalyticFaceUnroller();
 
                 var spObj = kkFactorParam?.ScriptVariable();
                 if (spObj != null)
@@ -140,7 +140,7 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
                 var sheet = sheetParam?.ScriptVariable() as Sheet;
 
                 var settings = new UnrollSettings();
-                settings.Geometry = new AnalyticFaceUnroller();
+                settings.FaceUnroller = new AnalyticFaceUnroller();
 
                 var spObj = kkFactorParam?.ScriptVariable();
                 if (spObj != null)

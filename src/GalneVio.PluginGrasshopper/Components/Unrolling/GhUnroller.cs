@@ -188,7 +188,7 @@ namespace GalneVio.PluginGrasshopper.Components.Unrolling
 
                 Sheet sheet = ghSheet?.ScriptVariable() as Sheet;
                 UnrollSettings settings = new UnrollSettings();
-                settings.Geometry = new AnalyticFaceUnroller();
+                settings.FaceUnroller = new AnalyticFaceUnroller();
                 settings.Orientation = ResolveOrientation(orient);
                 string csError = ConfigureKFactor(
                     compensationInput?.ScriptVariable(),
@@ -226,7 +226,7 @@ namespace GalneVio.PluginGrasshopper.Components.Unrolling
 
                 Sheet sheet = ghSheet?.ScriptVariable() as Sheet;
                 UnrollSettings settings = new UnrollSettings();
-                settings.Geometry = new AnalyticFaceUnroller();
+                settings.FaceUnroller = new AnalyticFaceUnroller();
                 settings.Orientation = ResolveOrientation(orient);
                 string csError = ConfigureKFactor(
                     compensationInput?.ScriptVariable(),
