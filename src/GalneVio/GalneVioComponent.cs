@@ -521,7 +521,7 @@ namespace Common
         public Point3d Origin { get; set; }
         public Vector3d Axis { get; set; }
         public Vector3d ReferenceDirection { get; set; }
-        public double Scale { get; set; } = 1.0;
+        public double Sign { get; set; } = 1.0;
         public double Radius { get; set; }
         public Transform Placement { get; set; }
 
@@ -543,7 +543,7 @@ namespace FaceTraversal
             double angle;
             double axial;
             VectorHelpers.ComputeAngle(point, this.frame.Origin, this.frame.Axis, this.frame.ReferenceDirection, out angle, out axial);
-            Point3d point3d = VectorHelpers.MakePoint(this.frame.Scale * angle, axial, this.frame.Radius);
+            Point3d point3d = VectorHelpers.MakePoint(this.frame.Sign * angle, axial, this.frame.Radius);
             return this.frame.Placement * point3d;
         }
         public Curve MapCurve(Curve curve)
@@ -582,8 +582,8 @@ namespace FaceTraversal
                 this.inverse = new Transform?(transform);
             }
             Point3d point3d = this.inverse.Value * point;
-            double angle = this.frame.Scale * point3d.X / this.frame.Radius;
-            double distance = this.frame.Radius + this.frame.Scale * point3d.Z;
+            double angle = this.frame.Sign * point3d.X / this.frame.Radius;
+            double distance = this.frame.Radius + this.frame.Sign * point3d.Z;
             if (distance <= 0.0)
             {
                 throw new InvalidOperationException(string.Format(StringTable.GetString733(), point3d.Z, this.frame.Radius) + StringTable.GetString734());
@@ -605,7 +605,7 @@ namespace FaceTraversal
             Point3d[] points = new Point3d[count];
             for (int j = 0; j < count; j++)
             {
-                Point3d point3d = VectorHelpers.MakePoint(this.frame.Scale * angles[j], axials[j], this.frame.Radius);
+                Point3d point3d = VectorHelpers.MakePoint(this.frame.Sign * angles[j], axials[j], this.frame.Radius);
                 points[j] = this.frame.Placement * point3d;
             }
             return points;

@@ -190,7 +190,7 @@ namespace Model {
                 Origin = center,
                 Axis = axis,
                 ReferenceDirection = reference,
-                Scale = sign,
+                Sign = sign,
                 Radius = radius,
                 Placement = Rhino.Geometry.Transform.Identity
             };
