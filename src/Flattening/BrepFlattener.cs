@@ -233,13 +233,13 @@ namespace Flattening
         private double GetMargin()
         {
             var requestedMargin = _options.CornerReliefOptions.Margin;
-            return requestedMargin ?? CornerReliefPlanner.ReliefLimitHalf(_thickness);
+            return requestedMargin ?? CornerReliefPlanner.DefaultMargin(_thickness);
         }
 
         private double GetSeamGap()
         {
             var requestedGap = _options.CornerReliefOptions.SeamGap;
-            return requestedGap ?? CornerReliefPlanner.ReliefLimitTwoFifths(_thickness);
+            return requestedGap ?? CornerReliefPlanner.DefaultGap(_thickness);
         }
 
         private double GetCornerRadius()

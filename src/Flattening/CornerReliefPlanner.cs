@@ -12,12 +12,12 @@ namespace Flattening
 {
     internal static class CornerReliefPlanner
     {
-        public static double ReliefLimitHalf(double value)
+        public static double DefaultMargin(double value)
         {
             return System.Math.Max(value / 2.0, UnitSettings.ToUnitScaled(0.5));
         }
 
-        public static double ReliefLimitTwoFifths(double value)
+        public static double DefaultGap(double value)
         {
             return System.Math.Max(value / 2.0, UnitSettings.ToUnitScaled(0.4));
         }
@@ -44,7 +44,7 @@ namespace Flattening
                 throw new System.ArgumentOutOfRangeException(App.Resources.StringTable.GetCachedString537(), App.Resources.StringTable.GetCachedString539());
             }
 
-            List<CornerRelief> colleciton = corners.Select(
+            List<CornerRelief> reliefs = corners.Select(
                 (Func<BrepCorner, CornerRelief>)delegate(BrepCorner item)
                 {
                     List<CornerEdgeInfo> attachedEdges = item.Edges;
@@ -191,46 +191,46 @@ namespace Flattening
 
                     return r;
                 }).ToList();
-            CheckSheetHeights(colleciton, material.Overlap);
-            return colleciton;
+            CheckBendEdgeLengths(reliefs, material.Overlap);
+            return reliefs;
         }
 
-        private static double ComputeEdgeOffset(CornerEdgeInfo edge, CornerTolerances material)
+        private static double ComputeEdgeOffset(CornerEdgeInfo edge, CornerTolerances tolerances)
         {
             switch (edge.Kind)
             {
                 case CornerEdgeKind.Bend:
-                    return BendSetback(edge) + material.Overlap;
+                    return BendSetback(edge) + tolerances.Overlap;
                 case CornerEdgeKind.Seam:
                     {
                         double num = (System.Math.PI - edge.Angle) / 2.0;
-                        double num2 = (edge.IsFlipped ? material.Gap : 0.0);
-                        return (material.Margin / 2.0 + num2 * System.Math.Cos(num)) / System.Math.Sin(num);
+                        double num2 = (edge.IsFlipped ? tolerances.Gap : 0.0);
+                        return (tolerances.Margin / 2.0 + num2 * System.Math.Cos(num)) / System.Math.Sin(num);
                     }
                 default:
                     return 0.0;
             }
         }
 
-        private static double ComputeSeamOffset(BrepCorner corner, int edgeIndex, int freeEdgeIndex, double structureOffset, CornerTolerances material)
+        private static double ComputeSeamOffset(BrepCorner corner, int edgeIndex, int freeEdgeIndex, double structureOffset, CornerTolerances tolerances)
         {
             CornerEdgeInfo e = corner.Edges[edgeIndex];
             List<int> list = corner.FaceLoop.Where((FaceRecord fc) => fc.StartEdge == edgeIndex || fc.EndEdge == edgeIndex).Select(
                 (Func<FaceRecord, int>)((FaceRecord fc) => fc.FaceIndex)).ToList();
-            if (e.Index < 0 || list.Count != 2 || list.Count((Func<int, bool>)material.SelectedIds.Contains) != 1)
+            if (e.Index < 0 || list.Count != 2 || list.Count((Func<int, bool>)tolerances.SelectedIds.Contains) != 1)
             {
                 return structureOffset;
             }
 
-            double num = material.Gap;
+            double num = tolerances.Gap;
             double num2 = System.Math.PI - e.Angle;
-            if (material.SelectedIds.Contains(freeEdgeIndex))
+            if (tolerances.SelectedIds.Contains(freeEdgeIndex))
             {
                 return e.IsFlipped ? 0.0 : (-num / System.Math.Tan(num2 / 2.0));
             }
 
             double num3 = (e.IsFlipped ? (num + num * System.Math.Max(System.Math.Cos(num2), 0.0)) : (num * System.Math.Max(-System.Math.Cos(num2), 0.0)));
-            return (material.Margin + num3) / System.Math.Sin(num2);
+            return (tolerances.Margin + num3) / System.Math.Sin(num2);
         }
 
         private static double BendSetback(CornerEdgeInfo edge)
@@ -337,20 +337,20 @@ namespace Flattening
             return polyline;
         }
 
-        private static void CheckSheetHeights(List<CornerRelief> corners, double targetSheetHeight)
+        private static void CheckBendEdgeLengths(List<CornerRelief> corners, double overlap)
         {
             double absoluteTolerance = UnitSettings.AbsoluteTolerance();
             foreach (var item in from edgeGroup in corners.SelectMany((Func<CornerRelief, IEnumerable<(CornerRelief, ReliefEdge)>>)((CornerRelief corner) => corner.Edges.Select((ReliefEdge surface) => (corner, surface)))).GroupBy((Func<(CornerRelief, ReliefEdge), int>)((x) => x.Item2.EdgeIndex))
                 let list = edgeGroup.ToList()
-                let actualHeight = list[0].Item2.EdgeLength
-                let usedHeight = actualHeight - list.Sum((Func<(CornerRelief, ReliefEdge), double>)((x) => x.Item2.Depth))
-                where !(usedHeight >= targetSheetHeight - absoluteTolerance)
+                let edgeLength = list[0].Item2.EdgeLength
+                let remainingLength = edgeLength - list.Sum((Func<(CornerRelief, ReliefEdge), double>)((x) => x.Item2.Depth))
+                where !(remainingLength >= overlap - absoluteTolerance)
                 let text = string.Join(App.Resources.StringTable.GetCachedString543(), list.Select((Func<(CornerRelief, ReliefEdge), string>)((x) => FormatNumber(x.Item2.Depth))))
                 select new
                 {
                     edgeGroup.Key,
-                    actualHeight,
-                    usedHeight,
+                    edgeLength,
+                    remainingLength,
                     list,
                     text
                 })
@@ -358,11 +358,11 @@ namespace Flattening
                 foreach (var (r, r2) in item.list)
                 {
                     r.AppendText(App.Resources.StringTable.GetCachedString544(), string.Concat(
-                        string.Format(App.Resources.StringTable.GetCachedString545(), item.Key, FormatNumber(item.actualHeight), item.text),
+                        string.Format(App.Resources.StringTable.GetCachedString545(), item.Key, FormatNumber(item.edgeLength), item.text),
                         App.Resources.StringTable.GetCachedString546(),
-                        FormatNumber(item.usedHeight),
+                        FormatNumber(item.remainingLength),
                         App.Resources.StringTable.GetCachedString547(),
-                        FormatNumber(targetSheetHeight),
+                        FormatNumber(overlap),
                         App.Resources.StringTable.GetCachedString520()));
                     r.Geometries.Clear();
                     r.Segments.Clear();
