@@ -20,12 +20,12 @@ namespace Flattening
         private readonly double tolerance;
         private readonly List<(int edgeIndex, string errorMessage)> failedCurves = new List<(int, string)>();
 
-        public BendCurveBuilder(FaceGraph faceGraph, Brep brep, ReliefGeometry reliefGeometry, List<double> faceAngles)
+        public BendCurveBuilder(FaceGraph faceGraph, Brep brep, ReliefGeometry reliefGeometry, List<double> hemWidths)
         {
             this.faceGraph = faceGraph ?? throw new ArgumentNullException(nameof(faceGraph));
             this.brep = brep ?? throw new ArgumentNullException(nameof(brep));
             this.reliefGeometry = reliefGeometry ?? throw new ArgumentNullException(nameof(reliefGeometry));
-            bendFaceCollector = new BendFaceCollector(faceGraph, faceAngles);
+            bendFaceCollector = new BendFaceCollector(faceGraph, hemWidths);
             edgeClassifier = new EdgeClassifier(brep);
             tolerance = UnitSettings.AbsoluteTolerance();
             connectedEdgesCache = new Dictionary<int, List<(BrepEdge, int)>>();
@@ -218,12 +218,12 @@ namespace Flattening
         private Curve CreateCurve(Plane curvePlane, bool isFlip, EdgeLink edgeNode)
         {
             double num = 0.0;
-            if (bendFaceCollector.TryGetFaceAngle(edgeNode.GetFirstFace().GetIndex(), out double result))
+            if (bendFaceCollector.TryGetFaceDistance(edgeNode.GetFirstFace().GetIndex(), out double result))
             {
                 num = result / 2.0;
             }
 
-            if (bendFaceCollector.TryGetFaceAngle(edgeNode.GetSecondFace().GetIndex(), out double result2) && result2 / 2.0 > num)
+            if (bendFaceCollector.TryGetFaceDistance(edgeNode.GetSecondFace().GetIndex(), out double result2) && result2 / 2.0 > num)
             {
                 num = result2 / 2.0;
             }

@@ -48,7 +48,7 @@ internal sealed class BendFaceCollector
         return false;
     }
 
-    public bool TryGetFaceAngle(int faceIndex, out double value)
+    public bool TryGetFaceDistance(int faceIndex, out double value)
     {
         return faceDistances.TryGetValue(faceIndex, out value);
     }
@@ -74,6 +74,6 @@ internal sealed class BendFaceCollector
     {
         return BendPairValidator.TryMeasureBend(first, second, out distance)
             && distance > UnitSettings.AbsoluteTolerance()
-            && BendPairValidator.IsAngleAllowed(distance, allowedDistances);
+            && BendPairValidator.IsDistanceAllowed(distance, allowedDistances);
     }
 }

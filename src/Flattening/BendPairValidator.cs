@@ -48,7 +48,7 @@ namespace Flattening
         /// <summary>
         /// Prüft, ob ein Wert (toleranzbasiert) in einer gegebenen Sequenz vorkommt.
         /// </summary>
-        public static bool IsAngleAllowed(double wert, IEnumerable<double> sequence)
+        public static bool IsDistanceAllowed(double wert, IEnumerable<double> sequence)
         {
             foreach(var eintrag in sequence)
                 if(Math.Abs(wert - eintrag) < UnitSettings.ScaledGapLimit()) return true;

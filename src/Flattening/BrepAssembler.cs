@@ -89,7 +89,7 @@ internal class BrepAssembler
     }
 
     /// <summary>Unikalne podwojone promienie gięcia ścianek HemFace danej strony arkusza.</summary>
-    public static List<double> GetHemAngles(Sheet sheet, int side)
+    public static List<double> GetHemWidths(Sheet sheet, int side)
         => sheet.Clone().GetFaceGroup(side)
             .OfType<HemFace>()
             .Select(hf => 2.0 * hf.GetBendRadius())

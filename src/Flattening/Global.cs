@@ -63,7 +63,7 @@ namespace Flattening
                     {
                         var options = new NonManifoldOptions
                         {
-                            HemDetectionWidths = BrepAssembler.GetHemAngles(solid, candidateRootFaceIndex),
+                            HemDetectionWidths = BrepAssembler.GetHemWidths(solid, candidateRootFaceIndex),
                             EdgeReliefOptions = new EdgeReliefOptions
                             {
                                 Shape = shape,

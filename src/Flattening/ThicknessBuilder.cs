@@ -1,13 +1,13 @@
 namespace Flattening {
     internal class ThicknessBuilder {
         private readonly global::Nesting.FaceGraph faceGraph;
-        private readonly System.Collections.Generic.List<double> allowedAngles;
+        private readonly System.Collections.Generic.List<double> allowedWidths;
         private readonly double thickness;
         private readonly System.Collections.Generic.List<FaceLookupResult> results = new System.Collections.Generic.List<FaceLookupResult>();
 
         public ThicknessBuilder(global::Nesting.FaceGraph graph, System.Collections.Generic.List<double> angles, double sheetThickness) {
             faceGraph = graph ?? throw new System.ArgumentNullException(App.Resources.StringTable.GetCachedString481());
-            allowedAngles = angles ?? throw new System.ArgumentNullException(App.Resources.StringTable.GetCachedString569());
+            allowedWidths = angles ?? throw new System.ArgumentNullException(App.Resources.StringTable.GetCachedString569());
             thickness = sheetThickness;
             if (sheetThickness <= 0d) {
                 throw new System.ArgumentException(App.Resources.StringTable.GetCachedString570(), App.Resources.StringTable.GetThicknessParameterName());
@@ -44,9 +44,9 @@ namespace Flattening {
                     global::Nesting.EdgeLink secondEdge = node.GetEdge(secondNeighbour);
                     System.ValueTuple<bool, double> evaluation = this.EvaluatePair(firstNeighbour, firstEdge, secondEdge);
                     bool accepted = evaluation.Item1;
-                    double bendValue = evaluation.Item2;
+                    double distance = evaluation.Item2;
                     if (accepted) {
-                        pairs.Add(new BendPairInfo(node, firstNeighbour, secondNeighbour, firstEdge, secondEdge, bendValue));
+                        pairs.Add(new BendPairInfo(node, firstNeighbour, secondNeighbour, firstEdge, secondEdge, distance));
                     }
                 }
             }
@@ -54,18 +54,18 @@ namespace Flattening {
         }
 
         private System.ValueTuple<bool, double> EvaluatePair(GalneVio.Core.FaceNodes.FaceNode face, global::Nesting.EdgeLink firstEdge, global::Nesting.EdgeLink secondEdge) {
-            double bendValue;
-            if (!BendPairValidator.TryMeasureBend(firstEdge, secondEdge, out bendValue) || bendValue <= 0d) {
+            double distance;
+            if (!BendPairValidator.TryMeasureBend(firstEdge, secondEdge, out distance) || distance <= 0d) {
                 return new System.ValueTuple<bool, double>(false, 0d);
             }
-            if (PointsAlongNormal(face, firstEdge, secondEdge) && bendValue <= global::Common.UnitSettings.ScaledLongSegmentLength() + thickness * 2d) {
+            if (PointsAlongNormal(face, firstEdge, secondEdge) && distance <= global::Common.UnitSettings.ScaledLongSegmentLength() + thickness * 2d) {
                 int[] faceIndices = new int[] { firstEdge.GetFirstFace().GetIndex(), firstEdge.GetSecondFace().GetIndex(), secondEdge.GetFirstFace().GetIndex(), secondEdge.GetSecondFace().GetIndex() };
-                throw new System.InvalidOperationException(string.Format(App.Resources.StringTable.GetCachedString573(), (object)bendValue) + string.Format(App.Resources.StringTable.GetCachedString574(), (object)(thickness * 2d)) + App.Resources.StringTable.GetCachedString575() + string.Join<int>(App.Resources.StringTable.GetListSeparator(), faceIndices));
+                throw new System.InvalidOperationException(string.Format(App.Resources.StringTable.GetCachedString573(), (object)distance) + string.Format(App.Resources.StringTable.GetCachedString574(), (object)(thickness * 2d)) + App.Resources.StringTable.GetCachedString575() + string.Join<int>(App.Resources.StringTable.GetListSeparator(), faceIndices));
             }
-            if (!BendPairValidator.IsAngleAllowed(bendValue, allowedAngles)) {
+            if (!BendPairValidator.IsDistanceAllowed(distance, allowedWidths)) {
                 return new System.ValueTuple<bool, double>(false, 0d);
             }
-            return new System.ValueTuple<bool, double>(true, bendValue);
+            return new System.ValueTuple<bool, double>(true, distance);
         }
 
         private static bool PointsAlongNormal(GalneVio.Core.FaceNodes.FaceNode face, global::Nesting.EdgeLink firstEdge, global::Nesting.EdgeLink secondEdge) {
