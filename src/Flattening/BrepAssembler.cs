@@ -39,7 +39,7 @@ internal static class ProfileBuilder
             var translated = CurveUtilities.FilletCurves(segments, cornerAngles, translatedBase, zTranslation);
             if (translated == null || translated.Count == 0) throw new InvalidOperationException("Nie udało się przetłumaczyć i przyciąć żadnej nogi OzustrojEksportStatus.");
 
-            var sheet = SolidSheetFactory.BuildPart(SolidOffsetBuilder.ExtrudeOffsetProfile(Curve.JoinCurves(translated)[0], materialThickness, facePlane, thicknessFaceDirection), -1, false);
+            var sheet = SolidSheetFactory.BuildSheet(SolidOffsetBuilder.ExtrudeOffsetProfile(Curve.JoinCurves(translated)[0], materialThickness, facePlane, thicknessFaceDirection), -1, false);
             if (sheet == null) throw new InvalidOperationException(StringTable.GetCachedString424());
 
             return (sheet, cornerAngles);

@@ -66,7 +66,7 @@ namespace Flattening
             var flatBrep = FlattenBrep(timings);
             var rootFaceId = GetFlatRootFaceIndex(flatBrep);
             var sw = Stopwatch.StartNew();
-            var result = SolidSheetFactory.BuildPart(flatBrep, rootFaceId, false);
+            var result = SolidSheetFactory.BuildSheet(flatBrep, rootFaceId, false);
             timings?.Add(("Analysis", sw.Elapsed.TotalMilliseconds));
             result.SetInputSideIndex(GetRootSolidKey(result));
             return result;

@@ -19,29 +19,29 @@ namespace Nesting;
 internal static class SolidSheetFactory
 {
     /// <summary>Domyślna ścieżka C#: rzuca wyjątki przy nieprawidłowej geometrii, nie zbiera timingów.</summary>
-    public static Sheet BuildPart(Brep brep, int thicknessFaceIndex = -1, bool allowCoplanarMerge = false)
+    public static Sheet BuildSheet(Brep brep, int rootFaceIndex = -1, bool allowCoplanarMerge = false)
     {
         Guard.RequireNotNull(brep, "SM_BREP_NOT_VALID", "Brep is null.");
 
         var original = brep;
         var prepared = CloneAndRepair(brep, allowCoplanarMerge, throwOnInvalid: true);
-        thicknessFaceIndex = ResolveThicknessFace(original, thicknessFaceIndex, prepared, throwOnError: true);
+        rootFaceIndex = ResolveThicknessFace(original, rootFaceIndex, prepared, throwOnError: true);
 
         // KOLEJNOŚĆ: topologia → klasyfikacja ścianek → walidacja → arkusz.
-        var topology = new FaceTopology(prepared, thicknessFaceIndex);
+        var topology = new FaceTopology(prepared, rootFaceIndex);
         var pipeline = new ClassifierPipeline(topology, null);
         pipeline.RunSteps();
         var analyzer = new BendAnalyzer(topology);
         var validator = new TopologyValidator(topology);
         validator.ValidateFaces();
         var sheet = new Sheet();
-        sheet.Initialize(prepared, topology, thicknessFaceIndex, analyzer);
+        sheet.Initialize(prepared, topology, rootFaceIndex, analyzer);
         return sheet;
     }
 
     /// <summary>Z czasomierzami: nie rzuca przy nieprawidłowej geometrii, błędy klasyfikacji trafiają do parametrów wyjściowych.</summary>
-    public static FaceTopology BuildPartTimed(
-        Brep brep, int thicknessFaceIndex, out string? warning, out Exception? exception,
+    public static FaceTopology BuildTopologyTimed(
+        Brep brep, int rootFaceIndex, out string? warning, out Exception? exception,
         out List<(string, double)> timings, bool allowCoplanarMerge = false)
     {
         warning = null;
@@ -53,12 +53,12 @@ internal static class SolidSheetFactory
         var sw = Stopwatch.StartNew();
         var original = brep;
         var prepared = CloneAndRepair(brep, allowCoplanarMerge, throwOnInvalid: false);
-        thicknessFaceIndex = ResolveThicknessFace(original, thicknessFaceIndex, prepared, throwOnError: false);
+        rootFaceIndex = ResolveThicknessFace(original, rootFaceIndex, prepared, throwOnError: false);
         sw.Stop();
         timings.Add(("0_Prepare", sw.Elapsed.TotalMilliseconds));
 
         sw = Stopwatch.StartNew();
-        var topology = new FaceTopology(prepared, thicknessFaceIndex);
+        var topology = new FaceTopology(prepared, rootFaceIndex);
         sw.Stop();
         timings.Add(("FoldAnalysis", sw.Elapsed.TotalMilliseconds));
 
@@ -126,15 +126,15 @@ internal static class SolidSheetFactory
         return input;
     }
 
-    public static ValidationErrors CreateValidator(Brep? inp, double lTol = -1)
+    public static ValidationErrors CreateValidator(Brep? brep, double volumeTolerance = -1)
     {
-        if (lTol < 0) lTol = 2.3283064365386963E-10;
+        if (volumeTolerance < 0) volumeTolerance = 2.3283064365386963E-10;
         return new ValidationChain()
-            .AddErrorIf(inp == null, "SM_BREP_NOT_VALID", "Brep is null.")
-            .AddErrorIf(inp != null && !inp.IsValid, "SM_BREP_CORRUPT", "Brep is invalid after merge.")
-            .AddErrorIf(inp != null && !inp.IsSolid, StringTable.GetCachedString411(), "Brep is not a closed solid after merge.")
-            .AddErrorIf(inp != null && (inp.Faces == null || inp.Faces.Count == 0), "SM_FACES_EMPTY", "Brep has no faces after merge.")
-            .AddErrorIf(inp != null && inp.GetVolume() <= lTol, StringTable.GetCachedString415(), StringTable.GetCachedString416())
+            .AddErrorIf(brep == null, "SM_BREP_NOT_VALID", "Brep is null.")
+            .AddErrorIf(brep != null && !brep.IsValid, "SM_BREP_CORRUPT", "Brep is invalid after merge.")
+            .AddErrorIf(brep != null && !brep.IsSolid, StringTable.GetCachedString411(), "Brep is not a closed solid after merge.")
+            .AddErrorIf(brep != null && (brep.Faces == null || brep.Faces.Count == 0), "SM_FACES_EMPTY", "Brep has no faces after merge.")
+            .AddErrorIf(brep != null && brep.GetVolume() <= volumeTolerance, StringTable.GetCachedString415(), StringTable.GetCachedString416())
             .Errors();
     }
 }

@@ -27,7 +27,7 @@ namespace GalneVio.Core.Api
 
             options ??= new CreateSheetOptions();
 
-            return SolidSheetFactory.BuildPart(brep, options.RootFace, options.MergeCoplanarFaces);
+            return SolidSheetFactory.BuildSheet(brep, options.RootFace, options.MergeCoplanarFaces);
         }
 
         /// <inheritdoc/>

@@ -38,7 +38,7 @@ internal static class SyntheticHemStrip
         if (extruded == null || !extruded.IsSolid)
             throw new InvalidOperationException("SyntheticHemStrip: extruded hem profile is not a closed solid.");
 
-        var state = SolidSheetFactory.BuildPart(extruded, -1, false)
+        var state = SolidSheetFactory.BuildSheet(extruded, -1, false)
             ?? throw new InvalidOperationException("SyntheticHemStrip: SheetFactory returned null.");
 
         return state;

@@ -46,7 +46,7 @@ namespace GalneVio.PluginGrasshopper.Components.Analysis
             string diag = "";
             try
             {
-                graph = SolidSheetFactory.BuildPartTimed(
+                graph = SolidSheetFactory.BuildTopologyTimed(
                     brep, rootFaceIndex,
                     out failedClassifier, out failedException,
                     out timings, false);

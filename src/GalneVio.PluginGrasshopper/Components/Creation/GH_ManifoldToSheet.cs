@@ -206,7 +206,7 @@ namespace GalneVio.PluginGrasshopper.Components.Creation
         {
             try
             {
-                var sheet = SolidSheetFactory.BuildPart(brep, rootFaceIndex, mergeCoplanar);
+                var sheet = SolidSheetFactory.BuildSheet(brep, rootFaceIndex, mergeCoplanar);
                 string? warning = sheet.Warnings.Count > 0
                     ? string.Join("\n", sheet.Warnings)
                     : null;

@@ -126,7 +126,7 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
                 sheetBrep.Faces.SplitKinkyFaces(UnitSettings.AngleTolerance(), true);
 
                 // Build sheet with root face 0.
-                sheet = SolidSheetFactory.BuildPart(sheetBrep, 0, false);
+                sheet = SolidSheetFactory.BuildSheet(sheetBrep, 0, false);
                 sheets = sheetBrep;
                 DA.SetData(0, sheet);
             }

@@ -93,7 +93,7 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
             var solveResult = new SolveResults();
             try
             {
-                var sheet = SolidSheetFactory.BuildPart(brep, rootFaceIndex, mergeCoplanar);
+                var sheet = SolidSheetFactory.BuildSheet(brep, rootFaceIndex, mergeCoplanar);
                 solveResult.Sheet = sheet;
             }
             catch (Exception e)

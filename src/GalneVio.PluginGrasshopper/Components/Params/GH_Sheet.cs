@@ -117,7 +117,7 @@ namespace GalneVio.PluginGrasshopper.Components.Params
 
             try
             {
-                var rebuilt = SolidSheetFactory.BuildPart(morphed, synthetic.RootFaceIndex, false);
+                var rebuilt = SolidSheetFactory.BuildSheet(morphed, synthetic.RootFaceIndex, false);
                 var result = new GH_Sheet(rebuilt.CloneWithMetadata(synthetic.Metadata));
                 result.ClearCaches();
                 return result;
@@ -269,7 +269,7 @@ namespace GalneVio.PluginGrasshopper.Components.Params
                 if (brep == null) return false;
 
                 int rootFaceIndex = reader.ItemExists("RootFaceIndex") ? reader.GetInt32("RootFaceIndex") : -1;
-                Value = SolidSheetFactory.BuildPart(brep, rootFaceIndex, false);
+                Value = SolidSheetFactory.BuildSheet(brep, rootFaceIndex, false);
                 Value = Value.CloneWithMetadata(ReadMetadata(reader));
 
                 if (reader.ItemExists("Id"))
