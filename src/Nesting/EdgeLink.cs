@@ -26,11 +26,11 @@ public class EdgeLink
     /// <param name="faceA">First adjacent face in the relationship.</param>
     /// <param name="faceB">Second adjacent face in the relationship.</param>
     /// <param name="curve">The edge curve connecting the two faces; a duplicate is stored.</param>
-    /// <param name="edgeId">Index of the edge in the B-Rep.</param>
+    /// <param name="edgeIndex">Index of the edge in the B-Rep.</param>
     /// <exception cref="ArgumentNullException">
     /// Thrown if faceA, faceB, or curve is null.
     /// </exception>
-    public EdgeLink(FaceNode faceA, FaceNode faceB, Curve curve, int edgeId)
+    public EdgeLink(FaceNode faceA, FaceNode faceB, Curve curve, int edgeIndex)
     {
         SetFirstFace(faceA ?? throw new ArgumentNullException(nameof(faceA)));
         SetSecondFace(faceB ?? throw new ArgumentNullException(nameof(faceB)));
@@ -38,7 +38,7 @@ public class EdgeLink
         var crv = curve?.DuplicateCurve();
         if (crv == null) throw new ArgumentNullException(nameof(curve));
         SetCurve(crv);
-        SetEdgeIndex(edgeId);
+        SetEdgeIndex(edgeIndex);
     }
 
     /// <summary>
@@ -114,13 +114,13 @@ public class EdgeLink
     /// Checks whether the angle between the two adjacent faces at the midpoint is non-negative and below the limit.
     /// </summary>
     /// <exception cref="InvalidOperationException">Thrown if the midpoint is invalid.</exception>
-    private bool IsConcaveBend(double cachedToleranceAbs)
+    private bool IsConcaveBend(double limit)
     {
         if (!GetMidpoint().IsValid) throw new InvalidOperationException("MidPoint is invalid !");
 
-        double dist = SurfaceMath.AngleBetweenFaces(GetFirstFace().GetBrepFace(), GetSecondFace().GetBrepFace(), GetMidpoint());
-        if (dist < 0) return false;
-        return dist < cachedToleranceAbs;
+        double angle = SurfaceMath.AngleBetweenFaces(GetFirstFace().GetBrepFace(), GetSecondFace().GetBrepFace(), GetMidpoint());
+        if (angle < 0) return false;
+        return angle < limit;
     }
 
     /// <summary>
