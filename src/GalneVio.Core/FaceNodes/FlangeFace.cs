@@ -19,18 +19,18 @@ internal class FlangeFace : UnrollableFace
     {
         if (i is FlangeFace faceNode)
         {
-            SetLabel(faceNode.GetMarked());
+            SetFlangeName(faceNode.GetFlangeName());
             _samplePlane = faceNode._samplePlane;
             _hasSamplePlane = faceNode._hasSamplePlane;
         }
     }
 
-    public string GetMarked()
+    public string GetFlangeName()
     {
         return _name;
     }
 
-    public void SetLabel(string name)
+    public void SetFlangeName(string name)
     {
         _name = name;
     }
