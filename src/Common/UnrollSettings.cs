@@ -2,7 +2,7 @@ namespace Common
 {
     internal class UnrollSettings
     {
-        public GalneVio.Core.Unroller.CompensationStrategies.IBendCompensationStrategy BendCompensation { get; set; } = new GalneVio.Core.Unroller.CompensationStrategies.ConstantKFactorStrategy(0.45);
+        public GalneVio.Core.Unroller.CompensationStrategies.IBendCompensationStrategy BendCompensation { get; set; } = new GalneVio.Core.Unroller.CompensationStrategies.ConstantKFactorStrategy(GalneVio.Core.Unroller.CompensationStrategies.ConstantKFactorStrategy.DefaultKFactor);
 
         public Nesting.IUnrollOption FaceUnroller { get; set; }
 

@@ -536,7 +536,7 @@ namespace FaceTraversal
         public CylinderMapper(BendFrame frame, int? sampleCount = null)
         {
             this.frame = frame ?? throw new ArgumentNullException(StringTable.GetString730());
-            this.sampleCount = sampleCount.GetValueOrDefault(50);
+            this.sampleCount = sampleCount.GetValueOrDefault(DefaultSampleCount);
         }
         public Point3d MapPoint(Point3d point)
         {

@@ -17,12 +17,12 @@ namespace Nesting
 
         public static long ToScaledLong(double value)
         {
-            return (long)Math.Round(value * 10000);
+            return (long)Math.Round(value * ScaleFactor);
         }
 
         public static double ScaleToDouble(long value)
         {
-            return (double)value / 10000.0;
+            return value / ScaleFactor;
         }
 
         public static Path64 ToPath(Polyline polyline)
