@@ -159,7 +159,7 @@ namespace Common
         public static void ExtrusionRatio(double value) => extrusionRatio = value;
         public static double AngleStep() => angleStep;
         public static void AngleStep(double value) => angleStep = value;
-        public static double RadiansPerDegree2() => 0.017453292519943295;
+        public static double RadiansPerDegree() => 0.017453292519943295;
         public static double DegreesPerRadian() => 57.29577951308232;
         public static double CoincidenceTolerance() => coincidenceTolerance;
         public static void CoincidenceTolerance(double value) => coincidenceTolerance = value;

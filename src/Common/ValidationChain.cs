@@ -8,14 +8,14 @@ namespace Common
         // Add an issue if the condition is true.
         public ValidationChain AddErrorIf(bool condition, string code, string message)
         {
-            if (condition) errors.Add2(code, message);
+            if (condition) errors.Add(code, message);
             return this;
         }
 
         // Add an issue if the condition is false.
         public ValidationChain AddErrorUnless(bool condition, string code, string message)
         {
-            if (!condition) errors.Add2(code, message);
+            if (!condition) errors.Add(code, message);
             return this;
         }
 

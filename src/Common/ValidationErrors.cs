@@ -8,8 +8,8 @@ namespace Common
     // Collects validation issues and produces a single ValidationException.
     // Example:
     //   var errors = ValidationErrors.Create();
-    //   if (x <= 0) errors.Add2("V", "x..");
-    //   if (y <= 0) errors.Add2("R", "y..");
+    //   if (x <= 0) errors.Add("V", "x..");
+    //   if (y <= 0) errors.Add("R", "y..");
     //   errors.ThrowIfInvalid(); // throws once with both cases listed
     internal class ValidationErrors
     {
@@ -29,7 +29,7 @@ namespace Common
         }
 
         // Add an issue to the collection.
-        public ValidationErrors Add2(string code, string message)
+        public ValidationErrors Add(string code, string message)
         {
             errors.Add(new ValidationError(code, message));
             return this;

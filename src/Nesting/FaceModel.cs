@@ -95,7 +95,7 @@ namespace Nesting
             var flanges = new List<IFlangeInfo>();
             foreach (var f in nodes.OfType<FlangeFace>().OrderBy(f => f.GetIndex()))
             {
-                if (TryGetPlane2(f, out var plane))
+                if (TryGetPlane(f, out var plane))
                 {
                     flanges.Add(new FlangeInfo
                     {
@@ -116,7 +116,7 @@ namespace Nesting
                 : string.Format(StringTable.GetCachedString376(), n.GetIndex());
         }
 
-        internal static bool TryGetPlane2(FaceNode node, out Plane plane)
+        internal static bool TryGetPlane(FaceNode node, out Plane plane)
         {
             if (node is FlangeFace fe)
             {

@@ -80,11 +80,11 @@ namespace Nesting
         private static HoleInfo BuildHole(List<HoleFace> holeFaces, int number)
         {
             FlangeFace flange = FindFlange(holeFaces);
-            bool hasPlane = flange != null && FlangeInfo.TryGetPlane2(flange, out Plane _);
+            bool hasPlane = flange != null && FlangeInfo.TryGetPlane(flange, out Plane _);
             Plane flangePlane = Plane.Unset;
             if (hasPlane)
             {
-                FlangeInfo.TryGetPlane2(flange, out flangePlane);
+                FlangeInfo.TryGetPlane(flange, out flangePlane);
             }
             bool flag = false;
             Cylinder best = default(Cylinder);

@@ -17,7 +17,7 @@ namespace Nesting
 {
     /// <summary>
     /// Represent a sheet metal part.
-    /// <para>WithUnits, CloneWithMetadata and Transform2 return a new instance and leave the original unchanged.</para>
+    /// <para>WithUnits, CloneWithMetadata and Transformed return a new instance and leave the original unchanged.</para>
     /// </summary>
     public class Sheet : ISheet
     {
@@ -278,7 +278,7 @@ namespace Nesting
         /// scale or shear).</param>
         /// <exception cref="ArgumentException"> Thrown if <paramref name="xform"/> is
         /// non-rigid.</exception>
-        public Sheet Transform2(Transform xform)
+        public Sheet Transformed(Transform xform)
         {
             if (xform == Rhino.Geometry.Transform.Identity || xform.IsIdentity)
             {
@@ -341,7 +341,7 @@ namespace Nesting
         /// <returns>
         /// an axis-aligned <see cref="Rhino.Geometry.BoundingBox"/> for the <see cref="Sheet.Brep"/>.
         /// </returns>
-        public BoundingBox GetBoundingBox2() => Brep.GetBoundingBox(true);
+        public BoundingBox GetBoundingBox() => Brep.GetBoundingBox(true);
 
         public static implicit operator Brep(Sheet flat) => flat.Brep;
 

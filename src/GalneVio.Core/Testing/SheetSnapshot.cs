@@ -130,7 +130,7 @@ namespace GalneVio.Core.Testing
                 BrepFaceCount = sheet.Brep.Faces.Count,
                 BrepEdgeCount = sheet.Brep.Edges.Count,
                 BrepVertexCount = sheet.Brep.Vertices.Count,
-                BoundingBox = CaptureBoundingBox(sheet.GetBoundingBox2()),
+                BoundingBox = CaptureBoundingBox(sheet.GetBoundingBox()),
                 GraphFaceCount = sheet.FaceGraph.GetFaceNodes().Count,
                 GraphEdgeCount = sheet.FaceGraph.GetEdges().Count,
                 Faces = CaptureFaces(sheet, bendGroupIndices),

@@ -99,7 +99,7 @@ namespace GalneVio.PluginGrasshopper.Components.Params
         {
             if (Value?.Brep == null) return null;
 
-            var transformed = Value.Transform2(xform);
+            var transformed = Value.Transformed(xform);
             if (transformed == null) return null;
 
             var result = new GH_Sheet(transformed);

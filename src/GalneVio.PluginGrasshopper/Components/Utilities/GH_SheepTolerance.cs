@@ -132,7 +132,7 @@ namespace GalneVio.PluginGrasshopper.Components.Utilities
 
             double angleInRadians = AngleInRadians
                 ? defaultAngle
-                : defaultAngle * UnitSettings.RadiansPerDegree2();
+                : defaultAngle * UnitSettings.RadiansPerDegree();
             double angleInDegrees = angleInRadians * UnitSettings.DegreesPerRadian();
 
             // An angle this small in degrees usually means the value was given in radians.
