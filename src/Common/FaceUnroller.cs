@@ -316,14 +316,13 @@ namespace Common
 		
 		private void _Add( FaceNode face, string code, Exception ex )
 		{
-			var buf = _uvMissing;
 			ErrorRecord record = new ErrorRecord( );
 			record.ErrorCode = face.GetIndex( );
 			record.Message = code;
 			record.InnerException = ex;
 			record.Source = ex.Message;
 			
-			buf.Add( record );
+			_uvMissing.Add( record );
 		}
 
 		private void _RootUnroll( FaceNode root )
@@ -485,7 +484,6 @@ namespace Common
 			}
 
 			
-			IReadOnlyList<BendSegmentState> ordered = bendSegments;
 			
 			KeyValuePair<EdgeLink, CurveRecord> pivot;
 
@@ -496,29 +494,29 @@ namespace Common
 				pivot = edgeCurves.FirstOrDefault(p => p.Key.GetId() == seedLink.GetId());
 				if( pivot.Key == null )
 				{
-					preferredSeed = ordered[0];
+					preferredSeed = bendSegments[0];
 					pivot = edgeCurves.FirstOrDefault( p => p.Key.GetId() == preferredSeed.Owner.GetId() );
 					if( pivot.Key == null )
 					{
 						pivot = edgeCurves.First();
-						preferredSeed = ordered.FirstOrDefault( l => l.Owner.GetId() == pivot.Key.GetId() );
+						preferredSeed = bendSegments.FirstOrDefault( l => l.Owner.GetId() == pivot.Key.GetId() );
 					}
 				}
 				else
 				{
-					preferredSeed = ordered.FirstOrDefault( l => l.Owner.GetId() == seedLink.GetId() );
+					preferredSeed = bendSegments.FirstOrDefault( l => l.Owner.GetId() == seedLink.GetId() );
 					if( preferredSeed == null )
-						preferredSeed = ordered[0];
+						preferredSeed = bendSegments[0];
 				}
 			}
 			else
 			{
-				preferredSeed = ordered[0];
+				preferredSeed = bendSegments[0];
 				pivot = edgeCurves.FirstOrDefault(p => p.Key.GetId() == preferredSeed.Owner.GetId());
 				if( pivot.Key == null )
 				{
 					pivot = edgeCurves.First( );
-					preferredSeed = ordered.FirstOrDefault( l => l.Owner.GetId() == pivot.Key.GetId() );
+					preferredSeed = bendSegments.FirstOrDefault( l => l.Owner.GetId() == pivot.Key.GetId() );
 				}
 			}
 			

@@ -93,18 +93,17 @@ namespace Flattening
         /// </summary>
         public Brep FlattenBrep(List<(string Stage, double ElapsedMilliseconds)> timings = null)
         {
-            NonManifoldOptions overrideOptions = _options;
-            if (overrideOptions == null)
+            if (_options == null)
             {
                 throw new ConversionException("Could not build non-manifold geometry.", "Non-manifold conversion options are not configured.");
             }
 
-            if (overrideOptions.EdgeReliefOptions == null)
+            if (_options.EdgeReliefOptions == null)
             {
                 throw new ConversionException("Could not build non-manifold geometry.", "Edge relief options are not configured.");
             }
 
-            if (overrideOptions.CornerReliefOptions == null)
+            if (_options.CornerReliefOptions == null)
             {
                 throw new ConversionException("Could not build non-manifold geometry.", "Corner relief options are not configured.");
             }
@@ -139,7 +138,7 @@ namespace Flattening
                 }
             }
 
-            var automatic = overrideOptions.CornerReliefOptions.Automatic;
+            var automatic = _options.CornerReliefOptions.Automatic;
             var contours = automatic ? BuildContours() : new List<CornerRelief>();
             BrepConverter.ValidateVertices(contours);
 

@@ -45,8 +45,7 @@ namespace Model
                 CurveRecord record = new CurveRecord(link);
                 record.Outline = bendCurve;
                 record.Id = link.GetId();
-                CurveRecord published = record;
-                input.FacesByKey[link] = published;
+                input.FacesByKey[link] = record;
                 usedFlattenedIndices.Add(idx);
             }
 

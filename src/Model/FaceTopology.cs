@@ -555,18 +555,17 @@ namespace Model
 
         public FaceNode FindOpposingFace(FaceNode face, HashSet<int> excludedIds = null)
         {
-            var referenceFace = face;
-            Vector3d normal = referenceFace.GetNormal();
+            Vector3d normal = face.GetNormal();
             normal.Unitize();
-            if (!referenceFace.GetBrepFace().IsPlanar(base.GetMetric()))
+            if (!face.GetBrepFace().IsPlanar(base.GetMetric()))
             {
-                throw new InvalidDataException(string.Format("Face {0} is not flat; FindComplementaryFlatFace requires a planar starting face.", referenceFace.GetIndex()) +
+                throw new InvalidDataException(string.Format("Face {0} is not flat; FindComplementaryFlatFace requires a planar starting face.", face.GetIndex()) +
                     " Internal geometry defect from panel assignment - please report with the source brep.");
             }
             var list = new List<FaceNode>();
             foreach (FaceNode faceNode in base.GetFaceNodes().Values)
             {
-                if (faceNode.GetIndex() != referenceFace.GetIndex() && (excludedIds == null || !excludedIds.Contains(faceNode.GetIndex())))
+                if (faceNode.GetIndex() != face.GetIndex() && (excludedIds == null || !excludedIds.Contains(faceNode.GetIndex())))
                 {
                     if (faceNode.GetBrepFace().IsPlanar(base.GetMetric()))
                     {
@@ -587,7 +586,7 @@ namespace Model
             {
                 return list[0];
             }
-            double referenceArea = referenceFace.GetAreaMass()?.Area ?? 0.0;
+            double referenceArea = face.GetAreaMass()?.Area ?? 0.0;
             if (referenceArea > 0.0)
             {
                 double areaTolerance = UnitSettings.CoincidenceTolerance();
@@ -606,8 +605,8 @@ namespace Model
             list.Sort((FaceNode aNode, FaceNode bNode) =>
             {
                 Point3d aCentroid = aNode.GetAnchor();
-                double aDist = aCentroid.DistanceTo(referenceFace.GetAnchor());
-                return aDist.CompareTo(bNode.GetAnchor().DistanceTo(referenceFace.GetAnchor()));
+                double aDist = aCentroid.DistanceTo(face.GetAnchor());
+                return aDist.CompareTo(bNode.GetAnchor().DistanceTo(face.GetAnchor()));
             });
             return list[0];
         }

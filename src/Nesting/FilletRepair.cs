@@ -566,8 +566,7 @@ namespace Nesting
             if (!FilletRepair.TryGetInteriorSample(face, out samplePoint, out normal))
                 return;
             BrepFace brepFace = target.Faces[FilletRepair.FindClosestFace(source, faceIndex, target, 0.0, maxDistance)];
-            Point3d point = samplePoint;
-            if (FilletRepair.NormalAtClosest(face, point) * FilletRepair.NormalAtClosest(brepFace, point) < 0.0)
+            if (FilletRepair.NormalAtClosest(face, samplePoint) * FilletRepair.NormalAtClosest(brepFace, samplePoint) < 0.0)
                 target.Flip();
         }
 

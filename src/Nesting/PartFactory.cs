@@ -87,13 +87,12 @@ namespace Nesting
             part.Name = partName;
             part.Outline = outer;
 
-            var part0 = part;
-            part0.Curves.Add(contourCurves[bigIdx]);
+            part.Curves.Add(contourCurves[bigIdx]);
 
             for (int i = 0; i < contourCurves.Count; i++)
             {
                 if (i == bigIdx) continue;
-                part0.Curves.Add(contourCurves[i]);
+                part.Curves.Add(contourCurves[i]);
 
                 var hbox = boxes[i];
                 var harea = (hbox.Max.X - hbox.Min.X) * (hbox.Max.Y - hbox.Min.Y);
@@ -105,10 +104,10 @@ namespace Nesting
                     throw new InvalidOperationException($"Failed to convert inner contour to polyline for part {partName}.");
                 }
 
-                if (Math.Abs(CalculateArea(hole)) >= minHoleArea) part0.Holes.Add(hole);
+                if (Math.Abs(CalculateArea(hole)) >= minHoleArea) part.Holes.Add(hole);
             }
 
-            return part0;
+            return part;
         }
 
         public static Polyline ToPlanarPolyline(Curve crv, double tol)

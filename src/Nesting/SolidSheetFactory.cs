@@ -23,9 +23,8 @@ internal static class SolidSheetFactory
     {
         Guard.RequireNotNull(brep, "SM_BREP_NOT_VALID", "Brep is null.");
 
-        var original = brep;
         var prepared = CloneAndRepair(brep, allowCoplanarMerge, throwOnInvalid: true);
-        rootFaceIndex = ResolveThicknessFace(original, rootFaceIndex, prepared, throwOnError: true);
+        rootFaceIndex = ResolveThicknessFace(brep, rootFaceIndex, prepared, throwOnError: true);
 
         // KOLEJNOŚĆ: topologia → klasyfikacja ścianek → walidacja → arkusz.
         var topology = new FaceTopology(prepared, rootFaceIndex);
@@ -51,9 +50,8 @@ internal static class SolidSheetFactory
         Guard.RequireNotNull(brep, "SM_BREP_NOT_VALID", "Brep is null.");
 
         var sw = Stopwatch.StartNew();
-        var original = brep;
         var prepared = CloneAndRepair(brep, allowCoplanarMerge, throwOnInvalid: false);
-        rootFaceIndex = ResolveThicknessFace(original, rootFaceIndex, prepared, throwOnError: false);
+        rootFaceIndex = ResolveThicknessFace(brep, rootFaceIndex, prepared, throwOnError: false);
         sw.Stop();
         timings.Add(("0_Prepare", sw.Elapsed.TotalMilliseconds));
 

@@ -163,13 +163,11 @@ internal class BendFace(FaceNode i) : BendableFace(i)
     private IEnumerable<(global::Rhino.Geometry.Point3d W, global::Rhino.Geometry.Vector3d V)> GetTangentsNearPoint(
         global::Rhino.Geometry.Curve curve, global::Rhino.Geometry.Point3d pt)
     {
-        var p = pt;
-        var flangeFace = AdjacentFlanges.OrderBy(f => f.GetBrepFace().DuplicateFace(false).ClosestPoint(p).DistanceTo(p)).FirstOrDefault();
+        var flangeFace = AdjacentFlanges.OrderBy(f => f.GetBrepFace().DuplicateFace(false).ClosestPoint(pt).DistanceTo(pt)).FirstOrDefault();
         var faceEdge = this.GetEdge(flangeFace);
         var item = faceEdge!.GetCurve();
-        var p2 = p;
         var tolerance = global::Common.UnitSettings.AbsoluteTolerance();
-        return GetEdgeTangents(curve, flangeFace, item, p2, tolerance);
+        return GetEdgeTangents(curve, flangeFace, item, pt, tolerance);
     }
 
     private void AddRays(List<global::Rhino.Geometry.Line> lines,

@@ -446,12 +446,11 @@ namespace GalneVio.Core.FaceNodes
 
             foreach (var candidate in candidates)
             {
-                var anchor = nonSptEdgPtr;
 
-                candidate.ClosestPoint(anchor, out var anchorT);
+                candidate.ClosestPoint(nonSptEdgPtr, out var anchorT);
                 var outerTV = candidate.TangentAt(anchorT);
 
-                var otTVAdj = anchor + (outerTV * (radi * 2d));
+                var otTVAdj = nonSptEdgPtr + (outerTV * (radi * 2d));
 
                 if (candidate.ClosestPoint(otTVAdj, out var otTVAdj_T)
                     && candidate.PointAt(otTVAdj_T).DistanceTo(otTVAdj) < radi)
@@ -459,7 +458,7 @@ namespace GalneVio.Core.FaceNodes
                     outerTV = -outerTV;
                 }
 
-                result.Add((anchor, outerTV));
+                result.Add((nonSptEdgPtr, outerTV));
             }
 
             return result;

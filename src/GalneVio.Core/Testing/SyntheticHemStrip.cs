@@ -54,7 +54,6 @@ internal static class SyntheticHemStrip
     /// </summary>
     private static Curve CrossSection(double innerRadius)
     {
-        var innerR = innerRadius;
         var outerR = innerRadius + Thickness;
 
         var parts = new System.Collections.Generic.List<Curve>
@@ -69,20 +68,20 @@ internal static class SyntheticHemStrip
                 new Point3d(0, outerR, 0)).ToNurbsCurve(),
             // Outer leg (Y=+outerR) from x=0 back to x=-LegLength.
             new Line(new Point3d(0, outerR, 0), new Point3d(-LegLength, outerR, 0)).ToNurbsCurve(),
-            // Closing side at X=-LegLength from Y=outerR to Y=innerR.
-            new Line(new Point3d(-LegLength, outerR, 0), new Point3d(-LegLength, innerR, 0)).ToNurbsCurve(),
-            // Inner leg (Y=+innerR) from x=-LegLength to x=0.
-            new Line(new Point3d(-LegLength, innerR, 0), new Point3d(0, innerR, 0)).ToNurbsCurve(),
-            // Inner bend: half circle around the origin from (0, innerR)
-            // through (innerR, 0) to (0, -innerR).
+            // Closing side at X=-LegLength from Y=outerR to Y=innerRadius.
+            new Line(new Point3d(-LegLength, outerR, 0), new Point3d(-LegLength, innerRadius, 0)).ToNurbsCurve(),
+            // Inner leg (Y=+innerRadius) from x=-LegLength to x=0.
+            new Line(new Point3d(-LegLength, innerRadius, 0), new Point3d(0, innerRadius, 0)).ToNurbsCurve(),
+            // Inner bend: half circle around the origin from (0, innerRadius)
+            // through (innerRadius, 0) to (0, -innerRadius).
             new Arc(
-                new Point3d(0, innerR, 0),
-                new Point3d(innerR, 0, 0),
-                new Point3d(0, -innerR, 0)).ToNurbsCurve(),
-            // Inner leg (Y=-innerR) from x=0 back to x=-LegLength.
-            new Line(new Point3d(0, -innerR, 0), new Point3d(-LegLength, -innerR, 0)).ToNurbsCurve(),
-            // Closing side at X=-LegLength from Y=-innerR back to Y=-outerR.
-            new Line(new Point3d(-LegLength, -innerR, 0), new Point3d(-LegLength, -outerR, 0)).ToNurbsCurve(),
+                new Point3d(0, innerRadius, 0),
+                new Point3d(innerRadius, 0, 0),
+                new Point3d(0, -innerRadius, 0)).ToNurbsCurve(),
+            // Inner leg (Y=-innerRadius) from x=0 back to x=-LegLength.
+            new Line(new Point3d(0, -innerRadius, 0), new Point3d(-LegLength, -innerRadius, 0)).ToNurbsCurve(),
+            // Closing side at X=-LegLength from Y=-innerRadius back to Y=-outerR.
+            new Line(new Point3d(-LegLength, -innerRadius, 0), new Point3d(-LegLength, -outerR, 0)).ToNurbsCurve(),
         };
 
         var joined = Curve.JoinCurves(parts, UnitSettings.AbsoluteTolerance());

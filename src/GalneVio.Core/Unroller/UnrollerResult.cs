@@ -499,13 +499,12 @@ namespace GalneVio.Core.Unroller
                 var hDup = new CurveRecord(srcHandle.Source);
                 hDup.Id = srcHandle.Id;
 
-                var hDupNonNull = hDup;
                 if (srcHandle.Outline != null)
                 {
-                    hDupNonNull.Outline = srcHandle.Outline.DuplicateCurve();
-                    hDupNonNull.Outline.Transform(xform);
+                    hDup.Outline = srcHandle.Outline.DuplicateCurve();
+                    hDup.Outline.Transform(xform);
                 }
-                n.Edges[kvp.Key] = hDupNonNull;
+                n.Edges[kvp.Key] = hDup;
             }
 
             return n;

@@ -116,17 +116,16 @@ namespace GalneVio.Core.Nesting.Kernel
         /// </summary>
         public static double MinAreaRectAngle(Path64 path)
         {
-            var workContour = path;
-            if (workContour == null || workContour.Count < 3)
+            if (path == null || path.Count < 3)
                 return 0.0;
 
             double minArea = double.MaxValue;
             double bestAngleRad = 0.0;
 
-            for (int i = 0; i < workContour.Count; i++)
+            for (int i = 0; i < path.Count; i++)
             {
-                Point64 pi = workContour[i];
-                Point64 pj = workContour[(i + 1) % workContour.Count];
+                Point64 pi = path[i];
+                Point64 pj = path[(i + 1) % path.Count];
                 long ex = pj.X - pi.X;
                 long ey = pj.Y - pi.Y;
                 double len = Math.Sqrt((double)ex * ex + (double)ey * ey);
@@ -139,7 +138,7 @@ namespace GalneVio.Core.Nesting.Kernel
 
                 double minX = double.MaxValue, maxX = double.MinValue;
                 double minY = double.MaxValue, maxY = double.MinValue;
-                foreach (Point64 p in workContour)
+                foreach (Point64 p in path)
                 {
                     double rx = p.X * cos - p.Y * sin;
                     double ry = p.X * sin + p.Y * cos;
