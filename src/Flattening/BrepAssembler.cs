@@ -63,7 +63,7 @@ internal class BrepAssembler
         var faceGroup = sheet.Clone().GetFaceGroup(side);
 
         var openHem = faceGroup.OfType<HemFace>().FirstOrDefault(hf => Math.Abs(hf.GetBendAngle()) < Math.PI - UnitSettings.AngleTolerance());
-        if (openHem != null) throw new InvalidOperationException(string.Format(StringTable.GetCachedString426(), ((FaceNode)openHem).GetIndex(), Math.Abs(openHem.GetBendAngle()) * 180 / Math.PI) + StringTable.GetCachedString427());
+        if (openHem != null) throw new InvalidOperationException(string.Format(StringTable.GetCachedString426(), openHem.GetIndex(), Math.Abs(openHem.GetBendAngle()) * 180 / Math.PI) + StringTable.GetCachedString427());
 
         try
         {

@@ -45,13 +45,13 @@ namespace Flattening
             }
 
             List<CornerRelief> reliefs = corners.Select(
-                (Func<BrepCorner, CornerRelief>)delegate(BrepCorner item)
+                delegate(BrepCorner item)
                 {
                     List<CornerEdgeInfo> attachedEdges = item.Edges;
                     Point3d apexPoint = item.Position;
                     double[] array = attachedEdges.Select(
-                        (Func<CornerEdgeInfo, double>)((CornerEdgeInfo attachedEdge) => ComputeEdgeOffset(attachedEdge, material))).ToArray();
-                    int structureEdgeIndex = attachedEdges.FindIndex((Predicate<CornerEdgeInfo>)((CornerEdgeInfo attachedEdge) => attachedEdge.Kind == CornerEdgeKind.Seam));
+                        (CornerEdgeInfo attachedEdge) => ComputeEdgeOffset(attachedEdge, material)).ToArray();
+                    int structureEdgeIndex = attachedEdges.FindIndex((CornerEdgeInfo attachedEdge) => attachedEdge.Kind == CornerEdgeKind.Seam);
                     Func<FaceRecord, int, double> offsetFor = (FaceRecord face, int edgeIndex) => attachedEdges[edgeIndex].Kind == CornerEdgeKind.Seam
                         ? ComputeSeamOffset(item, edgeIndex, face.FaceIndex, array[edgeIndex], material)
                         : array[edgeIndex];
@@ -138,7 +138,7 @@ namespace Flattening
                             break;
                         }
 
-                        foreach (int num6 in new int[2] { fc.StartEdge, fc.EndEdge }.Where((Func<int, bool>)((int num) => attachedEdges[num].Kind == CornerEdgeKind.Seam && attachedEdges[num].Index < 0 && isInsideFace(fc.FaceIndex, attachedEdges[num].Point) == PointFaceRelation.Interior)))
+                        foreach (int num6 in new int[2] { fc.StartEdge, fc.EndEdge }.Where((int num) => attachedEdges[num].Kind == CornerEdgeKind.Seam && attachedEdges[num].Index < 0 && isInsideFace(fc.FaceIndex, attachedEdges[num].Point) == PointFaceRelation.Interior))
                         {
                             r.AppendText(App.Resources.StringTable.GetCachedString521(), string.Format(App.Resources.StringTable.GetCachedString542(), CornerClassifier.FormatPoint(apexPoint), CornerClassifier.FormatPoint(attachedEdges[num6].Point), fc.FaceIndex));
                         }
@@ -165,7 +165,7 @@ namespace Flattening
                         if (attachedEdges[num7].Kind == CornerEdgeKind.Seam)
                         {
                             List<FaceRecord> source = item.FaceLoop.Where((FaceRecord face) => face.StartEdge == num7 || face.EndEdge == num7).ToList();
-                            foreach (var a in source.GroupBy((FaceRecord face) => face.FaceIndex).Select((Func<System.Linq.IGrouping<int, FaceRecord>, FaceRecord>)((System.Linq.IGrouping<int, FaceRecord> group) => group.First())))
+                            foreach (var a in source.GroupBy((FaceRecord face) => face.FaceIndex).Select((System.Linq.IGrouping<int, FaceRecord> group) => group.First()))
                             {
                                 double num8 = offsetFor(a, num7);
                                 if (num8 > 0.0)
@@ -216,8 +216,8 @@ namespace Flattening
         {
             CornerEdgeInfo e = corner.Edges[edgeIndex];
             List<int> list = corner.FaceLoop.Where((FaceRecord fc) => fc.StartEdge == edgeIndex || fc.EndEdge == edgeIndex).Select(
-                (Func<FaceRecord, int>)((FaceRecord fc) => fc.FaceIndex)).ToList();
-            if (e.Index < 0 || list.Count != 2 || list.Count((Func<int, bool>)tolerances.SelectedIds.Contains) != 1)
+                (FaceRecord fc) => fc.FaceIndex).ToList();
+            if (e.Index < 0 || list.Count != 2 || list.Count(tolerances.SelectedIds.Contains) != 1)
             {
                 return structureOffset;
             }
@@ -307,7 +307,7 @@ namespace Flattening
             double relativeTolerance = UnitSettings.AbsoluteTolerance();
             Polyline polyline = new Polyline();
             foreach (Point3d item in ptList.Where(
-                (Func<Point3d, bool>)((Point3d point) => polyline.Count == 0 || polyline.Last.DistanceTo(point) > relativeTolerance)))
+                (Point3d point) => polyline.Count == 0 || polyline.Last.DistanceTo(point) > relativeTolerance))
             {
                 polyline.Add(item);
             }
@@ -340,12 +340,12 @@ namespace Flattening
         private static void CheckBendEdgeLengths(List<CornerRelief> corners, double overlap)
         {
             double absoluteTolerance = UnitSettings.AbsoluteTolerance();
-            foreach (var item in from edgeGroup in corners.SelectMany((Func<CornerRelief, IEnumerable<(CornerRelief, ReliefEdge)>>)((CornerRelief corner) => corner.Edges.Select((ReliefEdge surface) => (corner, surface)))).GroupBy((Func<(CornerRelief, ReliefEdge), int>)((x) => x.Item2.EdgeIndex))
+            foreach (var item in from edgeGroup in corners.SelectMany((CornerRelief corner) => corner.Edges.Select((ReliefEdge surface) => (corner, surface))).GroupBy((x) => x.Item2.EdgeIndex)
                 let list = edgeGroup.ToList()
                 let edgeLength = list[0].Item2.EdgeLength
-                let remainingLength = edgeLength - list.Sum((Func<(CornerRelief, ReliefEdge), double>)((x) => x.Item2.Depth))
+                let remainingLength = edgeLength - list.Sum((x) => x.Item2.Depth)
                 where !(remainingLength >= overlap - absoluteTolerance)
-                let text = string.Join(App.Resources.StringTable.GetCachedString543(), list.Select((Func<(CornerRelief, ReliefEdge), string>)((x) => FormatNumber(x.Item2.Depth))))
+                let text = string.Join(App.Resources.StringTable.GetCachedString543(), list.Select((x) => FormatNumber(x.Item2.Depth)))
                 select new
                 {
                     edgeGroup.Key,

@@ -140,7 +140,7 @@ internal sealed class FlatPattern : IFlatPattern
             .GroupBy(f => ((BendableFace)f.Face).GetBendGroupId())
             .ToDictionary(g => g.Key, g => g.ToList());
         Nesting.Sheet? spec = res.Spec;
-        List<Guid>? bendOrder = spec?.GetFaceNodes().Values.OfType<BendableFace>().OrderBy(b => ((FaceNode)b).GetIndex()).Select(b => b.GetBendGroupId())
+        List<Guid>? bendOrder = spec?.GetFaceNodes().Values.OfType<BendableFace>().OrderBy(b => b.GetIndex()).Select(b => b.GetBendGroupId())
             .Distinct()
             .ToList();
         foreach (Guid key in bendOrder ?? facesByBend.Keys.ToList())
@@ -251,7 +251,7 @@ internal sealed class FlatPattern : IFlatPattern
                 BendableFace bend = (BendableFace)f.Face;
                 return Math.Abs(bend.GetBendAngle()) * (bend.GetLocalBendRadius() + f.KFactor * thickness);
             }));
-        return part.GetFaceNodes().Values.OfType<BendableFace>().OrderBy(b => ((FaceNode)b).GetIndex())
+        return part.GetFaceNodes().Values.OfType<BendableFace>().OrderBy(b => b.GetIndex())
             .Select(b => b.GetBendGroupId())
             .Distinct()
             .Select(id => allowances.TryGetValue(id, out double value) ? value : double.NaN)

@@ -28,7 +28,7 @@ namespace Flattening {
                 FaceLookupResult result = this.ProcessPair(pair);
                 results.Add(result);
                 if (!result.IsFace()) {
-                    throw new System.InvalidOperationException(string.Format(App.Resources.StringTable.GetCachedString572(), (object)result.Index(), (object)result.Error()));
+                    throw new System.InvalidOperationException(string.Format(App.Resources.StringTable.GetCachedString572(), result.Index(), result.Error()));
                 }
             }
         }
@@ -60,7 +60,7 @@ namespace Flattening {
             }
             if (PointsAlongNormal(face, firstEdge, secondEdge) && distance <= global::Common.UnitSettings.ScaledLongSegmentLength() + thickness * 2d) {
                 int[] faceIndices = new int[] { firstEdge.GetFirstFace().GetIndex(), firstEdge.GetSecondFace().GetIndex(), secondEdge.GetFirstFace().GetIndex(), secondEdge.GetSecondFace().GetIndex() };
-                throw new System.InvalidOperationException(string.Format(App.Resources.StringTable.GetCachedString573(), (object)distance) + string.Format(App.Resources.StringTable.GetCachedString574(), (object)(thickness * 2d)) + App.Resources.StringTable.GetCachedString575() + string.Join<int>(App.Resources.StringTable.GetListSeparator(), faceIndices));
+                throw new System.InvalidOperationException(string.Format(App.Resources.StringTable.GetCachedString573(), distance) + string.Format(App.Resources.StringTable.GetCachedString574(), thickness * 2d) + App.Resources.StringTable.GetCachedString575() + string.Join<int>(App.Resources.StringTable.GetListSeparator(), faceIndices));
             }
             if (!BendPairValidator.IsDistanceAllowed(distance, allowedWidths)) {
                 return new System.ValueTuple<bool, double>(false, 0d);
@@ -91,9 +91,9 @@ namespace Flattening {
         }
 
         private CutSetup CreateSetup(BendPairInfo pair) {
-            Rhino.Geometry.Brep firstBrep = pair.SecondNode().GetBrepFace().Brep ?? throw new System.InvalidOperationException(string.Format(App.Resources.StringTable.GetCachedString576(), (object)pair.SecondNode().GetIndex()));
-            Rhino.Geometry.Brep secondBrep = pair.ThirdNode().GetBrepFace().Brep ?? throw new System.InvalidOperationException(string.Format(App.Resources.StringTable.GetCachedString577(), (object)pair.ThirdNode().GetIndex()));
-            Rhino.Geometry.Brep centerBrep = pair.FirstNode().GetBrepFace().Brep ?? throw new System.InvalidOperationException(string.Format(App.Resources.StringTable.GetCachedString578(), (object)pair.FirstNode().GetIndex()));
+            Rhino.Geometry.Brep firstBrep = pair.SecondNode().GetBrepFace().Brep ?? throw new System.InvalidOperationException(string.Format(App.Resources.StringTable.GetCachedString576(), pair.SecondNode().GetIndex()));
+            Rhino.Geometry.Brep secondBrep = pair.ThirdNode().GetBrepFace().Brep ?? throw new System.InvalidOperationException(string.Format(App.Resources.StringTable.GetCachedString577(), pair.ThirdNode().GetIndex()));
+            Rhino.Geometry.Brep centerBrep = pair.FirstNode().GetBrepFace().Brep ?? throw new System.InvalidOperationException(string.Format(App.Resources.StringTable.GetCachedString578(), pair.FirstNode().GetIndex()));
             Rhino.Geometry.Curve firstCurve = pair.FirstSurface().GetCurve() ?? throw new System.InvalidOperationException(App.Resources.StringTable.GetCachedString579());
             Rhino.Geometry.Curve secondCurve = pair.SecondSurface().GetCurve() ?? throw new System.InvalidOperationException(App.Resources.StringTable.GetCachedString580());
             Rhino.Geometry.Plane plane;
@@ -298,13 +298,13 @@ namespace Flattening {
 
         private void ValidateFaces(FacePair faces, Rhino.Geometry.BrepFace bendFace, int index) {
             if (faces.FirstFace() == null || !faces.FirstFace().IsValid) {
-                throw new System.InvalidOperationException(string.Format(App.Resources.StringTable.GetCachedString602(), (object)index));
+                throw new System.InvalidOperationException(string.Format(App.Resources.StringTable.GetCachedString602(), index));
             }
             if (faces.SecondFace() == null || !faces.SecondFace().IsValid) {
-                throw new System.InvalidOperationException(string.Format(App.Resources.StringTable.GetCachedString603(), (object)index));
+                throw new System.InvalidOperationException(string.Format(App.Resources.StringTable.GetCachedString603(), index));
             }
             if (bendFace == null || !bendFace.IsValid) {
-                throw new System.InvalidOperationException(string.Format(App.Resources.StringTable.GetCachedString604(), (object)index));
+                throw new System.InvalidOperationException(string.Format(App.Resources.StringTable.GetCachedString604(), index));
             }
             Rhino.Geometry.AreaMassProperties firstProperties = Rhino.Geometry.AreaMassProperties.Compute((Rhino.Geometry.Surface)faces.FirstFace());
             double firstArea;
@@ -316,13 +316,13 @@ namespace Flattening {
             double secondArea = Rhino.Geometry.AreaMassProperties.Compute((Rhino.Geometry.Surface)faces.SecondFace())?.Area ?? 0d;
             double bendArea = Rhino.Geometry.AreaMassProperties.Compute((Rhino.Geometry.Surface)bendFace)?.Area ?? 0d;
             if (firstArea < global::Common.UnitSettings.AbsoluteTolerance()) {
-                throw new System.InvalidOperationException(string.Format(App.Resources.StringTable.GetCachedString605(), (object)index));
+                throw new System.InvalidOperationException(string.Format(App.Resources.StringTable.GetCachedString605(), index));
             }
             if (secondArea < global::Common.UnitSettings.AbsoluteTolerance()) {
-                throw new System.InvalidOperationException(string.Format(App.Resources.StringTable.GetCachedString606(), (object)index));
+                throw new System.InvalidOperationException(string.Format(App.Resources.StringTable.GetCachedString606(), index));
             }
             if (bendArea < global::Common.UnitSettings.AbsoluteTolerance()) {
-                throw new System.InvalidOperationException(string.Format(App.Resources.StringTable.GetCachedString607(), (object)index));
+                throw new System.InvalidOperationException(string.Format(App.Resources.StringTable.GetCachedString607(), index));
             }
         }
 

@@ -598,7 +598,7 @@ namespace FaceTraversal
             double[] axials = new double[count];
             for (int i = 0; i < count; i++)
             {
-                double parameter = domain.ParameterAt((double)i / (double)(count - 1));
+                double parameter = domain.ParameterAt((double)i / (count - 1));
                 VectorHelpers.ComputeAngle(curve.PointAt(parameter), this.frame.Origin, this.frame.Axis, this.frame.ReferenceDirection, out angles[i], out axials[i]);
             }
             VectorHelpers.UnwrapAngles(angles);

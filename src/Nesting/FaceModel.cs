@@ -32,7 +32,7 @@ namespace Nesting
                 .SelectMany(g =>
                 {
                     string label = BendInfoImpl.BuildBendLabel(g.First());
-                    return g.Select(b => (Id: ((FaceNode)b).GetIndex(), label));
+                    return g.Select(b => (Id: b.GetIndex(), label));
                 })
                 .ToDictionary(x => x.Id, x => x.label);
 

@@ -450,12 +450,12 @@ namespace Nesting
             }
             catch (Exception ex)
             {
-                throw new InvalidOperationException(string.Format(StringTable.Dk(), (object)list1.Count) + StringTable.DL() + FilletRepair.DescribeConflicts(brep, list1, list2) + FilletRepair.DescribeEdges(brep, list1, list2), ex);
+                throw new InvalidOperationException(string.Format(StringTable.Dk(), list1.Count) + StringTable.DL() + FilletRepair.DescribeConflicts(brep, list1, list2) + FilletRepair.DescribeEdges(brep, list1, list2), ex);
             }
             if (results == null || results.Length == 0)
             {
                 skippedEdges.AddRange((IEnumerable<int>)list1);
-                throw new InvalidOperationException(string.Format(StringTable.Dl(), (object)list1.Count) + string.Format(StringTable.DM(), (object)radius, (object)thickness) + StringTable.Dm() + FilletRepair.DescribeConflicts(brep, list1, list2) + FilletRepair.DescribeEdges(brep, list1, list2));
+                throw new InvalidOperationException(string.Format(StringTable.Dl(), list1.Count) + string.Format(StringTable.DM(), radius, thickness) + StringTable.Dm() + FilletRepair.DescribeConflicts(brep, list1, list2) + FilletRepair.DescribeEdges(brep, list1, list2));
             }
             if (results.Length == 1)
                 return results[0];
@@ -473,10 +473,10 @@ namespace Nesting
                 string str = string.Join<int>(StringTable.cR(), (IEnumerable<int>)edge1.AdjacentFaces());
                 return string.Format(StringTable.GetString864(), new object[4]
                 {
-                    (object) edgeIndex,
-                    (object) radii[position],
-                    (object) edge1.GetLength(),
-                    (object) str
+                    edgeIndex,
+                    radii[position],
+                    edge1.GetLength(),
+                    str
                 });
             }));
             return string.Join(StringTable.DN(), values);
@@ -503,7 +503,7 @@ namespace Nesting
                             double num1 = point3d.DistanceTo(curve.PointAt(t));
                             double num2 = radii[index1] + radii[index2];
                             if (num1 < num2)
-                                stringList.Add(string.Format(StringTable.Dn(), (object)edgeIndices[index1], (object)edgeIndices[index2]) + string.Format(StringTable.DO(), (object)num1, (object)num2) + string.Format(StringTable.Do(), (object)radii[index1], (object)radii[index2]) + StringTable.DP());
+                                stringList.Add(string.Format(StringTable.Dn(), edgeIndices[index1], edgeIndices[index2]) + string.Format(StringTable.DO(), num1, num2) + string.Format(StringTable.Do(), radii[index1], radii[index2]) + StringTable.DP());
                         }
                     }
                 }
@@ -518,7 +518,7 @@ namespace Nesting
             Point3d samplePoint;
             Vector3d vector3d1;
             if (!FilletRepair.TryGetInteriorSample(source.Faces[faceIndex], out samplePoint, out vector3d1))
-                throw new InvalidOperationException(string.Format(StringTable.DQ(), (object)faceIndex));
+                throw new InvalidOperationException(string.Format(StringTable.DQ(), faceIndex));
             double num1 = System.Math.Min(10.0 * UnitSettings.AbsoluteTolerance(), maxDistance / 4.0);
             Point3d[] point3dArray = offset == 0.0 ? new Point3d[1]
             {
@@ -549,7 +549,7 @@ namespace Nesting
                 }
             }
             if (num2 < 0)
-                throw new InvalidOperationException(offset == 0.0 ? string.Format(StringTable.DR(), (object)faceIndex) : string.Format(StringTable.Dq(), (object)faceIndex));
+                throw new InvalidOperationException(offset == 0.0 ? string.Format(StringTable.DR(), faceIndex) : string.Format(StringTable.Dq(), faceIndex));
             return num2;
         }
 

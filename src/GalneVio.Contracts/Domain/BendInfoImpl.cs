@@ -14,8 +14,8 @@ namespace GalneVio.Contracts.Domain
             if (nodes == null) return Array.Empty<IBendInfo>();
 
             return nodes.OfType<BendableFace>()
-                .OrderBy(b => ((FaceNode)b).GetIndex())
-                .GroupBy(b => b.GetBendId() == Guid.Empty ? (object)((FaceNode)b).GetIndex() : b.GetBendId())
+                .OrderBy(b => b.GetIndex())
+                .GroupBy(b => b.GetBendId() == Guid.Empty ? (object)b.GetIndex() : b.GetBendId())
                 .Select(g => (IBendInfo)new BendInfo(
                     BuildBendLabel(g.First()),
                     g.First() is HemFace,
@@ -26,7 +26,7 @@ namespace GalneVio.Contracts.Domain
         }
 
         internal static string BuildBendLabel(BendableFace bend)
-            => (bend is HemFace ? "HB" : "B") + "-" + ((FaceNode)bend).GetLabel();
+            => (bend is HemFace ? "HB" : "B") + "-" + bend.GetLabel();
 
         private sealed class BendInfo(string id, bool isHem, double angle, double radius, BendDirection direction) : IBendInfo
         {

@@ -147,7 +147,7 @@ namespace GalneVio.Core.Testing
             var indices = new Dictionary<Guid, int>();
             foreach (var bend in sheet.GetFaceNodes().Values
                 .OfType<BendableFace>()
-                .OrderBy(b => ((FaceNode)b).GetLabel(), StringComparer.Ordinal))
+                .OrderBy(b => b.GetLabel(), StringComparer.Ordinal))
             {
                 if (!indices.ContainsKey(bend.GetBendGroupId()))
                 {
@@ -229,7 +229,7 @@ namespace GalneVio.Core.Testing
 
             foreach (var bend in sheet.GetFaceNodes().Values
                 .OfType<BendableFace>()
-                .OrderBy(b => ((FaceNode)b).GetLabel(), StringComparer.Ordinal))
+                .OrderBy(b => b.GetLabel(), StringComparer.Ordinal))
             {
                 if (!seen.Add(bend.GetBendGroupId()))
                 {
@@ -238,7 +238,7 @@ namespace GalneVio.Core.Testing
 
                 features.Add(new BendFeatureSnapshot
                 {
-                    DisplayId = ((FaceNode)bend).GetLabel(),
+                    DisplayId = bend.GetLabel(),
                     Type = bend is HemFace ? "Hem" : "Bend",
                     AngleDegrees = Math.Round(bend.GetBendAngle() * 180.0 / Math.PI, 2),
                     AngleRadians = Math.Round(bend.GetBendAngle(), 6),

@@ -148,7 +148,7 @@ namespace GalneVio.PluginGrasshopper.Components.Analysis
         {
             var results = new List<BendFeature>();
             var handled = new HashSet<Guid>();
-            foreach (var face in sheet.GetFaceNodes().Values.OfType<BendableFace>().OrderBy(f => ((FaceNode)f).GetIndex()))
+            foreach (var face in sheet.GetFaceNodes().Values.OfType<BendableFace>().OrderBy(f => f.GetIndex()))
             {
                 // List each bend only once.
                 if (handled.Contains(face.GetBendGroupId())) continue;
@@ -156,7 +156,7 @@ namespace GalneVio.PluginGrasshopper.Components.Analysis
                 var prefix = face is HemFace ? "HB" : "B";
                 results.Add(new BendFeature
                 {
-                    ID = $"{prefix}-{((FaceNode)face).GetLabel()}",
+                    ID = $"{prefix}-{face.GetLabel()}",
                     Angle = AnglesInRadians ? face.GetBendAngle() : face.GetBendAngle() * UnitSettings.DegreesPerRadian(),
                     Direction = face.GetBendDirection().ToString(),
                     Radius = face.GetLocalBendRadius()

@@ -136,7 +136,7 @@ public class GH_UnrolledBendInfo : GH_Component
                 // Label prefix: "B-" plus the bend name for bends, "HB-" plus the
                 // bend name for hems.
                 string bendLabelPrefix = "B";
-                string bendName2 = ((FaceNode)bendableFace).GetLabel();
+                string bendName2 = bendableFace.GetLabel();
                 if (bendableFace is HemFace)
                 {
                     bendLabelPrefix = "HB";
