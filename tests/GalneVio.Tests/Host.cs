@@ -35,7 +35,7 @@ namespace GalneVio.Tests
                         s_loaded = true;
                         Assembly.Load("GalneVio"); // the same assembly the tests compile against
                         Instances.ComponentServer.LoadAssembly(PluginPath);
-                        if (Instances.ComponentServer.LoadingExceptions.Count > 0) // S0: the plug-in loads with every component, one class per GUID
+                        if (Instances.ComponentServer.LoadingExceptions.Count > 0) // the plug-in loads with every component, one class per GUID
                             throw new InvalidOperationException(string.Join("; ", Instances.ComponentServer.LoadingExceptions));
                     }
                 }

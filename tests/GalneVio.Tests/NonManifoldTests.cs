@@ -79,7 +79,7 @@ namespace GalneVio.Tests
             return c;
         }
 
-        // C1: the 10 wide L (base 20, wall 15) with thickness 2 and bend radius 2 gives 2 flanges and a bend
+        // the 10 wide L (base 20, wall 15) with thickness 2 and bend radius 2 gives 2 flanges and a bend
         // of inner radius 2: with the material inside the corner the surfaces are the outside of the bend
         // and the flanges are 20 - 4 and 15 - 4 long, outside they are 20 - 2 and 15 - 2; the bend is a
         // quarter annulus of radii 2 and 4. Flip Offset puts the material on the other side of the surfaces.
@@ -135,7 +135,7 @@ namespace GalneVio.Tests
             Assert.Equal(volumes[0], volumes[2], 6);
         }
 
-        // C1: Hem Detection Widths turns the 4 wide strip folded back over the plate into a hem.
+        // Hem Detection Widths turns the 4 wide strip folded back over the plate into a hem.
         [Fact]
         public void NonManifoldToSheet_HemDetection()
         {
@@ -173,7 +173,7 @@ namespace GalneVio.Tests
             Assert.Equal(3, sheet.Bends.Count(b => Math.Abs(b.Radius - 2) < 1e-6));
         }
 
-        // A3: Corner Preview plans the box corner: with no options it is a seam corner without a seam; with
+        // Corner Preview plans the box corner: with no options it is a seam corner without a seam; with
         // the seam it can be cut, with one relief outline in each wall and one on each side of the seam.
         [Fact]
         public void CornerPreview_ListsTheCorner()
@@ -199,7 +199,7 @@ namespace GalneVio.Tests
             Assert.Equal(2, reliefs.Count(r => r.GetBoundingBox(true).Max.Z < 1e-6));
         }
 
-        // A5: Non-Manifold Debug returns the offset solid of the L and the report of its face graph.
+        // Non-Manifold Debug returns the offset solid of the L and the report of its face graph.
         [Fact]
         public void NonManifoldDebug_ReturnsTheOffsetBrep()
         {
@@ -217,7 +217,7 @@ namespace GalneVio.Tests
             Assert.Contains("Faces: " + solid.Faces.Count, Host.Out1<string>(c, 1));
         }
 
-        // C8: Rebuild Sheet turns the L sheet of thickness 2 and radius 2 into one of thickness 1 and radius 3.
+        // Rebuild Sheet turns the L sheet of thickness 2 and radius 2 into one of thickness 1 and radius 3.
         [Fact]
         public void RebuildSheet_NewThicknessAndRadius()
         {
@@ -258,7 +258,7 @@ namespace GalneVio.Tests
             return c;
         }
 
-        // C4: a 5 high flange at 90 degrees on the far edge (y = 20) of a 10 x 20 plate, kept 1 and 2 in
+        // a 5 high flange at 90 degrees on the far edge (y = 20) of a 10 x 20 plate, kept 1 and 2 in
         // from the edge's ends, its top edge shortened by 1 and 0.5: a trapezoid standing on y = 20.
         [Fact]
         public void NonManifoldFlange_AddsTheFlangeOnTheEdge()
@@ -292,7 +292,7 @@ namespace GalneVio.Tests
             Assert.Equal(-5, down.Min.Z, 6);
         }
 
-        // C5: a hem 4 deep with a gap of 3 on the far edge: up by the gap, then back over the plate.
+        // a hem 4 deep with a gap of 3 on the far edge: up by the gap, then back over the plate.
         [Fact]
         public void NonManifoldHem_FoldsTheEdgeBack()
         {

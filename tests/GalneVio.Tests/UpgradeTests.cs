@@ -14,7 +14,7 @@ using Xunit;
 namespace GalneVio.Tests
 {
     /// <summary>
-    /// G1: obsolete components of older definitions solve, and Upgrade Components takes each, step by step along its
+    /// obsolete components of older definitions solve, and Upgrade Components takes each, step by step along its
     /// chain of upgraders, to the current component with its wires and typed-in values on the mapped ports.
     /// </summary>
     public class UpgradeTests
@@ -120,7 +120,7 @@ namespace GalneVio.Tests
             return string.Join(" ", new[] { b.Min.X, b.Min.Y, b.Min.Z, b.Max.X, b.Max.Y, b.Max.Z }.Select(x => x.ToString("F3")));
         }
 
-        // C1: Non-Manifold To Sheet 0.5 → 0.7 → 0.8 → 0.9 → current, and 1.0 → current: the L with Flip Offset (once
+        // Non-Manifold To Sheet 0.5 → 0.7 → 0.8 → 0.9 → current, and 1.0 → current: the L with Flip Offset (once
         // Flip Normals) and a hem detection width (input 4, then 5) comes out as the current component's sheet.
         [Fact]
         public void NonManifoldToSheet_UpgradesToTheCurrentComponent()
@@ -167,7 +167,7 @@ namespace GalneVio.Tests
             Assert.Equal(standing, BoxKey(Data(target).Single().ScriptVariable()));
         }
 
-        // C7: Corner Relief Options 1.0 and its beta, wired into Non-Manifold To Sheet on the box corner (root the
+        // Corner Relief Options 1.0 and its beta, wired into Non-Manifold To Sheet on the box corner (root the
         // wall), upgrade to the current component with the wire and the beta's values on inputs 0-5; the sheet is then
         // the one the current component gives with those values.
         [Fact]
@@ -206,7 +206,7 @@ namespace GalneVio.Tests
             }
         }
 
-        // U1: Unroller 0.7 → before Analytic → V2 → before Finish → current: the L sheet with a K-factor, Back Side Up
+        // Unroller 0.7 → before Analytic → V2 → before Finish → current: the L sheet with a K-factor, Back Side Up
         // (which 0.7 lacks: its Thicken moves from input 2 to 3) and Thicken unrolls alike; Unroll Result moves from output 3 to 5.
         [Fact]
         public void Unroller_UpgradesToTheCurrentComponent()
@@ -222,7 +222,7 @@ namespace GalneVio.Tests
                 new V("3F62D0A8-5B14-4C79-A6E3-90D2B7541CFA", same, 0, 5));
         }
 
-        // T2: Sheet Properties before Nesting and before Grain → before Flip → current: the properties wired to the L
+        // Sheet Properties before Nesting and before Grain → before Flip → current: the properties wired to the L
         // sheet carry over, and Spacing and Grain move from inputs 8 and 9 to 7 and 8 when Allow Flip goes.
         [Fact]
         public void SheetProperties_UpgradesToTheCurrentComponent()
@@ -238,7 +238,7 @@ namespace GalneVio.Tests
                 Version("625D3143-1764-41EE-A712-E49A1E9B87EF", 7, 8));
         }
 
-        // N1: Nest Parts 1.0 → with outputs → before Flip → current, and before Grain → before Flip: the parts nest on
+        // Nest Parts 1.0 → with outputs → before Flip → current, and before Grain → before Flip: the parts nest on
         // the stock with the gap and margin as the current component nests them; Info moves from output 3 to 4.
         [Fact]
         public void NestParts_UpgradesToTheCurrentComponent()
@@ -253,7 +253,7 @@ namespace GalneVio.Tests
                 new V("B170E51C-9311-4FEA-9A00-81AA570B2F3B", new[] { 0, 1, 3, 4 }, 0, 4));
         }
 
-        // C2: Sheet Converter → Manifold To Sheet 0.5, as far as that chain goes. Sheep Migration takes the older
+        // Sheet Converter → Manifold To Sheet 0.5, as far as that chain goes. Sheep Migration takes the older
         // plug-in's Manifold To Sheet (a stand-in with its GUID) there as well, with its wires.
         [Fact]
         public void ManifoldToSheet_UpgradesAndMigratesToVersion0_5()
@@ -303,7 +303,7 @@ namespace GalneVio.Tests
             protected override void SolveInstance(IGH_DataAccess DA) { }
         }
 
-        // T3: Sheep Tolerance → Set Tolerances: the typed-in angle in radians becomes degrees, the wired absolute
+        // Sheep Tolerance → Set Tolerances: the typed-in angle in radians becomes degrees, the wired absolute
         // tolerance moves from input 2 to 1, and the status is what Set Tolerances gives for the same tolerances.
         [Fact]
         public void SheepTolerance_UpgradesToSetTolerancesInDegrees()
