@@ -47,7 +47,7 @@ namespace Flattening
                 throw new ArgumentNullException(StringTable.GetCachedString635());
             }
 
-            ReliefSettings parameters = new ReliefSettings(1d, 1d);
+            ReliefSettings parameters = new ReliefSettings(1d, 1.5d);
             BaseSurfaceFeature rootFaceFeature = new BaseSurfaceFeature(brep, rootFaceIndex, default, null, false);
             BrepFace2 initialState = BrepFace2.Create(brep, rootFaceIndex);
 
@@ -297,9 +297,9 @@ namespace Flattening
             switch (feature)
             {
                 case Bending.FlangeFeature flange:
-                    return flange.Id;
+                    return flange.Id();
                 case HemFeature hem:
-                    return hem.Id;
+                    return hem.Id();
                 default:
                     return null;
             }
@@ -361,30 +361,30 @@ namespace Flattening
             switch (feature)
             {
                 case Bending.FlangeFeature flange:
-                    if (flange.Name <= 0d)
+                    if (flange.Name() <= 0d)
                     {
                         errors.Add(new BuildFault(FeatureFaultKind.InvalidParameters,
-                            string.Format(StringTable.GetCachedString646(), feature.Name, flange.Name), feature.Id, feature.Name));
+                            string.Format(StringTable.GetCachedString646(), feature.Name, flange.Name()), feature.Id, feature.Name));
                     }
 
-                    if (flange.Offset < 0d || flange.Offset > 1d || flange.ExtraDistance < 0d || flange.ExtraDistance > 1d)
+                    if (flange.Offset() < 0d || flange.Offset() > 1d || flange.ExtraDistance() < 0d || flange.ExtraDistance() > 1d)
                     {
                         errors.Add(new BuildFault(FeatureFaultKind.InvalidParameters,
-                            string.Format(StringTable.GetCachedString647(), feature.Name, flange.Offset, flange.ExtraDistance), feature.Id, feature.Name));
+                            string.Format(StringTable.GetCachedString647(), feature.Name, flange.Offset(), flange.ExtraDistance()), feature.Id, feature.Name));
                     }
 
                     break;
                 case HemFeature hem:
-                    if (hem.Name <= 0d)
+                    if (hem.Name() <= 0d)
                     {
                         errors.Add(new BuildFault(FeatureFaultKind.InvalidParameters,
-                            string.Format(StringTable.GetCachedString648(), feature.Name, hem.Name), feature.Id, feature.Name));
+                            string.Format(StringTable.GetCachedString648(), feature.Name, hem.Name()), feature.Id, feature.Name));
                     }
 
-                    if (hem.IsSkipped < 0d)
+                    if (hem.IsSkipped() < 0d)
                     {
                         errors.Add(new BuildFault(FeatureFaultKind.InvalidParameters,
-                            string.Format(StringTable.GetCachedString649(), feature.Name, hem.IsSkipped), feature.Id, feature.Name));
+                            string.Format(StringTable.GetCachedString649(), feature.Name, hem.IsSkipped()), feature.Id, feature.Name));
                     }
 
                     break;

@@ -180,7 +180,7 @@ namespace Nesting
                     return centered?.ToNurbsCurve();
 
                 case OffsetMode.Outside:
-                    return polyline.ToNurbsCurve().Offset(plane, -distance, tolerance, CurveOffsetCornerStyle.Sharp)[0];
+                    return polyline.ToNurbsCurve().Offset(plane, -distance, tolerance, CurveOffsetCornerStyle.Sharp)?[0];
 
                 case OffsetMode.Inside:
                     return polyline.ToNurbsCurve();

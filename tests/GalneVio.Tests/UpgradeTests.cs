@@ -133,6 +133,15 @@ namespace GalneVio.Tests
                 new V("70AE26CC-B96A-4DF4-9952-C21C3A8EF64B", same),
                 new V("3C9E1B24-7A56-4D8E-B3F1-5E7A9C2D4881", same),
                 new V("B6D3F2A8-4C1E-4E7B-9A05-7F2C8D1E3B64", same));
+
+            // 0.9 cannot unjoin edges any more: it says so instead of ignoring them silently.
+            var v09 = Host.Emit("70AE26CC-B96A-4DF4-9952-C21C3A8EF64B");
+            Host.Set(v09, 0, SurfaceModels.L(10, 20, 15));
+            Host.Set(v09, 1, 2.0);
+            Host.Set(v09, 2, 2.0);
+            Host.Set(v09, 8, 0);
+            Host.Solve(v09);
+            Assert.Contains(Host.Warnings(v09), w => w.StartsWith("Unjoin Edges is ignored"));
         }
 
         // C4 and C6: Non-Manifold Flange 0.6 → current (From Start/End become Inset Start/End, Flip moves up) gives the

@@ -46,7 +46,7 @@ namespace GalneVio.Core.Building
         public static SheetBuilder FromSurface(Brep planarSurface, int rootFaceIndex = 0)
         {
             if (planarSurface == null) throw new ArgumentNullException(nameof(planarSurface));
-            var globals = new BuildGlobals(1.0, 1.0);
+            var globals = new BuildGlobals(1.0, 1.5);
             var baseFeature = new BaseSurfaceFeature(planarSurface, rootFaceIndex, suppressed: false);
             var seed = BuildState.Seed(planarSurface, rootFaceIndex);
             return new SheetBuilder(

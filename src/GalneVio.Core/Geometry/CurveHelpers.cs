@@ -167,11 +167,11 @@ namespace GalneVio.Core.Geometry
             switch (mode)
             {
                 case OffsetMode.Centered:
-                    return OffsetCentered(input, -t, plane, tol).ToNurbsCurve();
+                    return OffsetCentered(input, -t, plane, tol)?.ToNurbsCurve();
 
                 case OffsetMode.Outside:
                     var outerOffset = input.ToNurbsCurve().Offset( plane, -t, tol, CurveOffsetCornerStyle.Sharp);
-                    var result = outerOffset[0];
+                    var result = outerOffset?[0];
                     return result;
 
                 case OffsetMode.Inside:
@@ -185,7 +185,8 @@ namespace GalneVio.Core.Geometry
         private static Polyline OffsetCentered(Polyline input, double t, Plane plane, double tol)
         {
             var centerOffset = t / 2.0;
-            var l = input.ToNurbsCurve().Offset(plane, centerOffset, tol, CurveOffsetCornerStyle.Sharp)[0];
+            var l = input.ToNurbsCurve().Offset(plane, centerOffset, tol, CurveOffsetCornerStyle.Sharp)?[0];
+            if (l == null) return null;
             l.TryGetPolyline(out Polyline lPoly);
             return lPoly;
         }

@@ -258,7 +258,7 @@ namespace GalneVio.Core.Graph
                 }
             }
 
-            return filtered;
+            return filtered.DeepClone();
         }
 
         /// <summary>

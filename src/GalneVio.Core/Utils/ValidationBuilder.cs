@@ -6,7 +6,7 @@ namespace GalneVio.Core.Utils
   /// </summary>
   public class ValidationBuilder
   {
-    private readonly ValidationResult _result = new ValidationResult();
+    private readonly ValidationResult _result = ValidationResult.Success();
 
     /// <summary>
     /// Adds an error if the specified condition is true.

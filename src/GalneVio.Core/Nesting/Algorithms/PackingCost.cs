@@ -27,7 +27,7 @@ namespace GalneVio.Core.Nesting.Algorithms
             // Penalize if shape touches its rectangular container bounds
             if (config.ContainerMargin > 0)
             {
-                cost += ContainerMarginPenalty(shapes, config.ContainerMargin) * 100.0; // High weight for boundary penalty
+                cost += ContainerMarginPenalty(shapes, config.ContainerMargin, config.ContainerBounds) * 100.0; // High weight for boundary penalty
             }
 
             // Optional: Add spacing preference (slight preference for non-minimal spacing)
@@ -106,21 +106,16 @@ namespace GalneVio.Core.Nesting.Algorithms
             return avgDistance;
         }
 
-        private static double ContainerMarginPenalty(List<PackingShape> shapes, double margin)
+        private static double ContainerMarginPenalty(List<PackingShape> shapes, double margin, Rectangle3d? container)
         {
-            if (shapes.Count == 0) return 0;
+            if (shapes.Count == 0 || !container.HasValue) return 0;
 
             double penalty = 0;
 
-            // Get overall bounding box
-            BoundingBox overallBbox = BoundingBox.Empty;
-            foreach (var shape in shapes)
-            {
-                var transformedBoundary = shape.GetTransformedBoundary();
-                overallBbox.Union(transformedBoundary.BoundingBox);
-            }
+            // Get the container's bounding box
+            BoundingBox overallBbox = container.Value.ToPolyline().BoundingBox;
 
-            // Check each shape's boundary distance from overall bbox
+            // Check each shape's boundary distance from the container
             foreach (var shape in shapes)
             {
                 var shapeBbox = shape.GetTransformedBoundary().BoundingBox;

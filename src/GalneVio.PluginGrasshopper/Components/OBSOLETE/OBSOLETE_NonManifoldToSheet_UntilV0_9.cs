@@ -92,6 +92,8 @@ namespace GalneVio.PluginGrasshopper.Components.OBSOLETE
             var cornerReliefOptions = optionalResults.Item3;
 
             DA.GetDataList(8, unjoinedEdges);
+            if (unjoinedEdges.Count > 0)
+                AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "Unjoin Edges is ignored since 1.0. Draw these edges as Seams on Corner Relief Options.");
 
             // Create preprocessor options
             var nmPreprocessorOptions = new NonManifoldOptions
